@@ -96,7 +96,7 @@ namespace RiskOfInvincible.Survivors.Invincible
         private const short MessageId = 27956;
         private static bool registered;
 
-        internal static System.Numerics.Vector3 Numeric(Vector3 value)
+        internal static System.Numerics.Vector3 Numeric(this Vector3 value)
         {
             return new System.Numerics.Vector3(value.x, value.y, value.z);
         }

@@ -124,7 +124,7 @@ namespace RiskOfInvincible.Survivors.Invincible
             capeArmContactWeight = Mathf.Lerp(capeArmContactWeight, preservingArms ? 0f : 1f,
                 1f - Mathf.Exp(-12f * Time.deltaTime));
             float grounded = body && body.characterMotor && body.characterMotor.isGrounded
-                && (!flight || !flight.IsFlying) && fallLanding.Pose == FreefallLandingSequence.LandingPose.None
+                && (!flight || !flight.IsFlying) && fallLanding.Pose == FallPose.None
                 && !preservingArms ? Mathf.Max(groundWalk.HoverBlend, groundWalk.MovingWeight) : 0f;
             capeGroundShoulderBlend = Mathf.Lerp(capeGroundShoulderBlend, grounded,
                 1f - Mathf.Exp(-20f * Time.deltaTime));
@@ -327,7 +327,6 @@ namespace RiskOfInvincible.Survivors.Invincible
             }
         }
 
-        sealed class CapeJoint { public int Index, Child, Depth; public float Side; }
         void PrepareCapeRig()
         {
             capeMotion.Reset();
