@@ -9,7 +9,7 @@ namespace UnityEngine
         readonly Dictionary<string, float> floats = new Dictionary<string, float>();
         readonly Dictionary<string, Texture> textures = new Dictionary<string, Texture>();
         readonly Dictionary<string, Vector2> textureScales = new Dictionary<string, Vector2>();
-        readonly HashSet<string> keywords = new HashSet<string>();
+        readonly List<string> keywords = new List<string>();
 
         public Shader shader { get; set; }
 
@@ -23,7 +23,7 @@ namespace UnityEngine
             floats = new Dictionary<string, float>(source.floats);
             textures = new Dictionary<string, Texture>(source.textures);
             textureScales = new Dictionary<string, Vector2>(source.textureScales);
-            keywords = new HashSet<string>(source.keywords);
+            keywords = new List<string>(source.keywords);
         }
 
         /// True when the shader declares the property or a value was set on this material.
@@ -41,7 +41,7 @@ namespace UnityEngine
         public Texture GetTexture(string name) => textures.TryGetValue(name, out var t) ? t : null;
         public void SetTextureScale(string name, Vector2 value) => textureScales[name] = value;
         public Vector2 GetTextureScale(string name) => textureScales.TryGetValue(name, out var s) ? s : Vector2.one;
-        public void EnableKeyword(string keyword) => keywords.Add(keyword);
+        public void EnableKeyword(string keyword) { if (!keywords.Contains(keyword)) keywords.Add(keyword); }
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
         public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }

@@ -6,6 +6,8 @@ namespace UnityEngine
     public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Circle = 10 }
     public enum ParticleSystemRenderMode { Billboard = 0, Stretch = 1, HorizontalBillboard = 2, VerticalBillboard = 3, Mesh = 4, None = 5 }
 
+    /// AddComponent brings the renderer along through RequireComponent.
+    [RequireComponent(typeof(ParticleSystemRenderer))]
     public sealed class ParticleSystem : Component
     {
         // Settings live in plain fields here, so a copied component carries them; the module structs write through.
@@ -18,20 +20,14 @@ namespace UnityEngine
         ParticleSystemShapeType m_shapeType = ParticleSystemShapeType.Cone;
         Burst[] m_bursts = new Burst[0];
 
-        public bool isPlaying { get; private set; }
+        /// A new system plays at once, as Unity's playOnAwake default does.
+        public bool isPlaying { get; private set; } = true;
         public int particleCount { get; private set; }
 
         public MainModule main => new MainModule(this);
         public EmissionModule emission => new EmissionModule(this);
         public ShapeModule shape => new ShapeModule(this);
         public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(this);
-
-        /// Unity adds a ParticleSystemRenderer with every ParticleSystem and starts it when playOnAwake is set.
-        void Awake()
-        {
-            if (!GetComponent<ParticleSystemRenderer>()) gameObject.AddComponent<ParticleSystemRenderer>();
-            if (m_playOnAwake) Play();
-        }
 
         public void Play() => isPlaying = true;
         public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
