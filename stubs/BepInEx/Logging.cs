@@ -1,0 +1,47 @@
+// Stand-in for BepInEx.Logging: log sources that print and keep every line for the host.
+using System;
+using System.Collections.Generic;
+
+namespace BepInEx.Logging
+{
+    [Flags]
+    public enum LogLevel
+    {
+        None = 0,
+        Fatal = 1,
+        Error = 2,
+        Warning = 4,
+        Message = 8,
+        Info = 16,
+        Debug = 32,
+        All = Fatal | Error | Warning | Message | Info | Debug
+    }
+
+    public class ManualLogSource
+    {
+        public ManualLogSource(string sourceName) { SourceName = sourceName; }
+
+        public string SourceName { get; }
+
+        public void Log(LogLevel level, object data)
+        {
+            var line = $"[{level,-7}:{SourceName,10}] {data}";
+            Logger.Entries.Add(line);
+            Console.WriteLine(line);
+        }
+
+        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
+        public void LogError(object data) => Log(LogLevel.Error, data);
+        public void LogWarning(object data) => Log(LogLevel.Warning, data);
+        public void LogMessage(object data) => Log(LogLevel.Message, data);
+        public void LogInfo(object data) => Log(LogLevel.Info, data);
+        public void LogDebug(object data) => Log(LogLevel.Debug, data);
+    }
+
+    public static class Logger
+    {
+        /// Every line logged by any source, in order; the host reads and clears it.
+        public static List<string> Entries { get; } = new List<string>();
+        public static ManualLogSource CreateLogSource(string sourceName) => new ManualLogSource(sourceName);
+    }
+}

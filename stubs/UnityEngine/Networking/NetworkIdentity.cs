@@ -1,0 +1,130 @@
+// Stand-in for UNet's NetworkInstanceId, NetworkIdentity and NetworkBehaviour for one host (server and local client in one process).
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine.Networking
+{
+    [Serializable]
+    public struct NetworkInstanceId : IEquatable<NetworkInstanceId>
+    {
+        private uint value;
+
+        public NetworkInstanceId(uint value) { this.value = value; }
+
+        /// 0 means "not spawned yet".
+        public uint Value => value;
+        public bool IsEmpty() => value == 0;
+        public static NetworkInstanceId Invalid => new NetworkInstanceId(uint.MaxValue);
+
+        public bool Equals(NetworkInstanceId other) => value == other.value;
+        public override bool Equals(object obj) => obj is NetworkInstanceId other && Equals(other);
+        public override int GetHashCode() => (int)value;
+        public override string ToString() => value.ToString();
+        public static bool operator ==(NetworkInstanceId a, NetworkInstanceId b) => a.value == b.value;
+        public static bool operator !=(NetworkInstanceId a, NetworkInstanceId b) => a.value != b.value;
+    }
+
+    public sealed class NetworkIdentity : MonoBehaviour
+    {
+        public bool serverOnly;
+        public bool localPlayerAuthority;
+
+        public NetworkInstanceId netId { get; internal set; }
+        /// Host: every object's authority lies in this process. Settable so tests can play a copy owned by a remote peer.
+        public bool hasAuthority { get; set; } = true;
+        public bool isServer => NetworkServer.active && netId.Value != 0;
+        public bool isClient => NetworkClient.active;
+        public bool isLocalPlayer { get; internal set; }
+        public NetworkConnection connectionToClient { get; internal set; }
+        public NetworkConnection clientAuthorityOwner => connectionToClient;
+
+        private float lastSend = float.NegativeInfinity;
+
+        private void Awake()
+        {
+            // A clone copies its source's id; on a running server it is spawned afresh, as the game spawns every networked instance.
+            netId = default;
+            isLocalPlayer = false;
+            connectionToClient = null;
+            if (NetworkServer.active) NetworkServer.Spawn(gameObject);
+        }
+
+        private void OnDestroy()
+        {
+            if (NetworkServer.objects.TryGetValue(netId, out var known) && known == this) NetworkServer.objects.Remove(netId);
+        }
+
+        /// Replication's payload: OnSerialize of every NetworkBehaviour on the object, in component order.
+        public byte[] SerializeAll(bool initialState)
+        {
+            var writer = new NetworkWriter();
+            foreach (var behaviour in GetComponents<NetworkBehaviour>()) behaviour.OnSerialize(writer, initialState);
+            return writer.ToArray();
+        }
+
+        /// A peer's side of replication: OnDeserialize of every NetworkBehaviour, in the same order.
+        public void DeserializeAll(byte[] data, bool initialState)
+        {
+            var reader = new NetworkReader(data);
+            foreach (var behaviour in GetComponents<NetworkBehaviour>()) behaviour.OnDeserialize(reader, initialState);
+        }
+
+        // The server's update pass: once a dirty behaviour's send interval has passed, the object is serialized and its bits cleared.
+        private void LateUpdate()
+        {
+            if (!NetworkServer.active || netId.Value == 0) return;
+            var behaviours = GetComponents<NetworkBehaviour>();
+            var due = false;
+            foreach (var behaviour in behaviours)
+                due |= behaviour.syncVarDirtyBits != 0 && Time.unscaledTime - lastSend >= behaviour.GetNetworkSendInterval();
+            if (!due) return;
+            lastSend = Time.unscaledTime;
+            SerializeAll(false);
+            foreach (var behaviour in behaviours) behaviour.ClearAllDirtyBits();
+        }
+    }
+
+    public class NetworkBehaviour : MonoBehaviour
+    {
+        private NetworkIdentity Identity => GetComponent<NetworkIdentity>();
+
+        public NetworkInstanceId netId => Identity ? Identity.netId : default;
+        public bool isServer => Identity ? Identity.isServer : NetworkServer.active;
+        public bool isClient => Identity ? Identity.isClient : NetworkClient.active;
+        public bool isLocalPlayer => Identity && Identity.isLocalPlayer;
+        public bool hasAuthority => Identity ? Identity.hasAuthority : NetworkServer.active;
+        public bool localPlayerAuthority => Identity && Identity.localPlayerAuthority;
+        public NetworkConnection connectionToClient => Identity ? Identity.connectionToClient : null;
+
+        public uint syncVarDirtyBits { get; private set; }
+        public void SetDirtyBit(uint dirtyBit) => syncVarDirtyBits |= dirtyBit;
+        public void ClearAllDirtyBits() => syncVarDirtyBits = 0;
+
+        protected void SetSyncVar<T>(T value, ref T fieldValue, uint dirtyBit)
+        {
+            if (!EqualityComparer<T>.Default.Equals(value, fieldValue)) SetDirtyBit(dirtyBit);
+            fieldValue = value;
+        }
+
+        public virtual bool OnSerialize(NetworkWriter writer, bool initialState) => false;
+        public virtual void OnDeserialize(NetworkReader reader, bool initialState) { }
+        public virtual int GetNetworkChannel() => Channels.DefaultReliable;
+        public virtual float GetNetworkSendInterval() => 0.1f;
+    }
+
+    public static class Channels
+    {
+        public const int DefaultReliable = 0;
+        public const int DefaultUnreliable = 1;
+    }
+
+    [AttributeUsage(AttributeTargets.Method)] public class ServerAttribute : Attribute { }
+    [AttributeUsage(AttributeTargets.Method)] public class ClientAttribute : Attribute { }
+    [AttributeUsage(AttributeTargets.Method)] public class ServerCallbackAttribute : Attribute { }
+    [AttributeUsage(AttributeTargets.Method)] public class ClientCallbackAttribute : Attribute { }
+    [AttributeUsage(AttributeTargets.Method)] public class CommandAttribute : Attribute { public int channel; }
+    [AttributeUsage(AttributeTargets.Method)] public class ClientRpcAttribute : Attribute { public int channel; }
+    [AttributeUsage(AttributeTargets.Method)] public class TargetRpcAttribute : Attribute { public int channel; }
+    [AttributeUsage(AttributeTargets.Field)] public class SyncVarAttribute : Attribute { public string hook; }
+    [AttributeUsage(AttributeTargets.Class)] public class NetworkSettingsAttribute : Attribute { public int channel; public float sendInterval = 0.1f; }
+}

@@ -1,0 +1,153 @@
+// Stand-in for UNet's server, client, connections and messages for one host: a client's send reaches the server's handler through real bytes.
+using System.Collections.Generic;
+
+namespace UnityEngine.Networking
+{
+    public delegate void NetworkMessageDelegate(NetworkMessage netMsg);
+
+    public abstract class MessageBase
+    {
+        public virtual void Deserialize(NetworkReader reader) { }
+        public virtual void Serialize(NetworkWriter writer) { }
+    }
+
+    public class NetworkMessage
+    {
+        public short msgType;
+        public NetworkConnection conn;
+        public NetworkReader reader;
+        public int channelId;
+
+        public TMsg ReadMessage<TMsg>() where TMsg : MessageBase, new()
+        {
+            var message = new TMsg();
+            message.Deserialize(reader);
+            return message;
+        }
+
+        public void ReadMessage<TMsg>(TMsg message) where TMsg : MessageBase => message.Deserialize(reader);
+
+        // Serializes the message and hands the bytes to the receiving side's handler; false when no handler takes the id.
+        internal static bool Deliver(Dictionary<short, NetworkMessageDelegate> handlers, short msgType, MessageBase message,
+            NetworkConnection from, int channelId)
+        {
+            var writer = new NetworkWriter();
+            message.Serialize(writer);
+            if (!handlers.TryGetValue(msgType, out var handler))
+            {
+                Debug.LogError("Unknown message ID " + msgType);
+                return false;
+            }
+            handler(new NetworkMessage { msgType = msgType, conn = from, reader = new NetworkReader(writer.ToArray()), channelId = channelId });
+            return true;
+        }
+    }
+
+    public class NetworkConnection
+    {
+        private readonly bool toServer;
+
+        internal NetworkConnection(bool toServer, int connectionId)
+        {
+            this.toServer = toServer;
+            this.connectionId = connectionId;
+        }
+
+        public int connectionId;
+        public HashSet<NetworkInstanceId> clientOwnedObjects { get; } = new HashSet<NetworkInstanceId>();
+        public bool isConnected => toServer ? NetworkClient.active : NetworkServer.active;
+
+        public virtual bool SendByChannel(short msgType, MessageBase msg, int channelId) =>
+            isConnected && (toServer
+                ? NetworkMessage.Deliver(NetworkServer.handlers, msgType, msg, NetworkServer.localConnection, channelId)
+                : NetworkMessage.Deliver(NetworkClient.handlers, msgType, msg, ClientScene.readyConnection, channelId));
+
+        public virtual bool Send(short msgType, MessageBase msg) => SendByChannel(msgType, msg, Channels.DefaultReliable);
+    }
+
+    public sealed class NetworkServer
+    {
+        private static uint lastId;
+
+        /// Settable so tests can play a pure client.
+        public static bool active { get; set; } = true;
+        public static Dictionary<short, NetworkMessageDelegate> handlers { get; } = new Dictionary<short, NetworkMessageDelegate>();
+        public static Dictionary<NetworkInstanceId, NetworkIdentity> objects { get; } = new Dictionary<NetworkInstanceId, NetworkIdentity>();
+        /// The server's end of the local client's connection: the `conn` of every message the local client sends.
+        public static NetworkConnection localConnection { get; } = new NetworkConnection(false, 0);
+
+        public static void RegisterHandler(short msgType, NetworkMessageDelegate handler) => handlers[msgType] = handler;
+        public static void UnregisterHandler(short msgType) => handlers.Remove(msgType);
+
+        public static GameObject FindLocalObject(NetworkInstanceId netId) =>
+            objects.TryGetValue(netId, out var identity) && identity ? identity.gameObject : null;
+
+        public static void Spawn(GameObject obj)
+        {
+            var identity = obj ? obj.GetComponent<NetworkIdentity>() : null;
+            if (!identity || identity.netId.Value != 0) return;
+            identity.netId = new NetworkInstanceId(++lastId);
+            objects[identity.netId] = identity;
+        }
+
+        public static bool SpawnWithClientAuthority(GameObject obj, NetworkConnection conn)
+        {
+            Spawn(obj);
+            var identity = obj ? obj.GetComponent<NetworkIdentity>() : null;
+            if (!identity || conn == null) return false;
+            identity.connectionToClient = conn;
+            conn.clientOwnedObjects.Add(identity.netId);
+            return true;
+        }
+
+        public static bool SpawnWithClientAuthority(GameObject obj, GameObject player)
+        {
+            var owner = player ? player.GetComponent<NetworkIdentity>() : null;
+            return owner && SpawnWithClientAuthority(obj, owner.connectionToClient);
+        }
+
+        public static bool AddPlayerForConnection(NetworkConnection conn, GameObject player, short playerControllerId)
+        {
+            if (!SpawnWithClientAuthority(player, conn)) return false;
+            player.GetComponent<NetworkIdentity>().isLocalPlayer = conn == localConnection;
+            return true;
+        }
+
+        public static void Destroy(GameObject obj) => Object.Destroy(obj);
+
+        public static bool SendToAll(short msgType, MessageBase msg) => localConnection.Send(msgType, msg);
+    }
+
+    public class NetworkClient
+    {
+        /// Settable so tests can play a dedicated server.
+        public static bool active { get; set; } = true;
+        internal static Dictionary<short, NetworkMessageDelegate> handlers { get; } = new Dictionary<short, NetworkMessageDelegate>();
+
+        public NetworkConnection connection => ClientScene.readyConnection;
+        public bool isConnected => connection.isConnected;
+        public bool Send(short msgType, MessageBase msg) => connection.Send(msgType, msg);
+        public void RegisterHandler(short msgType, NetworkMessageDelegate handler) => handlers[msgType] = handler;
+        public void UnregisterHandler(short msgType) => handlers.Remove(msgType);
+    }
+
+    public class ClientScene
+    {
+        /// The local client's connection to the server.
+        public static NetworkConnection readyConnection { get; } = new NetworkConnection(true, 0);
+        public static Dictionary<NetworkInstanceId, NetworkIdentity> objects => NetworkServer.objects;
+        public static GameObject FindLocalObject(NetworkInstanceId netId) => NetworkServer.FindLocalObject(netId);
+    }
+
+    public class NetworkManager : MonoBehaviour
+    {
+        /// Set by the first NetworkManager's Awake; settable for hosts whose subclass replaces Awake.
+        public static NetworkManager singleton { get; set; }
+        public NetworkClient client { get; set; } = new NetworkClient();
+
+        private void Awake()
+        {
+            if (!singleton) singleton = this;
+        }
+    }
+}

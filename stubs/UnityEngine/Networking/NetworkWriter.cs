@@ -1,0 +1,57 @@
+// Stand-in for UNet's NetworkWriter and NetworkReader: a little-endian byte buffer read back in write order.
+using System.IO;
+
+namespace UnityEngine.Networking
+{
+    public class NetworkWriter
+    {
+        private readonly MemoryStream stream = new MemoryStream();
+        private readonly BinaryWriter w;
+
+        public NetworkWriter() { w = new BinaryWriter(stream); }
+
+        public short Position => (short)stream.Position;
+        public byte[] ToArray() => stream.ToArray();
+
+        public void Write(byte value) => w.Write(value);
+        public void Write(bool value) => w.Write(value);
+        public void Write(short value) => w.Write(value);
+        public void Write(int value) => w.Write(value);
+        public void Write(uint value) => w.Write(value);
+        public void Write(float value) => w.Write(value);
+        public void Write(Vector3 value) { w.Write(value.x); w.Write(value.y); w.Write(value.z); }
+        public void Write(Quaternion value) { w.Write(value.x); w.Write(value.y); w.Write(value.z); w.Write(value.w); }
+        public void Write(NetworkInstanceId value) => w.Write(value.Value);
+        public void Write(NetworkIdentity value) => Write(value ? value.netId : default);
+        public void Write(GameObject value) => Write(value ? value.GetComponent<NetworkIdentity>() : null);
+    }
+
+    public class NetworkReader
+    {
+        private readonly BinaryReader r;
+
+        public NetworkReader(byte[] buffer) { r = new BinaryReader(new MemoryStream(buffer)); }
+        public NetworkReader(NetworkWriter writer) : this(writer.ToArray()) { }
+
+        public uint Position => (uint)r.BaseStream.Position;
+        public int Length => (int)r.BaseStream.Length;
+
+        public byte ReadByte() => r.ReadByte();
+        public bool ReadBoolean() => r.ReadBoolean();
+        public short ReadInt16() => r.ReadInt16();
+        public int ReadInt32() => r.ReadInt32();
+        public uint ReadUInt32() => r.ReadUInt32();
+        public float ReadSingle() => r.ReadSingle();
+        public Vector3 ReadVector3() => new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
+        public Quaternion ReadQuaternion() => new Quaternion(r.ReadSingle(), r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
+        public NetworkInstanceId ReadNetworkId() => new NetworkInstanceId(r.ReadUInt32());
+
+        public NetworkIdentity ReadNetworkIdentity()
+        {
+            var found = ClientScene.FindLocalObject(ReadNetworkId());
+            return found ? found.GetComponent<NetworkIdentity>() : null;
+        }
+
+        public GameObject ReadGameObject() => ClientScene.FindLocalObject(ReadNetworkId());
+    }
+}
