@@ -13,8 +13,6 @@ namespace UnityEngine.Networking
 
         /// 0 means "not spawned yet".
         public uint Value => value;
-        public bool IsEmpty() => value == 0;
-        public static NetworkInstanceId Invalid => new NetworkInstanceId(uint.MaxValue);
 
         public bool Equals(NetworkInstanceId other) => value == other.value;
         public override bool Equals(object obj) => obj is NetworkInstanceId other && Equals(other);

@@ -128,14 +128,12 @@ namespace UnityEngine.Networking
         public bool isConnected => connection.isConnected;
         public bool Send(short msgType, MessageBase msg) => connection.Send(msgType, msg);
         public void RegisterHandler(short msgType, NetworkMessageDelegate handler) => handlers[msgType] = handler;
-        public void UnregisterHandler(short msgType) => handlers.Remove(msgType);
     }
 
     public class ClientScene
     {
         /// The local client's connection to the server.
         public static NetworkConnection readyConnection { get; } = new NetworkConnection(true, 0);
-        public static Dictionary<NetworkInstanceId, NetworkIdentity> objects => NetworkServer.objects;
         public static GameObject FindLocalObject(NetworkInstanceId netId) => NetworkServer.FindLocalObject(netId);
     }
 

@@ -10,7 +10,6 @@ namespace UnityEngine.Networking
 
         public NetworkWriter() { w = new BinaryWriter(stream); }
 
-        public short Position => (short)stream.Position;
         public byte[] ToArray() => stream.ToArray();
 
         public void Write(byte value) => w.Write(value);
@@ -33,8 +32,6 @@ namespace UnityEngine.Networking
         public NetworkReader(byte[] buffer) { r = new BinaryReader(new MemoryStream(buffer)); }
         public NetworkReader(NetworkWriter writer) : this(writer.ToArray()) { }
 
-        public uint Position => (uint)r.BaseStream.Position;
-        public int Length => (int)r.BaseStream.Length;
 
         public byte ReadByte() => r.ReadByte();
         public bool ReadBoolean() => r.ReadBoolean();
