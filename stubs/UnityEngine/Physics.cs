@@ -247,13 +247,29 @@ namespace UnityEngine
         }
     }
 
-    /// Stands in as the box of its local bounds (center/size), not the triangles.
+    /// Stands in as the box around its mesh's vertices, not the triangles; without a mesh it hits nothing.
     public class MeshCollider : Collider
     {
         public bool convex { get; set; }
-        internal Vector3 boxCenter, boxSize = Vector3.one;
-        public override Bounds bounds => BoxBounds(transform, boxCenter, boxSize);
-        internal override float Distance(Vector3 p, out Vector3 surface, out Vector3 normal) => BoxDistance(transform, boxCenter, boxSize, p, out surface, out normal);
+        public Mesh sharedMesh { get; set; }
+
+        bool Box(out Vector3 center, out Vector3 size)
+        {
+            Vector3[] v = sharedMesh ? sharedMesh.vertices : new Vector3[0];
+            var box = new Bounds(v.Length > 0 ? v[0] : Vector3.zero, Vector3.zero);
+            foreach (Vector3 p in v) box.Encapsulate(p);
+            center = box.center;
+            size = box.size;
+            return v.Length > 0;
+        }
+
+        public override Bounds bounds => Box(out Vector3 c, out Vector3 s) ? BoxBounds(transform, c, s) : default;
+
+        internal override float Distance(Vector3 p, out Vector3 surface, out Vector3 normal)
+        {
+            surface = normal = Vector3.zero;
+            return Box(out Vector3 c, out Vector3 s) ? BoxDistance(transform, c, s, p, out surface, out normal) : float.PositiveInfinity;
+        }
     }
 
     public class Rigidbody : Component
