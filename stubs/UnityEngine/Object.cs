@@ -118,7 +118,7 @@ namespace UnityEngine
                 }
             root.name = source.name + "(Clone)";
             Transform t = root.transform;
-            if (parent) t.SetParent(parent, worldStays);
+            if (parent) t.Reparent(parent, worldStays);
             if (pose is (Vector3 p, Quaternion q)) t.SetPositionAndRotation(p, q);
             root.RefreshTree();
             return map[original];

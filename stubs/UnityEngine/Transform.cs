@@ -62,6 +62,12 @@ namespace UnityEngine
         /// worldPositionStays keeps the world pose (scale as far as the new parent allows); otherwise the local pose is kept.
         public void SetParent(Transform parent, bool worldPositionStays)
         {
+            Reparent(parent, worldPositionStays);
+            gameObject.RefreshTree();
+        }
+
+        internal void Reparent(Transform parent, bool worldPositionStays)
+        {
             Vector3 p = position, s = lossyScale;
             Quaternion r = rotation;
             SetParentRaw(parent);
@@ -72,7 +78,6 @@ namespace UnityEngine
                 Vector3 ps = parent is null ? Vector3.one : parent.lossyScale;
                 ls = new Vector3(s.x / ps.x, s.y / ps.y, s.z / ps.z);
             }
-            gameObject.RefreshTree();
         }
 
         internal void SetParentRaw(Transform parent)
