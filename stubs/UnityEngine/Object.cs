@@ -1,4 +1,4 @@
-// Stand-in for Unity's Object: identity, wasDestroyed-means-null, Destroy/DestroyImmediate and Instantiate.
+// Stand-in for Unity's Object: identity, destroyed-means-null, Destroy/DestroyImmediate and Instantiate.
 using System;
 using System.Collections;
 using System.Collections.Generic;
