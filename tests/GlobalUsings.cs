@@ -1,0 +1,8 @@
+global using System;
+global using System.Collections.Generic;
+global using System.Numerics;
+global using RiskOfInvincible.Survivors.Invincible;
+global using RiskOfInvincible.Totems;
+global using RiskOfInvincible.Visuals;
+global using Xunit;
+global using static Xunit.Assert;
