@@ -1,3 +1,4 @@
+using System.Numerics;
 using static RiskOfInvincible.Survivors.Invincible.CapeContactMath;
 
 namespace Invincible.Tests;

@@ -1,6 +1,5 @@
 global using System;
 global using System.Collections.Generic;
-global using System.Numerics;
 global using RiskOfInvincible.Survivors.Invincible;
 global using RiskOfInvincible.Totems;
 global using RiskOfInvincible.Visuals;

@@ -1,3 +1,4 @@
+using System.Numerics;
 using static RiskOfInvincible.Survivors.Invincible.InvincibleMomentumRules;
 
 namespace Invincible.Tests;
