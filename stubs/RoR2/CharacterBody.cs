@@ -48,6 +48,7 @@ namespace RoR2
         public float aimTimer;
 
         private bool sprinting;
+        private float lastMaxHealth, lastMaxShield;
         public bool isSprinting { get => sprinting; set { if (sprinting != value) { sprinting = value; statsDirty = true; } } }
 
         private int[] buffs = new int[0];
@@ -76,7 +77,12 @@ namespace RoR2
 
         private void OnEnable() { if (!instancesList.Contains(this)) instancesList.Add(this); }
         private void OnDisable() => instancesList.Remove(this);
-        private void Start() => RecalculateStats();
+        private void Start()
+        {
+            RecalculateStats();
+            var health = healthComponent;
+            if (health && NetworkServer.active) { health.Networkhealth = maxHealth; health.Networkshield = maxShield; }
+        }
 
         private void FixedUpdate()
         {
@@ -97,7 +103,7 @@ namespace RoR2
         public void RecalculateStats()
         {
             statsDirty = false;
-            float levels = level - 1, oldHealth = maxHealth, oldShield = maxShield;
+            float levels = level - 1, oldHealth = lastMaxHealth, oldShield = lastMaxShield;
             maxHealth = baseMaxHealth + levelMaxHealth * levels;
             maxShield = baseMaxShield + levelMaxShield * levels;
             maxBarrier = maxHealth + maxShield;
@@ -120,6 +126,7 @@ namespace RoR2
                 if (maxHealth > oldHealth) health.Networkhealth = health.health + maxHealth - oldHealth;
                 if (maxShield > oldShield) health.Networkshield = health.shield + maxShield - oldShield;
             }
+            lastMaxHealth = maxHealth; lastMaxShield = maxShield;
         }
 
         public string GetSubtitle() => Language.GetString(subtitleNameToken);
@@ -240,8 +247,12 @@ namespace RoR2
 
     public static class Util
     {
-        /// One host in one process: the server holds authority over every object.
-        public static bool HasEffectiveAuthority(GameObject gameObject) => NetworkServer.active;
+        /// The object's NetworkIdentity decides (a host owns everything unless a test marks a copy remote); without one, the server.
+        public static bool HasEffectiveAuthority(GameObject gameObject)
+        {
+            var identity = gameObject ? gameObject.GetComponent<NetworkIdentity>() : null;
+            return identity ? identity.hasAuthority : NetworkServer.active;
+        }
 
         public static bool CheckRoll(float percentChance) => percentChance > 0 && UnityEngine.Random.Range(0, 10000) < percentChance * 100f;
     }
