@@ -1,0 +1,137 @@
+// Stand-in for RoR2.ContentManagement: content packs, their providers, and the host-side content load that fills the catalogs.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using RoR2.Skills;
+using UnityEngine;
+
+namespace RoR2.ContentManagement
+{
+    public class NamedAssetCollection<TAsset> : IEnumerable<TAsset>
+    {
+        readonly List<TAsset> assets = new List<TAsset>();
+        public int Length => assets.Count;
+        public TAsset this[int i] => assets[i];
+        public void Add(TAsset[] newAssets) => assets.AddRange(newAssets);
+        public void Clear() => assets.Clear();
+        public IEnumerator<TAsset> GetEnumerator() => assets.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => assets.GetEnumerator();
+        internal void CopyTo(NamedAssetCollection<TAsset> dest) { dest.assets.Clear(); dest.assets.AddRange(assets); }
+    }
+
+    public class ContentPack
+    {
+        public string identifier { get; set; }
+        public NamedAssetCollection<GameObject> bodyPrefabs = new NamedAssetCollection<GameObject>();
+        public NamedAssetCollection<GameObject> masterPrefabs = new NamedAssetCollection<GameObject>();
+        public NamedAssetCollection<GameObject> projectilePrefabs = new NamedAssetCollection<GameObject>();
+        public NamedAssetCollection<GameObject> networkedObjectPrefabs = new NamedAssetCollection<GameObject>();
+        public NamedAssetCollection<SkillDef> skillDefs = new NamedAssetCollection<SkillDef>();
+        public NamedAssetCollection<SkillFamily> skillFamilies = new NamedAssetCollection<SkillFamily>();
+        public NamedAssetCollection<BuffDef> buffDefs = new NamedAssetCollection<BuffDef>();
+        public NamedAssetCollection<UnlockableDef> unlockableDefs = new NamedAssetCollection<UnlockableDef>();
+        public NamedAssetCollection<SurvivorDef> survivorDefs = new NamedAssetCollection<SurvivorDef>();
+        public NamedAssetCollection<ArtifactDef> artifactDefs = new NamedAssetCollection<ArtifactDef>();
+        public NamedAssetCollection<EffectDef> effectDefs = new NamedAssetCollection<EffectDef>();
+        public NamedAssetCollection<Type> entityStateTypes = new NamedAssetCollection<Type>();
+
+        public static void Copy(ContentPack src, ContentPack dest)
+        {
+            dest.identifier = src.identifier;
+            src.bodyPrefabs.CopyTo(dest.bodyPrefabs); src.masterPrefabs.CopyTo(dest.masterPrefabs);
+            src.projectilePrefabs.CopyTo(dest.projectilePrefabs); src.networkedObjectPrefabs.CopyTo(dest.networkedObjectPrefabs);
+            src.skillDefs.CopyTo(dest.skillDefs); src.skillFamilies.CopyTo(dest.skillFamilies);
+            src.buffDefs.CopyTo(dest.buffDefs); src.unlockableDefs.CopyTo(dest.unlockableDefs);
+            src.survivorDefs.CopyTo(dest.survivorDefs); src.artifactDefs.CopyTo(dest.artifactDefs);
+            src.effectDefs.CopyTo(dest.effectDefs); src.entityStateTypes.CopyTo(dest.entityStateTypes);
+        }
+    }
+
+    public interface IContentPackProvider
+    {
+        string identifier { get; }
+        IEnumerator LoadStaticContentAsync(LoadStaticContentAsyncArgs args);
+        IEnumerator GenerateContentPackAsync(GetContentPackAsyncArgs args);
+        IEnumerator FinalizeAsync(FinalizeAsyncArgs args);
+    }
+
+    public class LoadStaticContentAsyncArgs
+    {
+        public readonly IProgress<float> progressReceiver;
+        public LoadStaticContentAsyncArgs(IProgress<float> progressReceiver) => this.progressReceiver = progressReceiver;
+        public void ReportProgress(float progress) => progressReceiver?.Report(progress);
+    }
+
+    public class GetContentPackAsyncArgs
+    {
+        public readonly ContentPack output;
+        public readonly IProgress<float> progressReceiver;
+        public GetContentPackAsyncArgs(ContentPack output, IProgress<float> progressReceiver) { this.output = output; this.progressReceiver = progressReceiver; }
+        public void ReportProgress(float progress) => progressReceiver?.Report(progress);
+    }
+
+    public class FinalizeAsyncArgs
+    {
+        public readonly IProgress<float> progressReceiver;
+        public FinalizeAsyncArgs(IProgress<float> progressReceiver) => this.progressReceiver = progressReceiver;
+        public void ReportProgress(float progress) => progressReceiver?.Report(progress);
+    }
+
+    public static class ContentManager
+    {
+        public delegate void AddContentPackProviderDelegate(IContentPackProvider contentPackProvider);
+        public static event Action<AddContentPackProviderDelegate> collectContentPackProviders;
+
+        static readonly List<ContentPack> loaded = new List<ContentPack>();
+        public static IReadOnlyList<ContentPack> allLoadedContentPacks => loaded;
+
+        /// Host side of the game's content load: collects the providers, runs each provider's three coroutines to
+        /// the end (a plain yield plays one engine frame; a yielded IEnumerator runs nested), then fills the catalogs
+        /// and collects the achievements. Exceptions from providers propagate.
+        public static void LoadContentPacks()
+        {
+            var providers = new List<IContentPackProvider>();
+            collectContentPackProviders?.Invoke(providers.Add);
+            foreach (var p in providers) RunToEnd(p.LoadStaticContentAsync(new LoadStaticContentAsyncArgs(null)));
+            loaded.Clear();
+            foreach (var p in providers)
+            {
+                var pack = new ContentPack();
+                RunToEnd(p.GenerateContentPackAsync(new GetContentPackAsyncArgs(pack, null)));
+                pack.identifier = p.identifier;
+                loaded.Add(pack);
+            }
+            foreach (var p in providers) RunToEnd(p.FinalizeAsync(new FinalizeAsyncArgs(null)));
+            FillCatalogs();
+            AchievementManager.CollectAchievementDefs();
+        }
+
+        static void RunToEnd(IEnumerator routine)
+        {
+            var stack = new Stack<IEnumerator>();
+            stack.Push(routine);
+            while (stack.Count > 0)
+            {
+                var top = stack.Peek();
+                if (!top.MoveNext()) { stack.Pop(); continue; }
+                if (top.Current is IEnumerator nested) stack.Push(nested);
+                else EngineLoop.FixedStep();
+            }
+        }
+
+        static void FillCatalogs()
+        {
+            var bodies = new List<GameObject>(); var masters = new List<GameObject>(); var unlockables = new List<UnlockableDef>();
+            var buffs = new List<BuffDef>();
+            foreach (var pack in loaded)
+            {
+                bodies.AddRange(pack.bodyPrefabs); masters.AddRange(pack.masterPrefabs);
+                unlockables.AddRange(pack.unlockableDefs); buffs.AddRange(pack.buffDefs);
+            }
+            BuffCatalog.SetBuffDefs(buffs.ToArray());
+            BodyCatalog.SetBodyPrefabs(bodies);
+            MasterCatalog.SetMasterPrefabs(masters);
+            UnlockableCatalog.SetUnlockableDefs(unlockables);
+        }
+    }
+}
