@@ -21,8 +21,7 @@ namespace RoR2
         public CharacterBody SpawnBody(Vector3 position, Quaternion rotation)
         {
             if (!bodyPrefab) return null;
-            bodyObject = Object.Instantiate(bodyPrefab);
-            bodyObject.transform.SetPositionAndRotation(position, rotation);
+            bodyObject = Object.Instantiate(bodyPrefab, position, rotation);
             var body = bodyObject.GetComponent<CharacterBody>();
             if (body)
             {
@@ -94,8 +93,7 @@ namespace RoR2
         protected virtual void Spawn(Vector3 position, Quaternion rotation, DirectorSpawnRequest spawnRequest, ref SpawnResult result)
         {
             if (!prefab) return;
-            result.spawnedInstance = Object.Instantiate(prefab);
-            result.spawnedInstance.transform.SetPositionAndRotation(position, rotation);
+            result.spawnedInstance = Object.Instantiate(prefab, position, rotation);
             result.spawnedInstance.SetActive(true);
             result.success = true;
         }

@@ -88,7 +88,13 @@ namespace RoR2
         public static readonly ReadOnlyCollection<NetworkUser> readOnlyInstancesList = instances.AsReadOnly();
 
         public LocalUser localUser;
-        public GameObject masterObject;
+        GameObject masterObjectValue;
+        /// The player's master; its bodies count as player controlled.
+        public GameObject masterObject
+        {
+            get => masterObjectValue;
+            set { masterObjectValue = value; var body = GetCurrentBody(); if (body) body.isPlayerControlled = true; }
+        }
         SurvivorDef survivorPreference;
 
         public CharacterMaster master => masterObject ? masterObject.GetComponent<CharacterMaster>() : null;
