@@ -34,9 +34,7 @@ namespace UnityEngine.AddressableAssets
     public class AssetReference
     {
         readonly string m_AssetGUID;
-        public AssetReference() { }
         public AssetReference(string guid) => m_AssetGUID = guid;
-        public virtual string AssetGUID => m_AssetGUID;
         public virtual object RuntimeKey => m_AssetGUID ?? "";
         /// Unity accepts a key that parses as a GUID.
         public virtual bool RuntimeKeyIsValid() => Guid.TryParse(m_AssetGUID ?? "", out _);
