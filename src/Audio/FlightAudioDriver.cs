@@ -1,0 +1,39 @@
+using RiskOfInvincible.Flight;
+using UnityEngine;
+
+namespace RiskOfInvincible.Audio;
+
+/// Flight sounds on every peer, from the FlightController's replicated state: takeoff, boost, brake and
+/// the wind when the glide speed is reached. Private one-shots; a missing one stays silent.
+public sealed class FlightAudioDriver : MonoBehaviour
+{
+    /// Normalized speed of the streamlined glide, where the wind starts.
+    const float WindSpeed = 0.92f;
+    static readonly PrivateOneShotAudio Takeoff = new("FlightTakeoff"), Boost = new("FlightBoost"),
+        Brake = new("FlightBrake"), Wind = new("FlightWind");
+    FlightController flight;
+    bool flying, boosting, braking, windy;
+
+    /// Added to the body prefab at content load, which is when the sounds load.
+    void Awake()
+    {
+        foreach (PrivateOneShotAudio sound in new[] { Takeoff, Boost, Brake, Wind, SonicBoomEffect.Sound }) sound.Load();
+    }
+
+    void Update()
+    {
+        if (!flight && !(flight = GetComponent<FlightController>())) return;
+        bool nowFlying = flight.IsFlying, nowBoosting = flight.PresentationSprinting, nowBraking = flight.IsBraking,
+            nowWindy = nowFlying && flight.NormalizedSpeed >= WindSpeed;
+        if (nowFlying && !flying) Play(Takeoff);
+        if (nowBoosting && !boosting) Play(Boost);
+        if (nowBraking && !braking) Play(Brake);
+        if (nowWindy && !windy) Play(Wind);
+        (flying, boosting, braking, windy) = (nowFlying, nowBoosting, nowBraking, nowWindy);
+    }
+
+    void Play(PrivateOneShotAudio sound)
+    {
+        if (AudioMix.IsEnabled) sound.Play(transform.position, 1f, !RoR2.Util.HasEffectiveAuthority(gameObject), false);
+    }
+}
