@@ -1,0 +1,258 @@
+// The example: plays the host's part around the plug-in (BepInEx loading it, the game loading content, running and
+// stepping frames), reading input lines from stdin and printing what the plug-in did. Usage: see README.md.
+using System.Globalization;
+using System.Reflection;
+using BepInEx;
+using HarmonyLib;
+using R2API;
+using RoR2;
+using RoR2.ContentManagement;
+using UnityEngine;
+using Object = UnityEngine.Object;
+
+namespace Invincible.Example;
+
+/// The player's master and the enemies (name, master) of one run.
+public sealed class Session
+{
+    public CharacterMaster player;
+    public readonly List<(string name, CharacterMaster master)> enemies = new();
+}
+
+/// The host's steps, shared by Program and the tests.
+public static class Host
+{
+    public static readonly string[] Buttons = { "primary", "secondary", "utility", "special", "jump", "sprint", "descend", "forward", "back", "left", "right" };
+
+    /// As the game at launch: its application object and its shipped assets.
+    public static void StartGame()
+    {
+        new GameObject("RoR2Application").AddComponent<RoR2Application>();
+        GameAssets.Register();
+    }
+
+    /// As BepInEx: the config folder, then one object holding every plug-in of the plug-in assembly, dependencies first.
+    public static GameObject StartPlugins(string configDirectory)
+    {
+        Directory.CreateDirectory(Paths.ConfigPath = configDirectory);
+        var manager = new GameObject("BepInEx_Manager");
+        foreach (var type in typeof(RiskOfInvincible.Framework.CorePlugin).Assembly.GetTypes()
+                     .Where(t => !t.IsAbstract && typeof(BaseUnityPlugin).IsAssignableFrom(t) && t.IsDefined(typeof(BepInPlugin)))
+                     .OrderBy(t => t.GetCustomAttributes<BepInDependency>().Count()))
+            manager.AddComponent(type);
+        return manager;
+    }
+
+    /// As the game: a run on a flat floor, the signed-in player on the survivor's body with the loadout and skin
+    /// (locked choices refused unless every unlockable is granted), and the named enemy masters in front.
+    public static Session StartRun(string survivorName, IDictionary<SkillSlot, int> loadout, int skin, IEnumerable<string> enemyMasters, bool unlockAll)
+    {
+        var floor = new GameObject("Floor") { layer = LayerIndex.world.intVal };
+        floor.transform.position = new Vector3(0f, -0.5f, 0f);
+        floor.AddComponent<BoxCollider>().size = new Vector3(2000f, 1f, 2000f);
+        new GameObject("Run", typeof(Run), typeof(RunArtifactManager));
+        var packs = ContentManager.allLoadedContentPacks;
+        var survivor = packs.SelectMany(p => p.survivorDefs).FirstOrDefault(s => s.cachedName == survivorName)
+            ?? throw new ArgumentException($"no survivor {survivorName}; registered: {string.Join(", ", packs.SelectMany(p => p.survivorDefs).Select(s => s.cachedName))}");
+        var profile = new UserProfile { fileName = "Example", name = "Example" };
+        if (unlockAll) foreach (var unlockable in packs.SelectMany(p => p.unlockableDefs)) profile.GrantUnlockable(unlockable);
+        var user = LocalUserManager.AddUser(profile);
+        var networkUser = new GameObject("NetworkUser").AddComponent<NetworkUser>();
+        user.currentNetworkUser = networkUser;
+        networkUser.SetSurvivorPreferenceClient(survivor);
+        var session = new Session { player = Object.Instantiate(MasterCatalog.FindMasterPrefab("PlayerMaster")).GetComponent<CharacterMaster>() };
+        session.player.bodyPrefab = survivor.bodyPrefab;
+        session.player.teamIndex = TeamIndex.Player;
+        networkUser.masterObject = session.player.gameObject;
+        var body = session.player.SpawnBody(new Vector3(0f, 1f, 0f), Quaternion.identity);
+        foreach (var (slot, index) in loadout)
+        {
+            var skill = body.skillLocator.GetSkill(slot);
+            var variants = skill ? skill.skillFamily.variants : new RoR2.Skills.SkillFamily.Variant[0];
+            if (index < 0 || index >= variants.Length) throw new ArgumentException($"{slot} has {variants.Length} variants");
+            Unlocked(profile, variants[index].unlockableDef, variants[index].skillDef.skillName);
+            skill.SetBaseSkill(variants[index].skillDef);
+        }
+        var skins = body.modelLocator.modelTransform.GetComponent<ModelSkinController>();
+        if (skin < 0 || skin >= skins.skins.Length) throw new ArgumentException($"the body has {skins.skins.Length} skins");
+        Unlocked(profile, skins.skins[skin].unlockableDef, skins.skins[skin].name);
+        skins.ApplySkin(skin);
+        var names = enemyMasters.ToList();
+        for (var i = 0; i < names.Count; i++)
+        {
+            var prefab = MasterCatalog.FindMasterPrefab(names[i]) ?? throw new ArgumentException("no master " + names[i]);
+            var master = new MasterSummon
+            {
+                masterPrefab = prefab, position = new Vector3((i - (names.Count - 1) * 0.5f) * 4f, 1f, 12f),
+                rotation = Quaternion.LookRotation(Vector3.back), teamIndexOverride = TeamIndex.Monster, ignoreTeamMemberLimit = true
+            }.Perform();
+            session.enemies.Add(($"{names[i]}#{i + 1}", master));
+        }
+        return session;
+    }
+
+    static void Unlocked(UserProfile profile, UnlockableDef unlockable, string what)
+    {
+        if (unlockable && !profile.HasUnlockable(unlockable))
+            throw new ArgumentException($"{what} is locked by {unlockable.cachedName} (--unlock-all grants every unlockable)");
+    }
+
+    /// One fixed frame (1/50 s) with the controls held on the player's input bank, as the player's controller feeds it.
+    public static void Step(Session session, HashSet<string> held, Vector3 aim)
+    {
+        var body = session.player ? session.player.GetBody() : null;
+        var bank = body ? body.inputBank : null;
+        if (bank)
+        {
+            bank.aimDirection = aim;
+            Vector3 forward = Vector3.ProjectOnPlane(aim, Vector3.up).normalized, right = Vector3.Cross(Vector3.up, forward);
+            float Axis(string plus, string minus) => (held.Contains(plus) ? 1f : 0f) - (held.Contains(minus) ? 1f : 0f);
+            bank.moveVector = (forward * Axis("forward", "back") + right * Axis("right", "left")).normalized;
+            bank.skill1.PushState(held.Contains("primary"));
+            bank.skill2.PushState(held.Contains("secondary"));
+            bank.skill3.PushState(held.Contains("utility"));
+            bank.skill4.PushState(held.Contains("special"));
+            bank.jump.PushState(held.Contains("jump"));
+            bank.sprint.PushState(held.Contains("sprint"));
+        }
+        if (held.Contains("descend")) Input.held.Add(KeyCode.LeftControl); else Input.held.Remove(KeyCode.LeftControl);
+        EngineLoop.FixedStep();
+    }
+}
+
+public static class Program
+{
+    const string Usage = "options: --config DIR  --survivor NAME (ROI_Invincible)  --loadout primary=N,secondary=N,utility=N,special=N  --skin N  --enemy MASTER (repeatable)  --unlock-all";
+
+    public static int Main(string[] args)
+    {
+        // The stand-ins echo every log line as it happens; this host prints them itself, after each step.
+        TextWriter output = Console.Out, errors = Console.Error;
+        Console.SetOut(TextWriter.Null);
+        Console.SetError(TextWriter.Null);
+        CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
+        try { Play(args, output); return 0; }
+        catch (Exception e) { Records(output); errors.WriteLine(e is ArgumentException ? e.Message + "\n" + Usage : e.ToString()); return 1; }
+    }
+
+    static void Play(string[] args, TextWriter o)
+    {
+        string config = Path.Combine(Path.GetTempPath(), "invincible-example-" + Environment.ProcessId), survivor = "ROI_Invincible";
+        var loadout = new Dictionary<SkillSlot, int>();
+        var enemies = new List<string>();
+        int skin = 0;
+        bool unlockAll = false;
+        for (var i = 0; i < args.Length; i++)
+            switch (args[i])
+            {
+                case "--config": config = args[++i]; break;
+                case "--survivor": survivor = args[++i]; break;
+                case "--skin": skin = int.Parse(args[++i]); break;
+                case "--enemy": enemies.Add(args[++i]); break;
+                case "--unlock-all": unlockAll = true; break;
+                case "--loadout":
+                    foreach (var pair in args[++i].Split(','))
+                        loadout[Enum.Parse<SkillSlot>(pair.Split('=')[0], true)] = int.Parse(pair.Split('=')[1]);
+                    break;
+                default: throw new ArgumentException("unknown option " + args[i]);
+            }
+
+        Host.StartGame();
+        var plugins = Host.StartPlugins(config);
+        o.WriteLine($"plug-ins: {string.Join(", ", plugins.GetComponents<BaseUnityPlugin>().Select(p => p.Info.Metadata.GUID + " " + p.Info.Metadata.Version))}; config {config}");
+        ContentManager.LoadContentPacks();
+        PrintContent(o);
+        Records(o);
+        var session = Host.StartRun(survivor, loadout, skin, enemies, unlockAll);
+        var body = session.player.GetBody();
+        o.WriteLine($"run: {survivor} as {body.name}, loadout {string.Join(", ", new[] { SkillSlot.Primary, SkillSlot.Secondary, SkillSlot.Utility, SkillSlot.Special }.Select(s => body.skillLocator.GetSkill(s)).Where(s => s).Select(s => s.skillDef.skillName))}, skin {skin}");
+        Records(o);
+
+        var held = new HashSet<string>();
+        var aim = Vector3.forward;
+        string line;
+        while ((line = Console.In.ReadLine()) != null)
+        {
+            var words = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+            if (words.Length == 0 || words[0].StartsWith('#')) continue;
+            held.Clear();
+            for (var w = 1; w < words.Length; w++)
+                if (words[w] == "aim") aim = new Vector3(float.Parse(words[++w]), float.Parse(words[++w]), float.Parse(words[++w]));
+                else if (Host.Buttons.Contains(words[w])) held.Add(words[w]);
+                else throw new ArgumentException($"unknown button {words[w]}; buttons: {string.Join(" ", Host.Buttons)}, aim x y z");
+            for (int frame = 0, frames = (int)Math.Round(float.Parse(words[0]) * 50f); frame < frames; frame++) Host.Step(session, held, aim);
+            o.WriteLine("> " + string.Join(" ", words));
+            PrintState(o, session);
+            Records(o);
+        }
+        Object.Destroy(plugins);
+        o.WriteLine($"plug-ins destroyed; Harmony patches left: {Harmony.GetAllPatchedMethods().Count()}");
+        Records(o);
+    }
+
+    static void PrintContent(TextWriter o)
+    {
+        foreach (var pack in ContentManager.allLoadedContentPacks)
+        {
+            o.WriteLine("content pack " + pack.identifier);
+            List(o, "bodies", pack.bodyPrefabs.Select(p => p.name));
+            List(o, "masters", pack.masterPrefabs.Select(p => p.name));
+            List(o, "survivors", pack.survivorDefs.Select(s => $"{s.cachedName} \"{Language.GetString(s.displayNameToken)}\""));
+            List(o, "buffs", pack.buffDefs.Select(b => b.name));
+            List(o, "effects", pack.effectDefs.Select(e => e.prefabName));
+            List(o, "entity states", pack.entityStateTypes.Select(t => t.Name));
+            List(o, "unlockables", pack.unlockableDefs.Select(u => u.cachedName));
+            foreach (var family in pack.skillFamilies)
+                o.WriteLine($"  skill family {family.name}: {string.Join(", ", family.variants.Select(v => v.skillDef.skillName + Lock(v.unlockableDef)))}");
+            foreach (var body in pack.bodyPrefabs)
+            {
+                var skins = body.GetComponent<ModelLocator>().modelTransform.GetComponent<ModelSkinController>();
+                if (skins) o.WriteLine($"  skins of {body.name}: {string.Join(", ", skins.skins.Select(s => Language.GetString(s.nameToken) + Lock(s.unlockableDef)))}");
+            }
+        }
+        o.WriteLine($"language tokens: {LanguageAPI.Tokens.Count}; achievements: {string.Join(", ", AchievementManager.readOnlyAchievementDefs.Select(a => a.identifier))}");
+    }
+
+    static string Lock(UnlockableDef unlockable) => unlockable ? $" [{unlockable.cachedName}]" : "";
+
+    static void List(TextWriter o, string label, IEnumerable<string> items)
+    {
+        var all = items.ToArray();
+        if (all.Length > 0) o.WriteLine($"  {label} ({all.Length}): {string.Join(", ", all)}");
+    }
+
+    static string V(Vector3 v) => $"({v.x:0.00}, {v.y:0.00}, {v.z:0.00})";
+
+    static void PrintState(TextWriter o, Session session)
+    {
+        var body = session.player.GetBody();
+        if (!body) o.WriteLine($"t={Time.fixedTime:0.00} the player has no body");
+        else
+        {
+            var motor = body.characterMotor;
+            var health = body.healthComponent;
+            o.WriteLine($"t={Time.fixedTime:0.00} pos={V(body.transform.position)} vel={V(motor.velocity)}{(motor.isGrounded ? " grounded" : "")}" +
+                        $" health={health.health:0.0}/{health.fullHealth:0.0} shield={health.shield:0.0}/{health.fullShield:0.0}");
+            o.WriteLine($"  buffs: {string.Join(", ", BuffCatalog.buffDefs.Where(b => body.GetBuffCount(b) > 0).Select(b => $"{b.name}x{body.GetBuffCount(b)}"))}");
+            o.WriteLine($"  states: {string.Join(", ", body.GetComponents<EntityStateMachine>().Select(m => $"{m.customName}={m.state?.GetType().Name}"))}");
+        }
+        foreach (var (name, master) in session.enemies)
+        {
+            var enemy = master ? master.GetBody() : null;
+            o.WriteLine(enemy && enemy.healthComponent.alive
+                ? $"  enemy {name}: health={enemy.healthComponent.health:0.0}/{enemy.healthComponent.fullHealth:0.0} at {V(enemy.transform.position)}"
+                : $"  enemy {name}: dead");
+        }
+    }
+
+    /// What was logged (BepInEx, Unity) or posted to the sound engine since the last call.
+    static void Records(TextWriter o)
+    {
+        foreach (var line in BepInEx.Logging.Logger.Entries) o.WriteLine("  log " + line);
+        foreach (var (type, message) in Debug.messages) o.WriteLine($"  debug {type}: {message}");
+        foreach (var line in AkSoundEngine.Record) o.WriteLine("  sound " + line);
+        BepInEx.Logging.Logger.Entries.Clear();
+        Debug.messages.Clear();
+        AkSoundEngine.Record.Clear();
+    }
+}
