@@ -1,0 +1,52 @@
+using System.IO;
+using System.Linq;
+using HarmonyLib;
+using Invincible.Example;
+using RoR2;
+using RoR2.ContentManagement;
+using UnityEngine;
+
+namespace Invincible.Tests;
+
+/// Boots the plug-in through the example's host code (BepInEx's part, then the game's content load) and
+/// checks what it registered, then that its shutdown leaves nothing behind: a second start works the same.
+public class ExampleHostTests : IDisposable
+{
+    readonly string config = Path.Combine(Path.GetTempPath(), "host-" + Guid.NewGuid());
+
+    public ExampleHostTests() => EngineLoop.Reset();
+
+    public void Dispose()
+    {
+        EngineLoop.Reset();
+        if (Directory.Exists(config)) Directory.Delete(config, true);
+    }
+
+    [Fact]
+    public void ThePlugInRegistersItsContentAndItsShutdownAllowsASecondStart()
+    {
+        Host.StartGame();
+        for (var start = 0; start < 2; start++)
+        {
+            BepInEx.Logging.Logger.Entries.Clear();
+            var plugins = Host.StartPlugins(config);
+            NotEmpty(Harmony.GetAllPatchedMethods());
+            ContentManager.LoadContentPacks();
+            var pack = Single(ContentManager.allLoadedContentPacks, p => p.identifier == "RiskOfInvincible.Invincible");
+            Equal(new[] { "ROI_InvincibleBody" }, pack.bodyPrefabs.Select(b => b.name));
+            Equal(new[] { "ROI_InvincibleMaster" }, pack.masterPrefabs.Select(m => m.name));
+            var survivor = Single(pack.survivorDefs);
+            Equal("ROI_Invincible", survivor.cachedName);
+            Equal("ROI_InvincibleDisplay", survivor.displayPrefab.name);
+            Equal(7, pack.buffDefs.Length);
+            Equal(4, pack.skillFamilies.Length);
+            NotEmpty(pack.effectDefs);
+            NotEmpty(pack.entityStateTypes);
+            NotEmpty(pack.unlockableDefs);
+            NotEqual(BodyIndex.None, BodyCatalog.FindBodyIndex("ROI_InvincibleBody"));
+            Contains(BepInEx.Logging.Logger.Entries, line => line.Contains("Invincible registered"));
+            UnityEngine.Object.Destroy(plugins);
+            Empty(Harmony.GetAllPatchedMethods());
+        }
+    }
+}
