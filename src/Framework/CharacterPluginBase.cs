@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using BepInEx;
 using BepInEx.Configuration;
+using RiskOfInvincible.Combat;
 using RiskOfInvincible.Content;
 using RiskOfInvincible.Totems;
 using RoR2.ContentManagement;
@@ -46,6 +47,7 @@ public abstract class CharacterPluginBase : BaseUnityPlugin, IContentPackProvide
 
     IEnumerator IContentPackProvider.LoadStaticContentAsync(LoadStaticContentAsyncArgs args)
     {
+        CombatContent.AddTo(content);
         IEnumerator load = module.Load(content, Logger);
         while (true)
         {
