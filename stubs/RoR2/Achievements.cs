@@ -2,14 +2,13 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.Reflection;
 using RoR2.Achievements;
 using UnityEngine.Networking;
 
 namespace RoR2
 {
     [AttributeUsage(AttributeTargets.Class)]
-    public class RegisterAchievementAttribute : Attribute
+    public class RegisterAchievementAttribute : HG.Reflection.SearchableAttribute
     {
         public readonly string identifier;
         public readonly string unlockableRewardIdentifier;
@@ -47,30 +46,22 @@ namespace RoR2
 
         public static AchievementDef GetAchievementDef(string identifier) => defs.Find(d => d.identifier == identifier);
 
-        /// Finds every concrete BaseAchievement marked [RegisterAchievement] in the loaded assemblies that can see this one.
+        /// Finds every concrete BaseAchievement marked [RegisterAchievement] in the opted-in assemblies.
         public static void CollectAchievementDefs()
         {
             defs.Clear();
             collected = true;
-            var host = typeof(BaseAchievement).Assembly;
-            foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
+            foreach (var a in HG.Reflection.SearchableAttribute.GetInstances<RegisterAchievementAttribute>())
             {
-                if (assembly.IsDynamic || assembly != host && Array.FindIndex(assembly.GetReferencedAssemblies(), n => n.Name == host.GetName().Name) < 0) continue;
-                Type[] types;
-                try { types = assembly.GetTypes(); } catch (ReflectionTypeLoadException e) { types = e.Types; }
-                foreach (var type in types)
+                var type = (Type)a.target;
+                if (type.IsAbstract || !typeof(BaseAchievement).IsAssignableFrom(type)) continue;
+                var token = "ACHIEVEMENT_" + a.identifier.ToUpperInvariant();
+                defs.Add(new AchievementDef
                 {
-                    if (type == null || type.IsAbstract || !typeof(BaseAchievement).IsAssignableFrom(type)) continue;
-                    var a = type.GetCustomAttribute<RegisterAchievementAttribute>(false);
-                    if (a == null) continue;
-                    var token = "ACHIEVEMENT_" + a.identifier.ToUpperInvariant();
-                    defs.Add(new AchievementDef
-                    {
-                        identifier = a.identifier, unlockableRewardIdentifier = a.unlockableRewardIdentifier,
-                        prerequisiteAchievementIdentifier = a.prerequisiteAchievementIdentifier, lunarCoinReward = a.lunarCoinReward,
-                        nameToken = token + "_NAME", descriptionToken = token + "_DESCRIPTION", type = type, serverTrackerType = a.serverTrackerType
-                    });
-                }
+                    identifier = a.identifier, unlockableRewardIdentifier = a.unlockableRewardIdentifier,
+                    prerequisiteAchievementIdentifier = a.prerequisiteAchievementIdentifier, lunarCoinReward = a.lunarCoinReward,
+                    nameToken = token + "_NAME", descriptionToken = token + "_DESCRIPTION", type = type, serverTrackerType = a.serverTrackerType
+                });
             }
         }
 

@@ -37,7 +37,7 @@ namespace RoR2
         }
 
         public void SetBaseSkill(SkillDef newSkillDef) { baseSkill = newSkillDef; stock = maxStock; rechargeStopwatch = 0; }
-        public bool IsReady() => skillDef && stock >= skillDef.requiredStock;
+        public bool IsReady() => skillDef && skillDef.IsReady(this);
         public bool CanExecute() => IsReady() && stateMachine && stateMachine.CanInterruptState(skillDef.interruptPriority);
 
         public bool ExecuteIfReady()
@@ -107,6 +107,9 @@ namespace RoR2.Skills
         public int baseMaxStock = 1, rechargeStock = 1, requiredStock = 1, stockToConsume = 1;
         public bool isCombatSkill = true, mustKeyPress, cancelSprintingOnActivation = true, canceledFromSprinting,
             resetCooldownTimerOnUse, fullRestockOnAssign = true, beginSkillCooldownOnSkillEnd;
+
+        /// Subclasses add their own conditions (a target in range...) to the stock.
+        public virtual bool IsReady(GenericSkill skillSlot) => skillSlot.stock >= requiredStock;
     }
 
     public class SkillFamily : ScriptableObject

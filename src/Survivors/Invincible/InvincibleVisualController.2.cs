@@ -23,7 +23,7 @@ namespace RiskOfInvincible.Survivors.Invincible
 				return preparedHeadbuttPose;
 			headbuttPoseAsset = asset;
 			if (!clips.TryGetValue("ROI_BlueHeadbutt", out var id))
-				return null;
+				return preparedHeadbuttPose = null;
 			preparedHeadbuttPose = (Pose[])asset.Clips[id].Frames[0].Clone();
 			var restWorld = new Matrix4x4[bones.Length];
 			var poseWorld = new Matrix4x4[bones.Length];

@@ -221,7 +221,7 @@ namespace RiskOfInvincible.Survivors.Invincible
             pivot = new GameObject("InvincibleGTGVisual").transform;
             pivot.SetParent(modelTransform, false);
             var heightAsset = asset;
-            SurvivorHeight.Apply(pivot, heightAsset.Mesh, heightAsset.BoneNames, 71f,
+            SurvivorHeight.Apply(pivot, heightAsset.Mesh, heightAsset.BoneNames, 71f * visualScale.Value,
                 !body, transform, SurvivorHeight.IdleSole(heightAsset, body ? "GTG_idle_collection" : "GTG_landing", !body, "GTG_idle"));
             bones = new Transform[asset.BoneNames.Length];
             walkMap = null;

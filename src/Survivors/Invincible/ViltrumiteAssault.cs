@@ -94,6 +94,7 @@ namespace RiskOfInvincible.Survivors.Invincible
                     if (landed)
                     {
                         audio?.Emit(impact, false, false, false);
+                        ReferenceSfx.Play("punch", impact);
                     }
                     else
                     {
@@ -339,6 +340,7 @@ namespace RiskOfInvincible.Survivors.Invincible
             if (MeleeCombat.HitHurtBox(characterBody, hurt, point, 0.27f, Vector3.zero, DamageSource.Primary, .5f))
             {
                 GetComponent<PunchAudioRelay>()?.Emit(point, false, true, false);
+                ReferenceSfx.Play("punch", point);
             }
         }
         public override void OnSerialize(NetworkWriter writer)

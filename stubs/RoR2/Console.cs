@@ -1,0 +1,60 @@
+// Stand-in for RoR2's developer console: [ConCommand] methods found through the searchable attributes, run for a sender.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+
+namespace RoR2
+{
+    [Flags]
+    public enum ConVarFlags { None = 0, ExecuteOnServer = 1, SenderMustBeServer = 2, Cheat = 4, Engine = 8, Archive = 16 }
+
+    [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
+    public class ConCommandAttribute : HG.Reflection.SearchableAttribute
+    {
+        public string commandName;
+        public ConVarFlags flags;
+        public string helpText = "";
+    }
+
+    public class ConCommandException : Exception
+    {
+        public ConCommandException(string message) : base(message) { }
+    }
+
+    public struct ConCommandArgs
+    {
+        public List<string> userArgs;
+        public NetworkUser sender;
+        public string commandName;
+        public CharacterBody senderBody => sender ? sender.GetCurrentBody() : null;
+        public CharacterBody GetSenderBody() => senderBody ? senderBody : throw new ConCommandException("No sender body.");
+    }
+
+    public class Console : MonoBehaviour
+    {
+        public static Console instance { get; private set; }
+        /// Stands in for the "cheats" convar: cheat commands are refused while it is off.
+        public static bool cheats;
+        Dictionary<string, (ConCommandAttribute command, MethodInfo method)> commands;
+
+        void Awake() => instance = this;
+
+        /// Runs "name arg..." for the sender; a failure is logged, as the game's console does.
+        public void SubmitCmd(NetworkUser sender, string cmd, bool recordSubmit = false)
+        {
+            commands ??= HG.Reflection.SearchableAttribute.GetInstances<ConCommandAttribute>()
+                .ToDictionary(c => c.commandName, c => (c, (MethodInfo)c.target));
+            var words = cmd.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).ToList();
+            if (words.Count == 0) return;
+            try
+            {
+                if (!commands.TryGetValue(words[0], out var entry)) throw new ConCommandException("Command \"" + words[0] + "\" not found.");
+                if ((entry.command.flags & ConVarFlags.Cheat) != 0 && !cheats) throw new ConCommandException("Command \"" + words[0] + "\" is a cheat, and cheats are disabled.");
+                entry.method.Invoke(null, new object[] { new ConCommandArgs { sender = sender, commandName = words[0], userArgs = words.Skip(1).ToList() } });
+            }
+            catch (Exception e) { Debug.LogError((e as TargetInvocationException)?.InnerException?.Message ?? e.Message); }
+        }
+    }
+}
