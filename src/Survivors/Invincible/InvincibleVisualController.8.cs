@@ -137,9 +137,9 @@ public sealed partial class InvincibleVisualController : MonoBehaviour, IFlightP
         walkPositionKnown = true;
         // Cycle 0 walks forward; 1, 2 and 3 are taken as back, left and right.
         Vector3 local = currentModel.InverseTransformDirection(velocity);
-        var directions = new Vector4(Mathf.Max(0f, local.z), Mathf.Max(0f, -local.z), Mathf.Max(0f, -local.x), Mathf.Max(0f, local.x));
-        float total = directions.x + directions.y + directions.z + directions.w;
-        walkDirections = total > .01f ? directions / total : new Vector4(1f, 0f, 0f, 0f);
+        float forward = Mathf.Max(0f, local.z), back = Mathf.Max(0f, -local.z), left = Mathf.Max(0f, -local.x), right = Mathf.Max(0f, local.x);
+        float total = forward + back + left + right;
+        walkDirections = total > .01f ? new Vector4(forward / total, back / total, left / total, right / total) : new Vector4(1f, 0f, 0f, 0f);
         walkSprint = Mathf.MoveTowards(walkSprint, body.isSprinting ? 1f : 0f, dt / GroundWalkTiming.TakeoffDuration);
         walkPhase = GroundWalkTiming.AdvancePhase(walkPhase, distance, henryWalk.CycleDistance(walkDirections, walkSprint));
     }
