@@ -8,6 +8,7 @@ using R2API;
 using RoR2;
 using RoR2.ContentManagement;
 using UnityEngine;
+using Console = System.Console;
 using Object = UnityEngine.Object;
 
 namespace Invincible.Example;
@@ -159,7 +160,7 @@ public static class Program
 
         Host.StartGame();
         var plugins = Host.StartPlugins(config);
-        o.WriteLine($"plug-ins: {string.Join(", ", plugins.GetComponents<BaseUnityPlugin>().Select(p => p.Info.Metadata.GUID + " " + p.Info.Metadata.Version))}; config {config}");
+        o.WriteLine($"plug-ins: {string.Join(", ", plugins.GetComponents<BaseUnityPlugin>().Select(p => p.Info.Metadata.GUID + " " + p.Info.Metadata.Version))}; config {config}; Harmony patches: {Harmony.GetAllPatchedMethods().Count()}");
         ContentManager.LoadContentPacks();
         PrintContent(o);
         Records(o);
@@ -204,6 +205,9 @@ public static class Program
             List(o, "unlockables", pack.unlockableDefs.Select(u => u.cachedName));
             foreach (var family in pack.skillFamilies)
                 o.WriteLine($"  skill family {family.name}: {string.Join(", ", family.variants.Select(v => v.skillDef.skillName + Lock(v.unlockableDef)))}");
+            foreach (var survivor in pack.survivorDefs)
+                foreach (var prefab in new[] { survivor.bodyPrefab, survivor.displayPrefab })
+                    o.WriteLine($"  {prefab.name}: {string.Join(", ", prefab.GetComponentsInChildren<Component>(true).Select(c => c.GetType().Name).Where(n => n != "Transform").Distinct())}");
             foreach (var body in pack.bodyPrefabs)
             {
                 var skins = body.GetComponent<ModelLocator>().modelTransform.GetComponent<ModelSkinController>();

@@ -26,11 +26,12 @@ public class ExampleHostTests : IDisposable
     public void ThePlugInRegistersItsContentAndItsShutdownAllowsASecondStart()
     {
         Host.StartGame();
+        var patchesBefore = Patches();
         for (var start = 0; start < 2; start++)
         {
             BepInEx.Logging.Logger.Entries.Clear();
             var plugins = Host.StartPlugins(config);
-            NotEmpty(Harmony.GetAllPatchedMethods());
+            True(Patches() > patchesBefore);
             ContentManager.LoadContentPacks();
             var pack = Single(ContentManager.allLoadedContentPacks, p => p.identifier == "RiskOfInvincible.Invincible");
             Equal(new[] { "ROI_InvincibleBody" }, pack.bodyPrefabs.Select(b => b.name));
@@ -46,7 +47,27 @@ public class ExampleHostTests : IDisposable
             NotEqual(BodyIndex.None, BodyCatalog.FindBodyIndex("ROI_InvincibleBody"));
             Contains(BepInEx.Logging.Logger.Entries, line => line.Contains("Invincible registered"));
             UnityEngine.Object.Destroy(plugins);
-            Empty(Harmony.GetAllPatchedMethods());
+            Equal(patchesBefore, Patches());
         }
     }
+
+    [Fact]
+    public void APrefabTheGameCannotServeFailsTheLoadAndRegistersNothing()
+    {
+        Host.StartGame();
+        UnityEngine.AddressableAssets.Addressables.Register(GameAssets.CommandoDisplayKey, null);
+        var plugins = Host.StartPlugins(config);
+        var failure = Throws<InvalidOperationException>(ContentManager.LoadContentPacks);
+        Equal("Unable to load Invincible prototype assets.", failure.Message);
+        var provider = Single(plugins.GetComponents<IContentPackProvider>(), p => p.identifier == "RiskOfInvincible.Invincible");
+        var pack = new ContentPack();
+        for (var generate = provider.GenerateContentPackAsync(new GetContentPackAsyncArgs(pack, null)); generate.MoveNext();) { }
+        Empty(pack.bodyPrefabs);
+        Empty(pack.survivorDefs);
+        Empty(pack.buffDefs);
+        UnityEngine.Object.Destroy(plugins);
+    }
+
+    static int Patches() => Harmony.GetAllPatchedMethods().Select(Harmony.GetPatchInfo)
+        .Sum(p => p.Prefixes.Count + p.Postfixes.Count + p.Transpilers.Count + p.Finalizers.Count);
 }
