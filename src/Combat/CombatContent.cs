@@ -13,5 +13,6 @@ public static class CombatContent
         if (added) return;
         added = true;
         content.effectDefs.Add(new[] { new EffectDef(CombatEffects.Impact) });
+        content.buffDefs.Add(new[] { GrabState.PhaseBuff });
     }
 }
