@@ -40,6 +40,9 @@ public class CombatTests : IDisposable
         var health = go.AddComponent<HealthComponent>();
         go.AddComponent<TeamComponent>().teamIndex = team;
         go.AddComponent<InputBankTest>();
+        var weapon = go.AddComponent<EntityStateMachine>();
+        weapon.customName = "Weapon";
+        weapon.initialStateType = weapon.mainStateType = new SerializableEntityStateType(typeof(Idle));
         var hurt = new GameObject(name + " hurtbox") { layer = LayerIndex.entityPrecise.intVal };
         hurt.transform.SetParent(go.transform, false);
         var capsule = hurt.AddComponent<CapsuleCollider>();
@@ -129,6 +132,57 @@ public class CombatTests : IDisposable
 
         Wall(new Vector3(0f, 1f, 5f), new Vector3(10f, 4f, 0.5f));
         Null(GrabContactGeometry.Target(attacker, 16f));
+    }
+
+    sealed class Dive : DiveAttackState
+    {
+        public (Vector3 point, bool ground, float altitude, float speed)? Impact;
+        protected override float DiveStartSpeed => 32f;
+        protected override float DiveAcceleration => 180f;
+        protected override void FinishImpact(Vector3 point, bool groundContact = true) => Impact ??= (point, groundContact, altitude, impactSpeed);
+    }
+
+    sealed class Punch : MeleeAttackState
+    {
+        public float Clearance;
+        protected override bool AimAtHurtBoxes => true;
+        protected override float ContactReach => 3.6f;
+        protected override bool YieldMovement => false;
+        protected override bool Barrage => false;
+        protected override bool RetargetFromAim => true;
+        public override void OnEnter() { base.OnEnter(); Clearance = TargetClearance; }
+    }
+
+    [Fact]
+    public void DiveAcceleratesWithDistanceAndReportsTheFallAtGroundContact()
+    {
+        var attacker = Body("attacker", TeamIndex.Player, new Vector3(0f, 20.91f, 0f));
+        Step();
+        var dive = new Dive();
+        attacker.GetComponent<EntityStateMachine>().SetNextState(dive);
+        for (int i = 0; i < 100 && dive.Impact == null; i++) Step();
+
+        var impact = dive.Impact.Value;
+        True(dive.IsAirborne);
+        True(impact.ground);
+        Equal(0f, impact.point.y, 1);
+        Equal(20f, impact.altitude, 0);
+        Equal(Mathf.Sqrt(32f * 32f + 2f * 180f * 20f), impact.speed, 0);
+    }
+
+    [Fact]
+    public void PunchClosesOnTheAimedEnemyAndStopsShortOfItsSurface()
+    {
+        var attacker = Body("attacker", TeamIndex.Player, new Vector3(0f, 0.91f, 0f));
+        Body("enemy", TeamIndex.Monster, new Vector3(0f, 0.91f, 10f));
+        Step();
+        attacker.inputBank.aimDirection = Vector3.forward;
+        var punch = new Punch();
+        attacker.GetComponent<EntityStateMachine>().SetNextState(punch);
+        Step(20);
+
+        Equal(9.5f, punch.Clearance, 2);
+        Equal(7f, attacker.transform.position.z, 1);
     }
 
     [Fact]

@@ -25,7 +25,8 @@ public abstract class DiveAttackState : BaseSkillState
     public Vector3 TargetPoint { get; set; }
     public float PoseAge => fixedAge;
     public Vector3 DiveDirection { get; private set; } = Vector3.down;
-    float startHeight, travelled, speed;
+    Vector3 start;
+    float speed;
 
     public override void OnEnter()
     {
@@ -33,11 +34,10 @@ public abstract class DiveAttackState : BaseSkillState
         speed = DiveStartSpeed;
         if (!isAuthority) return;
         Vector3 feet = characterBody.footPosition;
-        startHeight = feet.y;
+        start = feet;
         IsAirborne = !characterMotor.isGrounded;
         Vector3 toTarget = TargetPoint - feet;
         DiveDirection = Targeted && toTarget.sqrMagnitude > 1e-4f ? toTarget.normalized : Vector3.down;
-        if (IsAirborne) characterMotor.Motor.ForceUnground();
     }
 
     public override void FixedUpdate()
@@ -64,18 +64,18 @@ public abstract class DiveAttackState : BaseSkillState
             }
         }
         if (characterMotor.isGrounded && fixedAge > Time.fixedDeltaTime) { Impact(feet, true); return; }
-        travelled += step;
-        speed = Mathf.Sqrt(DiveStartSpeed * DiveStartSpeed + 2f * DiveAcceleration * travelled);
-        characterMotor.Motor.ForceUnground();
+        speed = Speed((characterBody.footPosition - start).magnitude);
         characterMotor.velocity = DiveDirection * speed;
     }
 
     void Impact(Vector3 point, bool groundContact)
     {
-        altitude = Mathf.Max(0f, startHeight - point.y);
-        impactSpeed = speed;
+        altitude = Mathf.Max(0f, start.y - point.y);
+        impactSpeed = Speed((point - start).magnitude);
         FinishImpact(point, groundContact);
     }
+
+    float Speed(float distance) => Mathf.Sqrt(DiveStartSpeed * DiveStartSpeed + 2f * DiveAcceleration * distance);
 
     public override InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.PrioritySkill;
 
