@@ -17,10 +17,10 @@ public class MeleeTargetIndicator : MonoBehaviour
         candidates.Clear();
         CharacterBody body = GetComponent<CharacterBody>();
         CharacterBody selected = null;
-        if (body && body.isPlayerControlled && body.hasEffectiveAuthority)
-            GetComponent<IMeleeTargetPresentation>()?.CollectMeleeTargets(candidates, out selected);
-        if (selected && !candidates.Contains(selected)) candidates.Add(selected);
         IMeleeTargetPresentation presentation = GetComponent<IMeleeTargetPresentation>();
+        if (presentation != null && body && body.isPlayerControlled && body.hasEffectiveAuthority)
+            presentation.CollectMeleeTargets(candidates, out selected);
+        if (selected && !candidates.Contains(selected)) candidates.Add(selected);
         foreach (CharacterBody target in candidates)
         {
             if (!target) continue;
