@@ -3,6 +3,7 @@ using System.Collections;
 using BepInEx;
 using BepInEx.Configuration;
 using RiskOfInvincible.Combat;
+using RiskOfInvincible.Audio;
 using RiskOfInvincible.Content;
 using RiskOfInvincible.Totems;
 using RoR2.ContentManagement;
@@ -28,7 +29,7 @@ public abstract class CharacterPluginBase : BaseUnityPlugin, IContentPackProvide
 
     protected void Awake()
     {
-        if (live++ == 0) { PersistentTotemProgress.Start(); TotemSynchronization.Start(gameObject); }
+        if (live++ == 0) { AudioMix.Bind(Config); PersistentTotemProgress.Start(); TotemSynchronization.Start(gameObject); }
         InitializeCharacter(Config);
         module = CreateModule();
         ContentManager.collectContentPackProviders += Collect;

@@ -108,6 +108,14 @@ public class AkSoundEngine
         if (Playing.Remove(in_playingID)) Record.Add($"stop playing {in_playingID} fade {in_uTransitionDuration} ms");
     }
 
+    /// Per-object game parameter; recorded, as the host has no mixer.
+    public static AKRESULT SetRTPCValue(string in_pszRtpcName, float in_value, GameObject in_gameObjectID)
+    {
+        if (!in_gameObjectID) return AKRESULT.AK_Fail;
+        Record.Add($"rtpc {in_pszRtpcName}={in_value:0.##} on {in_gameObjectID.name}");
+        return AKRESULT.AK_Success;
+    }
+
     /// Wwise's name hash: 32-bit FNV-1 of the lower-case name.
     public static uint GetIDFromString(string in_pszString)
     {
