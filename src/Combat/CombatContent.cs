@@ -14,5 +14,6 @@ public static class CombatContent
         added = true;
         content.effectDefs.Add(new[] { new EffectDef(CombatEffects.Impact) });
         content.buffDefs.Add(new[] { GrabState.PhaseBuff });
+        content.entityStateTypes.Add(new[] { typeof(Flight.FlightState) });
     }
 }

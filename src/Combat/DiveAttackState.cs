@@ -1,4 +1,5 @@
 using EntityStates;
+using RiskOfInvincible.Flight;
 using RoR2;
 using UnityEngine;
 using UnityEngine.Networking;
@@ -9,8 +10,9 @@ namespace RiskOfInvincible.Combat;
 /// An accelerating dive toward <see cref="TargetPoint"/> (or straight down) whose speed follows v² = v0² + 2·a·d; at
 /// contact the authority calls <see cref="FinishImpact"/> with the fall height and the contact speed.
 /// </summary>
-public abstract class DiveAttackState : BaseSkillState
+public abstract class DiveAttackState : BaseSkillState, IFlightSkillPolicy
 {
+    public FlightSkillMode FlightMode => FlightSkillMode.ReferenceDive;
     const float Timeout = 5f;
     protected bool impacted;
     /// <summary>Height of the dive start above the impact point (m).</summary>

@@ -1,4 +1,5 @@
 using EntityStates;
+using RiskOfInvincible.Flight;
 using RoR2;
 using UnityEngine;
 using UnityEngine.Networking;
@@ -9,7 +10,7 @@ namespace RiskOfInvincible.Combat;
 /// Shared punch state: the authority picks a target, closes on it at <see cref="ApproachSpeed"/> until
 /// <see cref="StandOff"/> (or the contact reach, if shorter) from its surface, and runs either the barrage tick or the subclass's animation chain.
 /// </summary>
-public abstract class MeleeAttackState : BaseSkillState
+public abstract class MeleeAttackState : BaseSkillState, IFlightSkillPolicy
 {
     const float ApproachSpeed = 60f, StandOff = 2.5f;
     protected CharacterBody target;
@@ -30,6 +31,8 @@ public abstract class MeleeAttackState : BaseSkillState
     Vector3 goal;
     bool approaching;
     float Reach => Mathf.Min(StandOff, ContactReach);
+    /// <summary>The approach drives the motor, so flight writes no velocity meanwhile.</summary>
+    public FlightSkillMode FlightMode => YieldMovement ? FlightSkillMode.Sustain : FlightSkillMode.OverrideMotion;
 
     public override void OnEnter()
     {
