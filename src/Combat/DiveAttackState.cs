@@ -1,4 +1,5 @@
 using EntityStates;
+using RiskOfInvincible.Flight;
 using RoR2;
 using UnityEngine;
 using UnityEngine.Networking;
@@ -9,8 +10,9 @@ namespace RiskOfInvincible.Combat;
 /// An accelerating dive toward <see cref="TargetPoint"/> (or straight down) whose speed follows v² = v0² + 2·a·d; at
 /// contact the authority calls <see cref="FinishImpact"/> with the fall height and the contact speed.
 /// </summary>
-public abstract class DiveAttackState : BaseSkillState
+public abstract class DiveAttackState : BaseSkillState, IFlightSkillPolicy
 {
+    public FlightSkillMode FlightMode => FlightSkillMode.ReferenceDive;
     const float Timeout = 5f;
     protected bool impacted;
     /// <summary>Height of the dive start above the impact point (m).</summary>
@@ -25,7 +27,8 @@ public abstract class DiveAttackState : BaseSkillState
     public Vector3 TargetPoint { get; set; }
     public float PoseAge => fixedAge;
     public Vector3 DiveDirection { get; private set; } = Vector3.down;
-    float startHeight, travelled, speed;
+    Vector3 start;
+    float speed;
 
     public override void OnEnter()
     {
@@ -33,11 +36,10 @@ public abstract class DiveAttackState : BaseSkillState
         speed = DiveStartSpeed;
         if (!isAuthority) return;
         Vector3 feet = characterBody.footPosition;
-        startHeight = feet.y;
+        start = feet;
         IsAirborne = !characterMotor.isGrounded;
         Vector3 toTarget = TargetPoint - feet;
         DiveDirection = Targeted && toTarget.sqrMagnitude > 1e-4f ? toTarget.normalized : Vector3.down;
-        if (IsAirborne) characterMotor.Motor.ForceUnground();
     }
 
     public override void FixedUpdate()
@@ -64,18 +66,18 @@ public abstract class DiveAttackState : BaseSkillState
             }
         }
         if (characterMotor.isGrounded && fixedAge > Time.fixedDeltaTime) { Impact(feet, true); return; }
-        travelled += step;
-        speed = Mathf.Sqrt(DiveStartSpeed * DiveStartSpeed + 2f * DiveAcceleration * travelled);
-        characterMotor.Motor.ForceUnground();
+        speed = Speed((characterBody.footPosition - start).magnitude);
         characterMotor.velocity = DiveDirection * speed;
     }
 
     void Impact(Vector3 point, bool groundContact)
     {
-        altitude = Mathf.Max(0f, startHeight - point.y);
-        impactSpeed = speed;
+        altitude = Mathf.Max(0f, start.y - point.y);
+        impactSpeed = Speed((point - start).magnitude);
         FinishImpact(point, groundContact);
     }
+
+    float Speed(float distance) => Mathf.Sqrt(DiveStartSpeed * DiveStartSpeed + 2f * DiveAcceleration * distance);
 
     public override InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.PrioritySkill;
 
