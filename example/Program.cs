@@ -160,7 +160,7 @@ public static class Program
 
         Host.StartGame();
         var plugins = Host.StartPlugins(config);
-        o.WriteLine($"plug-ins: {string.Join(", ", plugins.GetComponents<BaseUnityPlugin>().Select(p => p.Info.Metadata.GUID + " " + p.Info.Metadata.Version))}; config {config}; Harmony patches: {Harmony.GetAllPatchedMethods().Count()}");
+        o.WriteLine($"plug-ins: {string.Join(", ", plugins.GetComponents<BaseUnityPlugin>().Select(p => p.Info.Metadata.GUID + " " + p.Info.Metadata.Version))}; config {config}; Harmony patches: {Patches()}");
         ContentManager.LoadContentPacks();
         PrintContent(o);
         Records(o);
@@ -187,7 +187,7 @@ public static class Program
             Records(o);
         }
         Object.Destroy(plugins);
-        o.WriteLine($"plug-ins destroyed; Harmony patches left: {Harmony.GetAllPatchedMethods().Count()}");
+        o.WriteLine($"plug-ins destroyed; Harmony patches left: {Patches()}");
         Records(o);
     }
 
@@ -216,6 +216,9 @@ public static class Program
         }
         o.WriteLine($"language tokens: {LanguageAPI.Tokens.Count}; achievements: {string.Join(", ", AchievementManager.readOnlyAchievementDefs.Select(a => a.identifier))}");
     }
+
+    static int Patches() => Harmony.GetAllPatchedMethods().Select(Harmony.GetPatchInfo)
+        .Sum(p => p.Prefixes.Count + p.Postfixes.Count + p.Transpilers.Count + p.Finalizers.Count);
 
     static string Lock(UnlockableDef unlockable) => unlockable ? $" [{unlockable.cachedName}]" : "";
 

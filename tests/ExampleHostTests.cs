@@ -39,7 +39,8 @@ public class ExampleHostTests : IDisposable
             var survivor = Single(pack.survivorDefs);
             Equal("ROI_Invincible", survivor.cachedName);
             Equal("ROI_InvincibleDisplay", survivor.displayPrefab.name);
-            Equal(7, pack.buffDefs.Length);
+            Superset(new HashSet<string> { "ROI_HumanAdrenaline", "ROI_Unbreakable", "ROI_AdrenalineLock", "ROI_UnbreakableCooldown",
+                "ROI_InvincibleTotemLevel", "ROI_GoingSteadyCooldown", "ROI_GoingSteadyCoalition" }, pack.buffDefs.Select(b => b.name).ToHashSet());
             Equal(4, pack.skillFamilies.Length);
             NotEmpty(pack.effectDefs);
             NotEmpty(pack.entityStateTypes);
