@@ -65,7 +65,9 @@ public class ExampleHostTests : IDisposable
         for (var generate = provider.GenerateContentPackAsync(new GetContentPackAsyncArgs(pack, null)); generate.MoveNext();) { }
         Empty(pack.bodyPrefabs);
         Empty(pack.survivorDefs);
-        Empty(pack.buffDefs);
+        Empty(pack.masterPrefabs);
+        Empty(pack.skillFamilies);
+        Empty(pack.unlockableDefs);
         UnityEngine.Object.Destroy(plugins);
     }
 
