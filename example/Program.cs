@@ -138,7 +138,7 @@ public static class Program
 
     static void Play(string[] args, TextWriter o)
     {
-        string config = Path.Combine(Path.GetTempPath(), "invincible-example-" + Environment.ProcessId), survivor = "ROI_Invincible";
+        string config = Path.Combine(Path.GetTempPath(), "invincible-example", "config"), survivor = "ROI_Invincible";
         var loadout = new Dictionary<SkillSlot, int>();
         var enemies = new List<string>();
         int skin = 0;
