@@ -49,6 +49,14 @@ public class PrivateAssetTests : IDisposable
     }
 
     [Fact]
+    public void PlaceholderWalkPackMatchesThePlaceholderBones()
+    {
+        var walk = HenryWalkAsset.Load(Gtg, "Captain");
+        var bones = PrivateModelAsset.Load(Shader.Find("HGStandard"), Gtg, "invincible").BoneNames;
+        True(walk.Names.Length >= 15 && walk.Names.All(bones.Contains));
+    }
+
+    [Fact]
     public void FillSquarePadsTheShortSideAroundTheIcon()
     {
         var icon = new Texture2D(3, 1, TextureFormat.RGBA32, false) { name = "ROI_MarkSkill_X", wrapMode = TextureWrapMode.Clamp };
