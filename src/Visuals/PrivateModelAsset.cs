@@ -107,7 +107,8 @@ public static class PrivateModelAsset
             data.Mesh = new Mesh
             {
                 name = name,
-                indexFormat = vertexCount > 65535 ? IndexFormat.UInt32 : IndexFormat.UInt16,
+                // 32-bit: copies that split vertices (the blood atlas halves) can pass 65,535.
+                indexFormat = IndexFormat.UInt32,
                 vertices = vertices, normals = normals, uv = uv, boneWeights = weights, triangles = triangles,
             };
             data.Mesh.RecalculateBounds();
