@@ -13,12 +13,15 @@ namespace Invincible.Tests;
 public class ExampleHostTests : IDisposable
 {
     readonly string config = Path.Combine(Path.GetTempPath(), "host-" + Guid.NewGuid());
+    readonly string oldHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
 
-    public ExampleHostTests() => EngineLoop.Reset();
+    /// No private assets: the folder they would come from is the (empty) config folder.
+    public ExampleHostTests() { Environment.SetEnvironmentVariable("XDG_DATA_HOME", config); EngineLoop.Reset(); }
 
     public void Dispose()
     {
         EngineLoop.Reset();
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", oldHome);
         if (Directory.Exists(config)) Directory.Delete(config, true);
     }
 
