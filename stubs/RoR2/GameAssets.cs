@@ -27,9 +27,6 @@ namespace RoR2
         static Transform holder;
         static Material standard;
 
-        /// The game's content pack, filled by the last Register.
-        public static ContentPack Content => provider.pack;
-
         /// Builds the prefab set (dormant, under an inactive holder), serves it under the addresses the game uses and
         /// adds the game's own content pack (bodies, masters incl. "PlayerMaster", the Commando survivor) to the content load.
         public static void Register()
