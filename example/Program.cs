@@ -25,10 +25,11 @@ public static class Host
 {
     public static readonly string[] Buttons = { "primary", "secondary", "utility", "special", "jump", "sprint", "descend", "forward", "back", "left", "right" };
 
-    /// As the game at launch: its application object and its shipped assets.
+    /// As the game at launch (a lab build: cheats on): its application object with the console, and its shipped assets.
     public static void StartGame()
     {
-        new GameObject("RoR2Application").AddComponent<RoR2Application>();
+        new GameObject("RoR2Application", typeof(RoR2Application), typeof(RoR2.Console));
+        RoR2.Console.cheats = true;
         GameAssets.Register();
     }
 
@@ -97,6 +98,9 @@ public static class Host
         if (unlockable && !profile.HasUnlockable(unlockable))
             throw new ArgumentException($"{what} is locked by {unlockable.cachedName} (--unlock-all grants every unlockable)");
     }
+
+    /// As the local player typing a line into the developer console.
+    public static void Console(string command) => RoR2.Console.instance.SubmitCmd(LocalUserManager.GetFirstLocalUser().currentNetworkUser, command);
 
     /// One fixed frame (1/50 s) with the controls held on the player's input bank, as the player's controller feeds it.
     public static void Step(Session session, HashSet<string> held, Vector3 aim)
@@ -176,6 +180,13 @@ public static class Program
         {
             var words = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
             if (words.Length == 0 || words[0].StartsWith('#')) continue;
+            if (words[0] == "console")
+            {
+                Host.Console(line.Trim().Substring(7));
+                o.WriteLine("> " + line.Trim());
+                Records(o);
+                continue;
+            }
             held.Clear();
             for (var w = 1; w < words.Length; w++)
                 if (words[w] == "aim") aim = new Vector3(float.Parse(words[++w]), float.Parse(words[++w]), float.Parse(words[++w]));
@@ -252,9 +263,18 @@ public static class Program
         }
     }
 
-    /// What was logged (BepInEx, Unity) or posted to the sound engine since the last call.
+    static int achievementsShown;
+
+    /// What was logged (BepInEx, Unity), posted to the sound engine or granted to the player's profile since the last call.
     static void Records(TextWriter o)
     {
+        var profile = LocalUserManager.GetFirstLocalUser()?.userProfile;
+        foreach (var id in profile?.achievementsList.Skip(achievementsShown) ?? Enumerable.Empty<string>())
+        {
+            var reward = UnlockableCatalog.GetUnlockableDef(AchievementManager.GetAchievementDef(id).unlockableRewardIdentifier);
+            o.WriteLine($"  achievement {id} \"{Language.GetString("ACHIEVEMENT_" + id.ToUpperInvariant() + "_NAME")}\": {(profile.HasUnlockable(reward) ? reward.cachedName + " in the profile" : "no unlockable")}");
+        }
+        achievementsShown = profile?.achievementsList.Count ?? 0;
         foreach (var line in BepInEx.Logging.Logger.Entries) o.WriteLine("  log " + line);
         foreach (var (type, message) in Debug.messages) o.WriteLine($"  debug {type}: {message}");
         foreach (var line in AkSoundEngine.Record) o.WriteLine("  sound " + line);
