@@ -219,6 +219,8 @@ public static class Program
             foreach (var survivor in pack.survivorDefs)
                 foreach (var prefab in new[] { survivor.bodyPrefab, survivor.displayPrefab })
                     o.WriteLine($"  {prefab.name}: {string.Join(", ", prefab.GetComponentsInChildren<Component>(true).Select(c => c.GetType().Name).Where(n => n != "Transform").Distinct())}");
+            foreach (var master in pack.masterPrefabs.Where(m => m.GetComponent<RoR2.CharacterAI.AISkillDriver>()))
+                o.WriteLine($"  AI of {master.name}: {string.Join(", ", master.GetComponents<RoR2.CharacterAI.AISkillDriver>().Select(d => $"{d.customName} ({d.skillSlot} {d.minDistance:0.#}-{d.maxDistance:0.#})"))}");
             foreach (var body in pack.bodyPrefabs)
             {
                 var skins = body.GetComponent<ModelLocator>().modelTransform.GetComponent<ModelSkinController>();
@@ -252,16 +254,30 @@ public static class Program
             o.WriteLine($"t={Time.fixedTime:0.00} pos={V(body.transform.position)} vel={V(motor.velocity)}{(motor.isGrounded ? " grounded" : "")}" +
                         $" health={health.health:0.0}/{health.fullHealth:0.0} shield={health.shield:0.0}/{health.fullShield:0.0}");
             o.WriteLine($"  buffs: {string.Join(", ", BuffCatalog.buffDefs.Where(b => body.GetBuffCount(b) > 0).Select(b => $"{b.name}x{body.GetBuffCount(b)}"))}");
-            o.WriteLine($"  states: {string.Join(", ", body.GetComponents<EntityStateMachine>().Select(m => $"{m.customName}={m.state?.GetType().Name}"))}");
+            o.WriteLine($"  states: {States(body)}");
+            // The melee target highlight: a ring at the feet of each target, in the selected or the candidate colour.
+            var presentation = body.GetComponent<RiskOfInvincible.Combat.IMeleeTargetPresentation>();
+            var rings = Object.FindObjectsOfType<LineRenderer>().Where(r => r.name == "ROI_MeleeTargetRing").Select(r =>
+            {
+                var center = Enumerable.Range(0, r.positionCount).Aggregate(Vector3.zero, (sum, i) => sum + r.GetPosition(i)) / r.positionCount;
+                var target = CharacterBody.readOnlyInstancesList.OrderBy(b => (b.footPosition - center).sqrMagnitude).FirstOrDefault();
+                var name = session.enemies.FirstOrDefault(e => e.master && e.master.GetBody() == target).name ?? target?.name;
+                return name + (presentation != null && r.startColor.Equals(presentation.SelectedColor) ? " (selected)" : "");
+            }).ToArray();
+            if (rings.Length > 0) o.WriteLine($"  melee target rings: {string.Join(", ", rings)}");
         }
         foreach (var (name, master) in session.enemies)
         {
             var enemy = master ? master.GetBody() : null;
+            var ai = master ? master.GetComponent<RoR2.CharacterAI.BaseAI>() : null;
+            var driver = ai ? ai.skillDriverEvaluation.dominantSkillDriver : null;
             o.WriteLine(enemy && enemy.healthComponent.alive
-                ? $"  enemy {name}: health={enemy.healthComponent.health:0.0}/{enemy.healthComponent.fullHealth:0.0} at {V(enemy.transform.position)}"
+                ? $"  enemy {name}: health={enemy.healthComponent.health:0.0}/{enemy.healthComponent.fullHealth:0.0} at {V(enemy.transform.position)}; {States(enemy)}{(driver ? $"; AI: {driver.customName}" : "")}"
                 : $"  enemy {name}: dead");
         }
     }
+
+    static string States(CharacterBody body) => string.Join(", ", body.GetComponents<EntityStateMachine>().Select(m => $"{m.customName}={m.state?.GetType().Name}"));
 
     static int achievementsShown;
 

@@ -1,4 +1,4 @@
-// Stand-in for the game's shipped assets: the Commando and Beetle prefabs, the player master, shaders and the Syringe item, served by address and as the game's own content pack.
+// Stand-in for the game's shipped assets: the Commando, Beetle and twisted scavenger prefabs, the player master, shaders and the Syringe item, served by address and as the game's own content pack.
 using System.Collections;
 using System.Reflection;
 using EntityStates;
@@ -46,6 +46,7 @@ namespace RoR2
             var commando = Body("CommandoBody", "mdlCommandoDualies", 110f, 7f, primary, secondary, utility, special);
             var beetleHeadbutt = Family("BeetleBodyPrimaryFamily", Skill("BeetleBodyHeadbutt", typeof(EntityStates.BeetleMonster.HeadbuttState), "Body", 2f));
             var beetle = Body("BeetleBody", "mdlBeetle", 80f, 6f, beetleHeadbutt);
+            var scavenger = Body("ScavLunar1Body", "mdlScavLunar", 120f, 6f, beetleHeadbutt);
             var hitBox = Child("Headbutt", beetle.GetComponent<ModelLocator>().modelTransform, new Vector3(0f, 0.9f, 1.2f));
             hitBox.localScale = new Vector3(2f, 2f, 2.4f);
             var hitBoxGroup = beetle.GetComponent<ModelLocator>().modelTransform.gameObject.AddComponent<HitBoxGroup>();
@@ -63,6 +64,8 @@ namespace RoR2
             var beetleMaster = Master("BeetleMaster", beetle);
             Driver(beetleMaster, "Headbutt", SkillSlot.Primary, 0f, 3f, AISkillDriver.MovementType.ChaseMoveTarget);
             Driver(beetleMaster, "Chase", SkillSlot.None, 0f, float.PositiveInfinity, AISkillDriver.MovementType.ChaseMoveTarget);
+            var scavengerMaster = Master("ScavLunar1Master", scavenger);
+            Driver(scavengerMaster, "Chase", SkillSlot.None, 0f, float.PositiveInfinity, AISkillDriver.MovementType.ChaseMoveTarget);
 
             var syringe = ScriptableObject.CreateInstance<ItemDef>();
             syringe.name = "Syringe";
@@ -84,8 +87,8 @@ namespace RoR2
             survivor.displayPrefab = display;
             survivor.displayNameToken = "COMMANDO_BODY_NAME";
             var pack = provider.pack = new ContentPack();
-            pack.bodyPrefabs.Add(new[] { commando, beetle });
-            pack.masterPrefabs.Add(new[] { playerMaster, commandoMaster, beetleMaster });
+            pack.bodyPrefabs.Add(new[] { commando, beetle, scavenger });
+            pack.masterPrefabs.Add(new[] { playerMaster, commandoMaster, beetleMaster, scavengerMaster });
             pack.survivorDefs.Add(new[] { survivor });
             pack.skillFamilies.Add(new[] { primary, secondary, utility, special, beetleHeadbutt });
             foreach (var family in pack.skillFamilies) pack.skillDefs.Add(new[] { family.variants[0].skillDef });

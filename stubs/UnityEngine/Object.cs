@@ -2,6 +2,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.Serialization;
 
@@ -77,6 +78,9 @@ namespace UnityEngine
                 if (o is T t && !o.wasDestroyed && (!(o is Component c) || c.gameObject.activeInHierarchy)) return t;
             return null;
         }
+
+        public static T[] FindObjectsOfType<T>() where T : Object =>
+            live.OfType<T>().Where(o => !o.wasDestroyed && (!(o is Component c) || c.gameObject.activeInHierarchy)).ToArray();
 
         // ---- Instantiate: clones a GameObject hierarchy with its components (fields copied as Unity
         // serializes them, references into the cloned hierarchy remapped), or any other object field by field.

@@ -52,6 +52,7 @@ namespace UnityEngine
             get => positions.Length;
             set => System.Array.Resize(ref positions, Mathf.Max(0, value));
         }
+        public Vector3 GetPosition(int index) => positions[index];
         public void SetPosition(int index, Vector3 position)
         {
             if (index >= 0 && index < positions.Length) positions[index] = position;
