@@ -102,6 +102,18 @@ public static class Host
     /// As the local player typing a line into the developer console.
     public static void Console(string command) => RoR2.Console.instance.SubmitCmd(LocalUserManager.GetFirstLocalUser().currentNetworkUser, command);
 
+    /// The melee target highlight as drawn: each ring's target (the body at its centre) and whether it has the selected colour.
+    public static (CharacterBody target, bool selected)[] MeleeRings(CharacterBody body)
+    {
+        var presentation = body.GetComponent<RiskOfInvincible.Combat.IMeleeTargetPresentation>();
+        return Object.FindObjectsOfType<LineRenderer>().Where(r => r.name == "ROI_MeleeTargetRing").Select(r =>
+        {
+            var center = Enumerable.Range(0, r.positionCount).Aggregate(Vector3.zero, (sum, i) => sum + r.GetPosition(i)) / r.positionCount;
+            return (CharacterBody.readOnlyInstancesList.OrderBy(b => (b.footPosition - center).sqrMagnitude).FirstOrDefault(),
+                presentation != null && r.startColor.Equals(presentation.SelectedColor));
+        }).ToArray();
+    }
+
     /// One fixed frame (1/50 s) with the controls held on the player's input bank, as the player's controller feeds it.
     public static void Step(Session session, HashSet<string> held, Vector3 aim)
     {
@@ -255,15 +267,9 @@ public static class Program
                         $" health={health.health:0.0}/{health.fullHealth:0.0} shield={health.shield:0.0}/{health.fullShield:0.0}");
             o.WriteLine($"  buffs: {string.Join(", ", BuffCatalog.buffDefs.Where(b => body.GetBuffCount(b) > 0).Select(b => $"{b.name}x{body.GetBuffCount(b)}"))}");
             o.WriteLine($"  states: {States(body)}");
-            // The melee target highlight: a ring at the feet of each target, in the selected or the candidate colour.
-            var presentation = body.GetComponent<RiskOfInvincible.Combat.IMeleeTargetPresentation>();
-            var rings = Object.FindObjectsOfType<LineRenderer>().Where(r => r.name == "ROI_MeleeTargetRing").Select(r =>
-            {
-                var center = Enumerable.Range(0, r.positionCount).Aggregate(Vector3.zero, (sum, i) => sum + r.GetPosition(i)) / r.positionCount;
-                var target = CharacterBody.readOnlyInstancesList.OrderBy(b => (b.footPosition - center).sqrMagnitude).FirstOrDefault();
-                var name = session.enemies.FirstOrDefault(e => e.master && e.master.GetBody() == target).name ?? target?.name;
-                return name + (presentation != null && r.startColor.Equals(presentation.SelectedColor) ? " (selected)" : "");
-            }).ToArray();
+            var visual = body.GetComponent<RiskOfInvincible.Survivors.Invincible.InvincibleVisualController>();
+            if (visual) o.WriteLine($"  model clip: {visual.CurrentClip}");
+            var rings = Host.MeleeRings(body).Select(r => (session.enemies.FirstOrDefault(e => e.master && e.master.GetBody() == r.target).name ?? r.target?.name) + (r.selected ? " (selected)" : "")).ToArray();
             if (rings.Length > 0) o.WriteLine($"  melee target rings: {string.Join(", ", rings)}");
         }
         foreach (var (name, master) in session.enemies)

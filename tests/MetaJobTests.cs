@@ -124,6 +124,114 @@ public class MetaJobTests : IDisposable
             True(profile.HasAchievement(achievement), achievement);
             True(profile.HasUnlockable(UnlockableCatalog.GetUnlockableDef(reward)), reward);
         }
+        // Dead enemies stay still: the player lives through it all.
         True(health.alive);
+    }
+
+    static IEnumerable<CharacterBody> Umbras() => CharacterBody.readOnlyInstancesList.Where(b => b.inventory && b.inventory.GetItemCountEffective(RoR2Content.Items.InvadingDoppelganger) > 0);
+
+    [Fact]
+    public void AnUmbraOfInvincibleIsOwnedByItsPlayerUnderVengeanceAndIsSubtitledMark()
+    {
+        var session = Boot();
+        DoppelgangerInvasionManager.PerformInvasion();
+        RunArtifactManager.instance.SetArtifactEnabledServer(RoR2Content.Artifacts.shadowCloneArtifactDef, true);
+        DoppelgangerInvasionManager.PerformInvasion();
+        var umbras = Umbras().ToArray();
+        Equal(2, umbras.Length);
+        Equal("Mark Grayson", session.player.GetBody().GetSubtitle());
+        All(umbras, u => Equal("Mark?", u.GetSubtitle()));
+        // Only the umbra spawned with Vengeance on is recorded as the player's own.
+        False(InvincibleUmbraOwnership.IsOwnUmbra(session.player, umbras[0].master));
+        True(InvincibleUmbraOwnership.IsOwnUmbra(session.player, umbras[1].master));
+        False(InvincibleUmbraOwnership.IsOwnUmbra(umbras[0].master, umbras[1].master));
+    }
+
+    [Fact]
+    public void ADirectHitMakesTheBodyFlinchAndADamageOverTimeTickDoesNot()
+    {
+        // Only the placeholder model (with its GTG_hit clip), no other private asset; it loads once per process, so afresh.
+        var gtg = Path.Combine("RiskOfInvincible", "PrivateAssets", "InvincibleGTG");
+        foreach (var file in Directory.GetFiles(Path.Combine(PrivateAssetTests.Assets(), gtg)))
+            File.Copy(file, Path.Combine(Directory.CreateDirectory(Path.Combine(config, gtg)).FullName, Path.GetFileName(file)));
+        ModelLoaded(false);
+        try
+        {
+            var session = Boot("BeetleMaster");
+            var body = session.player.GetBody();
+            var health = body.healthComponent;
+            var visual = body.GetComponent<InvincibleVisualController>();
+            health.TakeDamage(new DamageInfo
+            {
+                attacker = session.enemies[0].master.GetBody().gameObject, damage = 5f, position = body.corePosition,
+                dotIndex = DotController.DotIndex.Burn, inflictedHurtbox = body.mainHurtBox
+            });
+            Step(0.02f);
+            True(health.health < health.fullHealth);
+            Equal("GTG_idle", visual.CurrentClip);
+            // The beetle walks up and headbutts.
+            var before = health.health;
+            for (var frame = 0; frame < 250 && health.health >= before; frame++) Step(0.02f);
+            True(health.health < before);
+            Equal("GTG_hit", visual.CurrentClip);
+        }
+        finally { ModelLoaded(false); }
+    }
+
+    static void ModelLoaded(bool value) => typeof(InvincibleVisualController).GetField("loadAttempted", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, value);
+
+    [Fact]
+    public void TheMeleeHighlightRingsTheTargetsInReachAndMarksTheSelectedOne()
+    {
+        var session = Boot("BeetleMaster", "BeetleMaster", "BeetleMaster");
+        var body = session.player.GetBody();
+        var beetles = session.enemies.Select(e => e.master.GetBody()).ToArray();
+        (CharacterBody, bool)[] Rings(Vector3 aim)
+        {
+            Host.Step(session, new HashSet<string>(), aim);
+            return Host.MeleeRings(body).OrderBy(r => Array.IndexOf(beetles, r.target)).ToArray();
+        }
+        Equal(new[] { (beetles[0], false), (beetles[1], true), (beetles[2], false) }, Rings(Vector3.forward));
+        // Out of reach (16) the first beetle has no ring; the aim picks the selected one.
+        beetles[0].transform.position = new Vector3(-4f, 1f, 40f);
+        Equal(new[] { (beetles[1], false), (beetles[2], true) }, Rings(new Vector3(4f, 0f, 12f).normalized));
+    }
+
+    [Fact]
+    public void TheClonedMastersAiDrivesAnInvincibleThroughItsSkillsAgainstItsEnemy()
+    {
+        var session = Boot("ROI_InvincibleMaster");
+        var master = session.enemies[0].master;
+        Equal(new[] { ("Close in with Full Throttle", SkillSlot.Utility, 7f, 32f), ("Use special", SkillSlot.Special, 0f, 18f), ("Use secondary", SkillSlot.Secondary, 0f, 14f),
+                ("Dash through nearby enemy", SkillSlot.Utility, 0f, 7f), ("Keep punching", SkillSlot.Primary, 0f, 16f) },
+            master.GetComponent<BaseAI>().skillDrivers.Take(5).Select(d => (d.customName, d.skillSlot, d.minDistance, d.maxDistance)));
+        var enemy = master.GetBody();
+        var seen = new HashSet<string>();
+        var charge = 0f;
+        for (var frame = 0; frame < 150; frame++)
+        {
+            Step(0.02f);
+            foreach (var machine in enemy.GetComponents<EntityStateMachine>()) seen.Add(machine.state.GetType().Name);
+            if (EntityStateMachine.FindByCustomName(enemy.gameObject, "Body").state is SupersonicDash dash) charge = Math.Max(charge, dash.fixedAge);
+        }
+        Superset(new HashSet<string> { "SupersonicDash", "SupersonicDashLaunch", "ViltrumiteBlitz", "GraspRelease", "ViltrumiteAssault" }, seen);
+        // Its enemy 12 m away (under 15): Full Throttle charges 0.45 s before the launch.
+        InRange(charge, 0.44f, 0.47f);
+        True(session.player.GetBody().healthComponent.health < session.player.GetBody().healthComponent.fullHealth);
+    }
+
+    [Fact]
+    public void TheLabProbesStartFromTheConsoleOnThePlayersBodyPassAndRecordTheirLines()
+    {
+        Boot();
+        Host.Console("roi_adrenaline_probe");
+        Host.Console("roi_totem_probe");
+        Step(19f);
+        var lines = Debug.messages.Select(m => m.message).Where(m => m.Contains("_PROBE")).ToArray();
+        DoesNotContain(Debug.messages, m => m.type is LogType.Error or LogType.Exception);
+        Equal(4, lines.Count(l => l.StartsWith("ADRENALINE_PROBE ")));
+        Equal(28, lines.Count(l => l.StartsWith("TOTEM_GAMEPLAY_PROBE ")));
+        DoesNotContain(lines, l => l.Contains("=False"));
+        Equal("TOTEM_GAMEPLAY_PROBE PASS", lines.Last());
     }
 }

@@ -17,7 +17,7 @@ public class PrivateAssetTests : IDisposable
     public PrivateAssetTests() { EngineLoop.Reset(); Home(assets); }
     public void Dispose() { EngineLoop.Reset(); Environment.SetEnvironmentVariable("XDG_DATA_HOME", oldHome); Directory.Delete(empty, true); }
 
-    static string Assets()
+    internal static string Assets()
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
         while (!Directory.Exists(Path.Combine(dir.FullName, "assets", "RiskOfInvincible"))) dir = dir.Parent;

@@ -55,13 +55,14 @@ namespace RoR2.CharacterAI
         }
 
         /// Server: every fixed frame, target the nearest living body of another team, evaluate the drivers in order
-        /// and send the first match's inputs to the body.
+        /// and send the first match's inputs to the (living) body.
         protected virtual void FixedUpdate()
         {
             var self = body;
             if (!NetworkServer.active || !self || !self.inputBank) return;
             currentEnemy.gameObject = FindEnemy(self);
-            skillDriverEvaluation = Evaluate(self);
+            // A dead body is driven no more (its buttons are let go).
+            skillDriverEvaluation = self.healthComponent && !self.healthComponent.alive ? default : Evaluate(self);
             SendInputs(self, skillDriverEvaluation.dominantSkillDriver);
         }
 
