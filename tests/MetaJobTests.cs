@@ -206,17 +206,32 @@ public class MetaJobTests : IDisposable
                 ("Dash through nearby enemy", SkillSlot.Utility, 0f, 7f), ("Keep punching", SkillSlot.Primary, 0f, 16f) },
             master.GetComponent<BaseAI>().skillDrivers.Take(5).Select(d => (d.customName, d.skillSlot, d.minDistance, d.maxDistance)));
         var enemy = master.GetBody();
-        var seen = new HashSet<string>();
-        var charge = 0f;
-        for (var frame = 0; frame < 150; frame++)
+        // The longest each state ran, and the lowest the body got.
+        var longest = new Dictionary<string, float>();
+        var lowest = float.PositiveInfinity;
+        void Run(float seconds)
         {
-            Step(0.02f);
-            foreach (var machine in enemy.GetComponents<EntityStateMachine>()) seen.Add(machine.state.GetType().Name);
-            if (EntityStateMachine.FindByCustomName(enemy.gameObject, "Body").state is SupersonicDash dash) charge = Math.Max(charge, dash.fixedAge);
+            for (var frame = 0; frame < seconds * 50f; frame++)
+            {
+                Step(0.02f);
+                foreach (var state in enemy.GetComponents<EntityStateMachine>().Select(m => m.state))
+                    longest[state.GetType().Name] = Math.Max(longest.GetValueOrDefault(state.GetType().Name), state.fixedAge);
+                lowest = Math.Min(lowest, enemy.transform.position.y);
+            }
         }
-        Superset(new HashSet<string> { "SupersonicDash", "SupersonicDashLaunch", "ViltrumiteBlitz", "GraspRelease", "ViltrumiteAssault" }, seen);
+        Run(3f);
+        Superset(new HashSet<string> { "SupersonicDash", "SupersonicDashLaunch", "ViltrumiteBlitz", "CrushingGrasp", "GraspRelease", "ViltrumiteAssault" }, longest.Keys.ToHashSet());
         // Its enemy 12 m away (under 15): Full Throttle charges 0.45 s before the launch.
-        InRange(charge, 0.44f, 0.47f);
+        InRange(longest["SupersonicDash"], 0.44f, 0.47f);
+        // With the variants: the headbutt charges 0.18 s, Apex Strike aims 0.5 s before it dives onto the enemy.
+        foreach (var slot in new[] { SkillSlot.Secondary, SkillSlot.Special })
+            enemy.skillLocator.GetSkill(slot).SetBaseSkill(enemy.skillLocator.GetSkill(slot).skillFamily.variants[1].skillDef);
+        Run(4f);
+        InRange(longest["HeadbuttCharge"], 0.18f, 0.22f);
+        InRange(longest["MeteorLaunchAim"], 0.48f, 0.52f);
+        Contains("MeteorImpact", longest.Keys);
+        // Dashing down at its enemy it stays on the floor.
+        True(lowest > 0.85f);
         True(session.player.GetBody().healthComponent.health < session.player.GetBody().healthComponent.fullHealth);
     }
 

@@ -64,15 +64,16 @@ namespace RoR2
             rootMotion = Vector3.zero;
             float half = capsuleHeight * 0.5f;
             isGrounded = false;
-            if (!unground && velocity.y <= 0 && to.y <= from.y + 0.001f)
+            // Forced off the ground it still stops on the floor, without snapping to it or being grounded.
+            if (velocity.y <= 0 && to.y <= from.y + 0.001f)
             {
                 var start = new Vector3(to.x, from.y, to.z);
-                float reach = from.y - to.y + half + groundSnapDistance;
+                float reach = from.y - to.y + half + (unground ? 0f : groundSnapDistance);
                 if (Physics.Raycast(new Ray(start, Vector3.down), out var hit, reach, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
                 {
                     to.y = hit.point.y + half;
                     velocity.y = 0;
-                    isGrounded = true;
+                    isGrounded = !unground;
                 }
             }
             transform.position = to;
