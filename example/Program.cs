@@ -44,8 +44,8 @@ public static class Host
         return manager;
     }
 
-    /// As the game: a run on a flat floor, the signed-in player on the survivor's body with the loadout and skin
-    /// (locked choices refused unless every unlockable is granted), and the named enemy masters in front.
+    /// As the game: a run on a flat floor, the signed-in player (after the character select) on the survivor's body with
+    /// the loadout and skin (locked choices refused unless every unlockable is granted), and the named enemy masters in front.
     public static Session StartRun(string survivorName, IDictionary<SkillSlot, int> loadout, int skin, IEnumerable<string> enemyMasters, bool unlockAll)
     {
         var floor = new GameObject("Floor") { layer = LayerIndex.world.intVal };
@@ -61,6 +61,17 @@ public static class Host
         var networkUser = new GameObject("NetworkUser").AddComponent<NetworkUser>();
         user.currentNetworkUser = networkUser;
         networkUser.SetSurvivorPreferenceClient(survivor);
+        // As the character select screen: the survivor's display in the chosen skin for a moment (5 frames), then the run.
+        var select = new GameObject("CharacterSelect", typeof(RoR2.UI.CharacterSelectController));
+        var display = Object.Instantiate(survivor.displayPrefab);
+        display.AddComponent<CharacterSelectSurvivorPreviewDisplayController>().networkUser = networkUser;
+        var skins = display.GetComponentInChildren<ModelSkinController>();
+        if (skin < 0 || skin >= skins.skins.Length) throw new ArgumentException($"the survivor has {skins.skins.Length} skins");
+        Unlocked(profile, skins.skins[skin].unlockableDef, skins.skins[skin].name);
+        skins.ApplySkin(skin);
+        for (var frame = 0; frame < 5; frame++) EngineLoop.FixedStep();
+        Object.Destroy(select);
+        Object.Destroy(display);
         var session = new Session { player = Object.Instantiate(MasterCatalog.FindMasterPrefab("PlayerMaster")).GetComponent<CharacterMaster>() };
         session.player.bodyPrefab = survivor.bodyPrefab;
         session.player.teamIndex = TeamIndex.Player;
@@ -74,10 +85,7 @@ public static class Host
             Unlocked(profile, variants[index].unlockableDef, variants[index].skillDef.skillName);
             skill.SetBaseSkill(variants[index].skillDef);
         }
-        var skins = body.modelLocator.modelTransform.GetComponent<ModelSkinController>();
-        if (skin < 0 || skin >= skins.skins.Length) throw new ArgumentException($"the body has {skins.skins.Length} skins");
-        Unlocked(profile, skins.skins[skin].unlockableDef, skins.skins[skin].name);
-        skins.ApplySkin(skin);
+        body.modelLocator.modelTransform.GetComponent<ModelSkinController>().ApplySkin(skin);
         var names = enemyMasters.ToList();
         for (var i = 0; i < names.Count; i++)
         {
@@ -205,6 +213,9 @@ public static class Program
             List(o, "unlockables", pack.unlockableDefs.Select(u => u.cachedName));
             foreach (var family in pack.skillFamilies)
                 o.WriteLine($"  skill family {family.name}: {string.Join(", ", family.variants.Select(v => v.skillDef.skillName + Lock(v.unlockableDef)))}");
+            List(o, "icons", pack.skillFamilies.SelectMany(f => f.variants).Select(v => (v.skillDef.skillName, v.skillDef.icon))
+                .Concat(pack.buffDefs.Select(b => (b.name, icon: b.iconSprite))).Where(i => i.icon)
+                .Select(i => $"{i.Item1} {i.icon.texture.name} {i.icon.texture.width}x{i.icon.texture.height}"));
             foreach (var survivor in pack.survivorDefs)
                 foreach (var prefab in new[] { survivor.bodyPrefab, survivor.displayPrefab })
                     o.WriteLine($"  {prefab.name}: {string.Join(", ", prefab.GetComponentsInChildren<Component>(true).Select(c => c.GetType().Name).Where(n => n != "Transform").Distinct())}");
@@ -242,6 +253,13 @@ public static class Program
                         $" health={health.health:0.0}/{health.fullHealth:0.0} shield={health.shield:0.0}/{health.fullShield:0.0}");
             o.WriteLine($"  buffs: {string.Join(", ", BuffCatalog.buffDefs.Where(b => body.GetBuffCount(b) > 0).Select(b => $"{b.name}x{body.GetBuffCount(b)}"))}");
             o.WriteLine($"  states: {string.Join(", ", body.GetComponents<EntityStateMachine>().Select(m => $"{m.customName}={m.state?.GetType().Name}"))}");
+            // The plug-in's model controller (its clip and any corpse it left, read as a debugger would) and the model's overlays.
+            var visual = body.GetComponents<MonoBehaviour>().FirstOrDefault(c => c.GetType().Name == "InvincibleVisualController");
+            object Read(string member) => visual.GetType().GetProperty(member, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(visual);
+            var model = body.modelLocator.modelTransform.GetComponent<CharacterModel>();
+            if (visual || model.temporaryOverlays.Count > 0)
+                o.WriteLine($"  model: {(visual ? $"clip {Read("CurrentClip")}{(Read("DeathCorpse") as GameObject ? ", corpse" : "")}" : "stock")}" +
+                            string.Concat(model.temporaryOverlays.Select(v => $", overlay {v.originalMaterial.name} {v.materialInstance.GetColor("_TintColor").a:0.00}")));
         }
         foreach (var (name, master) in session.enemies)
         {

@@ -59,7 +59,8 @@ namespace RoR2.CharacterAI
         protected virtual void FixedUpdate()
         {
             var self = body;
-            if (!NetworkServer.active || !self || !self.inputBank) return;
+            // A dead body's master stops thinking (the game ends its AI on the body's death).
+            if (!NetworkServer.active || !self || !self.inputBank || self.healthComponent && !self.healthComponent.alive) return;
             currentEnemy.gameObject = FindEnemy(self);
             skillDriverEvaluation = Evaluate(self);
             SendInputs(self, skillDriverEvaluation.dominantSkillDriver);
