@@ -20,12 +20,6 @@ public sealed class FlightAudioDriver : MonoBehaviour
         foreach (PrivateOneShotAudio sound in new[] { Takeoff, Boost, Brake, Wind, SonicBoomEffect.Sound }) sound.Load();
     }
 
-    /// The framework's stop: the sounds let go of their bank, and the next body loads them again.
-    public static void Shutdown()
-    {
-        foreach (PrivateOneShotAudio sound in new[] { Takeoff, Boost, Brake, Wind, SonicBoomEffect.Sound }) sound.Shutdown();
-    }
-
     void Update()
     {
         if (!flight && !(flight = GetComponent<FlightController>())) return;
