@@ -42,7 +42,7 @@ public class ExampleHostTests : IDisposable
             var survivor = Single(pack.survivorDefs);
             Equal("ROI_Invincible", survivor.cachedName);
             Equal("ROI_InvincibleDisplay", survivor.displayPrefab.name);
-            Superset(new HashSet<string> { "ROI_HumanAdrenaline", "ROI_Unbreakable", "ROI_AdrenalineLock", "ROI_UnbreakableCooldown",
+            Superset(new HashSet<string> { "ROI_GrabPhase", "ROI_HumanAdrenaline", "ROI_Unbreakable", "ROI_AdrenalineLock", "ROI_UnbreakableCooldown",
                 "ROI_InvincibleTotemLevel", "ROI_GoingSteadyCooldown", "ROI_GoingSteadyCoalition" }, pack.buffDefs.Select(b => b.name).ToHashSet());
             Equal(4, pack.skillFamilies.Length);
             NotEmpty(pack.effectDefs);

@@ -3,7 +3,8 @@ using RoR2.ContentManagement;
 
 namespace RiskOfInvincible.Combat;
 
-/// <summary>The framework's own combat content, added once, to the first character's content pack.</summary>
+/// <summary>The framework's own combat content, added once, to the first character's content pack; the last
+/// character's shutdown clears that, so a later start adds it again.</summary>
 public static class CombatContent
 {
     static bool added;
@@ -16,4 +17,6 @@ public static class CombatContent
         content.buffDefs.Add(new[] { GrabState.PhaseBuff });
         content.entityStateTypes.Add(new[] { typeof(Flight.FlightState) });
     }
+
+    internal static void Stop() => added = false;
 }

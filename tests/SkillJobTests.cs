@@ -1,0 +1,161 @@
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Invincible.Example;
+using RiskOfInvincible.Flight;
+using RoR2;
+using RoR2.CharacterAI;
+using RoR2.ContentManagement;
+using UnityEngine;
+using UnityEngine.Networking;
+using Object = UnityEngine.Object;
+
+namespace Invincible.Tests;
+
+/// A run as the example plays it: the plug-in started through the example's Host, the survivor with a loadout,
+/// beetles that stand where they are put, and buttons held frame by frame.
+[Collection("EngineLoop")]
+public abstract class HostedRun : IDisposable
+{
+    readonly string config = Path.Combine(Path.GetTempPath(), "jobs-" + Guid.NewGuid());
+    readonly string oldHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+    protected readonly List<DamageReport> hits = new();
+    protected GameObject plugins;
+    protected Session session;
+    protected CharacterBody body;
+    protected Vector3 aim = Vector3.forward;
+
+    protected HostedRun()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", config);
+        EngineLoop.Reset();
+        GlobalEventManager.onServerDamageDealt += hits.Add;
+    }
+
+    public void Dispose()
+    {
+        GlobalEventManager.onServerDamageDealt -= hits.Add;
+        if (plugins) Object.DestroyImmediate(plugins);
+        EngineLoop.Reset();
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", oldHome);
+        if (Directory.Exists(config)) Directory.Delete(config, true);
+    }
+
+    /// Starts the plug-in and a run; each enemy is a beetle without its AI, placed at its position.
+    protected CharacterBody[] Start(string loadout, params Vector3[] enemies)
+    {
+        Host.StartGame();
+        plugins = Host.StartPlugins(config);
+        ContentManager.LoadContentPacks();
+        var slots = loadout.Split(',', StringSplitOptions.RemoveEmptyEntries).ToDictionary(p => Enum.Parse<SkillSlot>(p.Split('=')[0], true), p => int.Parse(p.Split('=')[1]));
+        session = Host.StartRun("ROI_Invincible", slots, 0, enemies.Select(_ => "BeetleMaster"), true);
+        body = session.player.GetBody();
+        body.baseCrit = 0f;
+        body.RecalculateStats();
+        return session.enemies.Select((e, i) =>
+        {
+            Object.DestroyImmediate(e.master.GetComponent<BaseAI>());
+            var enemy = e.master.GetBody();
+            enemy.transform.position = enemies[i];
+            return enemy;
+        }).ToArray();
+    }
+
+    protected void Hold(float seconds, params string[] buttons)
+    {
+        for (int i = 0, frames = Mathf.RoundToInt(seconds * 50f); i < frames; i++) Host.Step(session, new HashSet<string>(buttons), aim);
+    }
+
+    protected string State(string machine) => EntityStateMachine.FindByCustomName(body.gameObject, machine).state.GetType().Name;
+    protected Vector3 Velocity => body.characterMotor.velocity;
+    protected static void Near(Vector3 expected, Vector3 actual, float within = 0.01f) => True((expected - actual).magnitude <= within, $"{expected} != {actual}");
+}
+
+/// Flight and each skill as the example plays them.
+public class SkillJobTests : HostedRun
+{
+    [Fact]
+    public void FlightTogglesOnHeldJumpBoostsOnSprintDescendsOnCtrlAndBrakesOnlyAtFullSpeed()
+    {
+        Start("");
+        Hold(0.2f, "jump");
+        Equal("Idle", State("ROI_Flight"));
+        Hold(0.2f, "jump");
+        Equal("FlightState", State("ROI_Flight"));
+        aim = new Vector3(0f, 1f, 1f).normalized;
+        Hold(1f, "forward");
+        Near(aim * 24f, Velocity);
+        aim = Vector3.forward;
+        Hold(1f, "forward");
+        Near(new Vector3(0f, 0f, 24f), Velocity);
+        Hold(0.2f, "back");
+        Near(new Vector3(0f, 0f, 24f - 0.2f * 32f), Velocity);
+        Hold(2f, "forward", "sprint");
+        Equal(40f, Velocity.magnitude, 2);
+        Hold(0.1f, "back");
+        InRange(Velocity.magnitude, 40f - 0.1f * 128f - 0.1f, 40f - 0.08f * 128f);
+        Hold(0.3f, "back");
+        Near(Vector3.zero, Velocity);
+        Hold(1f, "descend");
+        Near(new Vector3(0f, -16f, 0f), Velocity);
+        Hold(0.4f, "jump");
+        Equal("Idle", State("ROI_Flight"));
+    }
+
+    [Fact]
+    public void AssaultChainsPunchesOnTheEnemyInReachWithEveryFourthAFinisher()
+    {
+        var enemies = Start("", new Vector3(0f, 0.91f, 20f), new Vector3(-5f, 0.91f, 0f));
+        foreach (var enemy in enemies) { enemy.baseMaxHealth = 1000f; enemy.RecalculateStats(); }
+        // The first punch finds nothing in reach: it whiffs where it stands.
+        Hold(0.1f, "primary");
+        Equal("ViltrumiteAssault", State("Weapon"));
+        Hold(0.4f);
+        Equal("Idle", State("Weapon"));
+        Empty(hits);
+        Near(Vector3.zero, body.transform.position - new Vector3(0f, 0.91f, 0f), 0.05f);
+        enemies[0].transform.position = new Vector3(0f, 0.91f, 8f);
+        // Punches 2 to 5 close in and land; the fourth is the finisher (force 160 against 20).
+        Hold(1.5f, "primary");
+        Equal(new[] { 20f, 20f, 160f, 20f }, hits.Select(h => h.damageInfo.force.magnitude));
+        True(hits.All(h => h.victimBody == enemies[0] && h.damageInfo.damageType.damageSource == DamageSource.Primary));
+        Equal(2f, hits[2].damageInfo.damage / hits[1].damageInfo.damage, 1);
+    }
+
+    [Fact]
+    public void BarrageStreamsPunchesAndTheServerChecksAClientsReports()
+    {
+        var enemy = Start("primary=1", new Vector3(0f, 0.91f, 2.5f))[0];
+        enemy.baseMaxHealth = 10000f;
+        enemy.RecalculateStats();
+        Hold(2f, "primary");
+        InRange(hits.Count, 28, 30);
+        True(hits.All(h => h.victimBody == enemy && h.damageInfo.damageType.damageSource == DamageSource.Primary));
+        Hold(0.1f);
+
+        // The body becomes a remote client's: its barrage reaches the server as the state payload, and the
+        // client's punch reports come in through the message path.
+        NetworkServer.SpawnWithClientAuthority(body.gameObject, NetworkServer.localConnection);
+        Hold(0.02f, "primary");
+        var machines = body.GetComponent<NetworkStateMachine>();
+        var payload = new NetworkWriter();
+        machines.OnSerialize(payload, false);
+        body.GetComponent<NetworkIdentity>().hasAuthority = false;
+        machines.OnDeserialize(new NetworkReader(payload.ToArray()), false);
+        var barrage = IsType<HyperspeedBarrage>(EntityStateMachine.FindByCustomName(body.gameObject, "Weapon").state);
+        var cast = (uint)typeof(HyperspeedBarrage).GetField("cast", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(barrage);
+        Hold(0.2f);
+        hits.Clear();
+        int Report(uint id, int first, int count)
+        {
+            int before = hits.Count;
+            InvincibleMeleeContactNetwork.Send(body, enemy, id, body.corePosition, body.corePosition, first, (byte)count);
+            return hits.Count - before;
+        }
+        Equal(3, Report(cast, 0, 3));
+        Equal(0, Report(cast + 1, 3, 1));
+        Equal(0, Report(cast, 3, 20));
+        Equal(0, Report(cast, 2, 1));
+        Equal(1, Report(cast, 3, 1));
+    }
+}
