@@ -24,6 +24,8 @@ public abstract class HostedRun : IDisposable
     protected Session session;
     protected CharacterBody body;
     protected Vector3 aim = Vector3.forward;
+    /// The placeholders' private one-shot sounds are there (only those), so they play.
+    protected bool Sounds;
 
     protected HostedRun()
     {
@@ -44,6 +46,14 @@ public abstract class HostedRun : IDisposable
     /// Starts the plug-in and a run; each enemy is a beetle without its AI, placed at its position.
     protected CharacterBody[] Start(string loadout, params Vector3[] enemies)
     {
+        if (Sounds)
+        {
+            var dir = new DirectoryInfo(AppContext.BaseDirectory);
+            while (!Directory.Exists(Path.Combine(dir.FullName, "assets", "RiskOfInvincible"))) dir = dir.Parent;
+            var sounds = Path.Combine("RiskOfInvincible", "PrivateAudio", "OneShots");
+            foreach (var file in Directory.GetFiles(Path.Combine(dir.FullName, "assets", sounds)))
+                File.Copy(file, Path.Combine(Directory.CreateDirectory(Path.Combine(config, sounds)).FullName, Path.GetFileName(file)));
+        }
         Host.StartGame();
         plugins = Host.StartPlugins(config);
         ContentManager.LoadContentPacks();
@@ -157,5 +167,61 @@ public class SkillJobTests : HostedRun
         Equal(0, Report(cast, 3, 20));
         Equal(0, Report(cast, 2, 1));
         Equal(1, Report(cast, 3, 1));
+    }
+
+    [Fact]
+    public void HeadbuttChargesLungesAndStrikesTheFirstEnemyWithItsSoundAndEffect()
+    {
+        Sounds = true;
+        var enemy = Start("secondary=1", new Vector3(0f, 0.91f, 6f))[0];
+        enemy.baseMaxHealth = 1000f;
+        enemy.RecalculateStats();
+        AkSoundEngine.Record.Clear();
+        Hold(0.1f, "secondary");
+        Equal("HeadbuttCharge", State("Weapon"));
+        Hold(0.04f);
+        Equal("ViltrumiteHeadbutt", State("Weapon"));
+        Near(new Vector3(0f, 0f, 50f), Velocity);
+        Hold(0.1f);
+        var hit = hits.Single();
+        Equal(6f, hit.damageInfo.damage / body.damage, 1);
+        Equal(DamageSource.Secondary, hit.damageInfo.damageType.damageSource);
+        Near(new Vector3(0f, 0f, 2500f), hit.damageInfo.force);
+        Equal(0f, Velocity.z);
+        Contains(AkSoundEngine.Record, r => r.Contains("HeavyBodyImpact"));
+        Equal("ROI_HeadbuttImpact", EffectManager.spawned.Last().prefab.name);
+        Hold(0.4f);
+        Equal("Idle", State("Weapon"));
+    }
+
+    [Fact]
+    public void FullThrottleDashesFromItsChargeStrikingAlongThePathWithASonicBoomOnlyAtFullCharge()
+    {
+        Sounds = true;
+        var enemies = Start("", new Vector3(0f, 0.91f, 12f), new Vector3(0f, 0.91f, 24f));
+        foreach (var enemy in enemies) { enemy.baseMaxHealth = 1000f; enemy.RecalculateStats(); }
+        foreach (var full in new[] { false, true })
+        {
+            body.skillLocator.utility.Reset();
+            AkSoundEngine.Record.Clear();
+            Hold(full ? 1.3f : 0.6f, "utility");
+            Equal("SupersonicDash", State("Body"));
+            Hold(0.04f);
+            var dash = IsType<SupersonicDashLaunch>(EntityStateMachine.FindByCustomName(body.gameObject, "Body").state);
+            Equal(full ? 1f : 0.5f, dash.Charge, 1);
+            float speed = 65f + 30f * dash.Charge, from = body.transform.position.z;
+            Near(new Vector3(0f, 0f, speed), Velocity);
+            int frames = 1;
+            for (; State("Body") == "SupersonicDashLaunch"; frames++) Hold(0.02f, "forward");
+            Equal(Mathf.Lerp(0.4f, 0.55f, dash.Charge), frames * 0.02f, 0.03f);
+            Equal(speed * frames * 0.02f, body.transform.position.z - from, speed * 0.03f);
+            True(body.isSprinting);
+            Equal(full, AkSoundEngine.Record.Any(r => r.Contains("SonicBoom")));
+            Hold(1f);
+            body.transform.position = Vector3.up * 0.91f;
+            foreach (var enemy in enemies) enemy.transform.position = new Vector3(0f, 0.91f, enemy.transform.position.z % 100f);
+        }
+        Equal(4, hits.Count(h => h.damageInfo.damageType.damageSource == DamageSource.Utility));
+        Equal(4f, hits[0].damageInfo.damage / body.damage, 1);
     }
 }

@@ -14,10 +14,18 @@ public sealed class FlightAudioDriver : MonoBehaviour
     FlightController flight;
     bool flying, boosting, braking, windy;
 
+    static PrivateOneShotAudio[] Sounds => new[] { Takeoff, Boost, Brake, Wind, SonicBoomEffect.Sound };
+
     /// Added to the body prefab at content load, which is when the sounds load.
     void Awake()
     {
-        foreach (PrivateOneShotAudio sound in new[] { Takeoff, Boost, Brake, Wind, SonicBoomEffect.Sound }) sound.Load();
+        foreach (PrivateOneShotAudio sound in Sounds) sound.Load();
+    }
+
+    /// The last character's shutdown lets go of the sounds and their bank.
+    internal static void Stop()
+    {
+        foreach (PrivateOneShotAudio sound in Sounds) sound.Shutdown();
     }
 
     void Update()

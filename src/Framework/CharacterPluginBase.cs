@@ -39,7 +39,7 @@ public abstract class CharacterPluginBase : BaseUnityPlugin, IContentPackProvide
     {
         ContentManager.collectContentPackProviders -= Collect;
         ShutdownCharacter();
-        if (--live == 0) { TotemSynchronization.Stop(); PersistentTotemProgress.Stop(); CombatContent.Stop(); }
+        if (--live == 0) { TotemSynchronization.Stop(); PersistentTotemProgress.Stop(); CombatContent.Stop(); FlightAudioDriver.Stop(); }
     }
 
     void Collect(ContentManager.AddContentPackProviderDelegate add) => add(this);

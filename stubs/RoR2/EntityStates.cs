@@ -110,7 +110,8 @@ namespace EntityStates
                 }
             }
             if (characterDirection) characterDirection.moveVector = bank.moveVector;
-            if (body) body.isSprinting = bank.sprint.down && bank.moveVector.sqrMagnitude > 0;
+            // Sprint latches: once on (the key, or a skill) it lasts while the body keeps moving.
+            if (body) body.isSprinting = (body.isSprinting || bank.sprint.down) && bank.moveVector.sqrMagnitude > 0;
             var skills = skillLocator;
             if (!skills) return;
             Handle(skills.primary, bank.skill1); Handle(skills.secondary, bank.skill2);
