@@ -7,6 +7,7 @@ using HarmonyLib;
 using R2API;
 using RoR2;
 using RoR2.ContentManagement;
+using RoR2.UI;
 using UnityEngine;
 using Console = System.Console;
 using Object = UnityEngine.Object;
@@ -17,7 +18,8 @@ namespace Invincible.Example;
 public sealed class Session
 {
     public CharacterMaster player;
-    public readonly List<(string name, CharacterMaster master)> enemies = new();
+    public readonly List<(string name, CharacterMaster master)> enemies = new(), allies = new();
+    public HUD hud;
 }
 
 /// The host's steps, shared by Program and the tests.
@@ -45,8 +47,10 @@ public static class Host
     }
 
     /// As the game: a run on a flat floor, the signed-in player on the survivor's body with the loadout and skin
-    /// (locked choices refused unless every unlockable is granted), and the named enemy masters in front.
-    public static Session StartRun(string survivorName, IDictionary<SkillSlot, int> loadout, int skin, IEnumerable<string> enemyMasters, bool unlockAll)
+    /// (locked choices refused unless every unlockable is granted), its HUD, the named enemy masters in front and
+    /// ally masters behind. A kill count is first saved as the profile's totem progress of the survivor's body.
+    public static Session StartRun(string survivorName, IDictionary<SkillSlot, int> loadout, int skin, IEnumerable<string> enemyMasters, bool unlockAll,
+        IEnumerable<string> allyMasters = null, ulong? kills = null)
     {
         var floor = new GameObject("Floor") { layer = LayerIndex.world.intVal };
         floor.transform.position = new Vector3(0f, -0.5f, 0f);
@@ -56,6 +60,8 @@ public static class Host
         var survivor = packs.SelectMany(p => p.survivorDefs).FirstOrDefault(s => s.cachedName == survivorName)
             ?? throw new ArgumentException($"no survivor {survivorName}; registered: {string.Join(", ", packs.SelectMany(p => p.survivorDefs).Select(s => s.cachedName))}");
         var profile = new UserProfile { fileName = "Example", name = "Example" };
+        var progress = Path.Combine(RiskOfInvincible.Core.AssetFiles.Root, "TotemProgress", profile.fileName + ".txt");
+        if (kills is { } count) { Directory.CreateDirectory(Path.GetDirectoryName(progress)); File.WriteAllText(progress, $"{survivor.bodyPrefab.name}={count}\n"); }
         if (unlockAll) foreach (var unlockable in packs.SelectMany(p => p.unlockableDefs)) profile.GrantUnlockable(unlockable);
         var user = LocalUserManager.AddUser(profile);
         var networkUser = new GameObject("NetworkUser").AddComponent<NetworkUser>();
@@ -66,6 +72,20 @@ public static class Host
         session.player.teamIndex = TeamIndex.Player;
         networkUser.masterObject = session.player.gameObject;
         var body = session.player.SpawnBody(new Vector3(0f, 1f, 0f), Quaternion.identity);
+        // The game's HUD for the local user: a main panel holding the health bar, and the scoreboard, closed.
+        session.hud = new GameObject("HUD", typeof(RectTransform)).AddComponent<HUD>();
+        session.hud.localUserViewer = user;
+        session.hud.mainUIPanel = new GameObject("MainContainer", typeof(RectTransform));
+        session.hud.mainUIPanel.transform.SetParent(session.hud.transform, false);
+        ((RectTransform)session.hud.mainUIPanel.transform).sizeDelta = new Vector2(1920f, 1080f);
+        session.hud.healthBar = new GameObject("HealthBar", typeof(RectTransform)).AddComponent<HealthBar>();
+        session.hud.healthBar.barContainer = (RectTransform)session.hud.healthBar.transform;
+        session.hud.healthBar.barContainer.SetParent(session.hud.mainUIPanel.transform, false);
+        session.hud.healthBar.barContainer.sizeDelta = new Vector2(360f, 24f);
+        session.hud.healthBar.barContainer.anchoredPosition = new Vector2(-700f, -450f);
+        session.hud.scoreboardPanel = new GameObject("Scoreboard", typeof(RectTransform));
+        session.hud.scoreboardPanel.transform.SetParent(session.hud.transform, false);
+        session.hud.scoreboardPanel.SetActive(false);
         foreach (var (slot, index) in loadout)
         {
             var skill = body.skillLocator.GetSkill(slot);
@@ -78,17 +98,17 @@ public static class Host
         if (skin < 0 || skin >= skins.skins.Length) throw new ArgumentException($"the body has {skins.skins.Length} skins");
         Unlocked(profile, skins.skins[skin].unlockableDef, skins.skins[skin].name);
         skins.ApplySkin(skin);
-        var names = enemyMasters.ToList();
-        for (var i = 0; i < names.Count; i++)
-        {
-            var prefab = MasterCatalog.FindMasterPrefab(names[i]) ?? throw new ArgumentException("no master " + names[i]);
-            var master = new MasterSummon
+        foreach (var (names, list, team, z) in new[] { (enemyMasters.ToList(), session.enemies, TeamIndex.Monster, 12f), ((allyMasters ?? new string[0]).ToList(), session.allies, TeamIndex.Player, -6f) })
+            for (var i = 0; i < names.Count; i++)
             {
-                masterPrefab = prefab, position = new Vector3((i - (names.Count - 1) * 0.5f) * 4f, 1f, 12f),
-                rotation = Quaternion.LookRotation(Vector3.back), teamIndexOverride = TeamIndex.Monster, ignoreTeamMemberLimit = true
-            }.Perform();
-            session.enemies.Add(($"{names[i]}#{i + 1}", master));
-        }
+                var prefab = MasterCatalog.FindMasterPrefab(names[i]) ?? throw new ArgumentException("no master " + names[i]);
+                var master = new MasterSummon
+                {
+                    masterPrefab = prefab, position = new Vector3((i - (names.Count - 1) * 0.5f) * 4f, 1f, z),
+                    rotation = Quaternion.LookRotation(new Vector3(0f, 0f, -z)), teamIndexOverride = team, ignoreTeamMemberLimit = true
+                }.Perform();
+                list.Add(($"{names[i]}#{i + 1}", master));
+            }
         return session;
     }
 
@@ -123,7 +143,7 @@ public static class Host
 
 public static class Program
 {
-    const string Usage = "options: --config DIR  --survivor NAME (ROI_Invincible)  --loadout primary=N,secondary=N,utility=N,special=N  --skin N  --enemy MASTER (repeatable)  --unlock-all";
+    const string Usage = "options: --config DIR  --survivor NAME (ROI_Invincible)  --loadout primary=N,secondary=N,utility=N,special=N  --skin N  --enemy MASTER (repeatable)  --ally MASTER (repeatable)  --kills N  --unlock-all";
 
     public static int Main(string[] args)
     {
@@ -141,6 +161,8 @@ public static class Program
         string config = Path.Combine(Path.GetTempPath(), "invincible-example", "config"), survivor = "ROI_Invincible";
         var loadout = new Dictionary<SkillSlot, int>();
         var enemies = new List<string>();
+        var allies = new List<string>();
+        ulong? kills = null;
         int skin = 0;
         bool unlockAll = false;
         for (var i = 0; i < args.Length; i++)
@@ -150,6 +172,8 @@ public static class Program
                 case "--survivor": survivor = args[++i]; break;
                 case "--skin": skin = int.Parse(args[++i]); break;
                 case "--enemy": enemies.Add(args[++i]); break;
+                case "--ally": allies.Add(args[++i]); break;
+                case "--kills": kills = ulong.Parse(args[++i]); break;
                 case "--unlock-all": unlockAll = true; break;
                 case "--loadout":
                     foreach (var pair in args[++i].Split(','))
@@ -164,9 +188,18 @@ public static class Program
         ContentManager.LoadContentPacks();
         PrintContent(o);
         Records(o);
-        var session = Host.StartRun(survivor, loadout, skin, enemies, unlockAll);
+        var session = Host.StartRun(survivor, loadout, skin, enemies, unlockAll, allies, kills);
         var body = session.player.GetBody();
         o.WriteLine($"run: {survivor} as {body.name}, loadout {string.Join(", ", new[] { SkillSlot.Primary, SkillSlot.Secondary, SkillSlot.Utility, SkillSlot.Special }.Select(s => body.skillLocator.GetSkill(s)).Where(s => s).Select(s => s.skillDef.skillName))}, skin {skin}");
+        var profile = LocalUserManager.GetFirstLocalUser().userProfile;
+        if (RiskOfInvincible.Totems.TotemRegistry.Find(BodyCatalog.GetBodyName(body.bodyIndex)) is { } totem)
+        {
+            int level = totem.Level(profile);
+            o.WriteLine($"totem: {totem.Name} ({totem.CharacterName}), {totem.Kills(profile)} kills of {totem.MasteryKills.Value}, level {level}, {(totem.Equipped(profile) ? "equipped" : "not equipped")}");
+            o.WriteLine($"  bonuses: {totem.PrimaryBonus(level)} | {totem.SecondaryBonus(level)} ({totem.SecondaryStyle}) | passives: {totem.PassiveNames(level)}");
+            o.WriteLine($"  mastery {totem.MasteryName}: {totem.MasteryDescription}");
+            o.WriteLine($"  upgrade at level {level}: {totem.UpgradeText(level).Replace("\n", " / ")}");
+        }
         Records(o);
 
         var held = new HashSet<string>();
@@ -241,20 +274,48 @@ public static class Program
             o.WriteLine($"t={Time.fixedTime:0.00} pos={V(body.transform.position)} vel={V(motor.velocity)}{(motor.isGrounded ? " grounded" : "")}" +
                         $" health={health.health:0.0}/{health.fullHealth:0.0} shield={health.shield:0.0}/{health.fullShield:0.0}");
             o.WriteLine($"  buffs: {string.Join(", ", BuffCatalog.buffDefs.Where(b => body.GetBuffCount(b) > 0).Select(b => $"{b.name}x{body.GetBuffCount(b)}"))}");
+            var primary = body.skillLocator ? body.skillLocator.primary : null;
+            o.WriteLine($"  stats: damage {body.damage:0.00}, attack speed {body.attackSpeed:0.00}, cooldown scale {(primary ? primary.cooldownScale : 1f):0.000}" +
+                        string.Concat(body.GetComponentsInChildren<ParticleSystem>().Where(p => p.isPlaying || p.particleCount > 0).Select(p => $", {p.name} {(p.isPlaying ? "playing" : "stopped")} ({p.particleCount})")));
             o.WriteLine($"  states: {string.Join(", ", body.GetComponents<EntityStateMachine>().Select(m => $"{m.customName}={m.state?.GetType().Name}"))}");
         }
-        foreach (var (name, master) in session.enemies)
-        {
-            var enemy = master ? master.GetBody() : null;
-            o.WriteLine(enemy && enemy.healthComponent.alive
-                ? $"  enemy {name}: health={enemy.healthComponent.health:0.0}/{enemy.healthComponent.fullHealth:0.0} at {V(enemy.transform.position)}"
-                : $"  enemy {name}: dead");
-        }
+        foreach (var (kind, list) in new[] { ("enemy", session.enemies), ("ally", session.allies) })
+            foreach (var (name, master) in list)
+            {
+                var other = master ? master.GetBody() : null;
+                o.WriteLine(other && other.healthComponent.alive
+                    ? $"  {kind} {name}: health={other.healthComponent.health:0.0}/{other.healthComponent.fullHealth:0.0} at {V(other.transform.position)}" +
+                      string.Concat(BuffCatalog.buffDefs.Where(b => other.GetBuffCount(b) > 0).Select(b => $" {b.name}x{other.GetBuffCount(b)}"))
+                    : $"  {kind} {name}: dead");
+            }
+        var hud = Hud(session.hud);
+        if (hud != lastHud) o.WriteLine(lastHud = hud);
     }
 
-    /// What was logged (BepInEx, Unity) or posted to the sound engine since the last call.
+    static string lastHud;
+
+    /// What the HUD shows besides the health bar: each panel's pieces (size, colour, shown or not) and tooltips.
+    static string Hud(HUD hud)
+    {
+        var bar = hud.healthBar.barContainer;
+        var parts = hud.mainUIPanel.GetComponentsInChildren<RectTransform>(true).Where(r => r != hud.mainUIPanel.transform && r != bar).Select(r =>
+        {
+            var image = r.GetComponent<UnityEngine.UI.Image>();
+            var tip = r.GetComponent<TooltipProvider>();
+            return $"{r.name}{(r.gameObject.activeInHierarchy ? "" : " hidden")}{(r.parent == hud.mainUIPanel.transform ? " at " + V(r.position) : "")} {r.rect.width:0.#}x{r.rect.height:0.#}" +
+                   (image ? $" {(image.enabled ? "" : "off ")}{image.color}" : "") + (tip ? $" \"{tip.overrideTitleText}\": {tip.overrideBodyText}" : "");
+        });
+        var corners = new Vector3[4];
+        bar.GetWorldCorners(corners);
+        return $"  hud: health bar from {V(corners[0])} to {V(corners[2])}; " + string.Join("; ", parts);
+    }
+
+    /// What was logged (BepInEx, Unity), spawned as an effect or posted to the sound engine since the last call.
     static void Records(TextWriter o)
     {
+        foreach (var effect in EffectManager.spawned.GroupBy(e => $"{e.prefab.name} scale {e.data.scale:0.00}"))
+            o.WriteLine($"  effect {effect.Key} x{effect.Count()}");
+        EffectManager.spawned.Clear();
         foreach (var line in BepInEx.Logging.Logger.Entries) o.WriteLine("  log " + line);
         foreach (var (type, message) in Debug.messages) o.WriteLine($"  debug {type}: {message}");
         foreach (var line in AkSoundEngine.Record) o.WriteLine("  sound " + line);

@@ -4,7 +4,7 @@ using UnityEngine;
 namespace RiskOfInvincible.Core;
 
 [Flags]
-public enum FactionTag { Viltrumite = 1, EarthsDefenders = 2 }
+public enum FactionTag { Viltrumite = 1, EarthsDefenders = 2, CoalitionOfPlanets = 4 }
 
 public class FactionIdentity : MonoBehaviour
 {

@@ -89,6 +89,14 @@ namespace EntityStates
 
     public class FrozenState : BaseState { }
 
+    /// A dead body: takes no input and is destroyed on the server after a short while.
+    public class GenericCharacterDeath : BaseState
+    {
+        public override void OnEnter() { base.OnEnter(); if (characterMotor) characterMotor.moveDirection = Vector3.zero; }
+        public override void FixedUpdate() { base.FixedUpdate(); if (NetworkServer.active && fixedAge >= 2f) Destroy(gameObject); }
+        public override InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Death;
+    }
+
     public class StunState : BaseState { public float duration = 1f; }
 
     /// The body's main state: turns input into movement, jumps, sprint and skill activations.

@@ -177,6 +177,9 @@ namespace RoR2
             var main = Machine(prefab, "Body", typeof(GenericCharacterMain));
             var weapon = Machine(prefab, "Weapon", typeof(Idle));
             networkedMachines.SetValue(prefab.AddComponent<NetworkStateMachine>(), new[] { main, weapon });
+            var death = prefab.AddComponent<CharacterDeathBehavior>();
+            death.deathStateMachine = main;
+            death.idleStateMachine = new[] { weapon };
             var locator = prefab.AddComponent<SkillLocator>();
             var slots = new GenericSkill[families.Length];
             for (var i = 0; i < families.Length; i++)

@@ -1,4 +1,4 @@
-// Stand-in for the game's damage path: HealthComponent, DamageInfo/DamageReport, damage types, dots and the global damage events.
+// Stand-in for the game's damage path: HealthComponent, death, DamageInfo/DamageReport, damage types, dots and the global damage events.
 using System;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -57,7 +57,9 @@ namespace RoR2
                     victim = gameObject, attacker = damageInfo.attacker, damage = damageProcessed, crit = damageInfo.crit,
                     position = damageInfo.position, damageType = damageInfo.damageType, delayedHit = damageInfo.delayedDamageSecondHalf
                 });
-            if (!alive) GlobalEventManager.OnCharacterDeath(report);
+            if (alive) return;
+            GlobalEventManager.OnCharacterDeath(report);
+            GetComponent<CharacterDeathBehavior>()?.OnDeath();
         }
 
         /// Applies a hit barrier first, then shield, then health, each through its Network* setter.
@@ -77,6 +79,19 @@ namespace RoR2
             if (rest > 0) Networkhealth = Mathf.Max(0, health - rest);
             var motor = b ? b.characterMotor : null;
             if (motor && damageInfo.force.sqrMagnitude > 0 && !IsImmuneToPhysicsForces()) motor.ApplyForce(damageInfo.force);
+        }
+    }
+
+    /// The body's death: its death machine enters the death state, the idle machines go idle.
+    public class CharacterDeathBehavior : MonoBehaviour
+    {
+        public EntityStateMachine deathStateMachine;
+        public EntityStateMachine[] idleStateMachine = new EntityStateMachine[0];
+
+        public void OnDeath()
+        {
+            if (deathStateMachine) deathStateMachine.SetNextState(new EntityStates.GenericCharacterDeath());
+            foreach (var machine in idleStateMachine) if (machine) machine.SetNextState(new EntityStates.Idle());
         }
     }
 

@@ -90,7 +90,7 @@ internal sealed class InvincibleSurvivor : ISurvivorModule
         CharacterBody characterBody = PrefabChecks.Require<CharacterBody>(body);
         // Drops the item display rules that came with the cloned model.
         body.GetComponent<ModelLocator>().modelTransform.GetComponentInChildren<CharacterModel>(true).itemDisplayRuleSet = null;
-        body.AddComponent<FactionIdentity>().Configure(FactionTag.Viltrumite);
+        body.AddComponent<FactionIdentity>().Configure(FactionTag.Viltrumite | FactionTag.EarthsDefenders | FactionTag.CoalitionOfPlanets);
         characterBody.baseMaxHealth = 180f;
         Texture2D fistTexture = characterBody.portraitIcon as Texture2D;
         // Taken before the portrait may be replaced further down, so this sprite always comes from
