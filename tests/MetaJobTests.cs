@@ -17,7 +17,8 @@ public class MetaJobTests : IDisposable
     readonly string oldHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
     GameObject plugins;
 
-    public MetaJobTests() { Environment.SetEnvironmentVariable("XDG_DATA_HOME", config); EngineLoop.Reset(); Debug.messages.Clear(); }
+    /// Local users outlive the engine's reset: only this test's player is signed in.
+    public MetaJobTests() { Environment.SetEnvironmentVariable("XDG_DATA_HOME", config); LocalUserManager.ClearUsers(); EngineLoop.Reset(); Debug.messages.Clear(); }
 
     public void Dispose()
     {
@@ -223,6 +224,7 @@ public class MetaJobTests : IDisposable
         Superset(new HashSet<string> { "SupersonicDash", "SupersonicDashLaunch", "ViltrumiteBlitz", "CrushingGrasp", "GraspRelease", "ViltrumiteAssault" }, longest.Keys.ToHashSet());
         // Its enemy 12 m away (under 15): Full Throttle charges 0.45 s before the launch.
         InRange(longest["SupersonicDash"], 0.44f, 0.47f);
+        True(session.player.GetBody().healthComponent.health < session.player.GetBody().healthComponent.fullHealth);
         // With the variants: the headbutt charges 0.18 s, Apex Strike aims 0.5 s before it dives onto the enemy.
         foreach (var slot in new[] { SkillSlot.Secondary, SkillSlot.Special })
             enemy.skillLocator.GetSkill(slot).SetBaseSkill(enemy.skillLocator.GetSkill(slot).skillFamily.variants[1].skillDef);
@@ -232,7 +234,6 @@ public class MetaJobTests : IDisposable
         Contains("MeteorImpact", longest.Keys);
         // Dashing down at its enemy it stays on the floor.
         True(lowest > 0.85f);
-        True(session.player.GetBody().healthComponent.health < session.player.GetBody().healthComponent.fullHealth);
     }
 
     [Fact]
