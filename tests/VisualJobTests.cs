@@ -147,6 +147,14 @@ public class VisualJobTests : IDisposable
         InRange(Amount() / wounded, 0.3f, 0.45f);
         Play(5f);
         Empty(overlays);
+
+        // A model folder without the blood atlas: a warning, and the wounds show no overlay.
+        InvincibleBloodOverlay.Shutdown();
+        InvincibleBloodOverlay.Initialize(config, Shader.Find("Hopoo Games/FX/Cloud Remap"));
+        health.Networkhealth = health.fullHealth * 0.2f;
+        Play(0.5f);
+        Empty(overlays);
+        Contains(Debug.messages, m => m.message == "Optional Mark blood overlay unavailable: " + Path.Combine(config, "invincible_blood.png"));
     }
 
     [Fact]
