@@ -10,7 +10,8 @@ using Xunit;
 namespace Invincible.Tests;
 
 /// A body made of the stand-ins on a floor, with flight attached as the plug-in does (tuning 40, 16, 24,
-/// 32, 4, 1), stepped through the engine loop with held input.
+/// 32, 4, 1), stepped through the engine loop with held input: how skill states share the body with flight
+/// (the player's flight itself is SkillJobTests' flight job).
 [Collection("EngineLoop")]
 public class FlightTests
 {
@@ -69,90 +70,6 @@ public class FlightTests
         Run(0.4f);
         jump = false;
         Run(0.6f);
-    }
-
-    [Fact]
-    public void HoldingJumpTogglesFlightAndFlightHovers()
-    {
-        jump = true;
-        Run(0.1f);
-        jump = false;
-        Run(1.2f);
-        Assert.False(flight.IsFlying);
-        Assert.True(motor.isGrounded);
-
-        TakeOff();
-        Assert.True(flight.IsFlying);
-        float hover = Height;
-        Run(1f);
-        Assert.True(hover > 2f);
-        Assert.Equal(hover, Height, 2);
-
-        jump = true;
-        Run(0.4f);
-        jump = false;
-        Assert.False(flight.IsFlying);
-        Run(1.5f);
-        Assert.True(motor.isGrounded);
-    }
-
-    [Fact]
-    public void CruiseThenSprintBoostsToMaximumSpeed()
-    {
-        TakeOff();
-        move = Vector3.forward;
-        Run(2f);
-        Assert.Equal(24f, Speed, 0);
-        Assert.False(flight.PresentationSprinting);
-        sprint = true;
-        Run(1.5f);
-        Assert.Equal(40f, Speed, 0);
-        Assert.Equal(1f, flight.NormalizedSpeed, 2);
-        Assert.True(flight.PresentationSprinting);
-    }
-
-    [Fact]
-    public void AimingUpClimbsAndCtrlDescendsToTouchdown()
-    {
-        TakeOff();
-        input.aimDirection = Vector3.up;
-        move = Vector3.forward;
-        Run(1.5f);
-        Assert.True(Height > 20f);
-        input.aimDirection = Vector3.forward;
-        move = Vector3.zero;
-        Input.held.Add(KeyCode.LeftControl);
-        Run(1.5f);
-        Assert.Equal(-16f, flight.Velocity.y, 1);
-        Run(3f);
-        Assert.True(motor.isGrounded);
-        Assert.False(flight.IsFlying);
-    }
-
-    [Fact]
-    public void HoldingBackBrakesOnlyAtFullSpeed()
-    {
-        TakeOff();
-        move = Vector3.forward;
-        Run(1.5f);
-        move = Vector3.back;
-        Run(0.1f);
-        Assert.False(flight.IsBraking);
-        Run(2f);
-        Assert.True(flight.Velocity.z < -20f);
-
-        move = Vector3.forward;
-        sprint = true;
-        Run(3f);
-        move = Vector3.back;
-        sprint = false;
-        Run(0.1f);
-        Assert.True(flight.IsBraking);
-        Run(0.3f);
-        Assert.True(Speed < 1f);
-        move = Vector3.zero;
-        Run(0.1f);
-        Assert.False(flight.IsBraking);
     }
 
     [Fact]

@@ -62,13 +62,15 @@ public abstract class HostedRun : IDisposable
         body = session.player.GetBody();
         body.baseCrit = 0f;
         body.RecalculateStats();
-        return session.enemies.Select((e, i) =>
+        var placed = session.enemies.Select((e, i) =>
         {
             Object.DestroyImmediate(e.master.GetComponent<BaseAI>());
             var enemy = e.master.GetBody();
             enemy.transform.position = enemies[i];
             return enemy;
         }).ToArray();
+        Hold(0.02f);
+        return placed;
     }
 
     protected void Hold(float seconds, params string[] buttons)
@@ -110,6 +112,13 @@ public class SkillJobTests : HostedRun
         Near(new Vector3(0f, -16f, 0f), Velocity);
         Hold(0.4f, "jump");
         Equal("Idle", State("ROI_Flight"));
+        // Flying again, Ctrl descends to a touchdown, which ends flight.
+        Hold(0.1f);
+        Hold(0.4f, "jump");
+        Equal("FlightState", State("ROI_Flight"));
+        Hold(3f, "descend");
+        Equal("Idle", State("ROI_Flight"));
+        True(body.characterMotor.isGrounded);
     }
 
     [Fact]
@@ -223,5 +232,69 @@ public class SkillJobTests : HostedRun
         }
         Equal(4, hits.Count(h => h.damageInfo.damageType.damageSource == DamageSource.Utility));
         Equal(4f, hits[0].damageInfo.damage / body.damage, 1);
+    }
+
+    [Fact]
+    public void SupersonicChainsStrikesHealsFromItsPoolAndRefundsWithoutATarget()
+    {
+        var enemies = Start("", new Vector3(0f, 0.91f, 8f), new Vector3(3f, 0.91f, 11f), new Vector3(-3f, 0.91f, 14f));
+        foreach (var enemy in enemies) { enemy.baseMaxHealth = 1000f; enemy.RecalculateStats(); }
+        body.baseRegen = 0f;
+        body.RecalculateStats();
+        body.healthComponent.Networkhealth = 50f;
+        var special = body.skillLocator.special;
+        Hold(0.02f, "special");
+        Hold(2f);
+        Equal("GenericCharacterMain", State("Body"));
+        Equal(6, hits.Count(h => h.damageInfo.damageType.damageSource == DamageSource.Special));
+        All(enemies, enemy => Equal(2, hits.Count(h => h.victimBody == enemy)));
+        Equal(4.4f, hits[0].damageInfo.damage / body.damage, 1);
+        Equal(50f + 0.12f * 180f, body.healthComponent.health, 2);
+        Equal(0, special.stock);
+
+        // No enemy within 24: the skill is not ready; one that leaves reach as the state starts gets the stock back.
+        special.Reset();
+        foreach (var enemy in enemies) enemy.transform.position += Vector3.forward * 30f;
+        Hold(0.1f, "special");
+        Equal(1, special.stock);
+        foreach (var enemy in enemies) enemy.transform.position -= Vector3.forward * 30f;
+        Hold(0.02f, "special");
+        Equal(0, special.stock);
+        foreach (var enemy in enemies) enemy.transform.position += Vector3.forward * 30f;
+        Hold(0.04f);
+        Equal(1, special.stock);
+        Equal("GenericCharacterMain", State("Body"));
+        Equal(6, hits.Count);
+    }
+
+    [Fact]
+    public void ApexStrikeLaunchesAimsFiresOnPrimaryAndDivesIntoTheRadiusItPreviewed()
+    {
+        var enemies = Start("special=1", new Vector3(6f, 0.91f, 16f), new Vector3(0f, 0.91f, 45f));
+        float ground = body.transform.position.y;
+        Hold(0.04f, "special");
+        var launch = IsType<MeteorLaunchAim>(EntityStateMachine.FindByCustomName(body.gameObject, "Body").state);
+        True(Velocity.y > 40f && Velocity.z < -20f);
+        var ring = (GameObject)typeof(MeteorLaunchAim).GetField("indicator", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(launch);
+        // Primary during the launch does not fire; the ring shows once the launch is over.
+        Hold(0.1f, "primary");
+        False(ring.activeSelf);
+        Hold(0.3f);
+        True(ring.activeSelf);
+        Near(Vector3.zero, Velocity);
+        InRange(body.transform.position.y - ground, 8.5f, 9.12f);
+        aim = new Vector3(0f, -0.5f, 1f).normalized;
+        Hold(0.1f);
+        float radius = ring.transform.localScale.x;
+        Vector3 target = launch.TargetPoint;
+        Hold(0.04f, "primary");
+        Equal("MeteorStrike", State("Body"));
+        for (int i = 0; i < 50 && State("Body") == "MeteorStrike"; i++) Hold(0.02f);
+        var impact = IsType<MeteorImpact>(EntityStateMachine.FindByCustomName(body.gameObject, "Body").state);
+        // Gravity bends the dive a little, so it lands just short of the aimed point.
+        Near(target, impact.Origin, 0.5f);
+        Equal(radius, MeteorImpact.Radius(impact.Altitude, impact.Speed), 0.1f);
+        Equal(enemies[0], hits.Single().victimBody);
+        Equal(10f, hits[0].damageInfo.damage / body.damage, 1);
     }
 }
