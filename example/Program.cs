@@ -25,10 +25,11 @@ public static class Host
 {
     public static readonly string[] Buttons = { "primary", "secondary", "utility", "special", "jump", "sprint", "descend", "forward", "back", "left", "right" };
 
-    /// As the game at launch: its application object and its shipped assets.
+    /// As the game at launch (a lab build: cheats on): its application object with the console, and its shipped assets.
     public static void StartGame()
     {
-        new GameObject("RoR2Application").AddComponent<RoR2Application>();
+        new GameObject("RoR2Application", typeof(RoR2Application), typeof(RoR2.Console));
+        RoR2.Console.cheats = true;
         GameAssets.Register();
     }
 
@@ -96,6 +97,21 @@ public static class Host
     {
         if (unlockable && !profile.HasUnlockable(unlockable))
             throw new ArgumentException($"{what} is locked by {unlockable.cachedName} (--unlock-all grants every unlockable)");
+    }
+
+    /// As the local player typing a line into the developer console.
+    public static void Console(string command) => RoR2.Console.instance.SubmitCmd(LocalUserManager.GetFirstLocalUser().currentNetworkUser, command);
+
+    /// The melee target highlight as drawn: each ring's target (the body at its centre) and whether it has the selected colour.
+    public static (CharacterBody target, bool selected)[] MeleeRings(CharacterBody body)
+    {
+        var presentation = body.GetComponent<RiskOfInvincible.Combat.IMeleeTargetPresentation>();
+        return Object.FindObjectsOfType<LineRenderer>().Where(r => r.name == "ROI_MeleeTargetRing").Select(r =>
+        {
+            var center = Enumerable.Range(0, r.positionCount).Aggregate(Vector3.zero, (sum, i) => sum + r.GetPosition(i)) / r.positionCount;
+            return (CharacterBody.readOnlyInstancesList.OrderBy(b => (b.footPosition - center).sqrMagnitude).FirstOrDefault(),
+                presentation != null && r.startColor.Equals(presentation.SelectedColor));
+        }).ToArray();
     }
 
     /// One fixed frame (1/50 s) with the controls held on the player's input bank, as the player's controller feeds it.
@@ -176,6 +192,13 @@ public static class Program
         {
             var words = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
             if (words.Length == 0 || words[0].StartsWith('#')) continue;
+            if (words[0] == "console")
+            {
+                Host.Console(line.Trim().Substring(7));
+                o.WriteLine("> " + line.Trim());
+                Records(o);
+                continue;
+            }
             held.Clear();
             for (var w = 1; w < words.Length; w++)
                 if (words[w] == "aim") aim = new Vector3(float.Parse(words[++w]), float.Parse(words[++w]), float.Parse(words[++w]));
@@ -208,6 +231,8 @@ public static class Program
             foreach (var survivor in pack.survivorDefs)
                 foreach (var prefab in new[] { survivor.bodyPrefab, survivor.displayPrefab })
                     o.WriteLine($"  {prefab.name}: {string.Join(", ", prefab.GetComponentsInChildren<Component>(true).Select(c => c.GetType().Name).Where(n => n != "Transform").Distinct())}");
+            foreach (var master in pack.masterPrefabs.Where(m => m.GetComponent<RoR2.CharacterAI.AISkillDriver>()))
+                o.WriteLine($"  AI of {master.name}: {string.Join(", ", master.GetComponents<RoR2.CharacterAI.AISkillDriver>().Select(d => $"{d.customName} ({d.skillSlot} {d.minDistance:0.#}-{d.maxDistance:0.#})"))}");
             foreach (var body in pack.bodyPrefabs)
             {
                 var skins = body.GetComponent<ModelLocator>().modelTransform.GetComponent<ModelSkinController>();
@@ -241,20 +266,37 @@ public static class Program
             o.WriteLine($"t={Time.fixedTime:0.00} pos={V(body.transform.position)} vel={V(motor.velocity)}{(motor.isGrounded ? " grounded" : "")}" +
                         $" health={health.health:0.0}/{health.fullHealth:0.0} shield={health.shield:0.0}/{health.fullShield:0.0}");
             o.WriteLine($"  buffs: {string.Join(", ", BuffCatalog.buffDefs.Where(b => body.GetBuffCount(b) > 0).Select(b => $"{b.name}x{body.GetBuffCount(b)}"))}");
-            o.WriteLine($"  states: {string.Join(", ", body.GetComponents<EntityStateMachine>().Select(m => $"{m.customName}={m.state?.GetType().Name}"))}");
+            o.WriteLine($"  states: {States(body)}");
+            var visual = body.GetComponent<RiskOfInvincible.Survivors.Invincible.InvincibleVisualController>();
+            if (visual) o.WriteLine($"  model clip: {visual.CurrentClip}");
+            var rings = Host.MeleeRings(body).Select(r => (session.enemies.FirstOrDefault(e => e.master && e.master.GetBody() == r.target).name ?? r.target?.name) + (r.selected ? " (selected)" : "")).ToArray();
+            if (rings.Length > 0) o.WriteLine($"  melee target rings: {string.Join(", ", rings)}");
         }
         foreach (var (name, master) in session.enemies)
         {
             var enemy = master ? master.GetBody() : null;
+            var ai = master ? master.GetComponent<RoR2.CharacterAI.BaseAI>() : null;
+            var driver = ai ? ai.skillDriverEvaluation.dominantSkillDriver : null;
             o.WriteLine(enemy && enemy.healthComponent.alive
-                ? $"  enemy {name}: health={enemy.healthComponent.health:0.0}/{enemy.healthComponent.fullHealth:0.0} at {V(enemy.transform.position)}"
+                ? $"  enemy {name}: health={enemy.healthComponent.health:0.0}/{enemy.healthComponent.fullHealth:0.0} at {V(enemy.transform.position)}; {States(enemy)}{(driver ? $"; AI: {driver.customName}" : "")}"
                 : $"  enemy {name}: dead");
         }
     }
 
-    /// What was logged (BepInEx, Unity) or posted to the sound engine since the last call.
+    static string States(CharacterBody body) => string.Join(", ", body.GetComponents<EntityStateMachine>().Select(m => $"{m.customName}={m.state?.GetType().Name}"));
+
+    static int achievementsShown;
+
+    /// What was logged (BepInEx, Unity), posted to the sound engine or granted to the player's profile since the last call.
     static void Records(TextWriter o)
     {
+        var profile = LocalUserManager.GetFirstLocalUser()?.userProfile;
+        foreach (var id in profile?.achievementsList.Skip(achievementsShown) ?? Enumerable.Empty<string>())
+        {
+            var reward = UnlockableCatalog.GetUnlockableDef(AchievementManager.GetAchievementDef(id).unlockableRewardIdentifier);
+            o.WriteLine($"  achievement {id} \"{Language.GetString("ACHIEVEMENT_" + id.ToUpperInvariant() + "_NAME")}\": {(profile.HasUnlockable(reward) ? reward.cachedName + " in the profile" : "no unlockable")}");
+        }
+        achievementsShown = profile?.achievementsList.Count ?? 0;
         foreach (var line in BepInEx.Logging.Logger.Entries) o.WriteLine("  log " + line);
         foreach (var (type, message) in Debug.messages) o.WriteLine($"  debug {type}: {message}");
         foreach (var line in AkSoundEngine.Record) o.WriteLine("  sound " + line);
