@@ -38,6 +38,7 @@ public abstract class HostedRun : IDisposable
     {
         GlobalEventManager.onServerDamageDealt -= hits.Add;
         if (plugins) Object.DestroyImmediate(plugins);
+        LocalUserManager.ClearUsers();
         EngineLoop.Reset();
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", oldHome);
         if (Directory.Exists(config)) Directory.Delete(config, true);
