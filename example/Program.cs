@@ -339,6 +339,8 @@ public static class Program
         if (hud != lastHud) o.WriteLine(lastHud = hud);
     }
 
+    static string States(CharacterBody body) => string.Join(", ", body.GetComponents<EntityStateMachine>().Select(m => $"{m.customName}={m.state?.GetType().Name}"));
+
     static string lastHud;
 
     /// What the HUD shows besides the health bar: each panel's pieces (size, colour, shown or not) and tooltips.
@@ -356,8 +358,6 @@ public static class Program
         bar.GetWorldCorners(corners);
         return $"  hud: health bar from {V(corners[0])} to {V(corners[2])}; " + string.Join("; ", parts);
     }
-
-    static string States(CharacterBody body) => string.Join(", ", body.GetComponents<EntityStateMachine>().Select(m => $"{m.customName}={m.state?.GetType().Name}"));
 
     static int achievementsShown;
 
