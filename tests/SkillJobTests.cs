@@ -106,7 +106,7 @@ public class SkillJobTests : HostedRun
         Hold(2f, "forward", "sprint");
         Equal(40f, Velocity.magnitude, 2);
         Hold(0.1f, "back");
-        InRange(Velocity.magnitude, 40f - 0.1f * 128f - 0.1f, 40f - 0.08f * 128f);
+        Equal(40f - 0.1f * 128f, Velocity.magnitude, 2);
         Hold(0.3f, "back");
         Near(Vector3.zero, Velocity);
         Hold(1f, "descend");
