@@ -151,11 +151,11 @@ public class MetaJobTests : IDisposable
     [Fact]
     public void ADirectHitMakesTheBodyFlinchAndADamageOverTimeTickDoesNot()
     {
-        // Only the placeholder model (with its GTG_hit clip), no other private asset; it loads once per process, so afresh.
+        // Only the placeholder model (with its GTG_hit clip), no other private asset; loaded afresh (once per process).
         var gtg = Path.Combine("RiskOfInvincible", "PrivateAssets", "InvincibleGTG");
         foreach (var file in Directory.GetFiles(Path.Combine(PrivateAssetTests.Assets(), gtg)))
             File.Copy(file, Path.Combine(Directory.CreateDirectory(Path.Combine(config, gtg)).FullName, Path.GetFileName(file)));
-        ModelLoaded(false);
+        VisualJobTests.Forget();
         try
         {
             var session = Boot("BeetleMaster");
@@ -176,10 +176,8 @@ public class MetaJobTests : IDisposable
             True(health.health < before);
             Equal("GTG_hit", visual.CurrentClip);
         }
-        finally { ModelLoaded(false); }
+        finally { VisualJobTests.Forget(); }
     }
-
-    static void ModelLoaded(bool value) => typeof(InvincibleVisualController).GetField("loadAttempted", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, value);
 
     [Fact]
     public void TheMeleeHighlightRingsTheTargetsInReachAndMarksTheSelectedOne()

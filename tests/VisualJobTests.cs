@@ -40,7 +40,7 @@ public class VisualJobTests : IDisposable
     /// The private model and the icons load once per process, the reference audio keeps its retry and cooldown clocks
     /// across engine resets and the signed-in users stay (the game starts each once, with a clock that never goes
     /// back): forgotten before and after each test, so no test sees another's.
-    static void Forget()
+    internal static void Forget()
     {
         var visual = typeof(InvincibleVisualController);
         visual.GetField("loadAttempted", Hidden).SetValue(null, false);
