@@ -10,7 +10,7 @@ using Object = UnityEngine.Object;
 
 namespace Invincible.Tests;
 
-/// Jobs of issue 12 run as the example runs them (Host): achievements, the umbra, the AI, the melee highlight, the lab probes.
+/// Jobs of issue 12 run as the example runs them (Host): achievements, the umbra, the hit flinch, the melee highlight, the AI, the lab probes.
 public class MetaJobTests : IDisposable
 {
     readonly string config = Path.Combine(Path.GetTempPath(), "meta-" + Guid.NewGuid());
