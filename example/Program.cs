@@ -27,10 +27,11 @@ public static class Host
 {
     public static readonly string[] Buttons = { "primary", "secondary", "utility", "special", "jump", "sprint", "descend", "forward", "back", "left", "right" };
 
-    /// As the game at launch: its application object and its shipped assets.
+    /// As the game at launch (a lab build: cheats on): its application object with the console, and its shipped assets.
     public static void StartGame()
     {
-        new GameObject("RoR2Application").AddComponent<RoR2Application>();
+        new GameObject("RoR2Application", typeof(RoR2Application), typeof(RoR2.Console));
+        RoR2.Console.cheats = true;
         GameAssets.Register();
     }
 
@@ -46,9 +47,9 @@ public static class Host
         return manager;
     }
 
-    /// As the game: a run on a flat floor, the signed-in player on the survivor's body with the loadout and skin
-    /// (locked choices refused unless every unlockable is granted), its HUD, the named enemy masters in front and
-    /// ally masters behind. A kill count is first saved as the profile's totem progress of the survivor's body.
+    /// As the game: a run on a flat floor, the signed-in player (after the character select) on the survivor's body with
+    /// the loadout and skin (locked choices refused unless every unlockable is granted), its HUD, the named enemy masters
+    /// in front and ally masters behind. A kill count is first saved as the profile's totem progress of the survivor's body.
     public static Session StartRun(string survivorName, IDictionary<SkillSlot, int> loadout, int skin, IEnumerable<string> enemyMasters, bool unlockAll,
         IEnumerable<string> allyMasters = null, ulong? kills = null)
     {
@@ -67,6 +68,17 @@ public static class Host
         var networkUser = new GameObject("NetworkUser").AddComponent<NetworkUser>();
         user.currentNetworkUser = networkUser;
         networkUser.SetSurvivorPreferenceClient(survivor);
+        // As the character select screen: the survivor's display in the chosen skin for a moment (5 frames), then the run.
+        var select = new GameObject("CharacterSelect", typeof(RoR2.UI.CharacterSelectController));
+        var display = Object.Instantiate(survivor.displayPrefab);
+        display.AddComponent<CharacterSelectSurvivorPreviewDisplayController>().networkUser = networkUser;
+        var skins = display.GetComponentInChildren<ModelSkinController>();
+        if (skin < 0 || skin >= skins.skins.Length) throw new ArgumentException($"the survivor has {skins.skins.Length} skins");
+        Unlocked(profile, skins.skins[skin].unlockableDef, skins.skins[skin].name);
+        skins.ApplySkin(skin);
+        for (var frame = 0; frame < 5; frame++) EngineLoop.FixedStep();
+        Object.Destroy(select);
+        Object.Destroy(display);
         var session = new Session { player = Object.Instantiate(MasterCatalog.FindMasterPrefab("PlayerMaster")).GetComponent<CharacterMaster>() };
         session.player.bodyPrefab = survivor.bodyPrefab;
         session.player.teamIndex = TeamIndex.Player;
@@ -94,10 +106,7 @@ public static class Host
             Unlocked(profile, variants[index].unlockableDef, variants[index].skillDef.skillName);
             skill.SetBaseSkill(variants[index].skillDef);
         }
-        var skins = body.modelLocator.modelTransform.GetComponent<ModelSkinController>();
-        if (skin < 0 || skin >= skins.skins.Length) throw new ArgumentException($"the body has {skins.skins.Length} skins");
-        Unlocked(profile, skins.skins[skin].unlockableDef, skins.skins[skin].name);
-        skins.ApplySkin(skin);
+        body.modelLocator.modelTransform.GetComponent<ModelSkinController>().ApplySkin(skin);
         foreach (var (names, list, team, z) in new[] { (enemyMasters.ToList(), session.enemies, TeamIndex.Monster, 12f), ((allyMasters ?? new string[0]).ToList(), session.allies, TeamIndex.Player, -6f) })
             for (var i = 0; i < names.Count; i++)
             {
@@ -116,6 +125,21 @@ public static class Host
     {
         if (unlockable && !profile.HasUnlockable(unlockable))
             throw new ArgumentException($"{what} is locked by {unlockable.cachedName} (--unlock-all grants every unlockable)");
+    }
+
+    /// As the local player typing a line into the developer console.
+    public static void Console(string command) => RoR2.Console.instance.SubmitCmd(LocalUserManager.GetFirstLocalUser().currentNetworkUser, command);
+
+    /// The melee target highlight as drawn: each ring's target (the body at its centre) and whether it has the selected colour.
+    public static (CharacterBody target, bool selected)[] MeleeRings(CharacterBody body)
+    {
+        var presentation = body.GetComponent<RiskOfInvincible.Combat.IMeleeTargetPresentation>();
+        return Object.FindObjectsOfType<LineRenderer>().Where(r => r.name == "ROI_MeleeTargetRing").Select(r =>
+        {
+            var center = Enumerable.Range(0, r.positionCount).Aggregate(Vector3.zero, (sum, i) => sum + r.GetPosition(i)) / r.positionCount;
+            return (CharacterBody.readOnlyInstancesList.OrderBy(b => (b.footPosition - center).sqrMagnitude).FirstOrDefault(),
+                presentation != null && r.startColor.Equals(presentation.SelectedColor));
+        }).ToArray();
     }
 
     /// One fixed frame (1/50 s) with the controls held on the player's input bank, as the player's controller feeds it.
@@ -209,6 +233,13 @@ public static class Program
         {
             var words = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
             if (words.Length == 0 || words[0].StartsWith('#')) continue;
+            if (words[0] == "console")
+            {
+                Host.Console(line.Trim().Substring(7));
+                o.WriteLine("> " + line.Trim());
+                Records(o);
+                continue;
+            }
             held.Clear();
             for (var w = 1; w < words.Length; w++)
                 if (words[w] == "aim") aim = new Vector3(float.Parse(words[++w]), float.Parse(words[++w]), float.Parse(words[++w]));
@@ -238,9 +269,14 @@ public static class Program
             List(o, "unlockables", pack.unlockableDefs.Select(u => u.cachedName));
             foreach (var family in pack.skillFamilies)
                 o.WriteLine($"  skill family {family.name}: {string.Join(", ", family.variants.Select(v => v.skillDef.skillName + Lock(v.unlockableDef)))}");
+            List(o, "icons", pack.skillFamilies.SelectMany(f => f.variants).Select(v => (v.skillDef.skillName, v.skillDef.icon))
+                .Concat(pack.buffDefs.Select(b => (b.name, icon: b.iconSprite))).Where(i => i.icon)
+                .Select(i => $"{i.Item1} {i.icon.texture.name} {i.icon.texture.width}x{i.icon.texture.height}"));
             foreach (var survivor in pack.survivorDefs)
                 foreach (var prefab in new[] { survivor.bodyPrefab, survivor.displayPrefab })
                     o.WriteLine($"  {prefab.name}: {string.Join(", ", prefab.GetComponentsInChildren<Component>(true).Select(c => c.GetType().Name).Where(n => n != "Transform").Distinct())}");
+            foreach (var master in pack.masterPrefabs.Where(m => m.GetComponent<RoR2.CharacterAI.AISkillDriver>()))
+                o.WriteLine($"  AI of {master.name}: {string.Join(", ", master.GetComponents<RoR2.CharacterAI.AISkillDriver>().Select(d => $"{d.customName} ({d.skillSlot} {d.minDistance:0.#}-{d.maxDistance:0.#})"))}");
             foreach (var body in pack.bodyPrefabs)
             {
                 var skins = body.GetComponent<ModelLocator>().modelTransform.GetComponent<ModelSkinController>();
@@ -277,20 +313,33 @@ public static class Program
             var primary = body.skillLocator ? body.skillLocator.primary : null;
             o.WriteLine($"  stats: damage {body.damage:0.00}, attack speed {body.attackSpeed:0.00}, cooldown scale {(primary ? primary.cooldownScale : 1f):0.000}" +
                         string.Concat(body.GetComponentsInChildren<ParticleSystem>().Where(p => p.isPlaying || p.particleCount > 0).Select(p => $", {p.name} {(p.isPlaying ? "playing" : "stopped")} ({p.particleCount})")));
-            o.WriteLine($"  states: {string.Join(", ", body.GetComponents<EntityStateMachine>().Select(m => $"{m.customName}={m.state?.GetType().Name}"))}");
+            o.WriteLine($"  states: {States(body)}");
+            // The model: the plug-in's controller's clip (and the corpse it left at death), and the character model's overlays.
+            var visual = body.GetComponent<RiskOfInvincible.Survivors.Invincible.InvincibleVisualController>();
+            var overlays = body.modelLocator.modelTransform.GetComponent<CharacterModel>().temporaryOverlays;
+            if (visual || overlays.Count > 0)
+                o.WriteLine("  model: " + string.Join(", ", new[] { visual ? "clip " + visual.CurrentClip : null, visual && visual.DeathCorpse ? "corpse" : null }
+                    .Concat(overlays.Select(v => $"overlay {v.originalMaterial.name} {v.materialInstance.GetColor("_TintColor").a:0.00}")).Where(p => p != null)));
+            var rings = Host.MeleeRings(body).Select(r => (session.enemies.FirstOrDefault(e => e.master && e.master.GetBody() == r.target).name ?? r.target?.name) + (r.selected ? " (selected)" : "")).ToArray();
+            if (rings.Length > 0) o.WriteLine($"  melee target rings: {string.Join(", ", rings)}");
         }
         foreach (var (kind, list) in new[] { ("enemy", session.enemies), ("ally", session.allies) })
             foreach (var (name, master) in list)
             {
                 var other = master ? master.GetBody() : null;
+                var ai = master ? master.GetComponent<RoR2.CharacterAI.BaseAI>() : null;
+                var driver = ai ? ai.skillDriverEvaluation.dominantSkillDriver : null;
                 o.WriteLine(other && other.healthComponent.alive
                     ? $"  {kind} {name}: health={other.healthComponent.health:0.0}/{other.healthComponent.fullHealth:0.0} at {V(other.transform.position)}" +
-                      string.Concat(BuffCatalog.buffDefs.Where(b => other.GetBuffCount(b) > 0).Select(b => $" {b.name}x{other.GetBuffCount(b)}"))
+                      string.Concat(BuffCatalog.buffDefs.Where(b => other.GetBuffCount(b) > 0).Select(b => $" {b.name}x{other.GetBuffCount(b)}")) +
+                      $"; {States(other)}{(driver ? $"; AI: {driver.customName}" : "")}"
                     : $"  {kind} {name}: dead");
             }
         var hud = Hud(session.hud);
         if (hud != lastHud) o.WriteLine(lastHud = hud);
     }
+
+    static string States(CharacterBody body) => string.Join(", ", body.GetComponents<EntityStateMachine>().Select(m => $"{m.customName}={m.state?.GetType().Name}"));
 
     static string lastHud;
 
@@ -310,12 +359,21 @@ public static class Program
         return $"  hud: health bar from {V(corners[0])} to {V(corners[2])}; " + string.Join("; ", parts);
     }
 
-    /// What was logged (BepInEx, Unity), spawned as an effect or posted to the sound engine since the last call.
+    static int achievementsShown;
+
+    /// What was logged (BepInEx, Unity), spawned as an effect, posted to the sound engine or granted to the player's profile since the last call.
     static void Records(TextWriter o)
     {
         foreach (var effect in EffectManager.spawned.GroupBy(e => $"{e.prefab.name} scale {e.data.scale:0.00}"))
             o.WriteLine($"  effect {effect.Key} x{effect.Count()}");
         EffectManager.spawned.Clear();
+        var profile = LocalUserManager.GetFirstLocalUser()?.userProfile;
+        foreach (var id in profile?.achievementsList.Skip(achievementsShown) ?? Enumerable.Empty<string>())
+        {
+            var reward = UnlockableCatalog.GetUnlockableDef(AchievementManager.GetAchievementDef(id).unlockableRewardIdentifier);
+            o.WriteLine($"  achievement {id} \"{Language.GetString("ACHIEVEMENT_" + id.ToUpperInvariant() + "_NAME")}\": {(profile.HasUnlockable(reward) ? reward.cachedName + " in the profile" : "no unlockable")}");
+        }
+        achievementsShown = profile?.achievementsList.Count ?? 0;
         foreach (var line in BepInEx.Logging.Logger.Entries) o.WriteLine("  log " + line);
         foreach (var (type, message) in Debug.messages) o.WriteLine($"  debug {type}: {message}");
         foreach (var line in AkSoundEngine.Record) o.WriteLine("  sound " + line);
