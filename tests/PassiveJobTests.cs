@@ -28,6 +28,7 @@ public class PassiveJobTests : IDisposable
         Directory.CreateDirectory(Path.Combine(home, shield));
         foreach (var file in Directory.GetFiles(Path.Combine(dir.FullName, "assets", shield))) File.Copy(file, Path.Combine(home, shield, Path.GetFileName(file)));
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
+        LocalUserManager.ClearUsers();
         EngineLoop.Reset();
         GlobalEventManager.onServerDamageDealt += reports.Add;
     }
@@ -35,6 +36,7 @@ public class PassiveJobTests : IDisposable
     public void Dispose()
     {
         GlobalEventManager.onServerDamageDealt -= reports.Add;
+        LocalUserManager.ClearUsers();
         EngineLoop.Reset();
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", oldHome);
         Directory.Delete(home, true);
@@ -195,6 +197,7 @@ public class PassiveJobTests : IDisposable
         before = Health.health;
         Play(0.04f);
         Equal(before + 36f + 0.04f, Health.health, 1);
+        LocalUserManager.ClearUsers();
         EngineLoop.Reset();
 
         // Level 30 (6480 of 18000 kills) with an Invincible ally: team cooldowns for both, +5% damage beside an Earth's Defender.
