@@ -154,7 +154,7 @@ public class MetaJobTests : IDisposable
         var gtg = Path.Combine("RiskOfInvincible", "PrivateAssets", "InvincibleGTG");
         foreach (var file in Directory.GetFiles(Path.Combine(PrivateAssetTests.Assets(), gtg)))
             File.Copy(file, Path.Combine(Directory.CreateDirectory(Path.Combine(config, gtg)).FullName, Path.GetFileName(file)));
-        ModelLoaded(false);
+        VisualJobTests.Forget();
         try
         {
             var session = Boot("BeetleMaster");
@@ -175,10 +175,8 @@ public class MetaJobTests : IDisposable
             True(health.health < before);
             Equal("GTG_hit", visual.CurrentClip);
         }
-        finally { ModelLoaded(false); }
+        finally { VisualJobTests.Forget(); }
     }
-
-    static void ModelLoaded(bool value) => typeof(InvincibleVisualController).GetField("loadAttempted", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, value);
 
     [Fact]
     public void TheMeleeHighlightRingsTheTargetsInReachAndMarksTheSelectedOne()
@@ -206,6 +204,7 @@ public class MetaJobTests : IDisposable
                 ("Dash through nearby enemy", SkillSlot.Utility, 0f, 7f), ("Keep punching", SkillSlot.Primary, 0f, 16f) },
             master.GetComponent<BaseAI>().skillDrivers.Take(5).Select(d => (d.customName, d.skillSlot, d.minDistance, d.maxDistance)));
         var enemy = master.GetBody();
+        var player = session.player.GetBody().healthComponent;
         // The longest each state ran, and the lowest the body got.
         var longest = new Dictionary<string, float>();
         var lowest = float.PositiveInfinity;
@@ -232,7 +231,8 @@ public class MetaJobTests : IDisposable
         Contains("MeteorImpact", longest.Keys);
         // Dashing down at its enemy it stays on the floor.
         True(lowest > 0.85f);
-        True(session.player.GetBody().healthComponent.health < session.player.GetBody().healthComponent.fullHealth);
+        // It hurts the player (who may have died and been removed by now).
+        True(!player.alive || player.health < player.fullHealth);
     }
 
     [Fact]

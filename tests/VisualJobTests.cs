@@ -39,8 +39,9 @@ public class VisualJobTests : IDisposable
 
     /// The private model and the icons load once per process, the reference audio keeps its retry and cooldown clocks
     /// across engine resets and the signed-in users stay (the game starts each once, with a clock that never goes
-    /// back): forgotten before and after each test, so no test sees another's.
-    static void Forget()
+    /// back): forgotten before and after each test, so no test sees another's (the whole model, not only its load flag:
+    /// a later failed load keeps the last loaded asset, and the next start would take it).
+    internal static void Forget()
     {
         var visual = typeof(InvincibleVisualController);
         visual.GetField("loadAttempted", Hidden).SetValue(null, false);
