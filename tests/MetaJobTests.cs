@@ -205,6 +205,7 @@ public class MetaJobTests : IDisposable
                 ("Dash through nearby enemy", SkillSlot.Utility, 0f, 7f), ("Keep punching", SkillSlot.Primary, 0f, 16f) },
             master.GetComponent<BaseAI>().skillDrivers.Take(5).Select(d => (d.customName, d.skillSlot, d.minDistance, d.maxDistance)));
         var enemy = master.GetBody();
+        var player = session.player.GetBody().healthComponent;
         // The longest each state ran, and the lowest the body got.
         var longest = new Dictionary<string, float>();
         var lowest = float.PositiveInfinity;
@@ -222,7 +223,6 @@ public class MetaJobTests : IDisposable
         Superset(new HashSet<string> { "SupersonicDash", "SupersonicDashLaunch", "ViltrumiteBlitz", "CrushingGrasp", "GraspRelease", "ViltrumiteAssault" }, longest.Keys.ToHashSet());
         // Its enemy 12 m away (under 15): Full Throttle charges 0.45 s before the launch.
         InRange(longest["SupersonicDash"], 0.44f, 0.47f);
-        True(session.player.GetBody().healthComponent.health < session.player.GetBody().healthComponent.fullHealth);
         // With the variants: the headbutt charges 0.18 s, Apex Strike aims 0.5 s before it dives onto the enemy.
         foreach (var slot in new[] { SkillSlot.Secondary, SkillSlot.Special })
             enemy.skillLocator.GetSkill(slot).SetBaseSkill(enemy.skillLocator.GetSkill(slot).skillFamily.variants[1].skillDef);
@@ -232,6 +232,8 @@ public class MetaJobTests : IDisposable
         Contains("MeteorImpact", longest.Keys);
         // Dashing down at its enemy it stays on the floor.
         True(lowest > 0.85f);
+        // It hurts the player (who may have died and been removed by now).
+        True(!player.alive || player.health < player.fullHealth);
     }
 
     [Fact]
