@@ -12,7 +12,6 @@ namespace RoR2
     {
         public int intVal;
         public LayerMask mask => new LayerMask { value = 1 << intVal };
-        public static LayerIndex defaultLayer => new LayerIndex { intVal = 0 };
         public static LayerIndex world => new LayerIndex { intVal = 11 };
         public static LayerIndex entityPrecise => new LayerIndex { intVal = 22 };
     }

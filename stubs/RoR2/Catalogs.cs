@@ -11,14 +11,12 @@ namespace RoR2
         static GameObject[] bodyPrefabs = new GameObject[0];
         static readonly Dictionary<string, BodyIndex> byName = new Dictionary<string, BodyIndex>();
 
-        public static int bodyCount => bodyPrefabs.Length;
         public static BodyIndex FindBodyIndex(string bodyName) =>
             bodyName != null && byName.TryGetValue(bodyName, out var index) ? index : BodyIndex.None;
         public static BodyIndex FindBodyIndex(GameObject bodyObject) => bodyObject ? FindBodyIndex(bodyObject.name) : BodyIndex.None;
         public static string GetBodyName(BodyIndex bodyIndex) => GetBodyPrefab(bodyIndex)?.name;
         public static GameObject GetBodyPrefab(BodyIndex bodyIndex) =>
             bodyIndex >= 0 && (int)bodyIndex < bodyPrefabs.Length ? bodyPrefabs[(int)bodyIndex] : null;
-        public static GameObject FindBodyPrefab(string bodyName) => GetBodyPrefab(FindBodyIndex(bodyName));
 
         /// Called by the content load: index = position in the list, and each prefab's CharacterBody learns its index.
         internal static void SetBodyPrefabs(List<GameObject> prefabs)

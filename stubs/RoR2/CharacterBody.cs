@@ -173,7 +173,7 @@ namespace RoR2
     public class BuffDef : ScriptableObject
     {
         public Color buffColor = Color.white;
-        public bool canStack, ignoreGrowthNectar, isCooldown, isHidden, isDebuff;
+        public bool canStack, ignoreGrowthNectar, isCooldown, isHidden;
         public Sprite iconSprite;
         public BuffIndex buffIndex { get; set; } = BuffIndex.None;
     }
@@ -182,7 +182,6 @@ namespace RoR2
     public static class BuffCatalog
     {
         public static BuffDef[] buffDefs = new BuffDef[0];
-        public static int buffCount => buffDefs.Length;
 
         public static void SetBuffDefs(BuffDef[] newBuffDefs)
         {
@@ -191,12 +190,6 @@ namespace RoR2
         }
 
         public static BuffDef GetBuffDef(BuffIndex buffIndex) => buffIndex >= 0 && (int)buffIndex < buffDefs.Length ? buffDefs[(int)buffIndex] : null;
-
-        public static BuffIndex FindBuffIndex(string buffName)
-        {
-            foreach (var def in buffDefs) if (def.name == buffName) return def.buffIndex;
-            return BuffIndex.None;
-        }
     }
 
     public class ItemDef : ScriptableObject
@@ -211,7 +204,6 @@ namespace RoR2
         private readonly Dictionary<ItemDef, int> items = new Dictionary<ItemDef, int>();
 
         public void GiveItem(ItemDef itemDef, int count = 1) { if (itemDef) items[itemDef] = Math.Max(0, GetItemCount(itemDef) + count); }
-        public void RemoveItem(ItemDef itemDef, int count = 1) => GiveItem(itemDef, -count);
         public int GetItemCount(ItemDef itemDef) => itemDef && items.TryGetValue(itemDef, out var count) ? count : 0;
         public int GetItemCountEffective(ItemDef itemDef) => GetItemCount(itemDef);
     }

@@ -59,7 +59,6 @@ namespace RoR2.ContentManagement
     {
         public readonly IProgress<float> progressReceiver;
         public LoadStaticContentAsyncArgs(IProgress<float> progressReceiver) => this.progressReceiver = progressReceiver;
-        public void ReportProgress(float progress) => progressReceiver?.Report(progress);
     }
 
     public class GetContentPackAsyncArgs
@@ -67,14 +66,12 @@ namespace RoR2.ContentManagement
         public readonly ContentPack output;
         public readonly IProgress<float> progressReceiver;
         public GetContentPackAsyncArgs(ContentPack output, IProgress<float> progressReceiver) { this.output = output; this.progressReceiver = progressReceiver; }
-        public void ReportProgress(float progress) => progressReceiver?.Report(progress);
     }
 
     public class FinalizeAsyncArgs
     {
         public readonly IProgress<float> progressReceiver;
         public FinalizeAsyncArgs(IProgress<float> progressReceiver) => this.progressReceiver = progressReceiver;
-        public void ReportProgress(float progress) => progressReceiver?.Report(progress);
     }
 
     public static class ContentManager

@@ -20,17 +20,14 @@ namespace RoR2
             public Renderer renderer;
             public Material defaultMaterial;
             public ShadowCastingMode defaultShadowCastingMode;
-            public bool ignoreOverlays, hideOnDeath;
         }
 
         public struct LightInfo
         {
-            public Color defaultColor;
         }
 
         public CharacterBody body;
         public RendererInfo[] baseRendererInfos = new RendererInfo[0];
-        public LightInfo[] baseLightInfos = new LightInfo[0];
         public ItemDisplayRuleSet itemDisplayRuleSet;
         public bool forceUpdate;
         public readonly List<TemporaryOverlayInstance> temporaryOverlays = new List<TemporaryOverlayInstance>();

@@ -42,10 +42,7 @@ namespace RoR2
 
             public static FixedTimeStamp now => new FixedTimeStamp(tNow);
             public static FixedTimeStamp negativeInfinity => new FixedTimeStamp(float.NegativeInfinity);
-            public static FixedTimeStamp positiveInfinity => new FixedTimeStamp(float.PositiveInfinity);
             public float timeSince => tNow - t;
-            public float timeUntil => t - tNow;
-            public bool hasPassed => t <= tNow;
 
             public static void Serialize(NetworkWriter writer, FixedTimeStamp timeStamp) => writer.Write(timeStamp.t);
             public static FixedTimeStamp Deserialize(NetworkReader reader) => new FixedTimeStamp(reader.ReadSingle());

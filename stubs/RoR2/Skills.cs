@@ -61,8 +61,6 @@ namespace RoR2
 
         public void Reset() { rechargeStopwatch = 0; stock = maxStock; }
         public void AddOneStock() => stock = Mathf.Min(maxStock, stock + 1);
-        public void RemoveAllStocks() { stock = 0; rechargeStopwatch = 0; }
-        public void DeductStock(int count) => stock = Mathf.Max(0, stock - count);
     }
 
     public class SkillLocator : MonoBehaviour
@@ -76,21 +74,12 @@ namespace RoR2
 
         public GenericSkill primary, secondary, utility, special;
         public PassiveSkill passiveSkill;
-        public GenericSkill primaryBonusStockSkill => primary;
         public GenericSkill secondaryBonusStockSkill => secondary;
         public GenericSkill utilityBonusStockSkill => utility;
         public GenericSkill specialBonusStockSkill => special;
 
         public GenericSkill GetSkill(SkillSlot slot) =>
             slot == SkillSlot.Primary ? primary : slot == SkillSlot.Secondary ? secondary : slot == SkillSlot.Utility ? utility : slot == SkillSlot.Special ? special : null;
-
-        public GenericSkill FindSkill(string skillName)
-        {
-            foreach (var skill in GetComponents<GenericSkill>()) if (skill.skillName == skillName) return skill;
-            return null;
-        }
-
-        public void ResetSkills() { foreach (var skill in GetComponents<GenericSkill>()) skill.Reset(); }
     }
 }
 
@@ -99,13 +88,12 @@ namespace RoR2.Skills
     public class SkillDef : ScriptableObject
     {
         public string skillName, skillNameToken, skillDescriptionToken, activationStateMachineName = "Weapon";
-        public string[] keywordTokens = new string[0];
         public Sprite icon;
         public SerializableEntityStateType activationState;
         public InterruptPriority interruptPriority = InterruptPriority.Any;
         public float baseRechargeInterval = 1f;
         public int baseMaxStock = 1, rechargeStock = 1, requiredStock = 1, stockToConsume = 1;
-        public bool isCombatSkill = true, mustKeyPress, cancelSprintingOnActivation = true, canceledFromSprinting,
+        public bool mustKeyPress, cancelSprintingOnActivation = true,
             resetCooldownTimerOnUse, fullRestockOnAssign = true, beginSkillCooldownOnSkillEnd;
 
         /// Subclasses add their own conditions (a target in range...) to the stock.

@@ -65,8 +65,6 @@ namespace RoR2
             return true;
         }
 
-        public bool IsInMainState() => state != null && state.GetType() == mainStateType.stateType;
-
         public static EntityStateMachine FindByCustomName(GameObject gameObject, string customName)
         {
             foreach (var machine in gameObject.GetComponents<EntityStateMachine>())

@@ -37,7 +37,6 @@ namespace RoR2
         }
         public CharacterMaster cachedMaster { get; private set; }
         public CharacterBody cachedBody { get; private set; }
-        public GameObject cachedBodyObject => cachedBody ? cachedBody.gameObject : null;
         public event Action onBodyChanged;
         internal UserAchievementManager achievementManager;
 

@@ -60,7 +60,6 @@ namespace UnityEngine
             internal EmissionModule(ParticleSystem system) => s = system;
             public bool enabled { get => s.m_emissionEnabled; set => s.m_emissionEnabled = value; }
             public MinMaxCurve rateOverTime { get => s.m_rateOverTime; set => s.m_rateOverTime = value; }
-            public int burstCount => s.m_bursts.Length;
             public void SetBursts(Burst[] bursts) => s.m_bursts = (Burst[])bursts.Clone();
         }
 

@@ -129,7 +129,5 @@ namespace AK.Wwise
 {
     public class Event
     {
-        public uint Id;
-        public uint Post(GameObject gameObject) => AkSoundEngine.PostEvent(Id, gameObject);
     }
 }

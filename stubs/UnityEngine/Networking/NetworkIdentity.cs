@@ -24,7 +24,6 @@ namespace UnityEngine.Networking
 
     public sealed class NetworkIdentity : MonoBehaviour
     {
-        public bool serverOnly;
         public bool localPlayerAuthority;
 
         public NetworkInstanceId netId { get; internal set; }
@@ -34,7 +33,6 @@ namespace UnityEngine.Networking
         public bool isClient => NetworkClient.active;
         public bool isLocalPlayer { get; internal set; }
         public NetworkConnection connectionToClient { get; internal set; }
-        public NetworkConnection clientAuthorityOwner => connectionToClient;
 
         private float lastSend = float.NegativeInfinity;
 
@@ -58,13 +56,6 @@ namespace UnityEngine.Networking
             var writer = new NetworkWriter();
             foreach (var behaviour in GetComponents<NetworkBehaviour>()) behaviour.OnSerialize(writer, initialState);
             return writer.ToArray();
-        }
-
-        /// A peer's side of replication: OnDeserialize of every NetworkBehaviour, in the same order.
-        public void DeserializeAll(byte[] data, bool initialState)
-        {
-            var reader = new NetworkReader(data);
-            foreach (var behaviour in GetComponents<NetworkBehaviour>()) behaviour.OnDeserialize(reader, initialState);
         }
 
         // The server's update pass: once a dirty behaviour's send interval has passed, the object is serialized and its bits cleared.
@@ -98,12 +89,6 @@ namespace UnityEngine.Networking
         public void SetDirtyBit(uint dirtyBit) => syncVarDirtyBits |= dirtyBit;
         public void ClearAllDirtyBits() => syncVarDirtyBits = 0;
 
-        protected void SetSyncVar<T>(T value, ref T fieldValue, uint dirtyBit)
-        {
-            if (!EqualityComparer<T>.Default.Equals(value, fieldValue)) SetDirtyBit(dirtyBit);
-            fieldValue = value;
-        }
-
         public virtual bool OnSerialize(NetworkWriter writer, bool initialState) => false;
         public virtual void OnDeserialize(NetworkReader reader, bool initialState) { }
         public virtual int GetNetworkChannel() => Channels.DefaultReliable;
@@ -113,16 +98,7 @@ namespace UnityEngine.Networking
     public static class Channels
     {
         public const int DefaultReliable = 0;
-        public const int DefaultUnreliable = 1;
     }
 
-    [AttributeUsage(AttributeTargets.Method)] public class ServerAttribute : Attribute { }
-    [AttributeUsage(AttributeTargets.Method)] public class ClientAttribute : Attribute { }
-    [AttributeUsage(AttributeTargets.Method)] public class ServerCallbackAttribute : Attribute { }
-    [AttributeUsage(AttributeTargets.Method)] public class ClientCallbackAttribute : Attribute { }
-    [AttributeUsage(AttributeTargets.Method)] public class CommandAttribute : Attribute { public int channel; }
     [AttributeUsage(AttributeTargets.Method)] public class ClientRpcAttribute : Attribute { public int channel; }
-    [AttributeUsage(AttributeTargets.Method)] public class TargetRpcAttribute : Attribute { public int channel; }
-    [AttributeUsage(AttributeTargets.Field)] public class SyncVarAttribute : Attribute { public string hook; }
-    [AttributeUsage(AttributeTargets.Class)] public class NetworkSettingsAttribute : Attribute { public int channel; public float sendInterval = 0.1f; }
 }

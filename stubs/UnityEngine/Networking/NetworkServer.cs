@@ -106,16 +106,7 @@ namespace UnityEngine.Networking
             return owner && SpawnWithClientAuthority(obj, owner.connectionToClient);
         }
 
-        public static bool AddPlayerForConnection(NetworkConnection conn, GameObject player, short playerControllerId)
-        {
-            if (!SpawnWithClientAuthority(player, conn)) return false;
-            player.GetComponent<NetworkIdentity>().isLocalPlayer = conn == localConnection;
-            return true;
-        }
-
         public static void Destroy(GameObject obj) => Object.Destroy(obj);
-
-        public static bool SendToAll(short msgType, MessageBase msg) => localConnection.Send(msgType, msg);
     }
 
     public class NetworkClient

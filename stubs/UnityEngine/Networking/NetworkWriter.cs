@@ -40,14 +40,7 @@ namespace UnityEngine.Networking
         public uint ReadUInt32() => r.ReadUInt32();
         public float ReadSingle() => r.ReadSingle();
         public Vector3 ReadVector3() => new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
-        public Quaternion ReadQuaternion() => new Quaternion(r.ReadSingle(), r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
         public NetworkInstanceId ReadNetworkId() => new NetworkInstanceId(r.ReadUInt32());
-
-        public NetworkIdentity ReadNetworkIdentity()
-        {
-            var found = ClientScene.FindLocalObject(ReadNetworkId());
-            return found ? found.GetComponent<NetworkIdentity>() : null;
-        }
 
         public GameObject ReadGameObject() => ClientScene.FindLocalObject(ReadNetworkId());
     }

@@ -18,6 +18,5 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         public TObject Result { get; }
         public AsyncOperationStatus Status { get; }
         public Exception OperationException { get; }
-        public TObject WaitForCompletion() => Result;
     }
 }
