@@ -22,13 +22,9 @@ namespace UnityEngine
         /// Row-major from the bottom-left pixel, as in Unity.
         Color32[] pixels;
 
-        public TextureFormat format { get; private set; }
-        public bool isReadable { get; private set; } = true;
-
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             Resize(width, height);
-            format = textureFormat;
         }
 
         void Resize(int w, int h)
@@ -61,7 +57,6 @@ namespace UnityEngine
         {
             Resize(w, h);
             pixels = decoded;
-            isReadable = readable;
         }
     }
 
