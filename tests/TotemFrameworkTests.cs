@@ -62,6 +62,10 @@ public class TotemFrameworkTests : IDisposable
             Equal(2, applied);
             body.GetComponent<TeamComponent>().teamIndex = TeamIndex.Monster; EngineLoop.FixedStep();
             Equal(3, applied);
+            // The server takes a level only from the connection that owns the body.
+            UnityEngine.Networking.NetworkServer.localConnection.clientOwnedObjects.Clear();
+            TestEntry.Worn = true; EngineLoop.FixedStep();
+            Equal(0, body.GetBuffCount(TestModule.Level));
         }
         finally { TotemSynchronization.ServerLevelsApplied -= count; TestEntry.Worn = true; }
         UnityEngine.Object.Destroy(plugin);
@@ -102,7 +106,7 @@ sealed class TestModule : ISurvivorModule
         if (Fail) throw new InvalidOperationException("broken prefab");
         Level = ScriptableObject.CreateInstance<BuffDef>();
         Level.canStack = true;
-        Body = new GameObject("FwTestBody", typeof(CharacterBody), typeof(HealthComponent), typeof(TeamComponent));
+        Body = new GameObject("FwTestBody", typeof(UnityEngine.Networking.NetworkIdentity), typeof(CharacterBody), typeof(HealthComponent), typeof(TeamComponent));
         Body.SetActive(false);
         content.buffDefs.Add(new[] { Level });
         content.bodyPrefabs.Add(new[] { Body });

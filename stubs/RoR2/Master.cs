@@ -32,6 +32,8 @@ namespace RoR2
             var team = bodyObject.GetComponent<TeamComponent>();
             if (team) team.teamIndex = teamIndex;
             bodyObject.SetActive(true);
+            // A player's body belongs to that player's connection (one host: the local one).
+            if (body && body.isPlayerControlled) NetworkServer.SpawnWithClientAuthority(bodyObject, NetworkServer.localConnection);
             return body;
         }
     }
