@@ -69,11 +69,12 @@ public class PassiveJobTests : IDisposable
     public void AdrenalineComesFromDamageGivesItsBonusesByCountAndDecaysOutOfCombat()
     {
         Start(0, Beetles);
-        Play(6.5f);
-        // Six headbutts, 2.67 each (24 of 180 × 2 / 10), the two that left health under 40% doubled: 21.
-        Equal(6, Taken.Count());
-        Equal(21, Count(HumanAdrenaline.Resource));
-        Equal(1.042f, body.attackSpeed, 3);
+        Play(8.45f);
+        // Seven headbutts (the second beetle waits behind the first), 2.67 each (24 of 180 × 2 / 10), the three that
+        // left health under 40% doubled: 27.
+        Equal(7, Taken.Count());
+        Equal(27, Count(HumanAdrenaline.Resource));
+        Equal(1.054f, body.attackSpeed, 3);
         var saved = UntilSaved();
         Equal(100, Count(HumanAdrenaline.Resource));
         // While immune, punch both beetles dead: each punch deals 12 × 2 × 1.25 at 100.
@@ -134,11 +135,11 @@ public class PassiveJobTests : IDisposable
         Equal(new Color(1f, 1f, 1f, 0.75f), icon.color);
         True(pip.enabled);
         Equal("Unbreakable: Ready — crossing below 5% combined health grants 3 seconds of invulnerability.", Tip("Unbreakable"));
-        Play(6.4f);
-        // 21 of 100: the fill is 0.21 of the track, its colour a fifth of the way from green to amber by smoothstep.
-        Equal(0.21f, fill.anchorMax.x, 3);
-        Equal(Color.Lerp(new Color(.34f, .65f, .44f, .8f), new Color(.76f, .62f, .3f, .83f), Mathf.SmoothStep(0f, 1f, 0.21f) * 2f), panel.Find("Adrenaline/Track/Fill").GetComponent<Image>().color);
-        StartsWith("Adrenaline  21 / 100: Builds mainly from taking damage", Tip("Adrenaline"));
+        Play(8.35f);
+        // 27 of 100: the fill is 0.27 of the track, its colour a third of the way from green to amber by smoothstep.
+        Equal(0.27f, fill.anchorMax.x, 3);
+        Equal(Color.Lerp(new Color(.34f, .65f, .44f, .8f), new Color(.76f, .62f, .3f, .83f), Mathf.SmoothStep(0f, 1f, 0.27f) * 2f), panel.Find("Adrenaline/Track/Fill").GetComponent<Image>().color);
+        StartsWith("Adrenaline  27 / 100: Builds mainly from taking damage", Tip("Adrenaline"));
         var saved = UntilSaved();
         Play(0.5f);
         Equal(1f, fill.anchorMax.x);
@@ -192,7 +193,7 @@ public class PassiveJobTests : IDisposable
         // Each kill while immune heals 3% of full health; the end of immunity heals 20%.
         float before = Health.health;
         Until(BeetlesDead, saved + 3f, "primary");
-        Equal(before + 2 * 5.4f + (Time.fixedTime - saved) * 1f, Health.health, 0);
+        Equal(before + 2 * 5.4f + (Time.fixedTime - saved) * 1f, Health.health, 0.5f);
         Play(saved + 2.98f - Time.fixedTime);
         before = Health.health;
         Play(0.04f);

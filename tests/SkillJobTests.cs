@@ -236,6 +236,28 @@ public class SkillJobTests : HostedRun
     }
 
     [Fact]
+    public void ALivingBystanderBlocksOutsideTheBypassAndALaunchPassesIt()
+    {
+        var beetles = Start("", new Vector3(0f, 0.91f, 3f), new Vector3(0f, 0.91f, 6f));
+        foreach (var beetle in beetles) { beetle.baseMaxHealth = 1000f; beetle.RecalculateStats(); }
+        beetles[0].teamComponent.teamIndex = TeamIndex.Player;
+        Hold(0.4f, "forward");
+        Equal(1.99f, body.transform.position.z, 3);
+        // Supersonic at the enemy behind the ally: the ally holds the hop up until it stalls, then lets it through.
+        Hold(0.02f, "special");
+        Hold(0.14f);
+        Equal(1.99f, body.transform.position.z, 3);
+        Empty(hits);
+        Hold(0.02f);
+        Equal(beetles[1], hits.Single().victimBody);
+        Hold(2f);
+        aim = Vector3.back;
+        Hold(0.6f, "utility");
+        Hold(0.6f);
+        True(body.transform.position.z < 2f);
+    }
+
+    [Fact]
     public void SupersonicChainsStrikesHealsFromItsPoolAndRefundsWithoutATarget()
     {
         var enemies = Start("", new Vector3(0f, 0.91f, 8f), new Vector3(3f, 0.91f, 11f), new Vector3(-3f, 0.91f, 14f));

@@ -1,4 +1,5 @@
 using EntityStates;
+using HarmonyLib;
 using RoR2;
 using UnityEngine;
 
@@ -16,6 +17,8 @@ public interface ICollisionBypass
 /// </summary>
 public class DashCollisionGuard : MonoBehaviour
 {
+    static Harmony hooks;
+
     public ICollisionBypass Blitz { get; set; }
     public EntityState Launch { get; set; }
 
@@ -25,5 +28,24 @@ public class DashCollisionGuard : MonoBehaviour
         CharacterBody body = other ? other.GetComponentInParent<CharacterBody>() : null;
         if (!body || body.gameObject == gameObject) return true;
         return Launch == null && (Blitz == null || !Blitz.CanPassBystander(body));
+    }
+
+    /// <summary>Joins every body's guard to the motor's collider validation, for all characters at once.</summary>
+    internal static void Hook()
+    {
+        hooks = new Harmony("com.oatmeal.riskofinvincible.core.dashcollision");
+        hooks.Patch(AccessTools.Method(typeof(CharacterMotor), nameof(CharacterMotor.IsColliderValidForCollisions)),
+            postfix: new HarmonyMethod(typeof(DashCollisionGuard), nameof(Validate)));
+    }
+
+    internal static void Unhook()
+    {
+        hooks?.UnpatchSelf();
+        hooks = null;
+    }
+
+    static void Validate(CharacterMotor __instance, Collider coll, ref bool __result)
+    {
+        if (__result && __instance.TryGetComponent(out DashCollisionGuard guard)) __result = guard.IsColliderValidForCollisions(coll);
     }
 }

@@ -60,7 +60,15 @@ public class GraspRelease : BaseSkillState
         profile.PrepareThrowPlayback(victim);
         Hit(characterBody, victim, Slam ? SlamDamage : ThrowDamage, velocity * CombatPhysics.Mass(victim));
         if (link && link.Victim == victim) link.Release(velocity);
+        // A thrown victim goes through the crowd, as a launch does.
+        if (!Slam) (victim.GetComponent<DashCollisionGuard>() ?? victim.gameObject.AddComponent<DashCollisionGuard>()).Launch = this;
         lastVictimPosition = victim.corePosition;
+    }
+
+    public override void OnExit()
+    {
+        if (victim && victim.GetComponent<DashCollisionGuard>() is { } guard && guard.Launch == this) guard.Launch = null;
+        base.OnExit();
     }
 
     /// <summary>Server: each enemy the thrown victim's core sweeps within both radii is struck once.</summary>

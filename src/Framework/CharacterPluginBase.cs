@@ -29,7 +29,7 @@ public abstract class CharacterPluginBase : BaseUnityPlugin, IContentPackProvide
 
     protected void Awake()
     {
-        if (live++ == 0) { AudioMix.Bind(Config); PersistentTotemProgress.Start(); TotemSynchronization.Start(gameObject); }
+        if (live++ == 0) { AudioMix.Bind(Config); PersistentTotemProgress.Start(); TotemSynchronization.Start(gameObject); DashCollisionGuard.Hook(); }
         InitializeCharacter(Config);
         module = CreateModule();
         ContentManager.collectContentPackProviders += Collect;
@@ -39,7 +39,7 @@ public abstract class CharacterPluginBase : BaseUnityPlugin, IContentPackProvide
     {
         ContentManager.collectContentPackProviders -= Collect;
         ShutdownCharacter();
-        if (--live == 0) { TotemSynchronization.Stop(); PersistentTotemProgress.Stop(); CombatContent.Stop(); FlightAudioDriver.Stop(); }
+        if (--live == 0) { DashCollisionGuard.Unhook(); TotemSynchronization.Stop(); PersistentTotemProgress.Stop(); CombatContent.Stop(); FlightAudioDriver.Stop(); }
     }
 
     void Collect(ContentManager.AddContentPackProviderDelegate add) => add(this);

@@ -154,7 +154,7 @@ namespace RoR2
             return model;
         }
 
-        /// A body as the game builds one: motor, direction, input, team, health, skills with their families, the
+        /// A body as the game builds one: motor with its capsule, direction, input, team, health, skills with their families, the
         /// "Body" and "Weapon" machines (networked), and a model (hurtbox, default skin) under a base at the feet.
         static GameObject Body(string name, string modelName, float health, float speed, params SkillFamily[] families)
         {
@@ -167,7 +167,10 @@ namespace RoR2
             body.baseNameToken = name.ToUpperInvariant() + "_NAME";
             body.portraitIcon = new Texture2D(32, 32, TextureFormat.RGBA32, false) { name = "tex" + name + "Icon" };
             prefab.AddComponent<HealthComponent>();
-            prefab.AddComponent<KinematicCharacterMotor>();
+            var kcc = prefab.AddComponent<KinematicCharacterMotor>();
+            var bodyCapsule = prefab.AddComponent<CapsuleCollider>();
+            bodyCapsule.radius = kcc.CapsuleRadius;
+            bodyCapsule.height = kcc.CapsuleHeight;
             prefab.AddComponent<CharacterMotor>();
             prefab.AddComponent<InputBankTest>();
             prefab.AddComponent<TeamComponent>();

@@ -1,4 +1,5 @@
 // Stand-in for the game's movement: KCC motor, CharacterMotor (velocity, gravity, ground), direction, input and network transform.
+using System.Runtime.CompilerServices;
 using UnityEngine;
 using UnityEngine.Networking;
 
@@ -30,7 +31,8 @@ namespace RoR2
     }
 
     /// Moves its body each fixed step: horizontal velocity eases toward moveDirection × moveSpeed, gravity
-    /// pulls unless suspended, rootMotion is added once, and a downward ray against the world layer grounds it.
+    /// pulls unless suspended, rootMotion is added once, another body's capsule that the controller counts
+    /// stops the move, and a downward ray against the world layer grounds it.
     public class CharacterMotor : BaseCharacterController
     {
         public static Vector3 gravity = new Vector3(0, -30f, 0);
@@ -60,7 +62,7 @@ namespace RoR2
             flat += Vector3.ClampMagnitude(target - flat, acceleration * (isGrounded ? 1f : airControl) * dt);
             velocity = new Vector3(flat.x, velocity.y, flat.z);
             if (useGravity && !isGrounded) velocity += gravity * dt;
-            Vector3 from = transform.position, to = from + velocity * dt + rootMotion;
+            Vector3 from = transform.position, to = from + StopAtBodies(velocity * dt + rootMotion);
             rootMotion = Vector3.zero;
             float half = capsuleHeight * 0.5f;
             isGrounded = false;
@@ -77,6 +79,30 @@ namespace RoR2
                 }
             }
             transform.position = to;
+        }
+
+        /// The game's motor asks its controller, before it collides with a collider, whether that collider counts.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public bool IsColliderValidForCollisions(Collider coll) => coll.GetComponentInParent<CharacterMotor>() != this;
+
+        /// Sweeps this capsule along the move at the other bodies' capsules; the nearest one the move goes into and that
+        /// counts ends the move a skin short of it and takes the velocity into it.
+        private Vector3 StopAtBodies(Vector3 move)
+        {
+            const float skin = 0.01f;
+            float half = Mathf.Max(capsuleHeight * 0.5f - capsuleRadius, 0f), reach = move.magnitude + skin;
+            Vector3 a = transform.position + Vector3.down * half, b = transform.position + Vector3.up * half;
+            RaycastHit? nearest = null;
+            foreach (var collider in Physics.Candidates(Physics.AllLayers, QueryTriggerInteraction.Ignore))
+                if (collider.GetComponentInParent<CharacterBody>() && Physics.Sweep(collider, a, b, capsuleRadius, move, reach, out var hit) &&
+                    Vector3.Dot(move, hit.normal) < 0f && IsColliderValidForCollisions(collider))
+                {
+                    nearest = hit;
+                    reach = hit.distance;
+                }
+            if (nearest is not { } stop) return move;
+            velocity -= stop.normal * Mathf.Min(0f, Vector3.Dot(velocity, stop.normal));
+            return move.normalized * Mathf.Max(0f, stop.distance - skin);
         }
 
         public void ApplyForce(Vector3 force, bool alwaysApply = false, bool disableAirControlUntilCollision = false)

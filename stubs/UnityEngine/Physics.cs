@@ -46,43 +46,54 @@ namespace UnityEngine
                 (layerMask & (1 << c.gameObject.layer)) != 0 && (triggers || !c.isTrigger));
         }
 
-        /// Sweeps a sphere (radius 0: a ray) by sphere tracing on each collider's exact distance and keeps the nearest
-        /// hit; as in Unity, colliders that the start already overlaps are not hit.
+        /// Sweeps a sphere (radius 0: a ray) and keeps the nearest hit.
         internal static bool Sweep(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance,
             int layerMask, QueryTriggerInteraction query)
         {
             hitInfo = default;
-            Vector3 dir = direction.normalized;
-            if (dir == Vector3.zero) return false;
             bool found = false;
             foreach (Collider c in Candidates(layerMask, query))
             {
-                if (c.Distance(origin, out _, out _) <= radius) continue;
-                float t = 0f;
-                for (int i = 0; i < 500 && t <= maxDistance; i++)
-                {
-                    float d = c.Distance(origin + dir * t, out Vector3 surface, out Vector3 normal) - radius;
-                    if (d < 1e-4f)
-                    {
-                        hitInfo = new RaycastHit { point = surface, normal = normal, distance = t, collider = c };
-                        maxDistance = t;
-                        found = true;
-                        break;
-                    }
-                    t += d;
-                }
+                if (!Sweep(c, origin, origin, radius, direction, maxDistance, out RaycastHit hit)) continue;
+                hitInfo = hit;
+                maxDistance = hit.distance;
+                found = true;
             }
             return found;
+        }
+
+        /// Sweeps a capsule (segment a–b, radius; a sphere when a == b) at one collider by sphere tracing on its exact
+        /// distance; as in Unity, a collider that the start already overlaps is not hit.
+        internal static bool Sweep(Collider c, Vector3 a, Vector3 b, float radius, Vector3 direction, float maxDistance, out RaycastHit hitInfo)
+        {
+            hitInfo = default;
+            Vector3 dir = direction.normalized;
+            if (dir == Vector3.zero || MinDistance(c, a, b, out _) <= radius) return false;
+            float t = 0f;
+            for (int i = 0; i < 500 && t <= maxDistance; i++)
+            {
+                float d = MinDistance(c, a + dir * t, b + dir * t, out float at) - radius;
+                if (d < 1e-4f)
+                {
+                    c.Distance(a + (b - a) * at + dir * t, out Vector3 surface, out Vector3 normal);
+                    hitInfo = new RaycastHit { point = surface, normal = normal, distance = t, collider = c };
+                    return true;
+                }
+                t += d;
+            }
+            return false;
         }
 
         /// Colliders within radius of the segment a–b: the signed distance of a convex shape is convex along the
         /// segment, so a golden-section search finds its minimum.
         internal static Collider[] Overlap(Vector3 a, Vector3 b, float radius, int layerMask, QueryTriggerInteraction query) =>
-            Candidates(layerMask, query).FindAll(c => MinDistance(c, a, b) <= radius).ToArray();
+            Candidates(layerMask, query).FindAll(c => MinDistance(c, a, b, out _) <= radius).ToArray();
 
-        static float MinDistance(Collider c, Vector3 a, Vector3 b)
+        /// The least distance and where along the segment (0 at a, 1 at b) it lies.
+        static float MinDistance(Collider c, Vector3 a, Vector3 b, out float at)
         {
             float D(float t) => c.Distance(a + (b - a) * t, out _, out _);
+            at = 0f;
             if ((b - a).sqrMagnitude < 1e-12f) return D(0f);
             const float g = 0.618034f;
             float lo = 0f, hi = 1f;
@@ -91,7 +102,10 @@ namespace UnityEngine
                 float m1 = hi - (hi - lo) * g, m2 = lo + (hi - lo) * g;
                 if (D(m1) < D(m2)) hi = m2; else lo = m1;
             }
-            return Math.Min(D((lo + hi) * 0.5f), Math.Min(D(0f), D(1f)));
+            float least = D(at);
+            foreach (float t in new[] { (lo + hi) * 0.5f, 1f })
+                if (D(t) < least) { least = D(t); at = t; }
+            return least;
         }
     }
 
