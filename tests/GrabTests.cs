@@ -104,6 +104,16 @@ public sealed class GrabTests : HostedRun
     }
 
     [Fact]
+    public void AVictimLetGoInTheFrameItIsSeizedLeavesTheStun()
+    {
+        var victim = Start("", new Vector3(0f, 0.91f, 6f))[0];
+        // Full Throttle pressed with the grab runs when the grab seizes, so the hold ends in that frame.
+        Hold(0.3f, "secondary", "utility");
+        Equal(2f * body.damage, hits.Single().damageInfo.damage, 1);
+        IsType<EntityStates.GenericCharacterMain>(EntityStateMachine.FindByCustomName(victim.gameObject, "Body").state);
+    }
+
+    [Fact]
     public void AnAiCarrierThrowsWithoutInput()
     {
         var victim = Start("", new Vector3(0f, 0.91f, 6f))[0];

@@ -298,4 +298,16 @@ public class SkillJobTests : HostedRun
         Equal(enemies[0], hits.Single().victimBody);
         Equal(10f, hits[0].damageInfo.damage / body.damage, 1);
     }
+
+    [Fact]
+    public void ApexStrikesTargetedImpactSetsTheFeetOnThePoint()
+    {
+        Start("special=1");
+        aim = new Vector3(0f, -1f, 1f).normalized;
+        Hold(0.04f, "special");
+        Hold(0.6f);
+        Hold(0.04f, "primary");
+        for (int i = 0; i < 50 && State("Body") == "MeteorStrike"; i++) Hold(0.02f);
+        Near(IsType<MeteorImpact>(EntityStateMachine.FindByCustomName(body.gameObject, "Body").state).Origin, body.footPosition);
+    }
 }

@@ -53,7 +53,7 @@ public class CarryLink : MonoBehaviour
         else if (held.GetComponent<Rigidbody>() is { } rigidbody) rigidbody.velocity = velocity;
         if (NetworkServer.active)
             foreach (var machine in held.GetComponents<EntityStateMachine>())
-                if (machine.state is StunState && machine.mainStateType.stateType != null) machine.SetNextStateToMain();
+                if ((machine.state is StunState || machine.nextState is StunState) && machine.mainStateType.stateType != null) machine.SetNextStateToMain();
     }
 
     void FixedUpdate()

@@ -49,7 +49,8 @@ public abstract class DiveAttackState : BaseSkillState, IFlightSkillPolicy
         if (fixedAge >= Timeout) { outer.SetNextStateToMain(); return; }
         Vector3 feet = characterBody.footPosition;
         float step = speed * Time.fixedDeltaTime;
-        if (Targeted && (TargetPoint - feet).magnitude <= step) { Impact(TargetPoint, true); return; }
+        // At the target the motor carries the feet the rest of the way, so the body lands where the blast goes off.
+        if (Targeted && (TargetPoint - feet).magnitude <= step) { characterMotor.rootMotion += TargetPoint - feet; Impact(TargetPoint, true); return; }
         if (Physics.Raycast(feet + Vector3.up * 0.1f, DiveDirection, out RaycastHit hit, step + 0.1f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
         {
             // Floors count as ground; walls and slopes steeper than 60° do not.

@@ -122,7 +122,8 @@ public sealed partial class InvincibleVisualController : MonoBehaviour, IFlightP
         float dt = Time.deltaTime;
         bool grounded = body.characterMotor.isGrounded, flying = flight && flight.IsFlying;
         Vector3 velocity = Vector3.ProjectOnPlane(body.characterMotor.velocity, Vector3.up);
-        groundWalk.Step(grounded, flying, WalkBlocked(false), velocity.magnitude, dt, body.isSprinting, groundedHoverMovement.Value);
+        // The slide's hand-off is ground movement here, so the weight StandAfterLanding set holds through it.
+        groundWalk.Step(grounded, flying, WalkBlocked(slideIdleHandoff.Active), velocity.magnitude, dt, body.isSprinting, groundedHoverMovement.Value);
         UpdateHoverStance();
         // One hover cycle per loop of GTG_idle, the cycle the same stance runs in flight.
         var idle = asset.Clips[clips["GTG_idle"]];
