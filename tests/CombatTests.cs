@@ -72,6 +72,7 @@ public class CombatTests : IDisposable
         public float MeleeMultiplier => Multiplier;
         public void PlaySkillClip(string name) { }
         public void PauseImpact(float duration) { }
+        public void PlayPunch(Vector3 point) { }
         public void Hit(CharacterBody target, float coefficient, bool stun) => Hits.Add((target, coefficient));
     }
 

@@ -57,6 +57,21 @@ public sealed class GrabTests : HostedRun
     }
 
     [Fact]
+    public void TheServerThrowsForARemoteClientAlongItsNewestAim()
+    {
+        var victim = Start("", new Vector3(0f, 0.91f, 6f))[0];
+        Seize(victim);
+        Hold(0.5f, "secondary");
+        Hold(0.04f);
+        Equal("GraspRelease", State("Weapon"));
+        // The body is marked remote, and the owner's newest snapshot aims to the right.
+        body.GetComponent<UnityEngine.Networking.NetworkIdentity>().hasAuthority = false;
+        body.GetComponent<CharacterNetworkTransform>().newestNetSnapshot.aimDirection = Vector3.right;
+        Hold(0.5f);
+        Near(Vector3.right, Vector3.ProjectOnPlane(hits.Last().damageInfo.force, Vector3.up).normalized);
+    }
+
+    [Fact]
     public void TheThrownVictimStrikesEachEnemyInItsPathOnceAndSparesAllies()
     {
         var beetles = Start("", new Vector3(0f, 0.91f, 4f), new Vector3(0f, 0.91f, 7f), new Vector3(0f, 0.91f, 5.5f));

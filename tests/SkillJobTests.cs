@@ -24,7 +24,7 @@ public abstract class HostedRun : IDisposable
     protected Session session;
     protected CharacterBody body;
     protected Vector3 aim = Vector3.forward;
-    /// The placeholders' private one-shot sounds are there (only those), so they play.
+    /// The placeholders' private sounds are there (only those: the one-shots and the reference punch), so they play.
     protected bool Sounds;
 
     protected HostedRun()
@@ -51,9 +51,9 @@ public abstract class HostedRun : IDisposable
         {
             var dir = new DirectoryInfo(AppContext.BaseDirectory);
             while (!Directory.Exists(Path.Combine(dir.FullName, "assets", "RiskOfInvincible"))) dir = dir.Parent;
-            var sounds = Path.Combine("RiskOfInvincible", "PrivateAudio", "OneShots");
-            foreach (var file in Directory.GetFiles(Path.Combine(dir.FullName, "assets", sounds)))
-                File.Copy(file, Path.Combine(Directory.CreateDirectory(Path.Combine(config, sounds)).FullName, Path.GetFileName(file)));
+            foreach (var sounds in new[] { "OneShots", "InvincibleReference" }.Select(s => Path.Combine("RiskOfInvincible", "PrivateAudio", s)))
+                foreach (var file in Directory.GetFiles(Path.Combine(dir.FullName, "assets", sounds)))
+                    File.Copy(file, Path.Combine(Directory.CreateDirectory(Path.Combine(config, sounds)).FullName, Path.GetFileName(file)));
         }
         Host.StartGame();
         plugins = Host.StartPlugins(config);
@@ -123,6 +123,34 @@ public class SkillJobTests : HostedRun
     }
 
     [Fact]
+    public void ARemoteClientsFlightDataReachesTheServerOnlyFromItsOwner()
+    {
+        Start("");
+        var flight = body.GetComponent<FlightController>();
+        var identity = body.GetComponent<NetworkIdentity>();
+        // The owner steps as a pure client; the server then reads its copy of the body, marked remote.
+        void Client(float seconds, params string[] buttons)
+        {
+            (identity.hasAuthority, NetworkServer.active) = (true, false);
+            Hold(seconds, buttons);
+            (identity.hasAuthority, NetworkServer.active) = (false, true);
+        }
+        Hold(0.4f, "jump");
+        aim = new Vector3(0f, 1f, 1f).normalized;
+        flight.ClearAllDirtyBits();
+        Client(1f, "forward");
+        Near(aim * 24f, flight.Velocity, 0.5f);
+        Near(aim, flight.AimDirection);
+        NotEqual(0u, flight.syncVarDirtyBits);
+        // Sent through a connection that does not own the body, the data is dropped.
+        NetworkServer.localConnection.clientOwnedObjects.Remove(identity.netId);
+        var sent = aim;
+        aim = Vector3.forward;
+        Client(0.02f);
+        Near(sent, flight.AimDirection);
+    }
+
+    [Fact]
     public void AssaultChainsPunchesOnTheEnemyInReachWithEveryFourthAFinisher()
     {
         var enemies = Start("", new Vector3(0f, 0.91f, 20f), new Vector3(-5f, 0.91f, 0f));
@@ -145,6 +173,7 @@ public class SkillJobTests : HostedRun
     [Fact]
     public void BarrageStreamsPunchesAndTheServerChecksAClientsReports()
     {
+        Sounds = true;
         var enemy = Start("primary=1", new Vector3(0f, 0.91f, 2.5f))[0];
         enemy.baseMaxHealth = 10000f;
         enemy.RecalculateStats();
@@ -166,6 +195,7 @@ public class SkillJobTests : HostedRun
         var cast = (uint)typeof(HyperspeedBarrage).GetField("cast", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(barrage);
         Hold(0.2f);
         hits.Clear();
+        AkSoundEngine.Record.Clear();
         int Report(uint id, int first, int count)
         {
             int before = hits.Count;
@@ -177,6 +207,8 @@ public class SkillJobTests : HostedRun
         Equal(0, Report(cast, 3, 20));
         Equal(0, Report(cast, 2, 1));
         Equal(1, Report(cast, 3, 1));
+        // The relay plays each confirmed punch (one a frame: the sound's own throttle).
+        Single(AkSoundEngine.Record, r => r.Contains("ROI_ReferenceSfx_punch ->"));
     }
 
     [Fact]

@@ -55,6 +55,9 @@ public class GraspRelease : BaseSkillState
     {
         released = true;
         if (!victim) return;
+        // A client's throw: the server takes the owner's aim from the body's newest CharacterNetworkTransform snapshot.
+        if (!Slam && !isAuthority && NetworkServer.active && GetComponent<CharacterNetworkTransform>() is { } owner)
+            ThrowDirection = owner.newestNetSnapshot.aimDirection;
         Vector3 velocity = Slam ? profile.ThrowVelocity(victim, true, ThrowDirection)
             : profile.ThrowVelocity(victim, false, ThrowDirection, momentum);
         profile.PrepareThrowPlayback(victim);

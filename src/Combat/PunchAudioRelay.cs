@@ -5,8 +5,9 @@ using UnityEngine.Networking;
 namespace RiskOfInvincible.Combat;
 
 /// <summary>
-/// Punch impacts and whiffs decided on the server, replayed on every peer; a confirmed impact is also shown by each state
-/// of the body that implements <see cref="IConfirmedMeleeImpact"/>.
+/// Punch impacts and whiffs decided on the server, replayed on every peer: an impact plays the body's punch
+/// (<see cref="ICombatPresentation"/>), a whiff nothing; a confirmed impact is also shown by each state of the body
+/// that implements <see cref="IConfirmedMeleeImpact"/>.
 /// </summary>
 public class PunchAudioRelay : NetworkBehaviour
 {
@@ -24,6 +25,7 @@ public class PunchAudioRelay : NetworkBehaviour
     [ClientRpc]
     void RpcPunch(Vector3 point, bool impact, bool barrage, bool confirmed)
     {
+        if (impact) GetComponent<ICombatPresentation>()?.PlayPunch(point);
         if (confirmed)
             foreach (EntityStateMachine machine in GetComponents<EntityStateMachine>())
                 if (machine.state is IConfirmedMeleeImpact shown) shown.ShowConfirmedImpact(point);

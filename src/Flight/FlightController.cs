@@ -7,12 +7,15 @@ namespace RiskOfInvincible.Flight;
 
 /// Hold-to-toggle flight on a body. Flight is on while the "ROI_Flight" machine runs FlightState, which
 /// replicates with the body's states. The authority steers from input and sends its velocity, aim, move
-/// and flags; every peer derives the bank angles from the velocity. Runs after the state machines, so it
-/// sees the velocity the skills set this tick, and before the motor's next step.
+/// and flags (a client sends them to the server as a message, and the server replicates them on); every peer
+/// derives the bank angles from the velocity. Runs after the state machines, so it sees the velocity the
+/// skills set this tick, and before the motor's next step.
 [DefaultExecutionOrder(100)]
 public sealed class FlightController : NetworkBehaviour
 {
     internal const string MachineName = "ROI_Flight";
+    /// A client's flight data for the body it owns, next to messages 27956 and 27957.
+    internal const short MessageId = 27958;
     /// Seconds Jump is held to toggle flight.
     const float ToggleHold = 0.3f;
     /// Holding back brakes from this share of the maximum speed up.
@@ -75,7 +78,8 @@ public sealed class FlightController : NetworkBehaviour
         if (Authority && inputs && body)
         {
             Steer(dt);
-            SetDirtyBit(1u);
+            if (NetworkServer.active) SetDirtyBit(1u);
+            else ClientScene.readyConnection.Send(MessageId, new FlightMessage { Flight = this });
         }
         Vector3 v = Velocity, turn = (v - lastVelocity) / dt;
         lastVelocity = v;
@@ -195,5 +199,23 @@ public sealed class FlightController : NetworkBehaviour
         velocity = reader.ReadVector3();
         aim = reader.ReadVector3();
         move = reader.ReadVector3();
+    }
+
+    /// <summary>Server: only the connection that owns a body sets its flight data, which then replicates on.</summary>
+    internal static void Receive(NetworkMessage message)
+    {
+        NetworkInstanceId id = message.reader.ReadNetworkId();
+        GameObject found = message.conn?.clientOwnedObjects.Contains(id) == true ? NetworkServer.FindLocalObject(id) : null;
+        FlightController flight = found ? found.GetComponent<FlightController>() : null;
+        if (!flight) return;
+        flight.OnDeserialize(message.reader, false);
+        flight.SetDirtyBit(1u);
+    }
+
+    /// The body's id, then its flight data as OnSerialize writes it.
+    sealed class FlightMessage : MessageBase
+    {
+        public FlightController Flight;
+        public override void Serialize(NetworkWriter writer) { writer.Write(Flight.netId); Flight.OnSerialize(writer, false); }
     }
 }

@@ -5,8 +5,10 @@ using BepInEx.Configuration;
 using RiskOfInvincible.Combat;
 using RiskOfInvincible.Audio;
 using RiskOfInvincible.Content;
+using RiskOfInvincible.Flight;
 using RiskOfInvincible.Totems;
 using RoR2.ContentManagement;
+using UnityEngine.Networking;
 
 namespace RiskOfInvincible.Framework;
 
@@ -29,7 +31,7 @@ public abstract class CharacterPluginBase : BaseUnityPlugin, IContentPackProvide
 
     protected void Awake()
     {
-        if (live++ == 0) { AudioMix.Bind(Config); PersistentTotemProgress.Start(); TotemSynchronization.Start(gameObject); }
+        if (live++ == 0) { AudioMix.Bind(Config); PersistentTotemProgress.Start(); TotemSynchronization.Start(gameObject); NetworkServer.RegisterHandler(FlightController.MessageId, FlightController.Receive); }
         InitializeCharacter(Config);
         module = CreateModule();
         ContentManager.collectContentPackProviders += Collect;
@@ -39,7 +41,7 @@ public abstract class CharacterPluginBase : BaseUnityPlugin, IContentPackProvide
     {
         ContentManager.collectContentPackProviders -= Collect;
         ShutdownCharacter();
-        if (--live == 0) { TotemSynchronization.Stop(); PersistentTotemProgress.Stop(); CombatContent.Stop(); FlightAudioDriver.Stop(); }
+        if (--live == 0) { TotemSynchronization.Stop(); PersistentTotemProgress.Stop(); CombatContent.Stop(); FlightAudioDriver.Stop(); NetworkServer.UnregisterHandler(FlightController.MessageId); }
     }
 
     void Collect(ContentManager.AddContentPackProviderDelegate add) => add(this);

@@ -45,4 +45,9 @@ internal sealed class InvincibleCombatPresentation : MonoBehaviour, ICombatPrese
         effect.SetNetworkedObjectReference(gameObject);
         CombatEffects.Spawn(CombatEffects.Impact, effect, true);
     }
+
+    public void PlayPunch(Vector3 point)
+    {
+        ReferenceSfx.Play("punch", point, ReferenceSfx.MixVolume);
+    }
 }

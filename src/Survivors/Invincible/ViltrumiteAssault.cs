@@ -94,7 +94,6 @@ namespace RiskOfInvincible.Survivors.Invincible
                     if (landed)
                     {
                         audio?.Emit(impact, false, false, false);
-                        ReferenceSfx.Play("punch", impact, ReferenceSfx.MixVolume);
                     }
                     else
                     {
@@ -340,7 +339,6 @@ namespace RiskOfInvincible.Survivors.Invincible
             if (MeleeCombat.HitHurtBox(characterBody, hurt, point, 0.27f, Vector3.zero, DamageSource.Primary, .5f))
             {
                 GetComponent<PunchAudioRelay>()?.Emit(point, false, true, false);
-                ReferenceSfx.Play("punch", point, ReferenceSfx.MixVolume);
             }
         }
         public override void OnSerialize(NetworkWriter writer)

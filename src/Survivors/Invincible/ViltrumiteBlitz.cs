@@ -486,7 +486,6 @@ public sealed class ViltrumiteBlitz : BaseSkillState, IFlightSkillPolicy, IFligh
             base.characterBody.healthComponent.Heal(healing, default, true);
         }
         GetComponent<PunchAudioRelay>()?.Emit(report.damageInfo.position, false, false, true);
-        ReferenceSfx.Play("punch", report.damageInfo.position, ReferenceSfx.MixVolume);
         Vector3 death = report.damageInfo.force;
         CharacterBody victim = report.victimBody;
         // A kill with no force applied still gets an outward death impulse.
