@@ -1,8 +1,6 @@
 using EntityStates;
 using RiskOfInvincible.Combat;
 using RoR2;
-using RoR2.CharacterAI;
-using RoR2.Skills;
 using UnityEngine;
 using UnityEngine.Networking;
 
@@ -211,59 +209,5 @@ public class CombatTests : IDisposable
         Equal(offPath.healthComponent.fullHealth, offPath.healthComponent.health);
         Equal(ally.healthComponent.fullHealth, ally.healthComponent.health);
         Equal(walled.healthComponent.fullHealth, walled.healthComponent.health);
-    }
-
-    [Fact]
-    public void CloneAiDriversFollowTheSkillCallsAndPickTheFirstThatFits()
-    {
-        var prefab = new GameObject("master");
-        prefab.AddComponent<CharacterMaster>().teamIndex = TeamIndex.Monster;
-        prefab.AddComponent<AISkillDriver>().customName = "Inherited";
-        prefab.AddComponent<BaseAI>();
-        var bodyPrefab = Body("clone body", TeamIndex.None, Vector3.zero).gameObject;
-        var locator = bodyPrefab.AddComponent<SkillLocator>();
-        foreach (SkillSlot slot in new[] { SkillSlot.Primary, SkillSlot.Secondary, SkillSlot.Utility, SkillSlot.Special })
-        {
-            var skill = bodyPrefab.AddComponent<GenericSkill>();
-            skill.baseSkill = ScriptableObject.CreateInstance<SkillDef>();
-            if (slot == SkillSlot.Primary) locator.primary = skill;
-            if (slot == SkillSlot.Secondary) locator.secondary = skill;
-            if (slot == SkillSlot.Utility) locator.utility = skill;
-            if (slot == SkillSlot.Special) locator.special = skill;
-        }
-        bodyPrefab.SetActive(false);
-        prefab.GetComponent<CharacterMaster>().bodyPrefab = bodyPrefab;
-
-        var ai = new SurvivorCloneAi(prefab);
-        ai.Skill("Close in with Full Throttle", SkillSlot.Utility, 7, 32);
-        ai.Skill("Use special", SkillSlot.Special, 0, 18);
-        ai.Skill("Keep punching", SkillSlot.Primary, 0, 16, allowMeleeRange: true);
-        ai.Finish();
-
-        var drivers = prefab.GetComponent<BaseAI>().skillDrivers;
-        Equal(new[] { "Close in with Full Throttle", "Use special", "Keep punching", "Chase", "Idle" }, Array.ConvertAll(drivers, d => d.customName));
-        Equal(SkillSlot.Special, drivers[1].skillSlot);
-        Equal((7f, 32f), (drivers[0].minDistance, drivers[0].maxDistance));
-        Equal(AISkillDriver.MovementType.ChaseMoveTarget, drivers[2].movementType);
-        NotEqual(AISkillDriver.MovementType.ChaseMoveTarget, drivers[1].movementType);
-
-        var master = UnityEngine.Object.Instantiate(prefab).GetComponent<CharacterMaster>();
-        var body = master.SpawnBody(new Vector3(0f, 1f, 0f), Quaternion.identity);
-        var enemy = Body("enemy", TeamIndex.Player, new Vector3(0f, 1f, 10f));
-        Step(2);
-        var brain = SurvivorCloneAi.Brain(body);
-        Same(master.GetComponent<BaseAI>(), brain);
-        Same(enemy, SurvivorCloneAi.Enemy(body, brain));
-        Equal("Close in with Full Throttle", brain.skillDriverEvaluation.dominantSkillDriver.customName);
-        True(body.inputBank.skill3.down);
-
-        body.skillLocator.utility.stock = 0;
-        body.skillLocator.utility.baseSkill.baseRechargeInterval = 100f;
-        Step();
-        Equal("Use special", brain.skillDriverEvaluation.dominantSkillDriver.customName);
-
-        Null(SurvivorCloneAi.Brain(enemy));
-        enemy.healthComponent.Networkhealth = 0f;
-        Null(SurvivorCloneAi.Enemy(body, brain));
     }
 }

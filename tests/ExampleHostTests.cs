@@ -44,7 +44,7 @@ public class ExampleHostTests : IDisposable
             Equal("ROI_InvincibleDisplay", survivor.displayPrefab.name);
             Superset(new HashSet<string> { "ROI_GrabPhase", "ROI_HumanAdrenaline", "ROI_Unbreakable", "ROI_AdrenalineLock", "ROI_UnbreakableCooldown",
                 "ROI_InvincibleTotemLevel", "ROI_GoingSteadyCooldown", "ROI_GoingSteadyCoalition" }, pack.buffDefs.Select(b => b.name).ToHashSet());
-            Equal(4, pack.skillFamilies.Length);
+            Equal(4, pack.skillFamilies.Count());
             NotEmpty(pack.effectDefs);
             NotEmpty(pack.entityStateTypes);
             NotEmpty(pack.unlockableDefs);
@@ -65,7 +65,7 @@ public class ExampleHostTests : IDisposable
         Equal("Unable to load Invincible prototype assets.", failure.Message);
         var provider = Single(plugins.GetComponents<IContentPackProvider>(), p => p.identifier == "RiskOfInvincible.Invincible");
         var pack = new ContentPack();
-        for (var generate = provider.GenerateContentPackAsync(new GetContentPackAsyncArgs(pack, null)); generate.MoveNext();) { }
+        for (var generate = provider.GenerateContentPackAsync(new GetContentPackAsyncArgs(pack)); generate.MoveNext();) { }
         Empty(pack.bodyPrefabs);
         Empty(pack.survivorDefs);
         Empty(pack.masterPrefabs);

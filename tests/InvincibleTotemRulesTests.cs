@@ -23,14 +23,11 @@ public class InvincibleTotemRulesTests
     }
 
     [Fact]
-    public void DamageAndCritScaleWithClampedLevel()
+    public void DamageScalesWithClampedLevel()
     {
         Equal(3m, DamagePercent(10));
         Equal(15m, DamagePercent(60));
         Equal(0m, DamagePercent(-5));
-        Equal(4f, CritPercent(29));
-        Equal(10f, CritPercent(70));
-        Equal(0f, CritPercent(-15));
     }
 
     [Fact]

@@ -202,8 +202,9 @@ public class MetaJobTests : IDisposable
         var session = Boot("ROI_InvincibleMaster");
         var master = session.enemies[0].master;
         Equal(new[] { ("Close in with Full Throttle", SkillSlot.Utility, 7f, 32f), ("Use special", SkillSlot.Special, 0f, 18f), ("Use secondary", SkillSlot.Secondary, 0f, 14f),
-                ("Dash through nearby enemy", SkillSlot.Utility, 0f, 7f), ("Keep punching", SkillSlot.Primary, 0f, 16f) },
-            master.GetComponent<BaseAI>().skillDrivers.Take(5).Select(d => (d.customName, d.skillSlot, d.minDistance, d.maxDistance)));
+                ("Dash through nearby enemy", SkillSlot.Utility, 0f, 7f), ("Keep punching", SkillSlot.Primary, 0f, 16f),
+                ("Chase", SkillSlot.None, 0f, float.PositiveInfinity), ("Idle", SkillSlot.None, 0f, float.PositiveInfinity) },
+            master.GetComponent<BaseAI>().skillDrivers.Select(d => (d.customName, d.skillSlot, d.minDistance, d.maxDistance)));
         var enemy = master.GetBody();
         var player = session.player.GetBody().healthComponent;
         // The longest each state ran, and the lowest the body got.

@@ -1,3 +1,4 @@
+using System.Linq;
 using EntityStates;
 using RiskOfInvincible.Combat;
 using RoR2;
@@ -65,9 +66,9 @@ public class ViltrumiteSkillsTests : IDisposable
         Slot(skills.utility, typeof(SupersonicDash), "Body");
         Slot(skills.special, typeof(ViltrumiteBlitz), "Body", "ROI_InvincibleMeteor", typeof(MeteorLaunchAim), "ROI.Skills.Invincible.Meteor");
         Equal(ViltrumiteBlitzRules.Cooldown, skills.special.skillFamily.defaultSkillDef.baseRechargeInterval);
-        Equal(3, content.unlockableDefs.Length);
-        Equal(7, content.skillDefs.Length);
-        Equal(4, content.skillFamilies.Length);
+        Equal(3, content.unlockableDefs.Count());
+        Equal(7, content.skillDefs.Count());
+        Equal(4, content.skillFamilies.Count());
         // The states the skills lead on to are registered as well.
         foreach (Type follow in new[] { typeof(GraspRelease), typeof(ViltrumiteHeadbutt), typeof(SupersonicDashLaunch), typeof(MeteorStrike), typeof(MeteorImpact) })
             Contains(follow, content.entityStateTypes);

@@ -4,8 +4,10 @@ namespace RiskOfInvincible.Assets;
 
 public static class OmniVisualConstraints
 {
+    /// <summary>
     /// How deep point lies inside the capsule of radius around from-to (0 outside or for non-finite input);
     /// a point inside is moved out to the surface, straight away from the axis (rearward, -z, when on it).
+    /// </summary>
     public static float SegmentDistance(Vector3 from, Vector3 to, float radius, ref Vector3 point)
     {
         if (!Finite(from) || !Finite(to) || !Finite(point) || !(radius > 0f) || float.IsInfinity(radius)) return 0f;

@@ -2,7 +2,7 @@ using System;
 
 namespace RiskOfInvincible.Audio;
 
-/// A private Wwise clip as a manifest lists it: its name, the event that plays it, its length in seconds.
+/// <summary>A private Wwise clip as a manifest lists it: its name, the event that plays it, its length in seconds.</summary>
 [Serializable]
 public class AudioClipData
 {

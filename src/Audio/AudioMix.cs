@@ -2,7 +2,7 @@ using BepInEx.Configuration;
 
 namespace RiskOfInvincible.Audio;
 
-/// The switch and level of the mod's own sounds, from the character plug-in's config; off until bound.
+/// <summary>The switch and level of the mod's own sounds, from the character plug-in's config; off until bound.</summary>
 public static class AudioMix
 {
     static ConfigEntry<bool> enabled;

@@ -3,11 +3,13 @@ using UnityEngine;
 
 namespace RiskOfInvincible.Audio;
 
+/// <summary>
 /// Flight sounds on every peer, from the FlightController's replicated state: takeoff, boost, brake and
 /// the wind when the glide speed is reached. Private one-shots; a missing one stays silent.
+/// </summary>
 public sealed class FlightAudioDriver : MonoBehaviour
 {
-    /// Normalized speed of the streamlined glide, where the wind starts.
+    /// <summary>Normalized speed of the streamlined glide, where the wind starts.</summary>
     const float WindSpeed = 0.92f;
     static readonly PrivateOneShotAudio Takeoff = new("FlightTakeoff"), Boost = new("FlightBoost"),
         Brake = new("FlightBrake"), Wind = new("FlightWind");
@@ -16,13 +18,13 @@ public sealed class FlightAudioDriver : MonoBehaviour
 
     static PrivateOneShotAudio[] Sounds => new[] { Takeoff, Boost, Brake, Wind, SonicBoomEffect.Sound };
 
-    /// Added to the body prefab at content load, which is when the sounds load.
+    /// <summary>Added to the body prefab at content load, which is when the sounds load.</summary>
     void Awake()
     {
         foreach (PrivateOneShotAudio sound in Sounds) sound.Load();
     }
 
-    /// The last character's shutdown lets go of the sounds and their bank.
+    /// <summary>The last character's shutdown lets go of the sounds and their bank.</summary>
     internal static void Stop()
     {
         foreach (PrivateOneShotAudio sound in Sounds) sound.Shutdown();

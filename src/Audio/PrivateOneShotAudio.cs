@@ -7,9 +7,11 @@ using UnityEngine;
 
 namespace RiskOfInvincible.Audio;
 
+/// <summary>
 /// A named private sound. <AssetFiles.Root>/PrivateAudio/OneShots/manifest.json lists every one-shot as
 /// { "wwiseClips": [AudioClipData, file = the sound's name], "wwiseBank": "<bank file in that folder>" }; the
 /// shared bank is loaded while any sound that uses it is loaded. A missing sound stays silent.
+/// </summary>
 public sealed class PrivateOneShotAudio
 {
     [Serializable] sealed class Manifest
@@ -26,7 +28,7 @@ public sealed class PrivateOneShotAudio
     uint bankId;
     bool attempted, loaded;
 
-    /// Only stores the name: it runs in static initialisers, before the sound engine is up.
+    /// <summary>Only stores the name: it runs in static initialisers, before the sound engine is up.</summary>
     public PrivateOneShotAudio(string name) => this.name = name;
 
     public void Load()
@@ -46,7 +48,7 @@ public sealed class PrivateOneShotAudio
         catch (Exception error) { Debug.LogWarning("Private sound " + name + " unavailable: " + error.Message); }
     }
 
-    /// Until the sound engine is up the bank waits, and the first Play after that loads it.
+    /// <summary>Until the sound engine is up the bank waits, and the first Play after that loads it.</summary>
     bool EnsureBank()
     {
         if (loaded || bank == null || !AkSoundEngine.IsInitialized()) return loaded;
@@ -67,9 +69,11 @@ public sealed class PrivateOneShotAudio
         finally { pinned.Free(); }
     }
 
+    /// <summary>
     /// Posts the event on a new emitter at position (a spatial sound is heard from there, the others are
     /// meant for the local listener next to it) at volume x the mix; the emitter goes 0.15 s after the clip
     /// unless keep is set. Null when the sound is unavailable or the post fails.
+    /// </summary>
     public AudioVoice? Play(Vector3 position, float volume, bool spatial, bool keep)
     {
         if (clip == null || !EnsureBank()) return null;
@@ -91,7 +95,7 @@ public sealed class PrivateOneShotAudio
         return voice;
     }
 
-    /// Stops this sound's voices and lets go of the bank (unloaded by its last user); safe without a Load.
+    /// <summary>Stops this sound's voices and lets go of the bank (unloaded by its last user); safe without a Load.</summary>
     public void Shutdown()
     {
         foreach (var voice in voices)

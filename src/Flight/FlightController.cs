@@ -5,17 +5,19 @@ using UnityEngine.Networking;
 
 namespace RiskOfInvincible.Flight;
 
+/// <summary>
 /// Hold-to-toggle flight on a body. Flight is on while the "ROI_Flight" machine runs FlightState, which
 /// replicates with the body's states. The authority steers from input and sends its velocity, aim, move
 /// and flags; every peer derives the bank angles from the velocity. Runs after the state machines, so it
 /// sees the velocity the skills set this tick, and before the motor's next step.
+/// </summary>
 [DefaultExecutionOrder(100)]
 public sealed class FlightController : NetworkBehaviour
 {
     internal const string MachineName = "ROI_Flight";
-    /// Seconds Jump is held to toggle flight.
+    /// <summary>Seconds Jump is held to toggle flight.</summary>
     const float ToggleHold = 0.3f;
-    /// Holding back brakes from this share of the maximum speed up.
+    /// <summary>Holding back brakes from this share of the maximum speed up.</summary>
     const float BrakeFrom = 0.9f;
     [SerializeField] bool directionalSteering;
     [SerializeField] internal string profile;
@@ -34,11 +36,11 @@ public sealed class FlightController : NetworkBehaviour
     public bool PresentationSprinting => IsFlying && boosting;
     public Vector3 Velocity => Authority ? motor.velocity : velocity;
     public Vector3 AimDirection => Authority && inputs ? inputs.aimDirection : aim;
-    /// In flight the steered 3-D intent; on the ground the input's move vector.
+    /// <summary>In flight the steered 3-D intent; on the ground the input's move vector.</summary>
     public Vector3 MoveDirection => move;
     public float BankAngle { get; private set; }
     public float PitchBankAngle { get; private set; }
-    /// The movement-speed stat over its base, without the sprint factor: flight has its own boost.
+    /// <summary>The movement-speed stat over its base, without the sprint factor: flight has its own boost.</summary>
     public float MovementSpeedMultiplier => body && body.baseMoveSpeed > 0f
         ? body.moveSpeed / (body.baseMoveSpeed * (body.isSprinting ? body.sprintingSpeedMultiplier : 1f)) : 1f;
     public float MaximumSpeed => Settings.MaximumSpeed * MovementSpeedMultiplier;
@@ -54,7 +56,7 @@ public sealed class FlightController : NetworkBehaviour
         machine = EntityStateMachine.FindByCustomName(gameObject, MachineName);
     }
 
-    /// Latches the boost; a full-charge launch also starts flight.
+    /// <summary>Latches the boost; a full-charge launch also starts flight.</summary>
     public void LaunchSprint(bool full)
     {
         if (full && !IsFlying) SetFlying(true);
@@ -62,7 +64,7 @@ public sealed class FlightController : NetworkBehaviour
         sprintCancelled = false;
     }
 
-    /// Ends the boost; the Sprint key boosts again only after it is pressed anew.
+    /// <summary>Ends the boost; the Sprint key boosts again only after it is pressed anew.</summary>
     public void StopSprint()
     {
         sprintLatched = boosting = false;
@@ -151,7 +153,7 @@ public sealed class FlightController : NetworkBehaviour
         if (flying ? mode == null || held || ceiling : ceiling) KeepCeiling(dt);
     }
 
-    /// Stops a rise short of an overhead surface, leaving the clearance.
+    /// <summary>Stops a rise short of an overhead surface, leaving the clearance.</summary>
     void KeepCeiling(float dt)
     {
         Vector3 v = motor.velocity;

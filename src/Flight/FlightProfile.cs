@@ -3,14 +3,18 @@ using BepInEx.Configuration;
 
 namespace RiskOfInvincible.Flight;
 
+/// <summary>
 /// Per-character flight tuning, bound in the config section "<name> Flight". The six numbers are the
 /// defaults, in order: maximum (boost) speed m/s, vertical (descent and takeoff) speed m/s, cruise speed
 /// m/s, acceleration m/s², brake deceleration as a multiple of the acceleration, and the clearance in m
 /// that flight keeps below an overhead surface. Speeds scale with the body's movement-speed stat.
+/// </summary>
 public sealed class FlightProfile
 {
+    /// <summary>
     /// Controllers are cloned with their prefab, which copies only serialized values, so they find
     /// their profile by name.
+    /// </summary>
     static readonly Dictionary<string, FlightProfile> named = new();
     readonly ConfigEntry<float> maximum, vertical, cruise, acceleration, brake, clearance;
 

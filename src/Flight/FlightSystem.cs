@@ -9,7 +9,7 @@ public static class FlightSystem
 {
     static readonly FieldInfo NetworkedMachines = typeof(NetworkStateMachine).GetField("stateMachines", BindingFlags.Instance | BindingFlags.NonPublic);
 
-    /// Adds the networked "ROI_Flight" machine (Idle, or FlightState while flying) and the controller.
+    /// <summary>Adds the networked "ROI_Flight" machine (Idle, or FlightState while flying) and the controller.</summary>
     public static void Attach(GameObject bodyPrefab, FlightProfile profile)
     {
         EntityStateMachine machine = bodyPrefab.AddComponent<EntityStateMachine>();
@@ -26,7 +26,7 @@ public static class FlightSystem
     }
 }
 
-/// Flight is on: the body ignores gravity.
+/// <summary>Flight is on: the body ignores gravity.</summary>
 public sealed class FlightState : EntityState
 {
     public override void OnEnter()

@@ -4,10 +4,10 @@ using UnityEngine;
 
 namespace RiskOfInvincible.Flight;
 
-/// A vapor trail behind a body in fast flight, at the visual's vapor anchor (else the body's core).
+/// <summary>A vapor trail behind a body in fast flight, at the visual's vapor anchor (else the body's core).</summary>
 public sealed class FlightVaporEffect : MonoBehaviour
 {
-    /// Normalized speed from which the trail shows: the dash-lean band.
+    /// <summary>Normalized speed from which the trail shows: the dash-lean band.</summary>
     const float FromSpeed = 0.55f;
     static Material material;
     FlightController flight;

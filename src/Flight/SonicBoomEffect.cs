@@ -3,8 +3,10 @@ using UnityEngine;
 
 namespace RiskOfInvincible.Flight;
 
+/// <summary>
 /// The burst of a full-charge launch, played locally on each peer: a ring square to the direction that
 /// widens and fades, and the boom, heard in 3-D by everyone but the owner.
+/// </summary>
 public static class SonicBoomEffect
 {
     internal static readonly PrivateOneShotAudio Sound = new("SonicBoom");

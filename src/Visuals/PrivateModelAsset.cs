@@ -43,7 +43,7 @@ public static class PrivateModelAsset
         public Material Material;
     }
 
-    /// Every call builds a new Data with its own mesh and material; a missing or bad file throws.
+    /// <summary>Every call builds a new Data with its own mesh and material; a missing or bad file throws.</summary>
     public static Data Load(Shader shader, string directory, string name)
     {
         string path = Path.Combine(directory, name + "_runtime.rxm");

@@ -5,8 +5,10 @@ namespace RiskOfInvincible.Visuals;
 
 public static class SkillIconTexture
 {
+    /// <summary>
     /// Pads the shorter side with transparent pixels, the icon centred; the square copy keeps the name, wrap
     /// and filter and stays readable, and the input is destroyed. A square input comes back as it is.
+    /// </summary>
     public static Texture2D FillSquare(Texture2D texture)
     {
         int width = texture.width, height = texture.height, size = Math.Max(width, height);

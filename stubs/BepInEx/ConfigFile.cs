@@ -46,7 +46,6 @@ namespace BepInEx.Configuration
 
         public Type ValueType { get; }
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
     }
 
@@ -68,7 +67,6 @@ namespace BepInEx.Configuration
             return MinValue.CompareTo(v) > 0 ? MinValue : MaxValue.CompareTo(v) < 0 ? MaxValue : v;
         }
 
-        public override bool IsValid(object value) => value is T v && MinValue.CompareTo(v) <= 0 && MaxValue.CompareTo(v) >= 0;
         public override string ToDescriptionString() =>
             $"# Acceptable value range: From {TomlText.Write(MinValue)} to {TomlText.Write(MaxValue)}";
     }
@@ -85,7 +83,7 @@ namespace BepInEx.Configuration
 
         // An unlisted value falls back to the first listed one.
         public override object Clamp(object value) => IsValid(value) ? value : AcceptableValues[0];
-        public override bool IsValid(object value) => value is T v && AcceptableValues.Any(x => x.Equals(v));
+        public bool IsValid(object value) => value is T v && AcceptableValues.Any(x => x.Equals(v));
         public override string ToDescriptionString() =>
             "# Acceptable values: " + string.Join(", ", AcceptableValues.Select(x => TomlText.Write(x)));
     }
@@ -140,8 +138,6 @@ namespace BepInEx.Configuration
             value = ClampValue(defaultValue);
         }
 
-        public event EventHandler SettingChanged;
-
         public T Value
         {
             get => value;
@@ -150,7 +146,6 @@ namespace BepInEx.Configuration
                 value = ClampValue(value);
                 if (EqualityComparer<T>.Default.Equals(this.value, value)) return;
                 this.value = value;
-                SettingChanged?.Invoke(this, EventArgs.Empty);
                 ConfigFile.OnSettingChanged();
             }
         }
@@ -180,7 +175,6 @@ namespace BepInEx.Configuration
         }
 
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(section, key, defaultValue, new ConfigDescription(description));
@@ -200,7 +194,7 @@ namespace BepInEx.Configuration
                 orphans.Remove(definition);
                 entry.SetSerializedValue(text);
             }
-            if (SaveOnConfigSet) Save();
+            Save();
             return entry;
         }
 
@@ -248,10 +242,7 @@ namespace BepInEx.Configuration
             File.WriteAllText(ConfigFilePath, text.ToString());
         }
 
-        internal void OnSettingChanged()
-        {
-            if (SaveOnConfigSet) Save();
-        }
+        internal void OnSettingChanged() => Save();
     }
 
     // Setting values as .cfg text: invariant numbers, lower-case booleans, enum names.

@@ -13,7 +13,6 @@ namespace RoR2
         public readonly string identifier;
         public readonly string unlockableRewardIdentifier;
         public readonly string prerequisiteAchievementIdentifier;
-        public readonly uint lunarCoinReward;
         public readonly Type serverTrackerType;
 
         public RegisterAchievementAttribute(string identifier, string unlockableRewardIdentifier, string prerequisiteAchievementIdentifier, uint lunarCoinReward, Type serverTrackerType = null)
@@ -21,7 +20,6 @@ namespace RoR2
             this.identifier = identifier;
             this.unlockableRewardIdentifier = unlockableRewardIdentifier;
             this.prerequisiteAchievementIdentifier = prerequisiteAchievementIdentifier;
-            this.lunarCoinReward = lunarCoinReward;
             this.serverTrackerType = serverTrackerType;
         }
     }
@@ -31,9 +29,6 @@ namespace RoR2
         public string identifier;
         public string unlockableRewardIdentifier;
         public string prerequisiteAchievementIdentifier;
-        public string nameToken;
-        public string descriptionToken;
-        public uint lunarCoinReward;
         public Type type;
         public Type serverTrackerType;
     }
@@ -55,12 +50,10 @@ namespace RoR2
             {
                 var type = (Type)a.target;
                 if (type.IsAbstract || !typeof(BaseAchievement).IsAssignableFrom(type)) continue;
-                var token = "ACHIEVEMENT_" + a.identifier.ToUpperInvariant();
                 defs.Add(new AchievementDef
                 {
                     identifier = a.identifier, unlockableRewardIdentifier = a.unlockableRewardIdentifier,
-                    prerequisiteAchievementIdentifier = a.prerequisiteAchievementIdentifier, lunarCoinReward = a.lunarCoinReward,
-                    nameToken = token + "_NAME", descriptionToken = token + "_DESCRIPTION", type = type, serverTrackerType = a.serverTrackerType
+                    prerequisiteAchievementIdentifier = a.prerequisiteAchievementIdentifier, type = type, serverTrackerType = a.serverTrackerType
                 });
             }
         }
@@ -88,10 +81,8 @@ namespace RoR2
             if (userProfile.HasAchievement(def.identifier)) return;
             if (def.prerequisiteAchievementIdentifier != null && !userProfile.HasAchievement(def.prerequisiteAchievementIdentifier)) return;
             var achievement = (BaseAchievement)Activator.CreateInstance(def.type);
-            achievement.owner = this;
             achievement.achievementDef = def;
             achievement.localUser = localUser;
-            achievement.userProfile = userProfile;
             achievements.Add(achievement);
             achievement.OnInstall();
         }
@@ -123,10 +114,8 @@ namespace RoR2.Achievements
 {
     public abstract class BaseAchievement
     {
-        public UserAchievementManager owner;
         public AchievementDef achievementDef;
         public LocalUser localUser;
-        public UserProfile userProfile;
         public BodyIndex requiredBodyIndex { get; private set; } = BodyIndex.None;
         protected bool meetsBodyRequirement { get; private set; }
         internal bool shouldGrant;
@@ -177,7 +166,6 @@ namespace RoR2.Achievements
                 if (achievementDef.serverTrackerType == null || !NetworkServer.active) return;
                 serverTracker = (BaseServerAchievement)Activator.CreateInstance(achievementDef.serverTrackerType);
                 serverTracker.networkUser = localUser.currentNetworkUser;
-                serverTracker.achievementDef = achievementDef;
                 serverTracker.clientAchievement = this;
                 serverTracker.OnInstall();
             }
@@ -196,7 +184,6 @@ namespace RoR2.Achievements
     public class BaseServerAchievement
     {
         public NetworkUser networkUser;
-        public AchievementDef achievementDef;
         internal BaseAchievement clientAchievement;
 
         public virtual void OnInstall() { }

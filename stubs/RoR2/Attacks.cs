@@ -17,7 +17,7 @@ namespace RoR2
     }
 
     [Flags]
-    public enum PhysForceFlags : uint { None = 0 }
+    public enum PhysForceFlags : uint { }
 
     /// A damageable volume (its collider is a trigger on the entityPrecise layer) that routes hits to a HealthComponent.
     public class HurtBox : MonoBehaviour
@@ -25,8 +25,6 @@ namespace RoR2
         private static readonly List<HurtBox> instancesList = new List<HurtBox>();
         public static ReadOnlyCollection<HurtBox> readOnlyInstancesList { get; } = instancesList.AsReadOnly();
         public HealthComponent healthComponent;
-        public HurtBoxGroup hurtBoxGroup;
-        public bool isBullseye;
         private Collider attached;
 
         public Collider collider { get => attached ? attached : attached = GetComponent<Collider>(); set => attached = value; }
@@ -57,14 +55,13 @@ namespace RoR2
             public Vector3 hitPosition, hitOrigin, pushDirection;
         }
 
-        public GameObject attacker, inflictor, hitEffectPrefab;
+        public GameObject attacker, inflictor;
         public TeamIndex teamIndex = TeamIndex.None;
-        public float damage, procCoefficient = 1f, pushAwayForce;
+        public float damage, procCoefficient = 1f;
         public bool isCrit;
         public DamageTypeCombo damageType;
         public Vector3 forceVector;
         public PhysForceFlags physForceFlags;
-        public ProcChainMask procChainMask;
         public HitBoxGroup hitBoxGroup;
         /// Each target is hit once per attack.
         public readonly List<HealthComponent> ignoredHealthComponentList = new List<HealthComponent>();
@@ -98,8 +95,6 @@ namespace RoR2
         private void ProcessHits(List<OverlapInfo> hitList)
         {
             if (hitList.Count == 0) return;
-            if (hitEffectPrefab)
-                foreach (var hit in hitList) EffectManager.SimpleEffect(hitEffectPrefab, hit.hitPosition, Quaternion.identity, true);
             if (NetworkServer.active) PerformDamageServer(hitList);
         }
 
@@ -114,8 +109,7 @@ namespace RoR2
                 var info = new DamageInfo
                 {
                     attacker = attacker, inflictor = inflictor, damage = damage, crit = isCrit, procCoefficient = procCoefficient,
-                    damageType = damageType, procChainMask = procChainMask, position = hit.hitPosition,
-                    force = forceVector + hit.pushDirection * pushAwayForce, inflictedHurtbox = hit.hurtBox
+                    damageType = damageType, position = hit.hitPosition, force = forceVector, inflictedHurtbox = hit.hurtBox
                 };
                 health.TakeDamage(info);
             }

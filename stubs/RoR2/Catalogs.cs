@@ -64,7 +64,7 @@ namespace RoR2
         internal static void SetUnlockableDefs(List<UnlockableDef> defs)
         {
             byName.Clear();
-            for (var i = 0; i < defs.Count; i++) { defs[i].index = i; byName[defs[i].cachedName] = defs[i]; }
+            foreach (var def in defs) byName[def.cachedName] = def;
         }
     }
 }

@@ -6,24 +6,19 @@ namespace RoR2.CharacterAI
 {
     public class AISkillDriver : MonoBehaviour
     {
-        public enum TargetType { CurrentEnemy, NearestFriendlyInSkillRange, CurrentLeader, Custom }
-        public enum MovementType { Stop, ChaseMoveTarget, StrafeMovetarget, FleeMoveTarget }
-        public enum AimType { None, AtMoveTarget, AtCurrentEnemy, AtCurrentLeader, MoveDirection }
-        public enum ButtonPressType { Hold, Abstain, TapContinuous }
+        public enum TargetType { CurrentEnemy, CurrentLeader }
+        public enum MovementType { Stop, ChaseMoveTarget, StrafeMovetarget }
+        public enum AimType { None, AtCurrentEnemy }
 
         public string customName;
         public SkillSlot skillSlot = SkillSlot.None;
         public bool requireSkillReady;
         public float minDistance;
         public float maxDistance = float.PositiveInfinity;
-        public float minUserHealthFraction = float.NegativeInfinity;
-        public float maxUserHealthFraction = float.PositiveInfinity;
         public TargetType moveTargetType = TargetType.CurrentEnemy;
         public MovementType movementType = MovementType.ChaseMoveTarget;
         public AimType aimType = AimType.AtCurrentEnemy;
-        public ButtonPressType buttonPressType = ButtonPressType.Hold;
         public bool shouldSprint;
-        public float moveInputScale = 1f;
     }
 
     public class BaseAI : MonoBehaviour
@@ -32,13 +27,11 @@ namespace RoR2.CharacterAI
         {
             public GameObject gameObject;
             public CharacterBody characterBody => gameObject ? gameObject.GetComponent<CharacterBody>() : null;
-            public HealthComponent healthComponent => gameObject ? gameObject.GetComponent<HealthComponent>() : null;
         }
 
         public struct SkillDriverEvaluation
         {
             public AISkillDriver dominantSkillDriver;
-            public Target target;
         }
 
         public AISkillDriver[] skillDrivers = new AISkillDriver[0];
@@ -46,7 +39,6 @@ namespace RoR2.CharacterAI
         public SkillDriverEvaluation skillDriverEvaluation { get; private set; }
         public CharacterMaster master { get; private set; }
         public CharacterBody body => master ? master.GetBody() : null;
-        bool tapped;
 
         protected virtual void Awake()
         {
@@ -91,15 +83,13 @@ namespace RoR2.CharacterAI
                     var skill = self.skillLocator ? self.skillLocator.GetSkill(driver.skillSlot) : null;
                     if (!skill || driver.requireSkillReady && !skill.IsReady()) continue;
                 }
-                var health = self.healthComponent ? self.healthComponent.combinedHealthFraction : 1f;
-                if (health < driver.minUserHealthFraction || health > driver.maxUserHealthFraction) continue;
                 if (driver.moveTargetType == AISkillDriver.TargetType.CurrentEnemy)
                 {
                     if (!enemy) continue;
                     var distance = (enemy.corePosition - self.corePosition).magnitude;
                     if (distance < driver.minDistance || distance > driver.maxDistance) continue;
                 }
-                return new SkillDriverEvaluation { dominantSkillDriver = driver, target = currentEnemy };
+                return new SkillDriverEvaluation { dominantSkillDriver = driver };
             }
             return default;
         }
@@ -108,7 +98,6 @@ namespace RoR2.CharacterAI
         {
             var bank = self.inputBank;
             var move = Vector3.zero;
-            var press = false;
             if (driver)
             {
                 var toTarget = currentEnemy.gameObject ? currentEnemy.characterBody.corePosition - self.corePosition : Vector3.zero;
@@ -116,24 +105,18 @@ namespace RoR2.CharacterAI
                 switch (driver.movementType)
                 {
                     case AISkillDriver.MovementType.ChaseMoveTarget: move = flat; break;
-                    case AISkillDriver.MovementType.FleeMoveTarget: move = -flat; break;
                     case AISkillDriver.MovementType.StrafeMovetarget: move = Vector3.Cross(Vector3.up, flat); break;
                 }
-                move *= driver.moveInputScale;
-                if (driver.aimType == AISkillDriver.AimType.MoveDirection && move != Vector3.zero) bank.aimDirection = move.normalized;
-                else if (driver.aimType != AISkillDriver.AimType.None && toTarget != Vector3.zero)
+                if (driver.aimType != AISkillDriver.AimType.None && toTarget != Vector3.zero)
                     bank.aimDirection = (currentEnemy.characterBody.corePosition - bank.aimOrigin).normalized;
-                press = driver.buttonPressType == AISkillDriver.ButtonPressType.Hold ||
-                    driver.buttonPressType == AISkillDriver.ButtonPressType.TapContinuous && !tapped;
             }
-            tapped = press;
             var slot = driver ? driver.skillSlot : SkillSlot.None;
             bank.moveVector = move;
             bank.sprint.PushState(driver && driver.shouldSprint);
-            bank.skill1.PushState(press && slot == SkillSlot.Primary);
-            bank.skill2.PushState(press && slot == SkillSlot.Secondary);
-            bank.skill3.PushState(press && slot == SkillSlot.Utility);
-            bank.skill4.PushState(press && slot == SkillSlot.Special);
+            bank.skill1.PushState(slot == SkillSlot.Primary);
+            bank.skill2.PushState(slot == SkillSlot.Secondary);
+            bank.skill3.PushState(slot == SkillSlot.Utility);
+            bank.skill4.PushState(slot == SkillSlot.Special);
         }
     }
 }

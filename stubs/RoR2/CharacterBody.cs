@@ -12,7 +12,7 @@ namespace RoR2
     public class CharacterBody : NetworkBehaviour
     {
         [Flags]
-        public enum BodyFlags : uint { None = 0, IgnoreFallDamage = 1, Mechanical = 2, Masterless = 4, SprintAnyDirection = 32 }
+        public enum BodyFlags : uint { IgnoreFallDamage = 1 }
 
         private static readonly List<CharacterBody> instancesList = new List<CharacterBody>();
         public static ReadOnlyCollection<CharacterBody> readOnlyInstancesList { get; } = instancesList.AsReadOnly();
@@ -21,12 +21,9 @@ namespace RoR2
         public Color bodyColor = Color.white;
         public BodyFlags bodyFlags;
         public Texture portraitIcon;
-        public Transform coreTransform, aimOriginTransform;
-        public float baseMaxHealth = 110, levelMaxHealth = 33, baseRegen = 1, levelRegen = 0.2f, baseMaxShield, levelMaxShield,
-            baseMoveSpeed = 7, levelMoveSpeed, baseAcceleration = 80, baseJumpPower = 15, levelJumpPower,
-            baseDamage = 12, levelDamage = 2.4f, baseAttackSpeed = 1, levelAttackSpeed, baseCrit = 1, levelCrit,
-            baseArmor, levelArmor, sprintingSpeedMultiplier = 1.45f;
-        public float level { get; set; } = 1;
+        public Transform aimOriginTransform;
+        public float baseMaxHealth = 110, baseRegen = 1, levelRegen = 0.2f, baseMoveSpeed = 7, baseAcceleration = 80, baseJumpPower = 15,
+            baseDamage = 12, baseAttackSpeed = 1, baseCrit = 1, sprintingSpeedMultiplier = 1.45f;
         public BodyIndex bodyIndex { get; set; } = BodyIndex.None;
         public GameObject masterObject { get; set; }
         public bool isPlayerControlled { get; set; }
@@ -34,8 +31,6 @@ namespace RoR2
         public bool isChampion { get; set; }
 
         public float maxHealth { get; private set; }
-        public float maxShield { get; private set; }
-        public float maxBarrier { get; private set; }
         public float regen { get; private set; }
         public float moveSpeed { get; private set; }
         public float acceleration { get; private set; }
@@ -43,16 +38,14 @@ namespace RoR2
         public float damage { get; private set; }
         public float attackSpeed { get; private set; }
         public float crit { get; private set; }
-        public float armor { get; private set; }
         public bool statsDirty;
         public float aimTimer;
 
         private bool sprinting;
-        private float lastMaxHealth, lastMaxShield;
+        private float lastMaxHealth;
         public bool isSprinting { get => sprinting; set { if (sprinting != value) { sprinting = value; statsDirty = true; } } }
 
         private int[] buffs = new int[0];
-        private readonly List<(BuffIndex index, float timer)> timedBuffs = new List<(BuffIndex, float)>();
 
         public CharacterMaster master => masterObject ? masterObject.GetComponent<CharacterMaster>() : null;
         public Inventory inventory => masterObject ? masterObject.GetComponent<Inventory>() : null;
@@ -70,7 +63,7 @@ namespace RoR2
         }
         public HurtBox mainHurtBox { get { var group = hurtBoxGroup; return group ? group.mainHurtBox : GetComponentInChildren<HurtBox>(true); } }
 
-        public Vector3 corePosition => coreTransform ? coreTransform.position : transform.position;
+        public Vector3 corePosition => transform.position;
         public Vector3 aimOrigin => aimOriginTransform ? aimOriginTransform.position : corePosition;
         public Vector3 footPosition => characterMotor ? transform.position + Vector3.down * (characterMotor.capsuleHeight * 0.5f) : transform.position;
         public float radius => characterMotor ? characterMotor.capsuleRadius : 1f;
@@ -81,40 +74,29 @@ namespace RoR2
         {
             RecalculateStats();
             var health = healthComponent;
-            if (health && NetworkServer.active) { health.Networkhealth = maxHealth; health.Networkshield = maxShield; }
+            if (health && NetworkServer.active) health.Networkhealth = maxHealth;
         }
 
         private void FixedUpdate()
         {
             aimTimer = Mathf.Max(0, aimTimer - Time.fixedDeltaTime);
-            for (int i = timedBuffs.Count - 1; i >= 0; i--)
-            {
-                var timed = timedBuffs[i];
-                timed.timer -= Time.fixedDeltaTime;
-                if (timed.timer > 0) { timedBuffs[i] = timed; continue; }
-                timedBuffs.RemoveAt(i);
-                RemoveBuff(timed.index);
-            }
             if (statsDirty) RecalculateStats();
         }
 
-        /// Rebuilds every stat from base and level values; the skills' cooldownScale starts again from 1.
+        /// Rebuilds every stat from base values; the skills' cooldownScale starts again from 1.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void RecalculateStats()
         {
             statsDirty = false;
-            float levels = level - 1, oldHealth = lastMaxHealth, oldShield = lastMaxShield;
-            maxHealth = baseMaxHealth + levelMaxHealth * levels;
-            maxShield = baseMaxShield + levelMaxShield * levels;
-            maxBarrier = maxHealth + maxShield;
-            regen = baseRegen + levelRegen * levels;
-            moveSpeed = (baseMoveSpeed + levelMoveSpeed * levels) * (isSprinting ? sprintingSpeedMultiplier : 1f);
+            float oldHealth = lastMaxHealth;
+            maxHealth = baseMaxHealth;
+            regen = baseRegen;
+            moveSpeed = baseMoveSpeed * (isSprinting ? sprintingSpeedMultiplier : 1f);
             acceleration = baseAcceleration;
-            jumpPower = baseJumpPower + levelJumpPower * levels;
-            damage = baseDamage + levelDamage * levels;
-            attackSpeed = baseAttackSpeed + levelAttackSpeed * levels;
-            crit = baseCrit + levelCrit * levels;
-            armor = baseArmor + levelArmor * levels;
+            jumpPower = baseJumpPower;
+            damage = baseDamage;
+            attackSpeed = baseAttackSpeed;
+            crit = baseCrit;
             var skills = skillLocator;
             if (skills)
                 foreach (var skill in new[] { skills.primary, skills.secondaryBonusStockSkill, skills.utilityBonusStockSkill, skills.specialBonusStockSkill })
@@ -122,11 +104,10 @@ namespace RoR2
             var health = healthComponent;
             if (health && NetworkServer.active)
             {
-                // Raised maxima raise the current values by the same amount, as the game does.
+                // A raised maximum raises the current value by the same amount, as the game does.
                 if (maxHealth > oldHealth) health.Networkhealth = health.health + maxHealth - oldHealth;
-                if (maxShield > oldShield) health.Networkshield = health.shield + maxShield - oldShield;
             }
-            lastMaxHealth = maxHealth; lastMaxShield = maxShield;
+            lastMaxHealth = maxHealth;
         }
 
         public string GetSubtitle() => Language.GetString(subtitleNameToken);
@@ -134,7 +115,6 @@ namespace RoR2
 
         public int GetBuffCount(BuffIndex buffType) => buffType >= 0 && (int)buffType < buffs.Length ? buffs[(int)buffType] : 0;
         public int GetBuffCount(BuffDef buffDef) => buffDef ? GetBuffCount(buffDef.buffIndex) : 0;
-        public bool HasBuff(BuffIndex buffType) => GetBuffCount(buffType) > 0;
         public bool HasBuff(BuffDef buffDef) => GetBuffCount(buffDef) > 0;
 
         public void SetBuffCount(BuffIndex buffType, int newCount)
@@ -145,27 +125,6 @@ namespace RoR2
             statsDirty = true;
             SetDirtyBit(1u);
         }
-
-        public void AddBuff(BuffIndex buffType)
-        {
-            var def = BuffCatalog.GetBuffDef(buffType);
-            if (def && !def.canStack && HasBuff(buffType)) return;
-            SetBuffCount(buffType, GetBuffCount(buffType) + 1);
-        }
-        public void AddBuff(BuffDef buffDef) { if (buffDef) AddBuff(buffDef.buffIndex); }
-        public void RemoveBuff(BuffIndex buffType) => SetBuffCount(buffType, GetBuffCount(buffType) - 1);
-        public void RemoveBuff(BuffDef buffDef) { if (buffDef) RemoveBuff(buffDef.buffIndex); }
-
-        public void AddTimedBuff(BuffDef buffDef, float duration)
-        {
-            if (!buffDef || buffDef.buffIndex < 0 || !NetworkServer.active) return;
-            if (!buffDef.canStack)
-                for (int i = 0; i < timedBuffs.Count; i++)
-                    if (timedBuffs[i].index == buffDef.buffIndex) { timedBuffs[i] = (buffDef.buffIndex, Mathf.Max(timedBuffs[i].timer, duration)); return; }
-            timedBuffs.Add((buffDef.buffIndex, duration));
-            AddBuff(buffDef.buffIndex);
-        }
-        public void AddTimedBuff(BuffIndex buffType, float duration) => AddTimedBuff(BuffCatalog.GetBuffDef(buffType), duration);
     }
 
     public enum BuffIndex { None = -1 }
@@ -188,8 +147,6 @@ namespace RoR2
             buffDefs = newBuffDefs;
             for (int i = 0; i < buffDefs.Length; i++) buffDefs[i].buffIndex = (BuffIndex)i;
         }
-
-        public static BuffDef GetBuffDef(BuffIndex buffIndex) => buffIndex >= 0 && (int)buffIndex < buffDefs.Length ? buffDefs[(int)buffIndex] : null;
     }
 
     public class ItemDef : ScriptableObject
@@ -208,7 +165,7 @@ namespace RoR2
         public int GetItemCountEffective(ItemDef itemDef) => GetItemCount(itemDef);
     }
 
-    public enum TeamIndex : sbyte { None = -1, Neutral, Player, Monster, Lunar, Void, Count }
+    public enum TeamIndex : sbyte { None = -1, Player = 1, Monster = 2 }
 
     public class TeamComponent : NetworkBehaviour
     {

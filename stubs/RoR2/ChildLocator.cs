@@ -11,10 +11,4 @@ public class ChildLocator : MonoBehaviour
     }
 
     [SerializeField] private NameTransformPair[] transformPairs = new NameTransformPair[0];
-
-    public Transform FindChild(string childName)
-    {
-        foreach (var pair in transformPairs) if (pair.name == childName) return pair.transform;
-        return null;
-    }
 }

@@ -8,7 +8,7 @@ using UnityEngine;
 namespace RoR2
 {
     [Flags]
-    public enum ConVarFlags { None = 0, ExecuteOnServer = 1, SenderMustBeServer = 2, Cheat = 4, Engine = 8, Archive = 16 }
+    public enum ConVarFlags { ExecuteOnServer = 1, Cheat = 4 }
 
     [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
     public class ConCommandAttribute : HG.Reflection.SearchableAttribute
@@ -25,9 +25,7 @@ namespace RoR2
 
     public struct ConCommandArgs
     {
-        public List<string> userArgs;
         public NetworkUser sender;
-        public string commandName;
         public CharacterBody senderBody => sender ? sender.GetCurrentBody() : null;
         public CharacterBody GetSenderBody() => senderBody ? senderBody : throw new ConCommandException("No sender body.");
     }
@@ -52,7 +50,7 @@ namespace RoR2
             {
                 if (!commands.TryGetValue(words[0], out var entry)) throw new ConCommandException("Command \"" + words[0] + "\" not found.");
                 if ((entry.command.flags & ConVarFlags.Cheat) != 0 && !cheats) throw new ConCommandException("Command \"" + words[0] + "\" is a cheat, and cheats are disabled.");
-                entry.method.Invoke(null, new object[] { new ConCommandArgs { sender = sender, commandName = words[0], userArgs = words.Skip(1).ToList() } });
+                entry.method.Invoke(null, new object[] { new ConCommandArgs { sender = sender } });
             }
             catch (Exception e) { Debug.LogError((e as TargetInvocationException)?.InnerException?.Message ?? e.Message); }
         }

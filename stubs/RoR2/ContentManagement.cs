@@ -10,10 +10,7 @@ namespace RoR2.ContentManagement
     public class NamedAssetCollection<TAsset> : IEnumerable<TAsset>
     {
         readonly List<TAsset> assets = new List<TAsset>();
-        public int Length => assets.Count;
-        public TAsset this[int i] => assets[i];
         public void Add(TAsset[] newAssets) => assets.AddRange(newAssets);
-        public void Clear() => assets.Clear();
         public IEnumerator<TAsset> GetEnumerator() => assets.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => assets.GetEnumerator();
         internal void CopyTo(NamedAssetCollection<TAsset> dest) { dest.assets.Clear(); dest.assets.AddRange(assets); }
@@ -24,14 +21,11 @@ namespace RoR2.ContentManagement
         public string identifier { get; set; }
         public NamedAssetCollection<GameObject> bodyPrefabs = new NamedAssetCollection<GameObject>();
         public NamedAssetCollection<GameObject> masterPrefabs = new NamedAssetCollection<GameObject>();
-        public NamedAssetCollection<GameObject> projectilePrefabs = new NamedAssetCollection<GameObject>();
-        public NamedAssetCollection<GameObject> networkedObjectPrefabs = new NamedAssetCollection<GameObject>();
         public NamedAssetCollection<SkillDef> skillDefs = new NamedAssetCollection<SkillDef>();
         public NamedAssetCollection<SkillFamily> skillFamilies = new NamedAssetCollection<SkillFamily>();
         public NamedAssetCollection<BuffDef> buffDefs = new NamedAssetCollection<BuffDef>();
         public NamedAssetCollection<UnlockableDef> unlockableDefs = new NamedAssetCollection<UnlockableDef>();
         public NamedAssetCollection<SurvivorDef> survivorDefs = new NamedAssetCollection<SurvivorDef>();
-        public NamedAssetCollection<ArtifactDef> artifactDefs = new NamedAssetCollection<ArtifactDef>();
         public NamedAssetCollection<EffectDef> effectDefs = new NamedAssetCollection<EffectDef>();
         public NamedAssetCollection<Type> entityStateTypes = new NamedAssetCollection<Type>();
 
@@ -39,10 +33,9 @@ namespace RoR2.ContentManagement
         {
             dest.identifier = src.identifier;
             src.bodyPrefabs.CopyTo(dest.bodyPrefabs); src.masterPrefabs.CopyTo(dest.masterPrefabs);
-            src.projectilePrefabs.CopyTo(dest.projectilePrefabs); src.networkedObjectPrefabs.CopyTo(dest.networkedObjectPrefabs);
             src.skillDefs.CopyTo(dest.skillDefs); src.skillFamilies.CopyTo(dest.skillFamilies);
             src.buffDefs.CopyTo(dest.buffDefs); src.unlockableDefs.CopyTo(dest.unlockableDefs);
-            src.survivorDefs.CopyTo(dest.survivorDefs); src.artifactDefs.CopyTo(dest.artifactDefs);
+            src.survivorDefs.CopyTo(dest.survivorDefs);
             src.effectDefs.CopyTo(dest.effectDefs); src.entityStateTypes.CopyTo(dest.entityStateTypes);
         }
     }
@@ -55,24 +48,15 @@ namespace RoR2.ContentManagement
         IEnumerator FinalizeAsync(FinalizeAsyncArgs args);
     }
 
-    public class LoadStaticContentAsyncArgs
-    {
-        public readonly IProgress<float> progressReceiver;
-        public LoadStaticContentAsyncArgs(IProgress<float> progressReceiver) => this.progressReceiver = progressReceiver;
-    }
+    public class LoadStaticContentAsyncArgs { }
 
     public class GetContentPackAsyncArgs
     {
         public readonly ContentPack output;
-        public readonly IProgress<float> progressReceiver;
-        public GetContentPackAsyncArgs(ContentPack output, IProgress<float> progressReceiver) { this.output = output; this.progressReceiver = progressReceiver; }
+        public GetContentPackAsyncArgs(ContentPack output) => this.output = output;
     }
 
-    public class FinalizeAsyncArgs
-    {
-        public readonly IProgress<float> progressReceiver;
-        public FinalizeAsyncArgs(IProgress<float> progressReceiver) => this.progressReceiver = progressReceiver;
-    }
+    public class FinalizeAsyncArgs { }
 
     public static class ContentManager
     {
@@ -89,16 +73,16 @@ namespace RoR2.ContentManagement
         {
             var providers = new List<IContentPackProvider>();
             collectContentPackProviders?.Invoke(providers.Add);
-            foreach (var p in providers) RunToEnd(p.LoadStaticContentAsync(new LoadStaticContentAsyncArgs(null)));
+            foreach (var p in providers) RunToEnd(p.LoadStaticContentAsync(new LoadStaticContentAsyncArgs()));
             loaded.Clear();
             foreach (var p in providers)
             {
                 var pack = new ContentPack();
-                RunToEnd(p.GenerateContentPackAsync(new GetContentPackAsyncArgs(pack, null)));
+                RunToEnd(p.GenerateContentPackAsync(new GetContentPackAsyncArgs(pack)));
                 pack.identifier = p.identifier;
                 loaded.Add(pack);
             }
-            foreach (var p in providers) RunToEnd(p.FinalizeAsync(new FinalizeAsyncArgs(null)));
+            foreach (var p in providers) RunToEnd(p.FinalizeAsync(new FinalizeAsyncArgs()));
             FillCatalogs();
             AchievementManager.CollectAchievementDefs();
         }

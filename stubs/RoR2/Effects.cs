@@ -9,10 +9,8 @@ namespace RoR2
         public Vector3 origin;
         public Quaternion rotation = Quaternion.identity;
         public float scale = 1f, genericFloat;
-        public Color color = Color.white;
-        public GameObject networkedObject;
 
-        public void SetNetworkedObjectReference(GameObject networkedObject) => this.networkedObject = networkedObject;
+        public void SetNetworkedObjectReference(GameObject networkedObject) { }
         public EffectData Clone() => (EffectData)MemberwiseClone();
     }
 
@@ -53,28 +51,22 @@ namespace RoR2
             component.effectData = data;
             if (component.applyScale) instance.transform.localScale = Vector3.one * data.scale;
         }
-
-        public static void SimpleEffect(GameObject effectPrefab, Vector3 position, Quaternion rotation, bool transmit) =>
-            SpawnEffect(effectPrefab, new EffectData { origin = position, rotation = rotation }, transmit);
     }
 
     public struct Wave
     {
-        public float amplitude, frequency, cycleOffset;
-        public float Evaluate(float t) => Mathf.Sin(2 * Mathf.PI * (frequency * t + cycleOffset)) * amplitude;
+        public float amplitude, frequency;
     }
 
     public class ShakeEmitter : MonoBehaviour
     {
-        public Wave wave;
-        public float duration, radius, age;
-        public bool scaleShakeRadiusWithLocalScale;
+        public float duration, age;
 
         public static ShakeEmitter CreateSimpleShakeEmitter(Vector3 position, Wave wave, float duration, float radius, bool scaleShakeRadiusWithLocalScale)
         {
             var shake = new GameObject("ShakeEmitter").AddComponent<ShakeEmitter>();
             shake.transform.position = position;
-            shake.wave = wave; shake.duration = duration; shake.radius = radius; shake.scaleShakeRadiusWithLocalScale = scaleShakeRadiusWithLocalScale;
+            shake.duration = duration;
             return shake;
         }
 

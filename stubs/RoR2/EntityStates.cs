@@ -6,7 +6,7 @@ using UnityEngine.Networking;
 
 namespace EntityStates
 {
-    public enum InterruptPriority { Any, Skill, PrioritySkill, Pain, Stun, Frozen, Vehicle, Death }
+    public enum InterruptPriority { Any, Skill, PrioritySkill, Vehicle, Death }
 
     [Serializable]
     public struct SerializableEntityStateType
@@ -28,9 +28,7 @@ namespace EntityStates
         public CharacterMotor characterMotor => GetComponent<CharacterMotor>();
         public CharacterDirection characterDirection => GetComponent<CharacterDirection>();
         public InputBankTest inputBank => GetComponent<InputBankTest>();
-        public HealthComponent healthComponent => GetComponent<HealthComponent>();
         public SkillLocator skillLocator => GetComponent<SkillLocator>();
-        public TeamComponent teamComponent => GetComponent<TeamComponent>();
         public ModelLocator modelLocator => GetComponent<ModelLocator>();
 
         public virtual void OnEnter() { }
@@ -53,14 +51,14 @@ namespace EntityStates
 
     public class BaseState : EntityState
     {
-        public float attackSpeedStat = 1f, damageStat, critStat, moveSpeedStat;
+        public float attackSpeedStat = 1f, damageStat, critStat;
 
         public override void OnEnter()
         {
             base.OnEnter();
             var body = characterBody;
             if (!body) return;
-            attackSpeedStat = body.attackSpeed; damageStat = body.damage; critStat = body.crit; moveSpeedStat = body.moveSpeed;
+            attackSpeedStat = body.attackSpeed; damageStat = body.damage; critStat = body.crit;
         }
 
         public Ray GetAimRay()
@@ -97,7 +95,7 @@ namespace EntityStates
         public override InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Death;
     }
 
-    public class StunState : BaseState { public float duration = 1f; }
+    public class StunState : BaseState { }
 
     /// The body's main state: turns input into movement, jumps, sprint and skill activations.
     public class GenericCharacterMain : BaseState
@@ -129,7 +127,7 @@ namespace EntityStates
         private static void Handle(GenericSkill skill, InputBankTest.ButtonState button)
         {
             if (!skill || !skill.skillDef) return;
-            if (skill.skillDef.mustKeyPress ? button.justPressed : button.down) skill.ExecuteIfReady();
+            if (button.down) skill.ExecuteIfReady();
         }
     }
 }

@@ -159,10 +159,9 @@ namespace RoR2
         static GameObject Body(string name, string modelName, float health, float speed, params SkillFamily[] families)
         {
             var prefab = Prefab(name);
-            prefab.AddComponent<NetworkIdentity>().localPlayerAuthority = true;
+            prefab.AddComponent<NetworkIdentity>();
             var body = prefab.AddComponent<CharacterBody>();
             body.baseMaxHealth = health;
-            body.levelMaxHealth = health * 0.3f;
             body.baseMoveSpeed = speed;
             body.baseNameToken = name.ToUpperInvariant() + "_NAME";
             body.portraitIcon = new Texture2D(32, 32, TextureFormat.RGBA32, false) { name = "tex" + name + "Icon" };
@@ -172,7 +171,7 @@ namespace RoR2
             prefab.AddComponent<InputBankTest>();
             prefab.AddComponent<TeamComponent>();
             prefab.AddComponent<CharacterNetworkTransform>();
-            prefab.AddComponent<Rigidbody>().isKinematic = true;
+            prefab.AddComponent<Rigidbody>();
             prefab.AddComponent<AkGameObj>();
             var sfx = prefab.AddComponent<SfxLocator>();
             sfx.landingSound = "Play_char_land";
@@ -189,7 +188,6 @@ namespace RoR2
             {
                 slots[i] = prefab.AddComponent<GenericSkill>();
                 slots[i]._skillFamily = families[i];
-                slots[i].skillName = families[i].variants[0].skillDef.skillName;
             }
             locator.primary = slots.Length > 0 ? slots[0] : null;
             locator.secondary = slots.Length > 1 ? slots[1] : null;
@@ -199,9 +197,7 @@ namespace RoR2
             var modelBase = Child("ModelBase", prefab.transform, new Vector3(0f, -0.91f, 0f));
             prefab.AddComponent<CharacterDirection>().targetTransform = modelBase;
             var model = Model(modelName, modelBase);
-            model.GetComponent<CharacterModel>().body = body;
             var modelLocator = prefab.AddComponent<ModelLocator>();
-            modelLocator.modelBaseTransform = modelBase;
             modelLocator.modelTransform = model.transform;
             var hurtBoxObject = Child("HurtBox", model.transform, new Vector3(0f, 0.91f, 0f)).gameObject;
             hurtBoxObject.layer = LayerIndex.entityPrecise.intVal;
@@ -212,8 +208,6 @@ namespace RoR2
             var hurtBox = hurtBoxObject.AddComponent<HurtBox>();
             var group = model.AddComponent<HurtBoxGroup>();
             hurtBox.healthComponent = prefab.GetComponent<HealthComponent>();
-            hurtBox.hurtBoxGroup = group;
-            hurtBox.isBullseye = true;
             group.hurtBoxes = new[] { hurtBox };
             group.mainHurtBox = hurtBox;
             var skin = ScriptableObject.CreateInstance<SkinDef>();

@@ -9,8 +9,6 @@ namespace RoR2
     public class HealthComponent : NetworkBehaviour
     {
         public float health, shield, barrier;
-        /// Stand-in switch read by IsImmuneToPhysicsForces.
-        public bool immuneToPhysicsForces;
         private float damageProcessed;
 
         public float Networkhealth { get => health; set { health = value; SetDirtyBit(1u); } }
@@ -20,11 +18,11 @@ namespace RoR2
         public CharacterBody body => GetComponent<CharacterBody>();
         public bool alive => health > 0;
         public float fullHealth => body ? body.maxHealth : 0;
-        public float fullShield => body ? body.maxShield : 0;
+        public float fullShield => 0;
         public float combinedHealth => health + shield + barrier;
         public float fullCombinedHealth => fullHealth + fullShield;
         public float combinedHealthFraction => fullCombinedHealth > 0 ? combinedHealth / fullCombinedHealth : 0;
-        public bool IsImmuneToPhysicsForces() => immuneToPhysicsForces;
+        public bool IsImmuneToPhysicsForces() => false;
 
         private void FixedUpdate()
         {
@@ -53,8 +51,8 @@ namespace RoR2
             if (NetworkClient.active)
                 GlobalEventManager.ClientDamageNotified(new DamageDealtMessage
                 {
-                    victim = gameObject, attacker = damageInfo.attacker, damage = damageProcessed, crit = damageInfo.crit,
-                    position = damageInfo.position, damageType = damageInfo.damageType, delayedHit = damageInfo.delayedDamageSecondHalf
+                    victim = gameObject, attacker = damageInfo.attacker, damage = damageProcessed,
+                    damageType = damageInfo.damageType, delayedHit = damageInfo.delayedDamageSecondHalf
                 });
             if (alive) return;
             GlobalEventManager.OnCharacterDeath(report);
@@ -66,17 +64,13 @@ namespace RoR2
         private void TakeDamageProcess(DamageInfo damageInfo)
         {
             if (damageInfo.rejected) return;
-            float damage = damageInfo.damage * (damageInfo.crit ? 2f : 1f);
-            var b = body;
-            if (b && (damageInfo.damageType.damageType & DamageType.BypassArmor) == 0)
-                damage *= b.armor >= 0 ? 1f - b.armor / (b.armor + 100f) : 2f - 100f / (100f - b.armor);
-            damage = Mathf.Max(0, damage);
+            float damage = Mathf.Max(0, damageInfo.damage * (damageInfo.crit ? 2f : 1f));
             damageProcessed = damage;
             float rest = damage;
             if (barrier > 0 && rest > 0) { float used = Mathf.Min(barrier, rest); Networkbarrier = barrier - used; rest -= used; }
             if (shield > 0 && rest > 0) { float used = Mathf.Min(shield, rest); Networkshield = shield - used; rest -= used; }
             if (rest > 0) Networkhealth = Mathf.Max(0, health - rest);
-            var motor = b ? b.characterMotor : null;
+            var motor = body ? body.characterMotor : null;
             if (motor && damageInfo.force.sqrMagnitude > 0 && !IsImmuneToPhysicsForces()) motor.ApplyForce(damageInfo.force);
         }
     }
@@ -101,7 +95,6 @@ namespace RoR2
         public bool crit, rejected, delayedDamageSecondHalf;
         public Vector3 position, force;
         public DamageTypeCombo damageType;
-        public ProcChainMask procChainMask;
         public DotController.DotIndex dotIndex = DotController.DotIndex.None;
         public HurtBox inflictedHurtbox;
     }
@@ -138,15 +131,14 @@ namespace RoR2
     {
         public GameObject victim, attacker;
         public float damage;
-        public bool crit, delayedHit;
-        public Vector3 position;
+        public bool delayedHit;
         public DamageTypeCombo damageType;
     }
 
-    public enum DamageSource { NoneSpecified = 0, Primary = 1, Secondary = 2, Utility = 4, Special = 8, Equipment = 16 }
+    public enum DamageSource { NoneSpecified = 0, Primary = 1, Secondary = 2, Utility = 4, Special = 8 }
 
     [Flags]
-    public enum DamageType : uint { Generic = 0, NonLethal = 1, BypassArmor = 2, DoT = 0x400000 }
+    public enum DamageType : uint { Generic = 0, BypassArmor = 2, DoT = 0x400000 }
 
     [Flags]
     public enum DamageTypeExtended : uint { Generic = 0 }
@@ -165,11 +157,11 @@ namespace RoR2
         public static DamageTypeCombo GenericSpecial => new DamageTypeCombo(DamageType.Generic, DamageTypeExtended.Generic, DamageSource.Special);
     }
 
-    public struct ProcChainMask { public uint mask; }
+    public struct ProcChainMask { }
 
     public class DotController : NetworkBehaviour
     {
-        public enum DotIndex { None = -1, Bleed, Burn, Helfire, PercentBurn, Poison, Blight }
+        public enum DotIndex { None = -1, Burn = 1 }
     }
 
     public class GlobalEventManager : MonoBehaviour

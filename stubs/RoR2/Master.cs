@@ -78,15 +78,13 @@ namespace RoR2
         {
             public GameObject spawnedInstance;
             public DirectorSpawnRequest spawnRequest;
-            public Vector3 position;
-            public Quaternion rotation;
             public bool success;
         }
 
         /// Spawns through the card's Spawn and raises onSpawnedServerGlobal with the result.
         public SpawnResult DoSpawn(Vector3 position, Quaternion rotation, DirectorSpawnRequest spawnRequest)
         {
-            var result = new SpawnResult { spawnRequest = spawnRequest, position = position, rotation = rotation };
+            var result = new SpawnResult { spawnRequest = spawnRequest };
             Spawn(position, rotation, spawnRequest, ref result);
             onSpawnedServerGlobal?.Invoke(result);
             return result;
@@ -139,11 +137,7 @@ namespace RoR2
         };
     }
 
-    public class ArtifactDef : ScriptableObject
-    {
-        public string cachedName;
-        public string nameToken;
-    }
+    public class ArtifactDef : ScriptableObject { }
 
     public class RoR2Content
     {

@@ -4,21 +4,17 @@ using UnityEngine.Networking;
 
 namespace RoR2.Projectile
 {
-    public class ProjectileController : NetworkBehaviour
-    {
-        public GameObject owner;
-        public float procCoefficient = 1f;
-    }
+    public class ProjectileController : NetworkBehaviour { }
 
     public class ProjectileDotZone : MonoBehaviour { }
 }
 
 namespace RoR2.Audio
 {
-    public class NetworkSoundEventDef : ScriptableObject { public string eventName; }
+    public class NetworkSoundEventDef : ScriptableObject { }
 }
 
 namespace RoR2.Orbs
 {
-    public abstract class Orb { public Vector3 origin; }
+    public abstract class Orb { }
 }

@@ -7,7 +7,6 @@ namespace RoR2
 {
     public class ModelLocator : MonoBehaviour
     {
-        public Transform modelBaseTransform;
         public Transform modelTransform { get; set; }
     }
 
@@ -26,7 +25,6 @@ namespace RoR2
         {
         }
 
-        public CharacterBody body;
         public RendererInfo[] baseRendererInfos = new RendererInfo[0];
         public ItemDisplayRuleSet itemDisplayRuleSet;
         public bool forceUpdate;
@@ -35,13 +33,11 @@ namespace RoR2
 
     public class TemporaryOverlayInstance
     {
-        public readonly GameObject gameObject;
         public Material originalMaterial, materialInstance;
         public bool animateShaderAlpha;
-        public float duration = 1f;
         public CharacterModel assignedCharacterModel;
 
-        public TemporaryOverlayInstance(GameObject gameObject) { this.gameObject = gameObject; }
+        public TemporaryOverlayInstance(GameObject gameObject) { }
 
         public void SetupMaterial() { if (originalMaterial) materialInstance = new Material(originalMaterial); }
 

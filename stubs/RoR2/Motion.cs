@@ -25,8 +25,8 @@ namespace RoR2
 
     public struct CharacterGravityParameters
     {
-        public int environmentalAntiGravityGranterCount, antiGravityNeutralizerCount, channeledAntiGravityGranterCount;
-        public bool CheckShouldUseGravity() => antiGravityNeutralizerCount > 0 || environmentalAntiGravityGranterCount <= 0 && channeledAntiGravityGranterCount <= 0;
+        public int channeledAntiGravityGranterCount;
+        public bool CheckShouldUseGravity() => channeledAntiGravityGranterCount <= 0;
     }
 
     /// Moves its body each fixed step: horizontal velocity eases toward moveDirection × moveSpeed, gravity
@@ -137,9 +137,7 @@ namespace RoR2
         public struct Snapshot
         {
             public float serverTime;
-            public Vector3 position, moveVector, aimDirection;
-            public Quaternion rotation;
-            public bool isGrounded;
+            public Vector3 position, aimDirection;
         }
 
         public float positionTransmitInterval = 0.1f, interpolationFactor = 1f, lastPositionTransmitTime = float.NegativeInfinity;
@@ -150,12 +148,10 @@ namespace RoR2
         {
             if (!hasEffectiveAuthority || Time.fixedTime - lastPositionTransmitTime < positionTransmitInterval) return;
             lastPositionTransmitTime = Time.fixedTime;
-            var bank = GetComponent<InputBankTest>(); var motor = GetComponent<CharacterMotor>();
+            var bank = GetComponent<InputBankTest>();
             newestNetSnapshot = new Snapshot
             {
-                serverTime = Time.fixedTime, position = transform.position, rotation = transform.rotation,
-                aimDirection = bank ? bank.aimDirection : transform.forward, moveVector = bank ? bank.moveVector : Vector3.zero,
-                isGrounded = motor && motor.isGrounded
+                serverTime = Time.fixedTime, position = transform.position, aimDirection = bank ? bank.aimDirection : transform.forward
             };
         }
     }

@@ -6,7 +6,7 @@ using UnityEngine.Networking;
 
 namespace RoR2
 {
-    public enum DifficultyIndex { Invalid = -1, Easy, Normal, Hard }
+    public enum DifficultyIndex { Normal = 1, Hard }
 
     public class GameEndingDef : ScriptableObject
     {

@@ -1,6 +1,5 @@
 // Stand-in for RoR2's text, sound settings and server hooks: Language, ConVars, AudioManager, SfxLocator, NetworkManagerSystem.
 using System;
-using System.Globalization;
 using RoR2.ConVar;
 using UnityEngine;
 using UnityEngine.Networking;
@@ -15,31 +14,22 @@ namespace RoR2
 
     public class AudioManager : MonoBehaviour
     {
-        static BaseConVar cvVolumeSfx = new VolumeConVar("volume_sfx", "100");
-        static BaseConVar cvVolumeMsx = new VolumeConVar("volume_msx", "100");
+        static BaseConVar cvVolumeSfx = new VolumeConVar("100");
+        static BaseConVar cvVolumeMsx = new VolumeConVar("100");
 
-        /// A 0-100 volume setting, read back as invariant-culture text.
+        /// A 0-100 volume setting at its default, read back as text.
         class VolumeConVar : BaseConVar
         {
-            float value;
-            public VolumeConVar(string name, string defaultValue) : base(name, defaultValue) => SetString(defaultValue);
-            public override void SetString(string newValue) =>
-                value = Mathf.Clamp(float.Parse(newValue, NumberStyles.Float, CultureInfo.InvariantCulture), 0f, 100f);
-            public override string GetString() => value.ToString(CultureInfo.InvariantCulture);
+            readonly string value;
+            public VolumeConVar(string defaultValue) => value = defaultValue;
+            public override string GetString() => value;
         }
     }
 
     public class SfxLocator : MonoBehaviour
     {
-        public string deathSound;
-        public string barkSound;
-        public string openSound;
         public string landingSound;
         public string fallDamageSound;
-        public string aliveLoopStart;
-        public string aliveLoopStop;
-        public string sprintLoopStart;
-        public string sprintLoopStop;
     }
 }
 
@@ -47,10 +37,6 @@ namespace RoR2.ConVar
 {
     public abstract class BaseConVar
     {
-        public readonly string name;
-        public readonly string defaultValue;
-        protected BaseConVar(string name, string defaultValue) { this.name = name; this.defaultValue = defaultValue; }
-        public abstract void SetString(string newValue);
         public abstract string GetString();
     }
 }

@@ -9,7 +9,6 @@ namespace RoR2
 
     public class GenericSkill : MonoBehaviour
     {
-        public string skillName;
         public SkillFamily _skillFamily;
         public SkillDef baseSkill;
         public int stock;
@@ -21,7 +20,6 @@ namespace RoR2
         public int maxStock => skillDef ? skillDef.baseMaxStock : 1;
         public float baseRechargeInterval => skillDef ? skillDef.baseRechargeInterval : 0;
         public float finalRechargeInterval => Mathf.Min(baseRechargeInterval, Mathf.Max(0.5f, baseRechargeInterval * cooldownScale));
-        public float cooldownRemaining => stock >= maxStock ? 0 : finalRechargeInterval - rechargeStopwatch;
         public EntityStateMachine stateMachine => skillDef ? EntityStateMachine.FindByCustomName(gameObject, skillDef.activationStateMachineName) : null;
         public CharacterBody characterBody => GetComponent<CharacterBody>();
 
@@ -56,7 +54,6 @@ namespace RoR2
             stateMachine.SetInterruptState(state, def.interruptPriority);
             if (def.cancelSprintingOnActivation && characterBody) characterBody.isSprinting = false;
             stock -= def.stockToConsume;
-            if (def.resetCooldownTimerOnUse) rechargeStopwatch = 0;
         }
 
         public void Reset() { rechargeStopwatch = 0; stock = maxStock; }
@@ -93,8 +90,7 @@ namespace RoR2.Skills
         public InterruptPriority interruptPriority = InterruptPriority.Any;
         public float baseRechargeInterval = 1f;
         public int baseMaxStock = 1, rechargeStock = 1, requiredStock = 1, stockToConsume = 1;
-        public bool mustKeyPress, cancelSprintingOnActivation = true,
-            resetCooldownTimerOnUse, fullRestockOnAssign = true, beginSkillCooldownOnSkillEnd;
+        public bool cancelSprintingOnActivation = true;
 
         /// Subclasses add their own conditions (a target in range...) to the stock.
         public virtual bool IsReady(GenericSkill skillSlot) => skillSlot.stock >= requiredStock;
@@ -109,7 +105,6 @@ namespace RoR2.Skills
         }
 
         public Variant[] variants = new Variant[0];
-        public uint defaultVariantIndex;
-        public SkillDef defaultSkillDef => variants.Length > defaultVariantIndex ? variants[defaultVariantIndex].skillDef : null;
+        public SkillDef defaultSkillDef => variants.Length > 0 ? variants[0].skillDef : null;
     }
 }

@@ -97,6 +97,5 @@ namespace RoR2
         public string cachedName { get; set; }
         public string nameToken;
         public Sprite achievementIcon;
-        public int index = -1;
     }
 }

@@ -45,16 +45,15 @@ namespace RoR2.UI
         public GameObject mainUIPanel;
         public GameObject scoreboardPanel;
         public LocalUser localUserViewer;
-        public CharacterMaster targetMaster;
         public GameObject targetBodyObject { get; private set; }
 
         void OnEnable() => instances.Add(this);
         void OnDisable() => instances.Remove(this);
 
-        /// Follows the viewer's (or the set master's) body and raises onHudTargetChangedGlobal when it changes.
+        /// Follows the viewer's body and raises onHudTargetChangedGlobal when it changes.
         void Update()
         {
-            var master = targetMaster ? targetMaster : localUserViewer?.cachedMaster;
+            var master = localUserViewer?.cachedMaster;
             var bodyObject = master ? master.GetBodyObject() : null;
             if (ReferenceEquals(bodyObject, targetBodyObject)) return;
             targetBodyObject = bodyObject;

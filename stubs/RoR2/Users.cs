@@ -107,11 +107,9 @@ namespace RoR2
 
     public class RoR2Application : MonoBehaviour
     {
-        public static RoR2Application instance { get; private set; }
         /// Raised every frame after the local users' control chains and achievements were updated.
         public static event Action onUpdate;
 
-        void Awake() => instance = this;
         void Update()
         {
             LocalUserManager.Update();

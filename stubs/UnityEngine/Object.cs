@@ -85,20 +85,14 @@ namespace UnityEngine
         // ---- Instantiate: clones a GameObject hierarchy with its components (fields copied as Unity
         // serializes them, references into the cloned hierarchy remapped), or any other object field by field.
 
-        public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, false, null);
+        public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, null);
 
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, false, null);
-
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
-            (T)Clone(original, parent, worldPositionStays, null);
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, null);
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
-            (T)Clone(original, null, false, (position, rotation));
+            (T)Clone(original, null, (position, rotation));
 
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
-            (T)Clone(original, parent, true, (position, rotation));
-
-        static Object Clone(Object original, Transform parent, bool worldStays, (Vector3, Quaternion)? pose)
+        static Object Clone(Object original, Transform parent, (Vector3, Quaternion)? pose)
         {
             if (!original) throw new ArgumentException("The Object you want to instantiate is null.");
             GameObject source = original as GameObject ?? (original as Component)?.gameObject;
@@ -122,7 +116,7 @@ namespace UnityEngine
                 }
             root.name = source.name + "(Clone)";
             Transform t = root.transform;
-            if (parent) t.Reparent(parent, worldStays);
+            if (parent) t.Reparent(parent, false);
             if (pose is (Vector3 p, Quaternion q)) t.SetPositionAndRotation(p, q);
             root.RefreshTree();
             return map[original];

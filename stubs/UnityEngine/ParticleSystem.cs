@@ -2,9 +2,9 @@
 namespace UnityEngine
 {
     public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0, StopEmitting = 1 }
-    public enum ParticleSystemSimulationSpace { Local = 0, World = 1, Custom = 2 }
-    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Circle = 10 }
-    public enum ParticleSystemRenderMode { Billboard = 0, Stretch = 1, HorizontalBillboard = 2, VerticalBillboard = 3, Mesh = 4, None = 5 }
+    public enum ParticleSystemSimulationSpace { Local = 0, World = 1 }
+    public enum ParticleSystemShapeType { Sphere = 0, Cone = 4 }
+    public enum ParticleSystemRenderMode { Billboard = 0 }
 
     /// AddComponent brings the renderer along through RequireComponent.
     [RequireComponent(typeof(ParticleSystemRenderer))]
@@ -18,7 +18,6 @@ namespace UnityEngine
         MinMaxGradient m_startColor = Color.white, m_color = Color.white;
         ParticleSystemSimulationSpace m_simulationSpace;
         ParticleSystemShapeType m_shapeType = ParticleSystemShapeType.Cone;
-        Burst[] m_bursts = new Burst[0];
 
         /// A new system plays at once, as Unity's playOnAwake default does.
         public bool isPlaying { get; private set; } = true;
@@ -60,7 +59,7 @@ namespace UnityEngine
             internal EmissionModule(ParticleSystem system) => s = system;
             public bool enabled { get => s.m_emissionEnabled; set => s.m_emissionEnabled = value; }
             public MinMaxCurve rateOverTime { get => s.m_rateOverTime; set => s.m_rateOverTime = value; }
-            public void SetBursts(Burst[] bursts) => s.m_bursts = (Burst[])bursts.Clone();
+            public void SetBursts(Burst[] bursts) { }
         }
 
         public struct ShapeModule
@@ -80,28 +79,21 @@ namespace UnityEngine
             public MinMaxGradient color { get => s.m_color; set => s.m_color = value; }
         }
 
+        // Curves, gradients and bursts are set but never read back here.
         public struct MinMaxCurve
         {
-            public float constant;
-            public MinMaxCurve(float constant) => this.constant = constant;
-            public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
+            public static implicit operator MinMaxCurve(float constant) => default;
         }
 
         public struct MinMaxGradient
         {
-            public Color color;
-            public Gradient gradient;
-            public MinMaxGradient(Color color) { this.color = color; gradient = null; }
-            public MinMaxGradient(Gradient gradient) { color = Color.white; this.gradient = gradient; }
-            public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
-            public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
+            public static implicit operator MinMaxGradient(Color color) => default;
+            public static implicit operator MinMaxGradient(Gradient gradient) => default;
         }
 
         public struct Burst
         {
-            public float time;
-            public MinMaxCurve count;
-            public Burst(float _time, short _count) { time = _time; count = _count; }
+            public Burst(float _time, short _count) { }
         }
     }
 

@@ -7,7 +7,6 @@ namespace UnityEngine
     public static class Physics
     {
         public const int IgnoreRaycastLayer = 1 << 2, DefaultRaycastLayers = ~IgnoreRaycastLayer, AllLayers = ~0;
-        public static bool queriesHitTriggers { get; set; } = true;
 
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
@@ -40,7 +39,7 @@ namespace UnityEngine
         /// Enabled colliders on active objects whose layer is in the mask, triggers as the query asks.
         internal static List<Collider> Candidates(int layerMask, QueryTriggerInteraction query)
         {
-            bool triggers = query == QueryTriggerInteraction.Collide || query == QueryTriggerInteraction.UseGlobal && queriesHitTriggers;
+            bool triggers = query != QueryTriggerInteraction.Ignore;
             Collider.all.RemoveAll(c => c.wasDestroyed);
             return Collider.all.FindAll(c => c.enabled && c.gameObject.activeInHierarchy &&
                 (layerMask & (1 << c.gameObject.layer)) != 0 && (triggers || !c.isTrigger));
@@ -126,7 +125,7 @@ namespace UnityEngine
 
         internal static float MaxAbs(float a, float b) => Math.Max(Math.Abs(a), Math.Abs(b));
 
-        /// An oriented box with local center and size on transform t (also MeshCollider's bounds box).
+        /// An oriented box with local center and size on transform t.
         internal static float BoxDistance(Transform t, Vector3 center, Vector3 size, Vector3 p, out Vector3 surface, out Vector3 normal)
         {
             Quaternion r = t.rotation;
@@ -190,37 +189,33 @@ namespace UnityEngine
 
     public class SphereCollider : Collider
     {
-        public Vector3 center { get; set; }
         public float radius { get; set; } = 0.5f;
 
         float WorldRadius() { Vector3 s = transform.lossyScale; return radius * MaxAbs(s.x, MaxAbs(s.y, s.z)); }
 
-        public override Bounds bounds => new Bounds(transform.TransformPoint(center), Vector3.one * (2f * WorldRadius()));
+        public override Bounds bounds => new Bounds(transform.position, Vector3.one * (2f * WorldRadius()));
 
         internal override float Distance(Vector3 p, out Vector3 surface, out Vector3 normal)
         {
-            Vector3 c = transform.TransformPoint(center);
+            Vector3 c = transform.position;
             return SegmentDistance(c, c, WorldRadius(), p, out surface, out normal);
         }
     }
 
+    /// Upright: along the local Y axis, centred on its transform.
     public class CapsuleCollider : Collider
     {
-        public Vector3 center { get; set; }
         public float radius { get; set; } = 0.5f;
         public float height { get; set; } = 2f;
-        /// 0 = X, 1 = Y, 2 = Z axis.
-        public int direction { get; set; } = 1;
 
-        /// World segment ends and radius: height scales with the axis, radius with the larger of the other two axes.
+        /// World segment ends and radius: height scales with the Y axis, radius with the larger of X and Z.
         void World(out Vector3 a, out Vector3 b, out float r)
         {
             Transform t = transform;
-            Vector3 s = t.lossyScale, axis = direction == 0 ? Vector3.right : direction == 2 ? Vector3.forward : Vector3.up;
-            float along = direction == 0 ? s.x : direction == 2 ? s.z : s.y;
-            r = radius * (direction == 0 ? MaxAbs(s.y, s.z) : direction == 2 ? MaxAbs(s.x, s.y) : MaxAbs(s.x, s.z));
-            float half = Math.Max(height * Math.Abs(along) * 0.5f - r, 0f);
-            Vector3 c = t.TransformPoint(center), w = t.rotation * axis * half;
+            Vector3 s = t.lossyScale;
+            r = radius * MaxAbs(s.x, s.z);
+            float half = Math.Max(height * Math.Abs(s.y) * 0.5f - r, 0f);
+            Vector3 c = t.position, w = t.rotation * Vector3.up * half;
             a = c - w;
             b = c + w;
         }
@@ -243,28 +238,17 @@ namespace UnityEngine
         }
     }
 
-    /// Stands in as the box around its mesh's vertices, not the triangles; without a mesh it hits nothing.
+    /// Without a mesh (none is set here) it hits nothing.
     public class MeshCollider : Collider
     {
         public bool convex { get; set; }
-        public Mesh sharedMesh { get; set; }
 
-        bool Box(out Vector3 center, out Vector3 size)
-        {
-            Vector3[] v = sharedMesh ? sharedMesh.vertices : new Vector3[0];
-            var box = new Bounds(v.Length > 0 ? v[0] : Vector3.zero, Vector3.zero);
-            foreach (Vector3 p in v) box.Encapsulate(p);
-            center = box.center;
-            size = box.size;
-            return v.Length > 0;
-        }
-
-        public override Bounds bounds => Box(out Vector3 c, out Vector3 s) ? BoxBounds(transform, c, s) : default;
+        public override Bounds bounds => default;
 
         internal override float Distance(Vector3 p, out Vector3 surface, out Vector3 normal)
         {
             surface = normal = Vector3.zero;
-            return Box(out Vector3 c, out Vector3 s) ? BoxDistance(transform, c, s, p, out surface, out normal) : float.PositiveInfinity;
+            return float.PositiveInfinity;
         }
     }
 
@@ -272,6 +256,5 @@ namespace UnityEngine
     {
         public Vector3 velocity { get; set; }
         public float mass { get; set; } = 1f;
-        public bool isKinematic { get; set; }
     }
 }

@@ -55,7 +55,6 @@ namespace UnityEngine
         public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
         public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
 
-        public void SetParent(Transform parent) => SetParent(parent, true);
 
         /// worldPositionStays keeps the world pose (scale as far as the new parent allows); otherwise the local pose is kept.
         public void SetParent(Transform parent, bool worldPositionStays)

@@ -8,7 +8,6 @@ using UnityEngine;
 
 public enum AKRESULT
 {
-    AK_NotImplemented = 0,
     AK_Success = 1,
     AK_Fail = 2,
     AK_InvalidFile = 7,
@@ -25,16 +24,12 @@ public class AkSoundEngine
     private static readonly Dictionary<uint, HashSet<uint>> banks = new Dictionary<uint, HashSet<uint>>();
     private static uint lastPlayingId;
 
-    /// Settable: false plays an engine that has not started yet.
-    public static bool Initialized { get; set; } = true;
-    /// Bank id -> event ids it defines.
-    public static IReadOnlyDictionary<uint, HashSet<uint>> LoadedBanks => banks;
     /// Playing id -> event id of every voice posted and not stopped.
     public static Dictionary<uint, uint> Playing { get; } = new Dictionary<uint, uint>();
     /// One line per bank load/unload, post and stop, in order; the host reads and clears it.
     public static List<string> Record { get; } = new List<string>();
 
-    public static bool IsInitialized() => Initialized;
+    public static bool IsInitialized() => true;
 
     public static AKRESULT LoadBankMemoryCopy(IntPtr in_pInMemoryBankPtr, uint in_uInMemoryBankSize, out uint out_bankID)
     {
@@ -84,12 +79,12 @@ public class AkSoundEngine
         return AKRESULT.AK_Success;
     }
 
-    /// Returns a playing id, or 0 when the engine is down, the object is gone or no loaded bank defines the event.
+    /// Returns a playing id, or 0 when the object is gone or no loaded bank defines the event.
     public static uint PostEvent(uint in_eventID, GameObject in_gameObjectID)
     {
         var known = false;
         foreach (var events in banks.Values) known |= events.Contains(in_eventID);
-        if (!Initialized || !in_gameObjectID || !known)
+        if (!in_gameObjectID || !known)
         {
             Record.Add($"post {in_eventID} on {(in_gameObjectID ? in_gameObjectID.name : "null")} failed");
             return 0;
@@ -99,9 +94,6 @@ public class AkSoundEngine
         Record.Add($"post {in_eventID} on {in_gameObjectID.name} -> playing {playingId}");
         return playingId;
     }
-
-    public static uint PostEvent(string in_pszEventName, GameObject in_gameObjectID) =>
-        PostEvent(GetIDFromString(in_pszEventName), in_gameObjectID);
 
     public static void StopPlayingID(uint in_playingID, int in_uTransitionDuration)
     {
@@ -114,14 +106,6 @@ public class AkSoundEngine
         if (!in_gameObjectID) return AKRESULT.AK_Fail;
         Record.Add($"rtpc {in_pszRtpcName}={in_value:0.##} on {in_gameObjectID.name}");
         return AKRESULT.AK_Success;
-    }
-
-    /// Wwise's name hash: 32-bit FNV-1 of the lower-case name.
-    public static uint GetIDFromString(string in_pszString)
-    {
-        var hash = 2166136261u;
-        foreach (var b in Encoding.UTF8.GetBytes(in_pszString.ToLowerInvariant())) hash = (hash * 16777619u) ^ b;
-        return hash;
     }
 }
 

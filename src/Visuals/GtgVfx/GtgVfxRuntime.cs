@@ -4,9 +4,11 @@ namespace RiskOfInvincible.Visuals.GtgVfx;
 
 public static class GtgVfxRuntime
 {
+    /// <summary>
     /// A new overlay material on a cloud-remap style shader: _MainTex is the texture itself (its owner destroys
     /// it), _TintColor the tint, blended by source alpha over what is behind (additive adds instead), no depth
     /// write, and no remap ramp.
+    /// </summary>
     public static Material MaskMaterial(Shader shader, Texture2D texture, Color tint, bool additive, string name)
     {
         var material = new Material(shader) { name = name };

@@ -12,9 +12,6 @@ namespace UnityEngine.AddressableAssets
         /// Stand-in only: makes `asset` loadable under `key` (an address string or an AssetReference's RuntimeKey).
         public static void Register(object key, object asset) => assets[key] = asset;
 
-        /// Stand-in only: empties the registry.
-        public static void Clear() => assets.Clear();
-
         /// Completes at once; fails for an unknown key or an asset of another type.
         public static AsyncOperationHandle<T> LoadAssetAsync<T>(object key)
         {

@@ -18,21 +18,13 @@ namespace UnityEngine.Networking
         public override bool Equals(object obj) => obj is NetworkInstanceId other && Equals(other);
         public override int GetHashCode() => (int)value;
         public override string ToString() => value.ToString();
-        public static bool operator ==(NetworkInstanceId a, NetworkInstanceId b) => a.value == b.value;
-        public static bool operator !=(NetworkInstanceId a, NetworkInstanceId b) => a.value != b.value;
     }
 
     public sealed class NetworkIdentity : MonoBehaviour
     {
-        public bool localPlayerAuthority;
-
         public NetworkInstanceId netId { get; internal set; }
         /// Host: every object's authority lies in this process. Settable so tests can play a copy owned by a remote peer.
         public bool hasAuthority { get; set; } = true;
-        public bool isServer => NetworkServer.active && netId.Value != 0;
-        public bool isClient => NetworkClient.active;
-        public bool isLocalPlayer { get; internal set; }
-        public NetworkConnection connectionToClient { get; internal set; }
 
         private float lastSend = float.NegativeInfinity;
 
@@ -40,8 +32,6 @@ namespace UnityEngine.Networking
         {
             // A clone copies its source's id; on a running server it is spawned afresh, as the game spawns every networked instance.
             netId = default;
-            isLocalPlayer = false;
-            connectionToClient = null;
             if (NetworkServer.active) NetworkServer.Spawn(gameObject);
         }
 
@@ -75,16 +65,6 @@ namespace UnityEngine.Networking
 
     public class NetworkBehaviour : MonoBehaviour
     {
-        private NetworkIdentity Identity => GetComponent<NetworkIdentity>();
-
-        public NetworkInstanceId netId => Identity ? Identity.netId : default;
-        public bool isServer => Identity ? Identity.isServer : NetworkServer.active;
-        public bool isClient => Identity ? Identity.isClient : NetworkClient.active;
-        public bool isLocalPlayer => Identity && Identity.isLocalPlayer;
-        public bool hasAuthority => Identity ? Identity.hasAuthority : NetworkServer.active;
-        public bool localPlayerAuthority => Identity && Identity.localPlayerAuthority;
-        public NetworkConnection connectionToClient => Identity ? Identity.connectionToClient : null;
-
         public uint syncVarDirtyBits { get; private set; }
         public void SetDirtyBit(uint dirtyBit) => syncVarDirtyBits |= dirtyBit;
         public void ClearAllDirtyBits() => syncVarDirtyBits = 0;
@@ -100,5 +80,5 @@ namespace UnityEngine.Networking
         public const int DefaultReliable = 0;
     }
 
-    [AttributeUsage(AttributeTargets.Method)] public class ClientRpcAttribute : Attribute { public int channel; }
+    [AttributeUsage(AttributeTargets.Method)] public class ClientRpcAttribute : Attribute { }
 }

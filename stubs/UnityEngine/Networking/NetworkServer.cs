@@ -13,10 +13,8 @@ namespace UnityEngine.Networking
 
     public class NetworkMessage
     {
-        public short msgType;
         public NetworkConnection conn;
         public NetworkReader reader;
-        public int channelId;
 
         public TMsg ReadMessage<TMsg>() where TMsg : MessageBase, new()
         {
@@ -25,11 +23,8 @@ namespace UnityEngine.Networking
             return message;
         }
 
-        public void ReadMessage<TMsg>(TMsg message) where TMsg : MessageBase => message.Deserialize(reader);
-
         // Serializes the message and hands the bytes to the receiving side's handler; false when no handler takes the id.
-        internal static bool Deliver(Dictionary<short, NetworkMessageDelegate> handlers, short msgType, MessageBase message,
-            NetworkConnection from, int channelId)
+        internal static bool Deliver(Dictionary<short, NetworkMessageDelegate> handlers, short msgType, MessageBase message, NetworkConnection from)
         {
             var writer = new NetworkWriter();
             message.Serialize(writer);
@@ -38,7 +33,7 @@ namespace UnityEngine.Networking
                 Debug.LogError("Unknown message ID " + msgType);
                 return false;
             }
-            handler(new NetworkMessage { msgType = msgType, conn = from, reader = new NetworkReader(writer.ToArray()), channelId = channelId });
+            handler(new NetworkMessage { conn = from, reader = new NetworkReader(writer.ToArray()) });
             return true;
         }
     }
@@ -47,20 +42,15 @@ namespace UnityEngine.Networking
     {
         private readonly bool toServer;
 
-        internal NetworkConnection(bool toServer, int connectionId)
-        {
-            this.toServer = toServer;
-            this.connectionId = connectionId;
-        }
+        internal NetworkConnection(bool toServer) => this.toServer = toServer;
 
-        public int connectionId;
         public HashSet<NetworkInstanceId> clientOwnedObjects { get; } = new HashSet<NetworkInstanceId>();
         public bool isConnected => toServer ? NetworkClient.active : NetworkServer.active;
 
         public virtual bool SendByChannel(short msgType, MessageBase msg, int channelId) =>
             isConnected && (toServer
-                ? NetworkMessage.Deliver(NetworkServer.handlers, msgType, msg, NetworkServer.localConnection, channelId)
-                : NetworkMessage.Deliver(NetworkClient.handlers, msgType, msg, ClientScene.readyConnection, channelId));
+                ? NetworkMessage.Deliver(NetworkServer.handlers, msgType, msg, NetworkServer.localConnection)
+                : NetworkMessage.Deliver(NetworkClient.handlers, msgType, msg, ClientScene.readyConnection));
 
         public virtual bool Send(short msgType, MessageBase msg) => SendByChannel(msgType, msg, Channels.DefaultReliable);
     }
@@ -74,7 +64,7 @@ namespace UnityEngine.Networking
         public static Dictionary<short, NetworkMessageDelegate> handlers { get; } = new Dictionary<short, NetworkMessageDelegate>();
         public static Dictionary<NetworkInstanceId, NetworkIdentity> objects { get; } = new Dictionary<NetworkInstanceId, NetworkIdentity>();
         /// The server's end of the local client's connection: the `conn` of every message the local client sends.
-        public static NetworkConnection localConnection { get; } = new NetworkConnection(false, 0);
+        public static NetworkConnection localConnection { get; } = new NetworkConnection(false);
 
         public static void RegisterHandler(short msgType, NetworkMessageDelegate handler) => handlers[msgType] = handler;
         public static void UnregisterHandler(short msgType) => handlers.Remove(msgType);
@@ -95,15 +85,8 @@ namespace UnityEngine.Networking
             Spawn(obj);
             var identity = obj ? obj.GetComponent<NetworkIdentity>() : null;
             if (!identity || conn == null) return false;
-            identity.connectionToClient = conn;
             conn.clientOwnedObjects.Add(identity.netId);
             return true;
-        }
-
-        public static bool SpawnWithClientAuthority(GameObject obj, GameObject player)
-        {
-            var owner = player ? player.GetComponent<NetworkIdentity>() : null;
-            return owner && SpawnWithClientAuthority(obj, owner.connectionToClient);
         }
 
         public static void Destroy(GameObject obj) => Object.Destroy(obj);
@@ -118,13 +101,12 @@ namespace UnityEngine.Networking
         public NetworkConnection connection => ClientScene.readyConnection;
         public bool isConnected => connection.isConnected;
         public bool Send(short msgType, MessageBase msg) => connection.Send(msgType, msg);
-        public void RegisterHandler(short msgType, NetworkMessageDelegate handler) => handlers[msgType] = handler;
     }
 
     public class ClientScene
     {
         /// The local client's connection to the server.
-        public static NetworkConnection readyConnection { get; } = new NetworkConnection(true, 0);
+        public static NetworkConnection readyConnection { get; } = new NetworkConnection(true);
         public static GameObject FindLocalObject(NetworkInstanceId netId) => NetworkServer.FindLocalObject(netId);
     }
 

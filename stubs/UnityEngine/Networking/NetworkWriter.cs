@@ -14,12 +14,10 @@ namespace UnityEngine.Networking
 
         public void Write(byte value) => w.Write(value);
         public void Write(bool value) => w.Write(value);
-        public void Write(short value) => w.Write(value);
         public void Write(int value) => w.Write(value);
         public void Write(uint value) => w.Write(value);
         public void Write(float value) => w.Write(value);
         public void Write(Vector3 value) { w.Write(value.x); w.Write(value.y); w.Write(value.z); }
-        public void Write(Quaternion value) { w.Write(value.x); w.Write(value.y); w.Write(value.z); w.Write(value.w); }
         public void Write(NetworkInstanceId value) => w.Write(value.Value);
         public void Write(NetworkIdentity value) => Write(value ? value.netId : default);
         public void Write(GameObject value) => Write(value ? value.GetComponent<NetworkIdentity>() : null);
@@ -35,7 +33,6 @@ namespace UnityEngine.Networking
 
         public byte ReadByte() => r.ReadByte();
         public bool ReadBoolean() => r.ReadBoolean();
-        public short ReadInt16() => r.ReadInt16();
         public int ReadInt32() => r.ReadInt32();
         public uint ReadUInt32() => r.ReadUInt32();
         public float ReadSingle() => r.ReadSingle();
