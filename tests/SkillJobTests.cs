@@ -40,6 +40,10 @@ public abstract class HostedRun : IDisposable
         if (plugins) Object.DestroyImmediate(plugins);
         LocalUserManager.ClearUsers();
         EngineLoop.Reset();
+        // The engine's clock starts again at 0, so the reference sounds' retry and cooldown times start again with it.
+        var sfx = typeof(ReferenceSfx);
+        sfx.GetField("nextLoad", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, 0f);
+        ((Dictionary<string, float>)sfx.GetField("nextSound", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).Clear();
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", oldHome);
         if (Directory.Exists(config)) Directory.Delete(config, true);
     }
