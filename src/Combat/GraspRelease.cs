@@ -16,6 +16,7 @@ public class GraspRelease : BaseSkillState
     GrabSkillProfile profile;
     CarryLink link;
     CharacterBody victim;
+    DashCollisionGuard thrownGuard;
     Vector3 momentum, lastVictimPosition;
     bool released;
     readonly HashSet<HealthComponent> struck = new();
@@ -64,13 +65,14 @@ public class GraspRelease : BaseSkillState
         Hit(characterBody, victim, Slam ? SlamDamage : ThrowDamage, velocity * CombatPhysics.Mass(victim));
         if (link && link.Victim == victim) link.Release(velocity);
         // A thrown victim goes through the crowd, as a launch does.
-        if (!Slam) (victim.GetComponent<DashCollisionGuard>() ?? victim.gameObject.AddComponent<DashCollisionGuard>()).Launch = this;
+        if (!Slam) (thrownGuard = victim.GetComponent<DashCollisionGuard>() ?? victim.gameObject.AddComponent<DashCollisionGuard>()).Launch = this;
         lastVictimPosition = victim.corePosition;
     }
 
     public override void OnExit()
     {
-        if (victim && victim.GetComponent<DashCollisionGuard>() is { } guard && guard.Launch == this) guard.Launch = null;
+        // The guard is cleared only if it still refers to this throw.
+        if (thrownGuard && thrownGuard.Launch == this) thrownGuard.Launch = null;
         base.OnExit();
     }
 
