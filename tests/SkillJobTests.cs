@@ -327,6 +327,19 @@ public class SkillJobTests : HostedRun
     }
 
     [Fact]
+    public void SupersonicsFollowThroughReachIsOnlyForBodiesItStruck()
+    {
+        // The near beetle dies to the first strike; the far one was in reach at the start but is past the hop's reach from there.
+        var enemies = Start("", new Vector3(0f, 0.91f, 8f), new Vector3(0f, 0.91f, -23.5f));
+        enemies[0].healthComponent.Networkhealth = 1f;
+        Hold(0.02f, "special");
+        Hold(2f);
+        Equal("GenericCharacterMain", State("Body"));
+        Single(hits);
+        Equal(enemies[0], hits[0].victimBody);
+    }
+
+    [Fact]
     public void ApexStrikeLaunchesAimsFiresOnPrimaryAndDivesIntoTheRadiusItPreviewed()
     {
         var enemies = Start("special=1", new Vector3(6f, 0.91f, 16f), new Vector3(0f, 0.91f, 45f));

@@ -302,7 +302,7 @@ public sealed partial class InvincibleVisualController : MonoBehaviour, IFlightP
         }
         else if (body && body.healthComponent.alive && body.characterMotor && body.characterMotor.isGrounded
             && (!combatClip || meleeActive || grasp is not null && body.GetBuffCount(HumanAdrenaline.GraspPhase) == 1)
-            && !machines.Any(m => m.state is EntityStates.StunState or EntityStates.FrozenState))
+            && (machines is null || !machines.Any(m => m.state is EntityStates.StunState or EntityStates.FrozenState)))
         {
             // Lean into the local free-look move direction: forward lean
             // while moving straight at any camera angle; bank into sideways

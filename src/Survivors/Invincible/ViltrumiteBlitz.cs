@@ -156,7 +156,7 @@ public sealed class ViltrumiteBlitz : BaseSkillState, IFlightSkillPolicy, IFligh
             bool visited = visits.TryGetValue(candidate, out int n);
             // Bodies already struck stay pickable out to 40 units, but the extended flag ranks
             // them after anything within normal range.
-            float acquisitionGap = strikes > 0 && visited ? FollowThroughRange : range;
+            float acquisitionGap = strikes > 0 && n > 0 ? FollowThroughRange : range;
             if (!TryReach(base.characterBody, candidate, origin, acquisitionGap, out Vector3 contact))
                 continue;
             nearby = true;
