@@ -1,4 +1,3 @@
-using System;
 using BepInEx;
 using RiskOfInvincible.Content;
 using RiskOfInvincible.Framework;

@@ -1,8 +1,7 @@
-// Stand-in for BepInEx's plugin base, plugin attributes, paths and chainloader registry.
+// Stand-in for BepInEx's plugin base, plugin attributes and paths.
 using System;
 using System.Collections.Generic;
 using System.IO;
-using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using UnityEngine;
@@ -55,7 +54,6 @@ namespace BepInEx
             var metadata = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin)) ??
                 throw new InvalidOperationException(GetType().FullName + " lacks the BepInPlugin attribute.");
             Info = new PluginInfo { Metadata = metadata };
-            Chainloader.PluginInfos[metadata.GUID] = Info;
             Logger = BepInEx.Logging.Logger.CreateLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), false, metadata);
         }
@@ -63,14 +61,5 @@ namespace BepInEx
         public PluginInfo Info { get; }
         public ConfigFile Config { get; }
         protected ManualLogSource Logger { get; }
-    }
-}
-
-namespace BepInEx.Bootstrap
-{
-    public static class Chainloader
-    {
-        /// GUID -> loaded plug-in; each plug-in adds itself, a host may add the plug-ins it presents.
-        public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for small game namespaces src imports: RoR2.Projectile, RoR2.Audio and RoR2.Orbs.
+// Stand-in for the game's projectile components that src checks an inflictor for (RoR2.Projectile).
 using UnityEngine;
 using UnityEngine.Networking;
 
@@ -7,14 +7,4 @@ namespace RoR2.Projectile
     public class ProjectileController : NetworkBehaviour { }
 
     public class ProjectileDotZone : MonoBehaviour { }
-}
-
-namespace RoR2.Audio
-{
-    public class NetworkSoundEventDef : ScriptableObject { }
-}
-
-namespace RoR2.Orbs
-{
-    public abstract class Orb { }
 }

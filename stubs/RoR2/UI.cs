@@ -1,4 +1,4 @@
-// Stand-in for RoR2's UI: character select (controller and preview), HUD with its target-changed event, health bar, tooltips, main menu.
+// Stand-in for RoR2's UI: character select (controller and preview), HUD with its target-changed event, health bar, tooltips.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -59,12 +59,5 @@ namespace RoR2.UI
             targetBodyObject = bodyObject;
             onHudTargetChangedGlobal?.Invoke(this);
         }
-    }
-}
-
-namespace RoR2.UI.MainMenu
-{
-    public class MainMenuController : MonoBehaviour
-    {
     }
 }

@@ -108,10 +108,3 @@ public class AkSoundEngine
         return AKRESULT.AK_Success;
     }
 }
-
-namespace AK.Wwise
-{
-    public class Event
-    {
-    }
-}

@@ -1,4 +1,3 @@
-using RiskOfInvincible.Combat;
 using RoR2;
 using RoR2.UI;
 using UnityEngine;

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Text;
 using RiskOfInvincible.Core;
-using RiskOfInvincible.Visuals;
 using UnityEngine;
 using Pose = RiskOfInvincible.Visuals.PrivateModelAsset.Pose;
 

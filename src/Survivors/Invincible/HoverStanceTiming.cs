@@ -1,4 +1,3 @@
-using System;
 
 namespace RiskOfInvincible.Survivors.Invincible {
     internal sealed class HoverStanceTiming {

@@ -3,7 +3,6 @@ using HarmonyLib;
 using RiskOfInvincible.Combat;
 using RiskOfInvincible.Core;
 using RiskOfInvincible.Totems;
-using R2API;
 using RoR2;
 using System.Collections;
 using System.Collections.Generic;

@@ -4,7 +4,6 @@ using EntityStates;
 using RiskOfInvincible.Combat;
 using RoR2;
 using RoR2.Projectile;
-using UnityEngine;
 using UnityEngine.Networking;
 
 /// <summary>A networked, single-use reaction to actual Mark damage.

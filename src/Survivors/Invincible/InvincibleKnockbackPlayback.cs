@@ -2,7 +2,6 @@ namespace RiskOfInvincible.Survivors.Invincible;
 
 using RiskOfInvincible.Combat;
 using RoR2;
-using RoR2.Networking;
 using UnityEngine;
 using UnityEngine.Networking;
 

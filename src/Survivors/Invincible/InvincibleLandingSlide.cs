@@ -2,7 +2,6 @@ using EntityStates;
 using HarmonyLib;
 using RoR2;
 using RoR2.ContentManagement;
-using RoR2.Networking;
 using System;
 using UnityEngine;
 using UnityEngine.Networking;

@@ -3,7 +3,6 @@ using RoR2.UI;
 using System.Reflection;
 using RiskOfInvincible.Audio;
 using UnityEngine;
-using UnityEngine.ResourceManagement.AsyncOperations;
 
 namespace RiskOfInvincible.Survivors.Invincible
 {

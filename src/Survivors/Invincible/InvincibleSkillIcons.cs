@@ -1,13 +1,9 @@
 using RiskOfInvincible.Core;
-using RiskOfInvincible.Survivors.Invincible;
 using RiskOfInvincible.Visuals;
-using RoR2;
-using RoR2.Skills;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
-using UnityEngine.ResourceManagement.AsyncOperations;
 
 namespace RiskOfInvincible.Survivors.Invincible
 {

@@ -10,7 +10,6 @@ using RiskOfInvincible.Combat;
 using RiskOfInvincible.Audio;
 using RoR2;
 using RoR2.ContentManagement;
-using RoR2.Skills;
 using RuntimeAddressables = UnityEngine.AddressableAssets.Addressables;
 using UnityEngine;
 using UnityEngine.AddressableAssets;

@@ -1,8 +1,6 @@
 using System.Runtime.CompilerServices;
 using HarmonyLib;
 using RoR2;
-using RoR2.Artifacts;
-using UnityEngine;
 using UnityEngine.Networking;
 
 namespace RiskOfInvincible.Survivors.Invincible;

@@ -3,13 +3,9 @@ using System.Collections.Generic;
 using RiskOfInvincible.Assets;
 using RiskOfInvincible.Combat;
 using RiskOfInvincible.Flight;
-using RiskOfInvincible.Visuals;
-using RoR2;
-using RoR2.Skills;
 using UnityEngine;
 using Vector2 = UnityEngine.Vector2;
 using Vector3 = UnityEngine.Vector3;
-using Vector4 = UnityEngine.Vector4;
 
 namespace RiskOfInvincible.Survivors.Invincible
 {

@@ -1,14 +1,10 @@
 using System;
 using System.Linq;
 using EntityStates;
-using R2API;
 using RiskOfInvincible.Combat;
 using RiskOfInvincible.Flight;
-using RiskOfInvincible.Visuals;
-using RoR2;
 using UnityEngine;
 using UnityEngine.Rendering;
-using Random = UnityEngine.Random;
 using Pose = RiskOfInvincible.Visuals.PrivateModelAsset.Pose;
 using Clip = RiskOfInvincible.Visuals.PrivateModelAsset.Clip;
 

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 using EntityStates;
 using RiskOfInvincible.Audio;
 using RiskOfInvincible.Combat;

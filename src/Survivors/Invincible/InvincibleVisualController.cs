@@ -1,15 +1,9 @@
 using System;
 using System.Linq;
-using BepInEx;
 using BepInEx.Configuration;
 using RoR2;
-using R2API;
 using UnityEngine;
-using UnityEngine.AddressableAssets;
-using UnityEngine.Networking;
-using UnityEngine.ResourceManagement.AsyncOperations;
 using RiskOfInvincible.Visuals;
-using Object = UnityEngine.Object;
 
 namespace RiskOfInvincible.Survivors.Invincible
 {

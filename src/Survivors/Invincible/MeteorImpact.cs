@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using EntityStates;
 using RiskOfInvincible.Combat;
 using RoR2;
-using RoR2.Networking;
 using UnityEngine;
 using UnityEngine.Networking;
 

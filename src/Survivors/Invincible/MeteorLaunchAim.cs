@@ -3,7 +3,6 @@ using EntityStates.Huntress;
 using RiskOfInvincible.Combat;
 using RiskOfInvincible.Flight;
 using RoR2;
-using RoR2.CharacterAI;
 using UnityEngine;
 using UnityEngine.Networking;
 

@@ -7,7 +7,6 @@ using System.Runtime.InteropServices;
 using BepInEx.Configuration;
 using RoR2;
 using RiskOfInvincible.Audio;
-using RiskOfInvincible.Combat;
 using RiskOfInvincible.Core;
 using UnityEngine;
 

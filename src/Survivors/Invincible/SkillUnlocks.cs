@@ -1,6 +1,5 @@
 using RoR2;
 using RoR2.Achievements;
-using RoR2.Skills;
 using System;
 using System.Collections.Generic;
 using UnityEngine;

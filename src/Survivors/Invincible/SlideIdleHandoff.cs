@@ -1,8 +1,5 @@
 using System;
-using EntityStates;
-using EntityStates.Huntress;
 using RoR2;
-using R2API;
 using UnityEngine;
 
 namespace RiskOfInvincible.Survivors.Invincible

@@ -3,7 +3,6 @@ using EntityStates;
 using RiskOfInvincible.Combat;
 using RiskOfInvincible.Flight;
 using RoR2;
-using RoR2.Networking;
 using UnityEngine;
 using UnityEngine.Networking;
 

@@ -1,7 +1,6 @@
 using EntityStates;
 using RiskOfInvincible.Combat;
 using RoR2;
-using RoR2.Networking;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Networking;

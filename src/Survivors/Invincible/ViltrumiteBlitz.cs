@@ -5,8 +5,6 @@ using RiskOfInvincible.Combat;
 using RiskOfInvincible.Core;
 using RiskOfInvincible.Flight;
 using RoR2;
-using RoR2.Audio;
-using RoR2.Networking;
 using UnityEngine;
 using UnityEngine.Networking;
 using Object = UnityEngine.Object;

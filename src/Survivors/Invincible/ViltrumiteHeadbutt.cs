@@ -2,7 +2,6 @@ using EntityStates;
 using RiskOfInvincible.Combat;
 using RiskOfInvincible.Flight;
 using RoR2;
-using RoR2.Networking;
 using UnityEngine;
 using UnityEngine.Networking;
 

@@ -1,5 +1,4 @@
 using RiskOfInvincible.Combat;
-using RiskOfInvincible.Flight;
 using RoR2;
 using UnityEngine;
 
