@@ -154,7 +154,7 @@ namespace RiskOfInvincible.Survivors.Invincible
         {
             int shoulder = Array.IndexOf(asset.BoneNames, "UpperArm." + side);
             // The shoulder counts as its own descendant, so it is reset as well.
-            bool Descendant(int by) { while (by >= 0 && by != shoulder) by = asset.Parents[by]; return by == shoulder; }
+            bool Descendant(int bone) { while (bone >= 0 && bone != shoulder) bone = asset.Parents[bone]; return bone == shoulder; }
             int elbow = Array.IndexOf(asset.BoneNames, "Armature_" + side.ToLowerInvariant() + "_Arm_ElbowSHJnt");
             int hand = Array.IndexOf(asset.BoneNames, "Hand." + side);
             if (shoulder < 0 || elbow < 0 || hand < 0) return;
@@ -225,18 +225,18 @@ namespace RiskOfInvincible.Survivors.Invincible
             float amount = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(diving ? meteor.PoseAge / 0.18f :
                 crushing ? blendAge / 0.14f : release.PoseAge / 0.1f));
             // Prefer the Blue variant of the second attack when the model has it.
-            var pose = asset.Clips[clips.TryGetValue("GTG_Blue_attack_B", out int blue) ? blue : clips["GTG_attack_B"]];
+            var clip = asset.Clips[clips.TryGetValue("GTG_Blue_attack_B", out int blue) ? blue : clips["GTG_attack_B"]];
             float crushFrame = Invincible.CarryCombatTiming.HookFrame(slamming ? release.PoseAge : 0f);
             float crushFreeHand = slamming ? Invincible.CarryCombatTiming.FreeHandWeight(release.PoseAge) : 0f;
             // HookFrame is counted in frames of the Blue clip. The plain clip is sampled 43 frames
             // earlier; for example, hook frame 50 reads plain frame 7. The result is then clamped
             // to the clip's frame range.
-            if (pose.Name != "GTG_Blue_attack_B") crushFrame -= 43f;
-            crushFrame = Mathf.Clamp(crushFrame, 0f, pose.Frames.Length - 1f);
+            if (clip.Name != "GTG_Blue_attack_B") crushFrame -= 43f;
+            crushFrame = Mathf.Clamp(crushFrame, 0f, clip.Frames.Length - 1f);
             int firstFrame = Mathf.FloorToInt(crushFrame);
             // This stays on the last frame at the clip's end, so interpolation never reads past
             // the array.
-            int secondFrame = Mathf.Min(firstFrame + 1, pose.Frames.Length - 1);
+            int secondFrame = Mathf.Min(firstFrame + 1, clip.Frames.Length - 1);
             float frameBlend = crushFrame - firstFrame;
             for (int i = 0; i < bones.Length; i++)
             {
@@ -246,8 +246,8 @@ namespace RiskOfInvincible.Survivors.Invincible
                 if (!slamming && !ArmBone(i, diving)) continue;
                 var target = diving ? carryOverhead[i] : !slamming ? carryHold[i] : new PrivateModelAsset.Pose
                 {
-                    Position = Vector3.Lerp(pose.Frames[firstFrame][i].Position, pose.Frames[secondFrame][i].Position, frameBlend),
-                    Rotation = Quaternion.Slerp(pose.Frames[firstFrame][i].Rotation, pose.Frames[secondFrame][i].Rotation, frameBlend)
+                    Position = Vector3.Lerp(clip.Frames[firstFrame][i].Position, clip.Frames[secondFrame][i].Position, frameBlend),
+                    Rotation = Quaternion.Slerp(clip.Frames[firstFrame][i].Rotation, clip.Frames[secondFrame][i].Rotation, frameBlend)
                 };
                 if (slamming && arm)
                 {
@@ -265,7 +265,7 @@ namespace RiskOfInvincible.Survivors.Invincible
                     // The hips keep the hold pose's horizontal placement and take only the clip's
                     // vertical change from its first frame, clamped to -0.2..0.25. A clip dip of
                     // 0.5 gives -0.2.
-                    target.Position.y = carryHold[i].Position.y + Mathf.Clamp(target.Position.y - pose.Frames[0][i].Position.y, -0.2f, 0.25f);
+                    target.Position.y = carryHold[i].Position.y + Mathf.Clamp(target.Position.y - clip.Frames[0][i].Position.y, -0.2f, 0.25f);
                 }
                 // While slamming, the right arm blends from the hold pose rather than from its
                 // current transforms, so any earlier posing this frame does not leak in.
@@ -317,9 +317,9 @@ namespace RiskOfInvincible.Survivors.Invincible
                     Quaternion.AngleAxis(side * 0.45f, pivot.right) * chest.rotation;
             // During the windup the left arm reaches forward as a guard.
             if (wind > 0f && boneMap.TryGetValue("UpperArm.L", out var guard) &&
-                boneMap.TryGetValue("Hand.L", out var hand2))
+                boneMap.TryGetValue("Hand.L", out var guardHand))
             {
-                Quaternion lift = Quaternion.FromToRotation(hand2.position - guard.position,
+                Quaternion lift = Quaternion.FromToRotation(guardHand.position - guard.position,
                     pivot.TransformDirection(new Vector3(-0.45f, -0.2f, 0.85f)));
                 guard.rotation = Quaternion.Slerp(Quaternion.identity, lift, 0.5f * wind) * guard.rotation;
             }
@@ -331,26 +331,26 @@ namespace RiskOfInvincible.Survivors.Invincible
             // product gives a perpendicular instead.
             if (right.sqrMagnitude < 0.001f)
                 right = Vector3.Cross(pivot.up, forward).normalized;
-            Vector3 chin = Vector3.Cross(forward, right);
+            Vector3 up = Vector3.Cross(forward, right);
             Vector3 upper = (elbow.position - shoulder.position).normalized;
             Vector3 lower = (hand.position - elbow.position).normalized;
             Vector3 lowerPerp = Vector3.ProjectOnPlane(lower, upper);
             // A straight arm has no bend plane, so the model's up is used as the frame's up.
-            Quaternion eggFrame = Quaternion.LookRotation(upper,
+            Quaternion currentFrame = Quaternion.LookRotation(upper,
                 lowerPerp.sqrMagnitude > 0.0001f ? lowerPerp : pivot.up);
             float currentElbow = Vector3.Angle(upper, lower);
             // Each phase is slerped on top of the result of the previous one. A later phase at
             // weight 1 therefore fully overrides the earlier ones, and posture at 1 returns to the
             // arm's current frame.
-            Quaternion frame = Quaternion.Slerp(eggFrame, Quaternion.LookRotation(
+            Quaternion frame = Quaternion.Slerp(currentFrame, Quaternion.LookRotation(
                 pivot.TransformDirection(new Vector3(0.72f, 0.06f, -0.68f)), pivot.up), windup);
             frame = Quaternion.Slerp(frame, Quaternion.LookRotation(
                 pivot.TransformDirection(new Vector3(0.48f, 0.76f, 0.43f)), pivot.up - pivot.forward), cock);
-            frame = Quaternion.Slerp(frame, Quaternion.LookRotation(forward + right * 0.1f + chin * 0.08f,
-                chin), strike);
-            frame = Quaternion.Slerp(frame, Quaternion.LookRotation(forward - right * 0.24f - chin * 0.48f,
-                -right - chin * 0.4f), follow);
-            frame = Quaternion.Slerp(frame, eggFrame, posture);
+            frame = Quaternion.Slerp(frame, Quaternion.LookRotation(forward + right * 0.1f + up * 0.08f,
+                up), strike);
+            frame = Quaternion.Slerp(frame, Quaternion.LookRotation(forward - right * 0.24f - up * 0.48f,
+                -right - up * 0.4f), follow);
+            frame = Quaternion.Slerp(frame, currentFrame, posture);
             // The elbow angle follows the same chain of phases as the frame: 84° in the windup,
             // 54° when cocked, 6° (nearly straight) at the strike and 21° in the follow-through,
             // then back to the current angle as posture rises.
@@ -358,13 +358,13 @@ namespace RiskOfInvincible.Survivors.Invincible
                 54f, cock), 6f, strike), 21f, follow), currentElbow, posture);
             // This rotates the shoulder by the change from the arm's current frame to the phase
             // frame. The elbow moves with it, so its position is read only afterward.
-            shoulder.rotation = frame * Quaternion.Inverse(eggFrame) * shoulder.rotation;
-            Vector3 jointAtShoulder = elbow.position;
+            shoulder.rotation = frame * Quaternion.Inverse(currentFrame) * shoulder.rotation;
+            Vector3 elbowJoint = elbow.position;
             // The frame looks along the upper arm with its up set to the bend direction, so its
             // left axis is the elbow hinge.
             var bendAtElbow = frame * Vector3.left;
             var elbowTurn = Quaternion.AngleAxis(targetElbow - currentElbow, bendAtElbow);
-            forearm.SetPositionAndRotation(jointAtShoulder + elbowTurn * (forearm.position - jointAtShoulder),
+            forearm.SetPositionAndRotation(elbowJoint + elbowTurn * (forearm.position - elbowJoint),
                 elbowTurn * forearm.rotation);
             elbow.rotation = elbowTurn * elbow.rotation;
             // The roll is full at rest, half when cocked or striking, and zero when both are at 1.
