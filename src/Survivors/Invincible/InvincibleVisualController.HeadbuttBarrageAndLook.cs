@@ -387,15 +387,15 @@ namespace RiskOfInvincible.Survivors.Invincible
 				return;
 			var target = hand.TransformPoint(inspectionHandFocus[side]);
 
-			if (boneMap.TryGetValue("Neck", out var collarbone))
+			if (boneMap.TryGetValue("Neck", out var neck))
 			{
-				var collar = Quaternion.FromToRotation(
+				var turn = Quaternion.FromToRotation(
 					head.TransformDirection(inspectionFaceForward),
 					target - head.TransformPoint(inspectionFaceOrigin));
 				// The neck takes 35% of the full face-to-target turn, and the head corrects the
 				// rest.
-				collarbone.rotation = Quaternion.Slerp(Quaternion.identity, collar,
-					weight * .35f) * collarbone.rotation;
+				neck.rotation = Quaternion.Slerp(Quaternion.identity, turn,
+					weight * .35f) * neck.rotation;
 			}
 
 			var original = head.rotation;
@@ -566,16 +566,16 @@ namespace RiskOfInvincible.Survivors.Invincible
 			// and .075, where its projected direction is unstable.
 			var elbowAmount = Mathf.SmoothStep(0f, 1f,
 				Mathf.InverseLerp(.025f, .075f, currentElbow.magnitude));
-			var arcReach = Mathf.Clamp(Vector3.SignedAngle(
+			var elbowArc = Mathf.Clamp(Vector3.SignedAngle(
 				currentElbow, idleElbow, axis), -135f, 135f) * .95f * ready * elbowAmount;
 			var settle = Mathf.SmoothStep(0f, 1f,
 				Mathf.InverseLerp(.45f, .52f, reach.z));
 			// Near full extension, from .45 to .52, the fist is pulled in by 20% of its sideways
 			// offset.
-			var targetFace = reach - Vector3.right *
+			var settledReach = reach - Vector3.right *
 				(.2f * hand.x * settle);
-			var worldRotation = Quaternion.FromToRotation(reach, targetFace) *
-				Quaternion.AngleAxis(arcReach, axis) * toGuard;
+			var worldRotation = Quaternion.FromToRotation(reach, settledReach) *
+				Quaternion.AngleAxis(elbowArc, axis) * toGuard;
 			var parentRotation = world[asset.Parents[shoulder]].rotation;
 			pose[shoulder].Rotation = Quaternion.Inverse(parentRotation) *
 				worldRotation * world[shoulder].rotation;
@@ -590,10 +590,10 @@ namespace RiskOfInvincible.Survivors.Invincible
 				// material exists. Parenting them to the hand makes them follow the fist.
 				if (!barrageTrails[trail] && active && CombatEffects.Material)
 				{
-					if (boneMap.TryGetValue(trail == 0 ? "Hand.L" : "Hand.R", out var strike))
+					if (boneMap.TryGetValue(trail == 0 ? "Hand.L" : "Hand.R", out var hand))
 					{
 						var child = new GameObject("Barrage fist motion blur");
-						child.transform.SetParent(strike, false);
+						child.transform.SetParent(hand, false);
 						var renderer = child.AddComponent<TrailRenderer>();
 						renderer.sharedMaterial = CombatEffects.Material;
 						renderer.time = .065f;
