@@ -157,7 +157,7 @@ namespace RiskOfInvincible.Survivors.Invincible
                 // x and y are the mean of the welded copies, while z is the largest skinned z
                 // among them.
                 center /= group.Vertices.Count; center.z = posteriorSurface;
-                float sphericalFitLift = 0f;
+                float armLift = 0f;
                 float groundShoulder = group.GroundShoulder * capeGroundShoulderBlend;
                 float backOffset = Mathf.Max(group.Back, groundShoulder);
                 if ((group.Drape || groundShoulder > 0.001f) && group.Rest.y > 0.8f && Mathf.Abs(group.Rest.x) > 0.1f
@@ -167,7 +167,7 @@ namespace RiskOfInvincible.Survivors.Invincible
                     // makes is seen by the next call and by contactPoint.
                     float shoulderReach = Mathf.Max(Mathf.Max(OmniVisualConstraints.SegmentDistance(leftUpperArm, leftElbow, 0.085f, ref center), OmniVisualConstraints.SegmentDistance(leftElbow, leftWrist, 0.065f, ref center)),
                         Mathf.Max(OmniVisualConstraints.SegmentDistance(rightUpperArm, rightElbow, 0.085f, ref center), OmniVisualConstraints.SegmentDistance(rightElbow, rightWrist, 0.065f, ref center)));
-                    sphericalFitLift = shoulderReach * capeArmContactWeight
+                    armLift = shoulderReach * capeArmContactWeight
                         * Mathf.SmoothStep(0, 1, Mathf.InverseLerp(0.1f, 0.18f, Mathf.Abs(group.Rest.x)));
                 }
                 var contactPoint = CapePoint(center);
@@ -187,11 +187,11 @@ namespace RiskOfInvincible.Survivors.Invincible
                 // Groups between heights 1.15 and 1.35 hand their arm lift to the shared shoulder
                 // panel. The remainder (1 - heightRange) stays on the group as Required.
                 float heightRange = nativeCape ? InvincibleCapeMotion.Band(group.Rest.y, 1.15f, 1.35f) : 0f;
-                float shoulderLift = Mathf.Max(backPush, sphericalFitLift * heightRange) * Mathf.Clamp01(backOffset * 2f);
+                float shoulderLift = Mathf.Max(backPush, armLift * heightRange) * Mathf.Clamp01(backOffset * 2f);
                 // A group at exactly x = 0 feeds both panels.
                 if (group.Rest.x <= 0f) leftUpper = Mathf.Max(leftUpper, shoulderLift);
                 if (group.Rest.x >= 0f) rightUpper = Mathf.Max(rightUpper, shoulderLift);
-                group.Required = Mathf.Max(group.Drape ? sphericalFitLift * (1 - heightRange) : 0f, footPush);
+                group.Required = Mathf.Max(group.Drape ? armLift * (1 - heightRange) : 0f, footPush);
             }
             // At standing 0 the limit is 0.062 and at standing 1 it is 0.024. For example,
             // standing 0.5 with full ground blend gives 0.043 + 0.008 = 0.051.
@@ -281,17 +281,17 @@ namespace RiskOfInvincible.Survivors.Invincible
                     var delta = point - vertices[candidate];
                     // Differences in x count double. The 0.025 limit below is on this weighted
                     // squared distance, about 0.158 units.
-                    float horizontal = delta.x * delta.x * 2f + delta.y * delta.y + delta.z * delta.z;
-                    if (horizontal < nearestDistance) { nearestDistance = horizontal; nearest = candidate; }
+                    float weightedDistance = delta.x * delta.x * 2f + delta.y * delta.y + delta.z * delta.z;
+                    if (weightedDistance < nearestDistance) { nearestDistance = weightedDistance; nearest = candidate; }
                 }
                 if (nearest < 0 || nearestDistance > 0.025f) continue;
-                var box = vertices[nearest];
+                var supportPoint = vertices[nearest];
                 // The lift only ever raises the point, toward 0.024 above the support and by at
                 // most 0.065, scaled by panel. For example, with panel 1, point.y 1.50 and support
                 // 1.52, the point rises 0.044 to 1.544. The z step only moves backward, to 0.018
                 // behind the support, by at most 0.045.
-                point.y += Mathf.Clamp(box.y + 0.024f - point.y, 0f, 0.065f) * panel;
-                point.z -= Mathf.Clamp(point.z - (box.z - 0.018f), 0f, 0.045f) * panel;
+                point.y += Mathf.Clamp(supportPoint.y + 0.024f - point.y, 0f, 0.065f) * panel;
+                point.z -= Mathf.Clamp(point.z - (supportPoint.z - 0.018f), 0f, 0.045f) * panel;
                 vertices[target] = point;
                 // Weights shift toward the support's bones by the same panel factor, so the lifted
                 // edge follows the shoulder.
@@ -370,8 +370,8 @@ namespace RiskOfInvincible.Survivors.Invincible
             float entrance = !body && CurrentClip == "GTG_landing" && !Finished
                 ? InvincibleCapeMotion.EntranceFlight(Vector3.Dot(torsoAxis, Vector3.up)) : 0f;
             flightWeight = Mathf.Max(flightWeight, entrance); travel = Mathf.Max(travel, entrance);
-            bool flightI = flying || entrance > 0f;
-            capeMotion.Step(flightWeight, travel, Vector3.Dot(pivot.forward, Vector3.up), flightI, Time.deltaTime);
+            bool flyingOrEntering = flying || entrance > 0f;
+            capeMotion.Step(flightWeight, travel, Vector3.Dot(pivot.forward, Vector3.up), flyingOrEntering, Time.deltaTime);
             var torsoTop = pivot.InverseTransformDirection(capeChest.position - capeHips.position).normalized;
             var shoulderLine = pivot.InverseTransformDirection(capeRightShoulder.position - capeLeftShoulder.position);
             capeMotion.ObserveTorso(Mathf.Atan2(shoulderLine.z, shoulderLine.x) * Mathf.Rad2Deg, torsoTop.z, torsoTop.x, Time.deltaTime);
@@ -386,13 +386,13 @@ namespace RiskOfInvincible.Survivors.Invincible
                 bones[joint.Index].localPosition = asset.Rest[joint.Index].Position; bones[joint.Index].localRotation = asset.Rest[joint.Index].Rotation;
             }
             // Fast flight, with flightWeight between 0.45 and 0.88, fades out hang and rest drape.
-            float settle = flightI ? InvincibleCapeMotion.Band(flightWeight, 0.45f, 0.88f) : 0f;
+            float settle = flyingOrEntering ? InvincibleCapeMotion.Band(flightWeight, 0.45f, 0.88f) : 0f;
             float span = 1f - capeMotion.Streamline;
             float hang = capeMotion.Hang * (1f - settle);
             bool combatCloak = combatClip && (loop || !Finished);
             float restTarget = InvincibleCapeMotion.RestDrape(travel, combatCloak) * (1f - settle);
             capeRestDrape = Mathf.Lerp(capeRestDrape, restTarget, 1f - Mathf.Exp(-7f * Time.deltaTime));
-            capeStandingDrape = Mathf.Lerp(capeStandingDrape, flightI ? 0f : restTarget, 1f - Mathf.Exp(-9f * Time.deltaTime));
+            capeStandingDrape = Mathf.Lerp(capeStandingDrape, flyingOrEntering ? 0f : restTarget, 1f - Mathf.Exp(-9f * Time.deltaTime));
             float drapeScale = Mathf.Lerp(1f, 0.2f, capeStandingDrape);
             float geometricSlope = 0f;
             foreach (var joint in capeJoints) if (joint.Depth == 2)
@@ -423,7 +423,7 @@ namespace RiskOfInvincible.Survivors.Invincible
                     0.035f + Mathf.Max(0f, capeFlow.y) * 0.035f * span)
                 + Mathf.Max(0f, capeMotion.Flare + capeMotion.Sway * 0.015f
                     + Mathf.Max(0f, capeMotion.ForwardLean) * 0.18f * (1f - capeRestDrape)) * span * drapeScale;
-            var capeDirection = Vector3.Slerp(flightI ? -pivot.up : Vector3.Slerp(-pivot.up, Vector3.down, capeRestDrape), -torsoAxis, entrance)
+            var capeDirection = Vector3.Slerp(flyingOrEntering ? -pivot.up : Vector3.Slerp(-pivot.up, Vector3.down, capeRestDrape), -torsoAxis, entrance)
                 - pivot.forward * standingSlope - pivot.right * ((capeFlow.x * 0.08f + capeMotion.SideLean * 0.18f) * span);
             capeDirection = Vector3.Slerp(capeDirection.normalized, Vector3.down, hang);
             var direction = capeDirection.normalized;
@@ -444,9 +444,9 @@ namespace RiskOfInvincible.Survivors.Invincible
                 // the cape.
                 float mask = Mathf.InverseLerp(2, 8, joint.Depth); mask *= mask;
                 float phase = capeMotion.Phase - joint.Depth * 0.9f + joint.Side * 0.8f;
-                float span2 = capeMotion.Amplitude * mask * drapeScale * (joint.Side == 0 ? 0.85f : 1.1f);
-                bones[joint.Index].localRotation *= Quaternion.Euler(Mathf.Sin(phase) * span2,
-                    Mathf.Sin(phase * 0.7f + joint.Side) * span2 * 0.2f, Mathf.Sin(phase * 1.3f - joint.Side) * span2 * 0.22f);
+                float waveAmplitude = capeMotion.Amplitude * mask * drapeScale * (joint.Side == 0 ? 0.85f : 1.1f);
+                bones[joint.Index].localRotation *= Quaternion.Euler(Mathf.Sin(phase) * waveAmplitude,
+                    Mathf.Sin(phase * 0.7f + joint.Side) * waveAmplitude * 0.2f, Mathf.Sin(phase * 1.3f - joint.Side) * waveAmplitude * 0.22f);
             }
             // This runs last because the contacts read the bone matrices after every cape rotation
             // made this frame.
