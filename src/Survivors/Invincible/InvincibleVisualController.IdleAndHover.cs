@@ -51,8 +51,8 @@ namespace RiskOfInvincible.Survivors.Invincible {
 			// frame at 60 fps.
 			hoverYaw=yaw;hoverYawKnown=true;hoverYawRate=Mathf.Lerp(hoverYawRate,Mathf.Clamp(rate,-360,360),1-Mathf.Exp(-12*Time.deltaTime));
 			bool eligible=HoverStanceTiming.AllowsSelection(flight&&flight.IsFlying,body.isSprinting,flight&&flight.IsBraking,flight?flight.NormalizedSpeed:0,body.characterMotor.isGrounded&&groundWalk.HoverBlend>0,WalkBlocked(false));
-			float inspection=HoverStanceTiming.TurnIntent(hoverYawRate,currentModel.InverseTransformDirection(flight?flight.MoveDirection:body.inputBank.moveVector).x);
-			hoverStance.Step(inspection,eligible,Time.deltaTime);
+			float turnIntent=HoverStanceTiming.TurnIntent(hoverYawRate,currentModel.InverseTransformDirection(flight?flight.MoveDirection:body.inputBank.moveVector).x);
+			hoverStance.Step(turnIntent,eligible,Time.deltaTime);
 		}
 		void PrepareHoverPoses() {
             // Derived poses are rebuilt only when the asset reference changes.
@@ -83,8 +83,8 @@ namespace RiskOfInvincible.Survivors.Invincible {
                 // Swaps .L/.R and _l_/_r_ through a temporary "@" marker so a swapped name is not
                 // swapped back. For example, "UpperArm.L" becomes "UpperArm.@" and then
                 // "UpperArm.R". A bone with no counterpart maps to itself.
-                string side = asset.BoneNames[i].Replace(".L", ".@").Replace(".R", ".L").Replace(".@", ".R").Replace("_l_", "_@_").Replace("_r_", "_l_").Replace("_@_", "_r_");
-                map[i] = Array.IndexOf(asset.BoneNames, side);
+                string counterpart = asset.BoneNames[i].Replace(".L", ".@").Replace(".R", ".L").Replace(".@", ".R").Replace("_l_", "_@_").Replace("_r_", "_l_").Replace("_@_", "_r_");
+                map[i] = Array.IndexOf(asset.BoneNames, counterpart);
                 if (map[i] < 0) map[i] = i;
             }
             mirroredLeaningPose = MirrorHover(asset.Clips[clips["GTG_dash"]].Frames[0], rest, map);
@@ -219,8 +219,8 @@ namespace RiskOfInvincible.Survivors.Invincible {
             if (spine >= 0) result[spine].Rotation = Quaternion.Inverse(world[asset.Parents[spine]].rotation) * upperBody;
             ReadWorldPose(result, world);
             foreach (string side in new[] { "L", "R" }) {
-                int upper = Array.IndexOf(asset.BoneNames, "UpperArm." + side), outer = Array.IndexOf(asset.BoneNames, "Armature_" + (side == "L" ? "l" : "r") + "_Arm_ElbowSHJnt");
-                if (upper >= 0 && outer >= 0) { AimHoverJoint(result, world, upper, outer, Quaternion.AngleAxis(2f, Vector3.forward) * ((Vector3)world[outer].GetColumn(3) - (Vector3)world[upper].GetColumn(3))); ReadWorldPose(result, world); }
+                int upper = Array.IndexOf(asset.BoneNames, "UpperArm." + side), elbow = Array.IndexOf(asset.BoneNames, "Armature_" + (side == "L" ? "l" : "r") + "_Arm_ElbowSHJnt");
+                if (upper >= 0 && elbow >= 0) { AimHoverJoint(result, world, upper, elbow, Quaternion.AngleAxis(2f, Vector3.forward) * ((Vector3)world[elbow].GetColumn(3) - (Vector3)world[upper].GetColumn(3))); ReadWorldPose(result, world); }
                 int hip = Array.IndexOf(asset.BoneNames, "Thigh." + side), knee = Array.IndexOf(asset.BoneNames, "Shin." + side), ankle = Array.IndexOf(asset.BoneNames, "Foot." + side);
                 if (hip >= 0 && knee >= 0 && ankle >= 0) {
                     float kneeBreath = side == "L" ? 1 : -1;
@@ -294,9 +294,9 @@ namespace RiskOfInvincible.Survivors.Invincible {
 		void ApplyIdleGaze(float weight) {
 			if(idleGaze==null||weight<=0)return;
 			// The head's glance fades out as the hand gesture takes over.
-			float inspection=1-(idleHand?.Weight??0);
-			ApplyIdleGazeJoint("Neck",weight*inspection*.35f);
-			ApplyIdleGazeJoint("Head",weight*inspection*.65f);
+			float glance=1-(idleHand?.Weight??0);
+			ApplyIdleGazeJoint("Neck",weight*glance*.35f);
+			ApplyIdleGazeJoint("Head",weight*glance*.65f);
 			ApplyIdleHand(weight);
 		}
 		void ApplyIdleHand(float weight) {
@@ -317,12 +317,12 @@ namespace RiskOfInvincible.Survivors.Invincible {
 			SwingForearm(elbow,forearm,hand,pivot.TransformDirection(new Vector3(-.3f*direction,.65f,.7f)),effective);
 			// Then let only the middle hand gesture: the offered hand turns lightly
 			// palm-up, orbiting the forearm bone rather than flinging off its axis.
-			Vector3 wristCenter=elbow.position;Vector3 axis=(hand.position-wristCenter).normalized;
+			Vector3 joint=elbow.position;Vector3 axis=(hand.position-joint).normalized;
 			// idleHand is non-null here, because without it effective is zero and the method
 			// returned above. The right hand turns a fixed 35 degrees, while the left follows Turn
 			// from -35 to 65.
 			Quaternion gesture=Quaternion.AngleAxis((right?35f:Mathf.Lerp(-35f,65f,idleHand.Turn))*effective,axis);
-			forearm.SetPositionAndRotation(wristCenter+gesture*(forearm.position-wristCenter),gesture*forearm.rotation);elbow.rotation=gesture*elbow.rotation;
+			forearm.SetPositionAndRotation(joint+gesture*(forearm.position-joint),gesture*forearm.rotation);elbow.rotation=gesture*elbow.rotation;
 			// No control sample is live in this gesture state, so pin the restored
 			// locomotion rig instead of leaving a directional pose growing forever.
 			StabilizeWalkingRig(1,false);
@@ -434,8 +434,8 @@ namespace RiskOfInvincible.Survivors.Invincible {
 					// twice.
 					walkFloorOffset=pivot.position.y-beforeFlightLift;return;
 				}
-				float soleLow2=GroundHoverSole(blend);
-                float target = Mathf.Clamp(level - soleLow2, -1.4f, 1.6f);
+				float sole=GroundHoverSole(blend);
+                float target = Mathf.Clamp(level - sole, -1.4f, 1.6f);
                 // Frame-rate independent smoothing: at 60 fps about 26% of the gap closes each
                 // frame.
                 walkFloorOffset = Mathf.Lerp(walkFloorOffset, target, 1 - Mathf.Exp(-18f * dt));
