@@ -348,7 +348,7 @@ namespace RiskOfInvincible.Survivors.Invincible {
             Clip landing = asset.Clips[clips["GTG_landing"]];
             // Release stays 0 until the landing clip reaches its last frame, then eases to 1 over
             // 0.6 s. For 30 frames at 30 fps, that runs from 0.967 s to 1.567 s.
-            float release = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((clipTime - (landing.Frames.Length - 1) / (float)landing.Fps) / .6f));
+            float release = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((clipTime - (landing.Frames.Length - 1) / landing.Fps) / .6f));
             for (int index = 0; index < bones.Length; index++) {
                 if (asset.BoneNames[index].IndexOf("cape", StringComparison.OrdinalIgnoreCase) >= 0) continue;
                 Pose pose = HoverMix(standingIdle[a][index], standingIdle[b][index], phase - a);

@@ -269,9 +269,9 @@ namespace RiskOfInvincible.Survivors.Invincible
                 }
                 // While slamming, the right arm blends from the hold pose rather than from its
                 // current transforms, so any earlier posing this frame does not leak in.
-                bones[i].localPosition = Vector3.Lerp(slamming && arm ? (Vector3)carryHold[i].Position : bones[i].localPosition,
+                bones[i].localPosition = Vector3.Lerp(slamming && arm ? carryHold[i].Position : bones[i].localPosition,
                     target.Position, amount);
-                bones[i].localRotation = Quaternion.Slerp(slamming && arm ? (Quaternion)carryHold[i].Rotation : bones[i].localRotation,
+                bones[i].localRotation = Quaternion.Slerp(slamming && arm ? carryHold[i].Rotation : bones[i].localRotation,
                     target.Rotation, amount);
             }
             // During a slam the roll fades as the free hand takes over. During a crush it grows
