@@ -152,7 +152,7 @@ namespace RiskOfInvincible.Survivors.Invincible
 			// Recovery ends once the body blend is done, unless sprint arms started under .48 s
 			// ago. A combat clip ends it regardless.
 			if (blend >= 1f &&
-				(headbuttArmStartAge < 0f || sprintAge >= .48f || combatClip))
+				(headbuttArmStartAge < 0f || sprintAge >= HeadbuttSprintPath.Duration || combatClip))
 			{
 				headbuttRecoveryAge = -1f;
 				return;

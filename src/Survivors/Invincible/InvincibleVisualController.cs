@@ -225,13 +225,13 @@ namespace RiskOfInvincible.Survivors.Invincible
             float amount = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(diving ? meteor.PoseAge / 0.18f :
                 crushing ? blendAge / 0.14f : release.PoseAge / 0.1f));
             // Prefer the Blue variant of the second attack when the model has it.
-            var clip = asset.Clips[clips.TryGetValue("GTG_Blue_attack_B", out int blue) ? blue : clips["GTG_attack_B"]];
+            var clip = asset.Clips[clips.TryGetValue(Invincible.CarryCombatTiming.HookClip, out int blue) ? blue : clips["GTG_attack_B"]];
             float crushFrame = Invincible.CarryCombatTiming.HookFrame(slamming ? release.PoseAge : 0f);
             float crushFreeHand = slamming ? Invincible.CarryCombatTiming.FreeHandWeight(release.PoseAge) : 0f;
             // HookFrame is counted in frames of the Blue clip. The plain clip is sampled 43 frames
             // earlier; for example, hook frame 50 reads plain frame 7. The result is then clamped
             // to the clip's frame range.
-            if (clip.Name != "GTG_Blue_attack_B") crushFrame -= 43f;
+            if (clip.Name != Invincible.CarryCombatTiming.HookClip) crushFrame -= 43f;
             crushFrame = Mathf.Clamp(crushFrame, 0f, clip.Frames.Length - 1f);
             int firstFrame = Mathf.FloorToInt(crushFrame);
             // This stays on the last frame at the clip's end, so interpolation never reads past
