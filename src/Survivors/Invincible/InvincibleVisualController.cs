@@ -226,18 +226,18 @@ namespace RiskOfInvincible.Survivors.Invincible
                 crushing ? blendAge / 0.14f : release.PoseAge / 0.1f));
             // Prefer the Blue variant of the second attack when the model has it.
             var clip = asset.Clips[clips.TryGetValue(Invincible.CarryCombatTiming.HookClip, out int blue) ? blue : clips["GTG_attack_B"]];
-            float crushFrame = Invincible.CarryCombatTiming.HookFrame(slamming ? release.PoseAge : 0f);
-            float crushFreeHand = slamming ? Invincible.CarryCombatTiming.FreeHandWeight(release.PoseAge) : 0f;
+            float hookFrame = Invincible.CarryCombatTiming.HookFrame(slamming ? release.PoseAge : 0f);
+            float freeHand = slamming ? Invincible.CarryCombatTiming.FreeHandWeight(release.PoseAge) : 0f;
             // HookFrame is counted in frames of the Blue clip. The plain clip is sampled 43 frames
             // earlier; for example, hook frame 50 reads plain frame 7. The result is then clamped
             // to the clip's frame range.
-            if (clip.Name != Invincible.CarryCombatTiming.HookClip) crushFrame -= 43f;
-            crushFrame = Mathf.Clamp(crushFrame, 0f, clip.Frames.Length - 1f);
-            int firstFrame = Mathf.FloorToInt(crushFrame);
+            if (clip.Name != Invincible.CarryCombatTiming.HookClip) hookFrame -= 43f;
+            hookFrame = Mathf.Clamp(hookFrame, 0f, clip.Frames.Length - 1f);
+            int firstFrame = Mathf.FloorToInt(hookFrame);
             // This stays on the last frame at the clip's end, so interpolation never reads past
             // the array.
             int secondFrame = Mathf.Min(firstFrame + 1, clip.Frames.Length - 1);
-            float frameBlend = crushFrame - firstFrame;
+            float frameBlend = hookFrame - firstFrame;
             for (int i = 0; i < bones.Length; i++)
             {
                 bool arm = ArmBone(i, false);
@@ -251,8 +251,8 @@ namespace RiskOfInvincible.Survivors.Invincible
                 };
                 if (slamming && arm)
                 {
-                    target.Position = Vector3.Lerp(carryHold[i].Position, target.Position, crushFreeHand);
-                    target.Rotation = Quaternion.Slerp(carryHold[i].Rotation, target.Rotation, crushFreeHand);
+                    target.Position = Vector3.Lerp(carryHold[i].Position, target.Position, freeHand);
+                    target.Rotation = Quaternion.Slerp(carryHold[i].Rotation, target.Rotation, freeHand);
                 }
                 // Root bones keep their rest position so clip root motion cannot shift the model
                 // away from the body.
@@ -276,7 +276,7 @@ namespace RiskOfInvincible.Survivors.Invincible
             }
             // During a slam the roll fades as the free hand takes over. During a crush it grows
             // with the blend.
-            if (crushing || slamming) RollCarryGrip(slamming ? 1f - crushFreeHand : amount);
+            if (crushing || slamming) RollCarryGrip(slamming ? 1f - freeHand : amount);
         }
         private void ApplyCarryThrowPose(RiskOfInvincible.Combat.GraspRelease release)
         {
@@ -429,12 +429,12 @@ namespace RiskOfInvincible.Survivors.Invincible
                 ReadWorldPose(asset.Clips[clips["ROI_FlightStreamlined"]].Frames[0], utilityGripWorld);
                 // Compose the ready pose on the streamlined flight frame, then restore the live one.
                 var live = new PrivateModelAsset.Pose[bones.Length];
-                var relaxed = asset.Clips[clips["ROI_FlightStreamlined"]].Frames[0];
+                var streamlined = asset.Clips[clips["ROI_FlightStreamlined"]].Frames[0];
                 for (int i = 0; i < bones.Length; i++)
                 {
                     live[i] = new PrivateModelAsset.Pose { Position = bones[i].localPosition, Rotation = bones[i].localRotation };
-                    bones[i].localPosition = relaxed[i].Position;
-                    bones[i].localRotation = relaxed[i].Rotation;
+                    bones[i].localPosition = streamlined[i].Position;
+                    bones[i].localRotation = streamlined[i].Rotation;
                 }
                 PullChargeArm("L", -1f, 1f);
                 PullChargeArm("R", 1f, 1f);
