@@ -31,14 +31,14 @@ public sealed partial class InvincibleVisualController : MonoBehaviour, IFlightP
         var clip = asset.Clips[clipIndex];
         // Flight poses are layered over idle only when a body exists, the clip loops, no combat
         // clip is playing and idle is the current clip.
-        var grounded = body && loop && !combatClip && clip.Name == "GTG_idle";
+        var layeredIdle = body && loop && !combatClip && clip.Name == "GTG_idle";
         flightPoseSpeed = FlightPoseMath.EaseSpeed(
             flightPoseSpeed,
             flight && flight.IsFlying && !flight.IsBraking ? flight.NormalizedSpeed : 0f,
             dt);
         var (hover, streamlined) = FlightPoseMath.Weights(flightPoseSpeed);
-        var idle = grounded && hover > 0f ? asset.Clips[clips["GTG_dash"]].Frames[0] : null;
-        var glide = grounded && streamlined > 0f ? asset.Clips[clips["ROI_FlightStreamlined"]].Frames[0] : null;
+        var hoverPose = layeredIdle && hover > 0f ? asset.Clips[clips["GTG_dash"]].Frames[0] : null;
+        var glide = layeredIdle && streamlined > 0f ? asset.Clips[clips["ROI_FlightStreamlined"]].Frames[0] : null;
         // Later overrides win: a headbutt charge replaces the headbutt frame when both are present
         // on the same clip.
         var frame = clipTime * clip.Fps;
@@ -70,24 +70,24 @@ public sealed partial class InvincibleVisualController : MonoBehaviour, IFlightP
         var fraction = frame - i;
         // Eases a looping clip toward frame 0 over its final min(6, 20% of length) frames so the
         // wrap does not pop. With 21 frames the window is 4, ramping from frame 16 to 20.
-        var landingBrake = loop && !combatClip && clip.Frames.Length > 2
+        var wrapBlend = loop && !combatClip && clip.Frames.Length > 2
             ? Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(clip.Frames.Length - 1 - Mathf.Min(6f, (clip.Frames.Length - 1) * .2f), clip.Frames.Length - 1, frame))
             : 0f;
-        var preserveWeapon = dash is not null && (clip.Name == "GTG_idle" || clip.Name == "GTG_ability_anticipation");
+        var dashChargeClip = dash is not null && (clip.Name == "GTG_idle" || clip.Name == "GTG_ability_anticipation");
         // The first matching case sets the crossfade length. Blitz scales with playback rate: rate
         // 2 gives .02 s.
         var blend = blitz is not null ? .04f / blitz.PlaybackRate
             : recoveringFromBarrage ? BarrageRecoveryDuration
-            : preserveWeapon ? .3f
+            : dashChargeClip ? .3f
             : assault is not null ? .04f
             : .14f;
         // While the blitz impact shows, blend age counts one extra frame, so the crossfade
         // finishes sooner.
         var blendAge = blitz is not null && blitz.ShowingImpact ? this.blendAge + dt : this.blendAge;
         var blendWeight = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(blendAge / blend));
-        var idleForMouth = asset.Clips[clips["GTG_idle"]].Frames[0];
+        var idleFrame = asset.Clips[clips["GTG_idle"]].Frames[0];
         PrepareHoverPoses();
-        var hoverMirror = grounded ? hoverStance.Mirror : 0f;
+        var hoverMirror = layeredIdle ? hoverStance.Mirror : 0f;
         var headbuttWeight = headbutt is null ? 0f : CombatPoseTiming.HeadbuttDiveWeight(headbutt.DiveAge, headbutt.ContactElapsed);
         var dive = headbuttWeight > 0f ? HeadbuttDivePose() : null;
         for (var index = 0; index < bones.Length; index++)
@@ -97,7 +97,7 @@ public sealed partial class InvincibleVisualController : MonoBehaviour, IFlightP
             var position = Vector3.Lerp(before.Position, after.Position, fraction);
             var rotation = Quaternion.Slerp(before.Rotation, after.Rotation, fraction);
             if ((headbuttCharge is not null || headbutt is not null) && clip.Name == "GTG_Blue_passive2_end")
-                MixHeadbuttReady(index, idleForMouth[index], ref position, ref rotation);
+                MixHeadbuttReady(index, idleFrame[index], ref position, ref rotation);
             if (hoverMirror > 0f && mirroredHover is not null)
             {
                 position = Vector3.Lerp(position, Vector3.Lerp(mirroredHover[i][index].Position,
@@ -140,7 +140,7 @@ public sealed partial class InvincibleVisualController : MonoBehaviour, IFlightP
                 position = Vector3.Lerp(position, placed.Position, headbuttWeight);
                 rotation = Quaternion.Slerp(rotation, placed.Rotation, headbuttWeight);
             }
-            if (landingBrake > 0f)
+            if (wrapBlend > 0f)
             {
                 var resting = clip.Frames[0][index];
                 if (hoverMirror > 0f && mirroredHover is not null)
@@ -149,8 +149,8 @@ public sealed partial class InvincibleVisualController : MonoBehaviour, IFlightP
                         Position = Vector3.Lerp(resting.Position, mirroredHover[0][index].Position, hoverMirror),
                         Rotation = Quaternion.Slerp(resting.Rotation, mirroredHover[0][index].Rotation, hoverMirror),
                     };
-                position = Vector3.Lerp(position, resting.Position, landingBrake);
-                rotation = Quaternion.Slerp(rotation, resting.Rotation, landingBrake);
+                position = Vector3.Lerp(position, resting.Position, wrapBlend);
+                rotation = Quaternion.Slerp(rotation, resting.Rotation, wrapBlend);
             }
             // Root bones are pinned to the rest position, so clip root motion never moves the
             // model.
@@ -158,39 +158,39 @@ public sealed partial class InvincibleVisualController : MonoBehaviour, IFlightP
             if (index == hips)
             {
                 if (headbuttCharge is not null)
-                    position = idleForMouth[index].Position;
+                    position = idleFrame[index].Position;
                 else if (!body && clip.Name == "GTG_landing")
                 {
                     // Offset from the landing clip's last frame, so the hips arrive exactly at
                     // idle height when the clip ends.
-                    position = idleForMouth[index].Position + position - clip.Frames[clip.Frames.Length - 1][index].Position;
+                    position = idleFrame[index].Position + position - clip.Frames[clip.Frames.Length - 1][index].Position;
                 }
                 else if (fallLanding.Pose == FallPose.Slide && clip.Name == "GTG_landing")
                 {
-                    position.x = idleForMouth[index].Position.x;
-                    position.z = idleForMouth[index].Position.z;
+                    position.x = idleFrame[index].Position.x;
+                    position.z = idleFrame[index].Position.z;
                 }
                 else
                 {
-                    position.x = idleForMouth[index].Position.x;
-                    position.z = idleForMouth[index].Position.z;
+                    position.x = idleFrame[index].Position.x;
+                    position.z = idleFrame[index].Position.z;
                     // Horizontal hips stay at idle and vertical bob is clamped to -.2..+.25 from
                     // the clip's first frame. A hip .4 below frame 0 ends up .2 below idle.
-                    position.y = idleForMouth[index].Position.y + Mathf.Clamp(position.y - clip.Frames[0][index].Position.y, -.2f, .25f);
+                    position.y = idleFrame[index].Position.y + Mathf.Clamp(position.y - clip.Frames[0][index].Position.y, -.2f, .25f);
                 }
             }
-            if (idle is not null)
+            if (hoverPose is not null)
                 MixFlightJoint(index, hoverMirror > 0f
-                    ? HoverMix(idle[index], mirroredLeaningPose[index], hoverMirror)
-                    : idle[index], hover, idleForMouth[hips].Position.y, ref position, ref rotation);
+                    ? HoverMix(hoverPose[index], mirroredLeaningPose[index], hoverMirror)
+                    : hoverPose[index], hover, idleFrame[hips].Position.y, ref position, ref rotation);
             // Glide mixes after hover, so at equal weights the streamlined pose dominates.
-            if (glide is not null) MixFlightJoint(index, glide[index], streamlined, idleForMouth[hips].Position.y, ref position, ref rotation);
+            if (glide is not null) MixFlightJoint(index, glide[index], streamlined, idleFrame[hips].Position.y, ref position, ref rotation);
             bones[index].localPosition = Vector3.Lerp(blendFrom[index].Position, position, blendWeight);
             bones[index].localRotation = Quaternion.Slerp(blendFrom[index].Rotation, rotation, blendWeight);
         }
         if (barrage is not null && playingBarrage)
             ApplyBarrageBodyPose(barrage, blendWeight);
-        if (grounded)
+        if (layeredIdle)
         {
             var floatingArm = FlightPoseMath.SprintArmGuide(hover, streamlined) * blendWeight;
             // Mirror 0 guides only the left arm and mirror 1 only the right; values in between
@@ -208,8 +208,8 @@ public sealed partial class InvincibleVisualController : MonoBehaviour, IFlightP
         ApplyCarryCombatPose(release, meteor);
         if (dash?.UseFlightChargePose == true)
             ApplyFlightUtilityCharge(dash.Charge);
-        ApplyFlightTurnPose(dt, grounded && flight && flight.IsFlying && !flight.IsBraking && dash is null, blendWeight);
-        // Only the first matching branch sets the body offset; the stomp and slide-landing
+        ApplyFlightTurnPose(dt, layeredIdle && flight && flight.IsFlying && !flight.IsBraking && dash is null, blendWeight);
+        // Only the first matching branch sets the body offset; the dash launch and slide-landing
         // adjustments after the chain can still override it.
         var meleeActive = machines is not null && machines.Any(m => m.state is ViltrumiteMelee);
         if (blitz is not null && !blitz.WindingUp)
@@ -251,37 +251,37 @@ public sealed partial class InvincibleVisualController : MonoBehaviour, IFlightP
         }
         else if (headbuttCharge is not null && clip.Name == "GTG_Blue_passive2_end")
         {
-            var normal = body.characterMotor && body.characterMotor.isGrounded && (!flight || !flight.IsFlying)
+            var aimDirection = body.characterMotor && body.characterMotor.isGrounded && (!flight || !flight.IsFlying)
                 ? Vector3.zero : (flight ? flight.AimDirection : body.inputBank.aimDirection).normalized;
             rotationOffset = Quaternion.Euler(body.characterMotor && body.characterMotor.isGrounded
-                && (!flight || !flight.IsFlying) ? 0f : FlightPoseMath.AimPitch(normal.y), 0f, 0f);
+                && (!flight || !flight.IsFlying) ? 0f : FlightPoseMath.AimPitch(aimDirection.y), 0f, 0f);
             rotationSpeed = 12f;
         }
         else if ((flight && flight.IsFlying && (!combatClip || meleeActive)))
         {
-            var normal = (flight ? flight.AimDirection : body.inputBank.aimDirection).normalized;
-            var pitch = FlightPoseMath.AimPitch(normal.y);
+            var aimDirection = (flight ? flight.AimDirection : body.inputBank.aimDirection).normalized;
+            var pitch = FlightPoseMath.AimPitch(aimDirection.y);
             var local = currentModel.InverseTransformDirection(flight.Velocity);
             // Velocity is measured in cruise units, with a floor of 1 so a zero cruise cannot
             // divide by zero. At cruise 20, moving forward at 10 adds .5 × 14 = 7° of pitch.
-            var drift = Mathf.Max(1f, flight.Settings.Cruise);
+            var cruise = Mathf.Max(1f, flight.Settings.Cruise);
             var turnFollow = flight.IsBraking ? 0f : meleeActive ? 4f : 14f;
             rotationOffset = Quaternion.Euler(Mathf.Clamp(
-                pitch + Mathf.Clamp(local.z / drift, -1f, 1f) * turnFollow, -90f, 90f),
-                0f, -Mathf.Clamp(local.x / drift, -1f, 1f) * turnFollow);
+                pitch + Mathf.Clamp(local.z / cruise, -1f, 1f) * turnFollow, -90f, 90f),
+                0f, -Mathf.Clamp(local.x / cruise, -1f, 1f) * turnFollow);
             if (flight.IsBraking)
                 rotationSpeed = 8f;
-            // Grounded uses the streamlined weight. Otherwise the aimed glide is all or nothing,
+            // Layered idle uses the streamlined weight. Otherwise the aimed glide is all or nothing,
             // on only while the streamlined clip plays with real velocity.
-            var glideAim = grounded ? streamlined : (!flight.IsBraking
+            var glideAim = layeredIdle ? streamlined : (!flight.IsBraking
                 && clip.Name == "ROI_FlightStreamlined"
                 && flight.Velocity.sqrMagnitude > .01f) ? 1f : 0f;
             if (glideAim > 0f && flight.AimDirection.sqrMagnitude > .001f)
             {
-                var aim = currentModel.InverseTransformDirection(normal);
+                var aim = currentModel.InverseTransformDirection(aimDirection);
                 var facingDirection = (Vector3)body.characterDirection.forward;
                 var horizontalRight = Vector3.Cross(Vector3.up, facingDirection).normalized;
-                var horizontalRoll = Vector3.Cross(normal, horizontalRight);
+                var horizontalRoll = Vector3.Cross(aimDirection, horizontalRight);
                 // Falls back to up when the aim is parallel to the horizontal right, where the
                 // cross product vanishes.
                 var roll = currentModel.InverseTransformDirection(
@@ -291,7 +291,7 @@ public sealed partial class InvincibleVisualController : MonoBehaviour, IFlightP
                 {
                     // Bank and steering pitch are layered only outside combat clips.
                     aimedGlide = Quaternion.AngleAxis(-flight.BankAngle, aim) * aimedGlide;
-                    var steeredRight = Vector3.Cross(Vector3.up, normal);
+                    var steeredRight = Vector3.Cross(Vector3.up, aimDirection);
                     if (steeredRight.sqrMagnitude > .01f)
                         aimedGlide = Quaternion.AngleAxis(-flight.PitchBankAngle,
                             currentModel.InverseTransformDirection(steeredRight.normalized)) * aimedGlide;
@@ -321,10 +321,10 @@ public sealed partial class InvincibleVisualController : MonoBehaviour, IFlightP
                 : Quaternion.identity;
             rotationSpeed = 12f;
         }
-        var stomp = machines?.Select(m => m.state).OfType<SupersonicDashLaunch>().FirstOrDefault();
-        if (stomp is not null && stomp.TravelDirection.sqrMagnitude > .001f)
+        var launch = machines?.Select(m => m.state).OfType<SupersonicDashLaunch>().FirstOrDefault();
+        if (launch is not null && launch.TravelDirection.sqrMagnitude > .001f)
         {
-            var direction = currentModel.InverseTransformDirection(stomp.TravelDirection.normalized);
+            var direction = currentModel.InverseTransformDirection(launch.TravelDirection.normalized);
             var axis = Mathf.Abs(direction.y) < .95f ? Vector3.up : Vector3.forward;
             rotationOffset = Quaternion.LookRotation(direction, axis) * Quaternion.Euler(90f, 0f, 0f);
         }
@@ -341,7 +341,7 @@ public sealed partial class InvincibleVisualController : MonoBehaviour, IFlightP
             1f - Mathf.Exp(-dt * rotationSpeed));
         // Offsetting the pivot this way keeps the scaled idle hip point fixed, so the body turns
         // about its hips rather than its feet.
-        var centeredHips = idleForMouth[hips].Position * pivot.localScale.x;
+        var centeredHips = idleFrame[hips].Position * pivot.localScale.x;
         pivot.localPosition = centeredHips - pivot.localRotation * centeredHips;
         // The stomp plants Foot.L on the world floor below it.
         if (body && clip.Name == "ROI_Stomp"
