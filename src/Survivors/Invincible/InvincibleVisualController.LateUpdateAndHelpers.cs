@@ -845,12 +845,12 @@ namespace RiskOfInvincible.Survivors.Invincible
             from = Unit(from, -System.Numerics.Vector3.UnitY);
             target = Unit(target, System.Numerics.Vector3.UnitY);
 
-            var blend2 = System.Math.Clamp(blend, 0, 1);
+            var clampedBlend = System.Math.Clamp(blend, 0, 1);
             // The guide is the middle control point of a quadratic Bezier from `from` to `target`.
             // The lower path bends more upward and less sideways.
             var guide = System.Numerics.Vector3.Normalize(new System.Numerics.Vector3(side * (lower ? 0.08f : 0.16f), lower ? 0.6f : 0.1f, 1));
             // If the blended vector collapses to zero, the guide direction is returned instead.
-            return Unit(from * ((1 - blend2) * (1 - blend2)) + guide * (2 * blend2 * (1 - blend2)) + target * (blend2 * blend2), guide);
+            return Unit(from * ((1 - clampedBlend) * (1 - clampedBlend)) + guide * (2 * clampedBlend * (1 - clampedBlend)) + target * (clampedBlend * clampedBlend), guide);
         }
 
         private static System.Numerics.Vector3 Unit(System.Numerics.Vector3 value, System.Numerics.Vector3 fallback)

@@ -282,8 +282,8 @@ namespace RiskOfInvincible.Survivors.Invincible
                     trail.enabled = false;
             }
             bool bodyless = !body;
-            bool deferEntranceTransparency = bodyless && !preserve;
-            if (deferEntranceTransparency) BeginSelectionAudio();
+            bool playEntrance = bodyless && !preserve;
+            if (playEntrance) BeginSelectionAudio();
             // Without a preserved clip, a body starts on looping idle and a display model starts
             // on the one-shot landing clip.
             Select(preserve ? existingClip : body ? "GTG_idle" : "GTG_landing",
@@ -291,9 +291,9 @@ namespace RiskOfInvincible.Survivors.Invincible
             if (preserve)
                 clipTime = existingTime;
             else
-                clipTime = body || deferEntranceTransparency ? 0f
+                clipTime = body || playEntrance ? 0f
                     : (asset.Clips[clipIndex].Frames.Length - 1f) / asset.Clips[clipIndex].Fps;
-            if (deferEntranceTransparency) Debug.Log("INVINCIBLE_DISPLAY_ENTRANCE start GTG_landing duration=2.7s");
+            if (playEntrance) Debug.Log("INVINCIBLE_DISPLAY_ENTRANCE start GTG_landing duration=2.7s");
             blendAge = 0.14f;
             ApplyPose(0f);
             Debug.Log("INVINCIBLE_VISUAL owner=" + name + " vertices=" + ownedMesh.vertexCount +
@@ -450,7 +450,7 @@ namespace RiskOfInvincible.Survivors.Invincible
             if (machines.Select(m => m.state).OfType<ViltrumiteHeadbutt>().Any() ||
                 machines.Any(m => m.state is HeadbuttCharge)) { Select("GTG_Blue_passive2_end", false, true); return; }
             var dash = machines.Select(m => m.state).OfType<SupersonicDash>().FirstOrDefault();
-            if (dash != null) { bool use = dash.UseFlightChargePose; Select(use ? "GTG_idle" : "GTG_ability_anticipation", true, !use); return; }
+            if (dash != null) { bool flightChargePose = dash.UseFlightChargePose; Select(flightChargePose ? "GTG_idle" : "GTG_ability_anticipation", true, !flightChargePose); return; }
             if (machines.Any(m => m.state is SupersonicDashLaunch)) { Select(flight && flight.IsFlying || !body.characterMotor.isGrounded ? "ROI_FlightStreamlined" : "GTG_dash", true, true); return; }
 
             foreach (EntityStateMachine machine in machines)
