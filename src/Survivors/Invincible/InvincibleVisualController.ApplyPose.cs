@@ -279,7 +279,7 @@ public sealed partial class InvincibleVisualController : MonoBehaviour, IFlightP
             if (glideAim > 0f && flight.AimDirection.sqrMagnitude > .001f)
             {
                 var aim = currentModel.InverseTransformDirection(aimDirection);
-                var facingDirection = (Vector3)body.characterDirection.forward;
+                var facingDirection = body.characterDirection.forward;
                 var horizontalRight = Vector3.Cross(Vector3.up, facingDirection).normalized;
                 var horizontalRoll = Vector3.Cross(aimDirection, horizontalRight);
                 // Falls back to up when the aim is parallel to the horizontal right, where the

@@ -187,7 +187,7 @@ namespace RiskOfInvincible.Survivors.Invincible
             // The free hand blends in over 0.06s after contact: 0 at 0.26s, 0.5 at 0.29s, 1 at
             // 0.32s.
             var raw = System.Math.Clamp((age - HammerContact) / 0.06f, 0, 1);
-            return (float)(raw * raw * (3 - 2 * raw));
+            return raw * raw * (3 - 2 * raw);
         }
 
         internal static float HookFrame(float age)
@@ -196,7 +196,7 @@ namespace RiskOfInvincible.Survivors.Invincible
             // The first 0.26s wind back from frame 43 to 51, the rest up to 0.46s punch to 56. The
             // 8 and 5 equal HookContact minus HookStart and HookEnd minus HookContact, so change
             // them together. Age 0.13 gives frame 47.
-            var raw = (float)System.Math.Clamp(windup ? age / HammerContact : (age - HammerContact) / (HammerDuration - HammerContact), 0, 1);
+            var raw = System.Math.Clamp(windup ? age / HammerContact : (age - HammerContact) / (HammerDuration - HammerContact), 0, 1);
             var eased = raw * raw * (3 - 2 * raw);
             return windup ? HookStart + 8 * eased : HookContact + 5 * eased;
         }
@@ -216,7 +216,7 @@ namespace RiskOfInvincible.Survivors.Invincible
 
         private static float Smooth(float value)
         {
-            var raw = (float)System.Math.Clamp(value, 0, 1);
+            var raw = System.Math.Clamp(value, 0, 1);
             return raw * raw * (3 - 2 * raw);
         }
     }
@@ -225,7 +225,7 @@ namespace RiskOfInvincible.Survivors.Invincible
     {
         internal static float UtilityChargeFrame(float charge)
         {
-            var raw = (float)System.Math.Clamp(charge, 0, 1);
+            var raw = System.Math.Clamp(charge, 0, 1);
             // Charge maps onto frames 0 to 35 with smoothstep. Charge 0.5 gives 17.5.
             return 35f * raw * raw * (3 - 2 * raw);
         }
@@ -239,7 +239,7 @@ namespace RiskOfInvincible.Survivors.Invincible
             }
 
             // Before contact the frame moves linearly from 8 to 12 over 0.18s.
-            return 8f + 4f * (float)System.Math.Clamp(approachAge / 0.18f, 0, 1);
+            return 8f + 4f * System.Math.Clamp(approachAge / 0.18f, 0, 1);
         }
 
         internal static float HeadbuttDiveWeight(float age, float contactElapsed)
@@ -247,13 +247,13 @@ namespace RiskOfInvincible.Survivors.Invincible
             // After contact the ramp is measured from the contact time, and the dive fades out as
             // recovery blends in over 0.28s.
             var raw = System.Math.Clamp((age - System.Math.Max(0, contactElapsed)) / 0.14f, 0, 1);
-            return (float)(raw * raw * (3 - 2 * raw)) * (contactElapsed < 0f ? 1f : 1f - HeadbuttRecoveryBlend(contactElapsed));
+            return (raw * raw * (3 - 2 * raw)) * (contactElapsed < 0f ? 1f : 1f - HeadbuttRecoveryBlend(contactElapsed));
         }
 
         internal static float HeadbuttRecoveryBlend(float age)
         {
             var raw = System.Math.Clamp(age / 0.28f, 0, 1);
-            return (float)(raw * raw * (3 - 2 * raw));
+            return raw * raw * (3 - 2 * raw);
         }
     }
 
@@ -274,7 +274,7 @@ namespace RiskOfInvincible.Survivors.Invincible
             {
                 // The weight rises to strength over 0.065s, then falls back to zero at 0.25s.
                 var raw = age <= CompressionTime ? age / CompressionTime : (Duration - age) / (Duration - CompressionTime);
-                raw = (float)System.Math.Clamp(raw, 0, 1);
+                raw = System.Math.Clamp(raw, 0, 1);
                 return strength * raw * raw * (3 - 2 * raw);
             }
         }
@@ -357,7 +357,7 @@ namespace RiskOfInvincible.Survivors.Invincible
 
                 // The weight is 0 at 1.0s and 1 at 1.3s. At 1.15s it is 0.5.
                 var raw = System.Math.Max(0, System.Math.Min(1, (Age - SlideMoveBlendStart) / (SlideMoveEnd - SlideMoveBlendStart)));
-                return (float)(raw * raw * (3 - 2 * raw));
+                return raw * raw * (3 - 2 * raw);
             }
         }
 
@@ -561,7 +561,7 @@ namespace RiskOfInvincible.Survivors.Invincible
         {
             // Negative distance is ignored, and the 0.15 floor avoids dividing by zero. Phase 0.9,
             // distance 0.5 and cycle 2 give 1.15, which wraps to 0.15.
-            return (float)((phase + System.Math.Max(0, distance) / System.Math.Max(0.15f, cycleDistance)) % 1);
+            return (phase + System.Math.Max(0, distance) / System.Math.Max(0.15f, cycleDistance)) % 1;
         }
 
         private static float Approach(float value, float target, float change)
@@ -838,7 +838,7 @@ namespace RiskOfInvincible.Survivors.Invincible
         {
             // Blend is 0.5 at 0.24s.
             var raw = System.Math.Clamp(age / Duration, 0, 1);
-            return (float)(raw * raw * (3 - 2 * raw));
+            return raw * raw * (3 - 2 * raw);
         }
         internal static System.Numerics.Vector3 Direction(System.Numerics.Vector3 from, System.Numerics.Vector3 target, float side, bool lower, float blend)
         {
