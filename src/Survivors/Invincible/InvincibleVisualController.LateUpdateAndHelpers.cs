@@ -504,7 +504,7 @@ namespace RiskOfInvincible.Survivors.Invincible
         internal bool TakingOff => TakeoffAge >= 0 && TakeoffAge < TakeoffDuration;
         internal float HoverBlend { get; private set; }
         internal bool HoverTransition => HoverBlend > 0 && HoverBlend < 1;
-        internal float HoverFrame => 8 + HoverBlend * 12;
+        internal float HoverFrame => TakeoffStartFrame + HoverBlend * 12;
         internal float TakeoffAge { get; private set; } = -1;
         private float sinceGrounded = 10;
 

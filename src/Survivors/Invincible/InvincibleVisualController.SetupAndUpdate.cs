@@ -23,7 +23,7 @@ namespace RiskOfInvincible.Survivors.Invincible
     public sealed partial class InvincibleVisualController : MonoBehaviour, IFlightPresentation, ICarryPresentation
     {
         internal static Texture2D Portrait { get; private set; }
-        internal static bool HasMohawk => skinAssets[4] != null;
+        internal static bool HasMohawk => skinAssets[InvincibleSkins.MohawkIndex] != null;
 
         /// <summary>
         /// Keeps whichever pause is longer but caps each request at 0.08 s: a request of 0.5
@@ -123,7 +123,7 @@ namespace RiskOfInvincible.Survivors.Invincible
                 {
                     // A mohawk failure is only logged; HasMohawk stays false because the slot
                     // stays null.
-                    try { skinAssets[4] = PrivateModelAsset.Load(shader, privateDirectory.Value, "mohawkmark"); }
+                    try { skinAssets[InvincibleSkins.MohawkIndex] = PrivateModelAsset.Load(shader, privateDirectory.Value, "mohawkmark"); }
                     catch (Exception mohawkError) { Debug.LogWarning("Mohawk Mark preview unavailable: " + mohawkError.Message); }
                 }
 
