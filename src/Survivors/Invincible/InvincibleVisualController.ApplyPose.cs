@@ -350,11 +350,10 @@ public sealed partial class InvincibleVisualController : MonoBehaviour, IFlightP
             // The ray starts .75 above the foot and reaches 2 units, so floors from .75 above to
             // 1.25 below the foot are found.
             var origin = stompFoot.position + Vector3.up * .75f;
-            var down = Vector3.down;
             var distance = 2f;
             // Lifts the foot to .08 × visual scale above the hit, with the correction limited to
             // ±.6 so a far hit cannot throw the body.
-            if (Physics.Raycast(origin, down, out var stompHit, distance, LayerIndex.world.mask))
+            if (Physics.Raycast(origin, Vector3.down, out var stompHit, distance, LayerIndex.world.mask))
                 pivot.position += Vector3.up * Mathf.Clamp(
                     stompHit.point.y + .08f * visualScale.Value - stompFoot.position.y, -.6f, .6f);
         }

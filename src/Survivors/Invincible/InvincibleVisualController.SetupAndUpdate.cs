@@ -281,8 +281,7 @@ namespace RiskOfInvincible.Survivors.Invincible
                 foreach (TrailRenderer trail in modelTransform.GetComponentsInChildren<TrailRenderer>(true))
                     trail.enabled = false;
             }
-            bool bodyless = !body;
-            bool playEntrance = bodyless && !preserve;
+            bool playEntrance = !body && !preserve;
             if (playEntrance) BeginSelectionAudio();
             // Without a preserved clip, a body starts on looping idle and a display model starts
             // on the one-shot landing clip.
