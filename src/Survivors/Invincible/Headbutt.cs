@@ -75,7 +75,7 @@ namespace RiskOfInvincible.Survivors.Invincible
                 return false;
             }
             // Origin tolerance is 0.24 speed, clamped to 7..20. Speed 50 gives 12.
-            var frames = Math.Clamp(speed * 0.24f, 7f, 20f);
+            var originTolerance = Math.Clamp(speed * 0.24f, 7f, 20f);
             // Allowed reach from launch. Speed 50 at age 0.1 gives 3 + 50 × 0.34 = 20. Age past
             // 0.22 stops adding.
             var travel = 3f + speed * Math.Min(age + 0.24f, 0.46f);
@@ -83,7 +83,7 @@ namespace RiskOfInvincible.Survivors.Invincible
             var fromLaunch = end - launch;
             // The step may be at most 1 + 0.06 speed long. The end may sit up to 3 behind launch
             // along aim, and very short steps get 0.2 of slack on direction.
-            return NearbyOrigin(start, server, frames) && NearbyOrigin(end, server, frames) &&
+            return NearbyOrigin(start, server, originTolerance) && NearbyOrigin(end, server, originTolerance) &&
                 fromLaunch.LengthSquared() <= travel * travel &&
                 offset.LengthSquared() <= MathF.Pow(1f + speed * 0.06f, 2f) &&
                 System.Numerics.Vector3.Dot(fromLaunch, aim) >= -3f &&
