@@ -18,7 +18,7 @@ namespace RiskOfInvincible.Survivors.Invincible
         /// </summary>
         internal static Layout Split(float[] x, float[] u, int[] triangles)
         {
-            List<int> sources = new List<int>(x.Length); List<float> u2 = new List<float>(u);
+            List<int> sources = new List<int>(x.Length); List<float> outputU = new List<float>(u);
             bool[] used = new bool[x.Length]; Dictionary<int, int> cells = new Dictionary<int, int>(); int[] output = new int[triangles.Length];
             for (int vertex = 0; vertex < x.Length; vertex++) sources.Add(vertex);
             for (int i = 0; i < triangles.Length; i += 3)
@@ -28,17 +28,17 @@ namespace RiskOfInvincible.Survivors.Invincible
                 {
                     // source * 2 + column is unique per (vertex, side), so each vertex has at most
                     // two outputs.
-                    int source = triangles[i + corner], key = source * 2 + column; int output2;
-                    if (!cells.TryGetValue(key, out output2))
+                    int source = triangles[i + corner], key = source * 2 + column; int outputVertex;
+                    if (!cells.TryGetValue(key, out outputVertex))
                     {
-                        if (!used[source]) { used[source] = true; output2 = source; u2[output2] = u[source] + column; }
-                        else { output2 = sources.Count; sources.Add(source); u2.Add(u[source] + column); }
-                        cells[key] = output2;
+                        if (!used[source]) { used[source] = true; outputVertex = source; outputU[outputVertex] = u[source] + column; }
+                        else { outputVertex = sources.Count; sources.Add(source); outputU.Add(u[source] + column); }
+                        cells[key] = outputVertex;
                     }
-                    output[i + corner] = output2;
+                    output[i + corner] = outputVertex;
                 }
             }
-            return new Layout { Sources = sources.ToArray(), U = u2.ToArray(), Triangles = output };
+            return new Layout { Sources = sources.ToArray(), U = outputU.ToArray(), Triangles = output };
         }
     }
 }
