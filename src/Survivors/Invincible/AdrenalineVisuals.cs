@@ -68,8 +68,8 @@ namespace RiskOfInvincible.Survivors.Invincible
         {
             body = GetComponent<CharacterBody>();
             passive = GetComponent<HumanAdrenaline>();
-            GameObject seepGameObject = new GameObject("ROI_AdrenalineAura"); seepGameObject.transform.SetParent(transform, false);
-            aura = seepGameObject.AddComponent<ParticleSystem>(); Configure(aura, false);
+            GameObject auraObject = new GameObject("ROI_AdrenalineAura"); auraObject.transform.SetParent(transform, false);
+            aura = auraObject.AddComponent<ParticleSystem>(); Configure(aura, false);
         }
 
         private void Update()
