@@ -11,9 +11,9 @@ internal sealed class InvincibleCombatPresentation : MonoBehaviour, ICombatPrese
     {
         get
         {
-            HumanAdrenaline rush = GetComponent<HumanAdrenaline>();
+            HumanAdrenaline adrenaline = GetComponent<HumanAdrenaline>();
             // Without HumanAdrenaline the multiplier is 1.
-            return rush is null ? 1f : rush.MeleeMultiplier;
+            return adrenaline is null ? 1f : adrenaline.MeleeMultiplier;
         }
     }
 
@@ -30,14 +30,14 @@ internal sealed class InvincibleCombatPresentation : MonoBehaviour, ICombatPrese
     public void Hit(CharacterBody target, float coefficient, bool stun)
     {
         CharacterBody attacker = GetComponent<CharacterBody>();
-        HumanAdrenaline rush = GetComponent<HumanAdrenaline>();
-        // No effect when the impact effect is absent, or when the rush component refuses this
-        // impact.
-        if (!CombatEffects.Impact || (rush != null && !rush.TryImpact())) return;
+        HumanAdrenaline adrenaline = GetComponent<HumanAdrenaline>();
+        // No effect when the impact effect is absent, or when the adrenaline component refuses
+        // this impact.
+        if (!CombatEffects.Impact || (adrenaline != null && !adrenaline.TryImpact())) return;
         EffectData effect = new EffectData
         {
             origin = target.corePosition,
-            scale = rush != null && rush.IsRush ? 1.6f : 0.6f,
+            scale = adrenaline != null && adrenaline.IsRush ? 1.6f : 0.6f,
             genericFloat = stun ? 0.065f : coefficient >= 2.5f ? 0.035f : 0.015f,
         };
         // Unbreakable stacks on top of rush: 1.6 * 1.35 = 2.16.
