@@ -69,7 +69,7 @@ internal sealed class IdleHandTiming
             NeckRoll = age < 2f ? StretchTilt * Smooth((age - 1.2f) / 0.8f) :
                 age < 2.45f ? StretchTilt :
                 age < 3.65f ? StretchTilt - 44f * Smooth((age - 2.45f) / 1.2f) :
-                age < 4.15f ? -22f : -22f * (1f - Smooth((age - 4.15f) / 0.75f));
+                age < 4.15f ? -StretchTilt : -StretchTilt * (1f - Smooth((age - 4.15f) / 0.75f));
             if (age >= StretchDuration) { age = -1f; Weight = 0f; delay = Range(14f, 24f); }
             return;
         }
