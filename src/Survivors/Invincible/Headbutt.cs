@@ -57,11 +57,11 @@ namespace RiskOfInvincible.Survivors.Invincible
             System.Numerics.Vector3 aim, float speed)
         {
             var offset = end - start;
-            var horizontal = offset.Length();
+            var length = offset.Length();
             // A step must exceed 0.04 and be at most 1 + 0.14 speed, within about 44 degrees of
             // aim. Speed 50 allows 8.
-            return horizontal > 0.04f && horizontal <= 1f + speed * 0.14f &&
-                System.Numerics.Vector3.Dot(offset, aim) >= horizontal * 0.72f;
+            return length > 0.04f && length <= 1f + speed * 0.14f &&
+                System.Numerics.Vector3.Dot(offset, aim) >= length * 0.72f;
         }
 
         internal static bool HeadbuttPath(System.Numerics.Vector3 start, System.Numerics.Vector3 end,
