@@ -91,11 +91,11 @@ internal sealed class InvincibleSurvivor : ISurvivorModule
         body.GetComponent<ModelLocator>().modelTransform.GetComponentInChildren<CharacterModel>(true).itemDisplayRuleSet = null;
         body.AddComponent<FactionIdentity>().Configure(FactionTag.Viltrumite | FactionTag.EarthsDefenders | FactionTag.CoalitionOfPlanets);
         characterBody.baseMaxHealth = 180f;
-        Texture2D fistTexture = characterBody.portraitIcon as Texture2D;
+        Texture2D portraitTexture = characterBody.portraitIcon as Texture2D;
         // Taken before the portrait may be replaced further down, so this sprite always comes from
         // the inherited portrait. A portrait that is not a Texture2D gives null here. The sprite
         // spans the whole texture with a centred pivot.
-        Sprite fistSprite = fistTexture ? Sprite.Create(fistTexture, new Rect(0, 0, fistTexture.width, fistTexture.height), new Vector2(.5f, .5f)) : null;
+        Sprite portraitSprite = portraitTexture ? Sprite.Create(portraitTexture, new Rect(0, 0, portraitTexture.width, portraitTexture.height), new Vector2(.5f, .5f)) : null;
         Sprite syringeSprite = syringeHandle.Result ? syringeHandle.Result.GetIcon() : null;
         AssetReferenceT<Sprite> syringePickupReference = syringeHandle.Result ? syringeHandle.Result.pickupIconSpriteReference : null;
         // When GetIcon gives nothing, the pickup sprite is loaded through its addressable
@@ -106,7 +106,7 @@ internal sealed class InvincibleSurvivor : ISurvivorModule
             while (!spriteHandle.IsDone) yield return null;
             if (spriteHandle.Status == AsyncOperationStatus.Succeeded) syringeSprite = spriteHandle.Result;
         }
-        HumanAdrenaline.Register(content, fistSprite, syringeSprite);
+        HumanAdrenaline.Register(content, portraitSprite, syringeSprite);
         body.AddComponent<HumanAdrenaline>();
         body.AddComponent<InvincibleCombatPresentation>();
         body.AddComponent<InvincibleMeleePresentation>();
