@@ -51,7 +51,7 @@ namespace RiskOfInvincible.Survivors.Invincible
                 return;
             }
             // 5.38 s matches MeteorTiming.AimDeadline (0.38 s launch + 5 s aim).
-            StartAimMode(5.38f, false);
+            StartAimMode(MeteorTiming.AimDeadline, false);
             if (!isAuthority)
                 return;
             brain = SurvivorCloneAi.Brain(characterBody);
@@ -63,7 +63,7 @@ namespace RiskOfInvincible.Survivors.Invincible
                 horizontal = characterDirection.forward;
             // Rise at 48 and move 28 away from the horizontal aim; FixedUpdate scales this down to
             // zero over the launch.
-            launchVelocity = Vector3.up * 48f - horizontal * 28f;
+            launchVelocity = Vector3.up * MeteorTiming.RiseSpeed - horizontal * MeteorTiming.RetreatSpeed;
             // Seed the target with the floor straight below so a landing point exists before the
             // first aim refresh.
             var ray = new Ray(characterBody.corePosition, Vector3.down);
