@@ -36,7 +36,7 @@ namespace RiskOfInvincible.Totems
         /// Going Steady is listed from level 30. Only at level 50 does a " • " separator follow it,
         /// ahead of the base passive names.
         /// </summary>
-        public override string PassiveNames(int level) => (level >= InvincibleTotemRules.GoingSteadyLevel ? InvincibleTotemRules.GoingSteadyName + (level == 50 ? " • " : "") : "") + base.PassiveNames(level);
+        public override string PassiveNames(int level) => (level >= InvincibleTotemRules.GoingSteadyLevel ? InvincibleTotemRules.GoingSteadyName + (level == TotemProgressRules.MaxLevel ? " • " : "") : "") + base.PassiveNames(level);
         public override BuffDef LevelBuff => HumanAdrenaline.TotemLevel;
     }
 }

@@ -16,11 +16,11 @@ namespace RiskOfInvincible.Totems
         /// <summary>
         /// Clamped to 0..50, so level 50 and above gives 15%.
         /// </summary>
-        public static decimal DamagePercent(int level) => Math.Max(0, Math.Min(50, level)) * 0.3m;
+        public static decimal DamagePercent(int level) => Math.Max(0, Math.Min(TotemProgressRules.MaxLevel, level)) * 0.3m;
         /// <summary>
         /// Integer division counts only whole tens, so level 25 gives 2 * 2 = 4%.
         /// </summary>
-        public static float CritPercent(int level) => Math.Max(0, Math.Min(50, level)) / 10 * 2f;
+        public static float CritPercent(int level) => Math.Max(0, Math.Min(TotemProgressRules.MaxLevel, level)) / 10 * 2f;
         /// <summary>
         /// Level 30 gives 1.5 - 1 = 0.5, and level 50 gives 3 - 2 = 1. Levels between steps give 0.
         /// </summary>
