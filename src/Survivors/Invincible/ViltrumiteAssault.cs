@@ -73,7 +73,7 @@ namespace RiskOfInvincible.Survivors.Invincible
             FaceCameraAim();
             // The struck flag allows only one hit per state, at 0.12 punch-age. The flag is set on
             // every peer, but only the server deals damage.
-            if (!struck && PunchAge >= 0.12f)
+            if (!struck && PunchAge >= AssaultTiming.ContactTime)
             {
                 struck = true;
                 if (NetworkServer.active)
@@ -101,7 +101,7 @@ namespace RiskOfInvincible.Survivors.Invincible
                 }
             }
             // Only the authority decides the chain, and only after 0.34 punch-age.
-            if (!isAuthority || PunchAge < 0.34f)
+            if (!isAuthority || PunchAge < AssaultTiming.Duration)
             {
                 return;
             }
