@@ -268,7 +268,7 @@ public sealed class ViltrumiteBlitz : BaseSkillState, IFlightSkillPolicy, IFligh
             base.characterMotor.velocity = recoilDirection * recoil;
             return;
         }
-        CharacterBody confirmedTarget = target;
+        CharacterBody lastTickTarget = target;
         // Drop the target if it is gone, the hop timed out, or it is beyond 40 units.
         if (!target || fixedAge >= hopDeadline || !CanReach(base.characterBody, target, position, FollowThroughRange))
         {
@@ -319,7 +319,7 @@ public sealed class ViltrumiteBlitz : BaseSkillState, IFlightSkillPolicy, IFligh
         // this tick's path, so a fast dash cannot skip past the strike point.
         if (TryStrike(position, position)) return;
         // Only sweep when last tick was driving toward this same target.
-        if (driving && target == confirmedTarget &&
+        if (driving && target == lastTickTarget &&
             TrySweptStrike(lastPosition, position, goal))
             return;
         if (!preferredSide)
@@ -380,9 +380,9 @@ public sealed class ViltrumiteBlitz : BaseSkillState, IFlightSkillPolicy, IFligh
     private bool TrySweptStrike(Vector3 from, Vector3 origin, Vector3 goal)
     {
         if ((origin - from).sqrMagnitude < 0.01f) return false;
-        Vector3 revealed = CombatPhysics.Closest(from, origin, goal);
-        return (revealed - origin).sqrMagnitude > 0.0001f &&
-            ClearPath(from, origin, target) && TryStrike(revealed, origin);
+        Vector3 closestToGoal = CombatPhysics.Closest(from, origin, goal);
+        return (closestToGoal - origin).sqrMagnitude > 0.0001f &&
+            ClearPath(from, origin, target) && TryStrike(closestToGoal, origin);
     }
     private bool TryStrike(Vector3 contactOrigin, Vector3 currentOrigin)
     {
@@ -404,11 +404,11 @@ public sealed class ViltrumiteBlitz : BaseSkillState, IFlightSkillPolicy, IFligh
         if (!target.isBoss && !target.isChampion)
         {
             Vector3 launch = -approachSide * 3.5f + Vector3.up;
-            Vector3 yawOnly = launch.normalized;
-            float outward = Vector3.Dot(CombatPhysics.Velocity(target), yawOnly);
+            Vector3 launchDirection = launch.normalized;
+            float outward = Vector3.Dot(CombatPhysics.Velocity(target), launchDirection);
             // Tops outward speed up to 12. A target already moving 10 outward gets only 2 more,
             // and 12 or more gets none. Mass turns the speed into force.
-            force = yawOnly * (ViltrumiteBlitzRules.KnockbackSpeed(launch.magnitude, outward) *
+            force = launchDirection * (ViltrumiteBlitzRules.KnockbackSpeed(launch.magnitude, outward) *
                 CombatPhysics.Mass(target));
         }
         OverlapAttack attack = new()
