@@ -147,7 +147,7 @@ public sealed class ViltrumiteBlitz : BaseSkillState, IFlightSkillPolicy, IFligh
     {
         nearby = false;
         CharacterBody best = null;
-        (bool direct, bool previous, bool big, int n, float d) score = default;
+        (bool notFocusedLarge, bool extended, bool previous, int visits, float distance) score = default;
         float range = strikes == 0 ? AcquireRange : HopRange;
         foreach (CharacterBody candidate in CharacterBody.readOnlyInstancesList)
         {

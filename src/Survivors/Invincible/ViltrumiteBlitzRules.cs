@@ -75,7 +75,7 @@ internal static class ViltrumiteBlitzRules
     /// <summary>
     /// Field order sets the priority. False sorts first.
     /// </summary>
-    internal static (bool focusedLarge, bool extended, bool previous, int visits, float distance)
+    internal static (bool notFocusedLarge, bool extended, bool previous, int visits, float distance)
         TargetPriority(bool extended, bool previous, int visits, float distance, bool focusedLarge = false) =>
         (!focusedLarge, extended, previous, visits, distance);
     /// <summary>
