@@ -71,7 +71,7 @@ public sealed class ViltrumiteBlitz : BaseSkillState, IFlightSkillPolicy, IFligh
     private int strikes;
     private int visualStrikes;
     private int confirmedStrikes;
-    private int strikeLimit = 6;
+    private int strikeLimit = ViltrumiteBlitzRules.BaseStrikeCount;
     private float sequenceRate = 1f;
     private float impactTime = float.NegativeInfinity;
     private float finishAt = float.PositiveInfinity;
