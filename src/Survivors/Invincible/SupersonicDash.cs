@@ -119,7 +119,7 @@ namespace RiskOfInvincible.Survivors.Invincible
         private float LaunchSpeed => InvincibleMomentumRules.DashSpeed(Charge,
             flight ? flight.MovementSpeedMultiplier : 1f, incomingSpeed);
         private Vector3 direction;
-        private Vector3 previous;
+        private Vector3 sweepStart;
         private Vector3 launchOrigin;
         private FlightController flight;
         private float incomingSpeed;
@@ -166,7 +166,7 @@ namespace RiskOfInvincible.Survivors.Invincible
                 }
             }
             // Seeds the first sweep segment.
-            previous = launchOrigin;
+            sweepStart = launchOrigin;
             MeleeCombat.Clip(gameObject, characterMotor.isGrounded && Charge < .98f
                 ? "GTG_dash"
                 : "ROI_FlightStreamlined");
@@ -200,25 +200,25 @@ namespace RiskOfInvincible.Survivors.Invincible
         private void SweepDash()
         {
             Vector3 core = InvincibleMeleeContactNetwork.LatestCore(characterBody, replication);
-            Vector3 travelled = core - previous;
+            Vector3 travelled = core - sweepStart;
             // A replicated step that breaks the movement rule deals no damage. The start point
             // moves only on forward progress of more than 0.04 along the dash direction.
-            if (replication && !InvincibleMeleeContactRules.ReplicatedStep(previous.Numeric(),
+            if (replication && !InvincibleMeleeContactRules.ReplicatedStep(sweepStart.Numeric(),
                 core.Numeric(), direction.Numeric(), LaunchSpeed))
             {
                 if (Vector3.Dot(travelled, direction) > .04f)
                 {
-                    previous = core;
+                    sweepStart = core;
                 }
                 return;
             }
             // The host's own dash has no replicated transform and sweeps without a path check.
-            if (!replication || GrabContactGeometry.ClearPath(previous, core, characterBody))
+            if (!replication || GrabContactGeometry.ClearPath(sweepStart, core, characterBody))
             {
-                CombatPhysics.Dash(characterBody, previous, core, struck,
+                CombatPhysics.Dash(characterBody, sweepStart, core, struck,
                     DamageCoefficient, LaunchSpeed);
             }
-            previous = core;
+            sweepStart = core;
         }
 
         public override void OnExit()
