@@ -75,20 +75,20 @@ namespace RiskOfInvincible.Survivors.Invincible
 			return preparedHeadbuttPose;
 		}
 
-		void MixHeadbuttReady(int index, Pose hover, ref Vector3 position,
+		void MixHeadbuttReady(int index, Pose idle, ref Vector3 position,
 			ref Quaternion rotation)
 		{
 			var name = asset.BoneNames[index];
 			if (name.IndexOf("cape", StringComparison.OrdinalIgnoreCase) >= 0)
 				return;
-			// blend is the weight kept from the incoming pose. The hips take the hover position
+			// blend is the weight kept from the incoming pose. The hips take the idle position
 			// outright and keep only 10% of their own rotation.
 			var blend = index == hips ? .1f
 				: name == "Head" || name == "Neck" ? .55f
 				: ArmBone(index, true) ? .4f : .3f;
-			position = index == hips ? hover.Position
-				: Vector3.Lerp(hover.Position, position, blend);
-			rotation = Quaternion.Slerp(hover.Rotation, rotation, blend);
+			position = index == hips ? idle.Position
+				: Vector3.Lerp(idle.Position, position, blend);
+			rotation = Quaternion.Slerp(idle.Rotation, rotation, blend);
 		}
 
 		void ApplyHeadbuttRecovery(float dt)

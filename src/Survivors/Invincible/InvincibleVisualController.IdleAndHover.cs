@@ -317,12 +317,12 @@ namespace RiskOfInvincible.Survivors.Invincible {
 			SwingForearm(elbow,forearm,hand,pivot.TransformDirection(new Vector3(-.3f*direction,.65f,.7f)),effective);
 			// Then let only the middle hand gesture: the offered hand turns lightly
 			// palm-up, orbiting the forearm bone rather than flinging off its axis.
-			Vector3 joint=elbow.position;Vector3 axis=(hand.position-joint).normalized;
+			Vector3 elbowPosition=elbow.position;Vector3 axis=(hand.position-elbowPosition).normalized;
 			// idleHand is non-null here, because without it effective is zero and the method
 			// returned above. The right hand turns a fixed 35 degrees, while the left follows Turn
 			// from -35 to 65.
 			Quaternion gesture=Quaternion.AngleAxis((right?35f:Mathf.Lerp(-35f,65f,idleHand.Turn))*effective,axis);
-			forearm.SetPositionAndRotation(joint+gesture*(forearm.position-joint),gesture*forearm.rotation);elbow.rotation=gesture*elbow.rotation;
+			forearm.SetPositionAndRotation(elbowPosition+gesture*(forearm.position-elbowPosition),gesture*forearm.rotation);elbow.rotation=gesture*elbow.rotation;
 			// No control sample is live in this gesture state, so pin the restored
 			// locomotion rig instead of leaving a directional pose growing forever.
 			StabilizeWalkingRig(1,false);
