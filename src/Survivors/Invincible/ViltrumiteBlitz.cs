@@ -175,7 +175,7 @@ public sealed class ViltrumiteBlitz : BaseSkillState, IFlightSkillPolicy, IFligh
         previousPosition = base.characterBody.corePosition;
         travelDirection = base.inputBank.aimDirection.normalized;
         // Healing pool is 12% of full health, set only on the server.
-        if (NetworkServer.active) healingRemaining = base.characterBody.healthComponent.fullHealth * 0.12f;
+        if (NetworkServer.active) healingRemaining = base.characterBody.healthComponent.fullHealth * ViltrumiteBlitzRules.HealCap;
         if (base.isAuthority)
         {
             // Only the authority rolls these values. OnSerialize sends them to everyone else.

@@ -83,5 +83,5 @@ internal static class ViltrumiteBlitzRules
     /// 24.
     /// </summary>
     internal static float Healing(float damageDealt, float healthBefore, float remaining) =>
-        Math.Max(0f, Math.Min(remaining, Math.Min(damageDealt, healthBefore) * HealCap));
+        Math.Max(0f, Math.Min(remaining, Math.Min(damageDealt, healthBefore) * LifeSteal));
 }
