@@ -12,7 +12,7 @@ namespace RiskOfInvincible.Combat;
 /// </summary>
 public abstract class MeleeAttackState : BaseSkillState, IFlightSkillPolicy
 {
-    const float ApproachSpeed = 60f, StandOff = 2.5f;
+    protected const float ApproachSpeed = 60f, StandOff = 2.5f;
     protected CharacterBody target;
     protected abstract bool AimAtHurtBoxes { get; }
     protected abstract float ContactReach { get; }

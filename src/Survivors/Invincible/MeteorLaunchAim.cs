@@ -50,7 +50,7 @@ namespace RiskOfInvincible.Survivors.Invincible
                         new MeteorStrike { activatorSkillSlot = activatorSkillSlot });
                 return;
             }
-            // 5.38 s matches MeteorTiming.AimDeadline (0.38 s launch + 5 s aim).
+            // Aim mode lasts to MeteorTiming.AimDeadline: 0.38 s launch + 5 s aim.
             StartAimMode(MeteorTiming.AimDeadline, false);
             if (!isAuthority)
                 return;

@@ -1,4 +1,3 @@
-using EntityStates;
 using RiskOfInvincible.Combat;
 using RoR2;
 using System.Collections.Generic;
@@ -54,7 +53,7 @@ namespace RiskOfInvincible.Survivors.Invincible
                 // A clearance of 14.5 gives (14.5 - 2.5) / 60 = 0.2 s of approach. At 2.5 or less
                 // it gives 0, and from 23.5 up it is capped at 0.35. Without a target there is no
                 // approach.
-                approachDuration = target ? Mathf.Clamp((TargetClearance - 2.5f) / 60f, 0f, 0.35f) : 0f;
+                approachDuration = target ? Mathf.Clamp((TargetClearance - StandOff) / ApproachSpeed, 0f, 0.35f) : 0f;
             }
             else if (NetworkServer.active)
             {
@@ -109,7 +108,7 @@ namespace RiskOfInvincible.Survivors.Invincible
             if (primaryHeld)
             {
                 // ContactAltitude is carried into the next punch.
-                outer.SetNextState((EntityState)new ViltrumiteAssault { ContactAltitude = ContactAltitude });
+                outer.SetNextState(new ViltrumiteAssault { ContactAltitude = ContactAltitude });
             }
             else
             {
