@@ -19,9 +19,9 @@ namespace RiskOfInvincible.Survivors.Invincible
         {
             var vertices = mesh.vertices; var uv = mesh.uv; var normals = mesh.normals; var tangents = mesh.tangents; var weights = mesh.boneWeights;
             var layout = BloodAtlasLayout.Split(Array.ConvertAll(vertices, v => v.x), Array.ConvertAll(uv, v => v.x), mesh.triangles);
-            var sources = layout.Sources; var u2 = new Vector2[sources.Length];
-            for (int i = 0; i < sources.Length; i++) u2[i] = new Vector2(layout.U[i], uv[sources[i]].y);
-            mesh.vertices = Array.ConvertAll(sources, i => vertices[i]); mesh.uv = u2;
+            var sources = layout.Sources; var splitUV = new Vector2[sources.Length];
+            for (int i = 0; i < sources.Length; i++) splitUV[i] = new Vector2(layout.U[i], uv[sources[i]].y);
+            mesh.vertices = Array.ConvertAll(sources, i => vertices[i]); mesh.uv = splitUV;
             // Unity returns empty arrays for absent normals or tangents. Only the channels that
             // are present are remapped.
             if (normals.Length == vertices.Length) mesh.normals = Array.ConvertAll(sources, i => normals[i]);
