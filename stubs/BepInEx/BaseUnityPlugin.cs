@@ -1,6 +1,5 @@
 // Stand-in for BepInEx's plugin base, plugin attributes and paths.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using BepInEx.Configuration;
 using BepInEx.Logging;
